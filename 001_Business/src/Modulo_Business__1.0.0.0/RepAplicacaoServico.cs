@@ -1,0 +1,12 @@
+using Data;
+using Data.Entities;
+
+namespace Business
+{
+    public class RepAplicacaoServico : Repositories.GenericRepository<Data.Entities.AplicacaoServico>
+    {
+        public RepAplicacaoServico(SgunEntities context) : base(context)
+        {
+        }
+    }
+}

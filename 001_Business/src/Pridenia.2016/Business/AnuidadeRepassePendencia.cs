@@ -1,0 +1,9 @@
+namespace Business
+{
+    public enum AnuidadeRepassePendencia
+    {
+        SemPendencia,
+        ProblemaDocumentacao,
+        EnderecoInvalido
+    }
+}

@@ -1,0 +1,7 @@
+namespace Business.Financeiro.ServicosBoleto
+{
+    public interface IPagSeguroBoleto
+    {
+        string GetLink();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Business.Utils
+{
+    public interface IBancoBoleto
+    {
+        string GenerateHtml();
+
+        string CreateLinhaRemessa();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Business.Utils
+{
+    public interface IEmailFooter
+    {
+        string GetEmailFooter();
+    }
+}

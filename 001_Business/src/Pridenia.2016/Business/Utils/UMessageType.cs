@@ -1,0 +1,9 @@
+namespace Business.Utils
+{
+    public enum UMessageType
+    {
+        Error = -2,
+        Fault = -1,
+        Success = 0
+    }
+}

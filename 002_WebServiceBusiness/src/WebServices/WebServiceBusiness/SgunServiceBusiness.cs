@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Business;
+using Business.Domain;
+using Business.Gateway.Boleto.Boleto;
+using Business.Gateway.Boleto.GestaoBeneficiariosBoleto;
+using Business.Gateway.MundiPagg.BusinessEntities.V2.Core;
+using Business.Gateway.MundiPagg.BusinessEntities.V2.Enums;
+using Business.Gateway.MundiPagg.BusinessEntities.V3.Core;
+using Business.Gateway.MundiPagg.BusinessEntities.V3.Enums;
+using Business.Repositories;
+using Business.Repositories.Associado;
+using Business.Repositories.Auth;
+using Business.Repositories.Cobranca;
+using Business.Repositories.CobrancaAvulsa;
+using Business.Repositories.Common;
+using Business.Repositories.CourseForCREMESP;
+using Business.Repositories.Evento;
+using Business.Repositories.Financeiro;
+using Business.Repositories.FormularioEspecialidade;
+using Business.Repositories.Global;
+using Business.Repositories.Usuario;
+using Business.Services;
+using Business.Services.Pagamento;
+using Business.Utils;
+using alveTia.BancoDoBrasil;
+using alveTia.ModuloInterno.API_SISTEMAS_EXTERNOS;
+using alveTia.ModuloInterno.API_SISTEMAS_EXTERNOS.ModelInput;
+using alveTia.ModuloInterno.API_SISTEMAS_EXTERNOS.ModelView;
+using alveTia.ModuloInterno.API_SISTEMAS_EXTERNOS.Resources;
+using alveTia.ModuloInterno.API_SISTEMAS_EXTERNOS.Utils;
+using Data;
+using Data.Entities;
+using Data.Entities.Anuidade;
+using Data.Entities.Common;
+using Data.Entities.Configuration;
+using Data.Entities.Financeiro.CobrancaAvulsa;
+using Data.Entities.Financeiro.Enums;
+using Data.Entities.Global;
+using Data.Entities.Resources.obj.LOG_SGUN;
+using Data.Entities.Sigem.Enums;
+using Data.Entities.TipoConfiguracao;
+using Data.Enum;
+using Data.ViewModels.Venda;
+using Newtonsoft.Json;
+using SgunModels.Models.Associado;
+using SgunModels.Models.Associado.AssociadoStub;
+using SgunModels.Models.Auth;
+using SgunModels.Models.Common;
+using SgunModels.Models.Dashboards;
+using SgunModels.Models.Exames;
+using SgunModels.Models.Financeiro;
+using SgunModels.Models.Financeiro.CobrancaAvulsa;
+using SgunModels.Models.Global;
+using SgunModels.Models.Gru;
+using SgunModels.Models.Secretariado;
+using SgunModels.Models.Sigem;
+using SgunModels.Models.Usuario;
+using SgunModels.Models.VestibularModels;
+using SgunModels.Models.Venda;
+using Uol.PagSeguro.Constants;
+using Uol.PagSeguro.Domain;
+using Uol.PagSeguro.Domain.Checkout;
+using Uol.PagSeguro.Service;
+using WebServiceBusiness.WebService.Business.Utils;
+
+namespace WebServiceBusiness
+{
+    public partial class SgunServiceBusiness
+    {
+        public object SalvarAtualizacaoUser(SgunModels.Models.AtualizacaoUserModel model)
+        {
+            UnitOfWork unitOfWork = new UnitOfWork();
+            
+            Artefato com = new Artefato();
+
+            return com.Executar(unit =>
+            {
+                var repositorioUsuario = unit.GetRepUsuario();
+                var repositorioTelefone = unit.GetRepTelefone();
+                var repositorioEmail = unit.GetRepEmail();
+                var repositorioEndereco = unit.GetRepEndereco();
+
+                var usuarioserializado = ServiceUtils.ConvertChilds<Data.Entities.Usuario>(model.Usuario);
+
+                var usuario = repositorioUsuario.GetUsuarioById(unit.Usuario.Id);
+
+                if (usuarioserializado.Login != usuario.Login)
+                {
+                    if (repositorioUsuario.GetUsuarioByLogin(usuarioserializado.Login) != null)
+                    {
+                        return UMessage.SendMessage("Não foi possivel salvar as alterações pois já existe um usuário cadastrado com esse CPF.", UMessageType.Normal);
+                    }
+                }
+
+                usuario.Nome = usuarioserializado.Nome;
+                usuario.NomeCracha = usuarioserializado.NomeCracha;
+                usuario.DataAlteracao = DateTime.Now;
+                usuario.LastModifiedByUsuarioId = usuario.Id;
+                usuario.Crm = usuarioserializado.Crm;
+                usuario.CrmUf = usuarioserializado.CrmUf;
+                usuario.Login = usuarioserializado.Login;
+                usuario.Rg = usuarioserializado.Rg;
+                usuario.Tego = usuarioserializado.Tego;
+
+                if (usuario.Telefones == null)
+                {
+                    usuario.Telefones = new List<Telefone>();
+                }
+                if (usuario.Enderecos == null)
+                {
+                    usuario.Enderecos = new List<Endereco>();
+                }
+                if (usuario.Emails == null)
+                {
+                    usuario.Emails = new List<Email>();
+                }
+
+                // Email
+                usuario.Emails.ToList().ForEach(repositorioEmail.Delete); // Removendo os Emails do usuario.
+                usuario.Emails.Add(usuarioserializado.Emails.FirstOrDefault());
+
+                // Telefone
+                foreach (var telefone in usuarioserializado.Telefones.Where(x => x.Numero != null))
+                {
+                    telefone.Numero = telefone.Numero.LimparTelefone();
+                }
+                usuario.Telefones.Where(x => x.Tipo == (int)TelefoneTipo.Residencial).ToList().ForEach(repositorioTelefone.Delete); // Removendo os Telefones Residenciais do usuario.
+                usuario.Telefones.Add(usuarioserializado.Telefones.First(x => x.Tipo == (int)TelefoneTipo.Residencial));
+                usuario.Telefones.Where(x => x.Tipo == (int)TelefoneTipo.Celular).ToList().ForEach(repositorioTelefone.Delete); // Removendo os Telefones Celulares do usuario.
+                usuario.Telefones.Add(usuarioserializado.Telefones.First(x => x.Tipo == (int)TelefoneTipo.Celular));
+
+                // Endereços Fases 1 e 2
+                usuario.Enderecos.Where(x => x.Tipo == "Residencial").ToList().ForEach(repositorioEndereco.Delete);
+                usuario.Enderecos.Add(usuarioserializado.Enderecos.First(x => x.Tipo == "Residencial"));
+                if (!usuarioserializado.Enderecos.First(x => x.Tipo == "Residencial").DeCobranca)
+                {
+                    if (usuarioserializado.Enderecos.FirstOrDefault(x => x.Tipo == "Comercial") != null)
+                    {
+                        usuario.Enderecos.Where(x => x.Tipo == "Comercial").ToList().ForEach(repositorioEndereco.Delete); // Removendo os Endereços Comerciais do usuario.
+                        usuario.Enderecos.Add(usuarioserializado.Enderecos.First(x => x.Tipo == "Comercial"));
+                    }
+                }
+                usuario.EnderecoInvalido = false;
+
+                repositorioUsuario.Update(usuario);
+                repositorioUsuario.UpdateRegionalFor(usuario);
+                if (UError.HasErrors())
+                {
+                    return UMessage.SendErrors();
+                }
+                repositorioUsuario.SaveChanges();
+
+                AnuidadeDomain anuidadeDomain = unit.GetAnuidadeDomain();
+
+                var anuidadeAberta = anuidadeDomain.GetLastAnuidade();
+                var beneficiario = anuidadeAberta.BeneficiariosBoletoAnuidade.FirstOrDefault(x => x.Anuidade.AnoAnuidade == DateTime.Now.Year);
+                if (beneficiario != null)
+                {
+                    if (usuario.RelUsuarioAssociado.Any(x => !x.DataFim.HasValue))
+                    {
+                        if (usuario.Anuidades.All(x => x.Anuidade.AnoAnuidade != DateTime.Now.Year))
+                        {
+                            var relUsuarioAssociado = usuario.RelUsuarioAssociado.First(x => !x.DataFim.HasValue);
+                            if (new int[] { 2, 3, 4 }.Contains(relUsuarioAssociado.AssociadoId) && relUsuarioAssociado.ValidacaoGarnezo == ValidacaoGarnezo.Validado
+                                || relUsuarioAssociado.IsAgregado && relUsuarioAssociado.ValidacaoGarnezo == ValidacaoGarnezo.Validado)
+                            {
+                                anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, anuidadeAberta.Id, usuario.Id, 1, beneficiario.BeneficiarioBoletoId, true);
+                            }
+                        }
+                    }
+                }
+
+                return UMessage.SendSuccess("Atualização do usuário salva com sucesso.");
+            }, unitOfWork, Artefato.categoria.WebService, Artefato.nivel.Erro, Artefato.fatalidade.Desconhecida, Artefato.acao.Execucao);
+        }
+        
+        public object BuscarCobrancaAvulsaUsuario(SgunModels.Models.BuscaAvancadaCobrancaFiltroModel filtroModel)
+        {
+            UnitOfWork unitOfWork = new UnitOfWork();
+            
+            Artefato com = new Artefato();
+            return com.Executar(unit =>
+            {
+                filtroModel.UsuarioId = unit.Usuario.Id;
+                var cobrancas = new RepConsultaCobrancaAvulsa(unit).GetBuscaCobrancaAvulsa(filtroModel);
+
+                return cobrancas;
+            },
+            unitOfWork,
+            Artefato.categoria.WebService,
+            Artefato.nivel.Erro,
+            Artefato.fatalidade.Desconhecida,
+            Artefato.acao.Execucao
+            );
+        }
+    }
+}
