@@ -7,7 +7,6 @@ namespace WebServiceBusiness {
     using Data.Entities.Evento;
     using Data.Entities.Financeiro;
     using Newtonsoft.Json;
-    using SgunModels.Framework.Models;
     using SgunModels.Models;
     using System;
     using System.Collections.Generic;
@@ -19,6 +18,7 @@ namespace WebServiceBusiness {
     using System.Runtime.CompilerServices;
     
     public partial class SgunServiceBusiness {
+        /*
         public string UpdateInscricao(InscricaoModel model) {
             return this.Session<string>(delegate(UnitOfWork unit) {
                 EventoDomain eventoDomain = unit.GetEventoDomain();
@@ -53,6 +53,7 @@ namespace WebServiceBusiness {
                 return eventoDomain.UpdateInscricao(inscricao);
             });
         }
+        */
         public List<Guid> RecuperarIncricoesEmProcessoECancelar(AtualizaInscricoesUsuariosModel model) {
             return this.Session<List<Guid>>(delegate(UnitOfWork unit) {
                 Guid[] usuariosGuids = Array.ConvertAll(model.UsuariosGuids, id => new Guid(id));

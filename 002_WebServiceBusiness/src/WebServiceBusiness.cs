@@ -3,11 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Business;
 using Data.Entities;
+using Data.Entities.Financeiro;
 using Data.Entities.Global;
 
 namespace WebServiceBusiness
 {
-    public class SgunServiceBusiness
+    public partial class SgunServiceBusiness
     {
         public IEnumerable<object> BuildUserList(IQueryable<Usuario> query, UnitOfWork unit, int eventoId)
         {

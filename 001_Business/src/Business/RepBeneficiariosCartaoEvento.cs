@@ -7,8 +7,6 @@ using Business.Utils;
 using Data;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
-using Data.Entities.School;
-using Data.Entities.Security;
 using TNValidate;
 
 namespace Business

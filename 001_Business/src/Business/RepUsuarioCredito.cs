@@ -3,7 +3,6 @@ using System.Linq;
 using System.Transactions;
 using Data.Entities;
 using Business.Utils;
-using Data.AppUtils;
 using System.Linq.Expressions;
 using LinqKit;
 

@@ -37,7 +37,7 @@ namespace Business
         private RepBeneficiariosCartaoAnuidade _repBeneficiarioCartaoAnuidade;
         private RepBeneficiariosBoletoEvento _repBeneficiariosBoletoEvento;
         private RepBeneficiariosCartaoEvento _repBeneficiariosCartaoEvento;
-        private RepRepasseMelromexXml _repRepasseMelromexXml;
+        private RepRepasseFebrasgoXml _repRepasseMelromexXml;
         private RepBeneficiarioBoletoInscricaoStatus _repBeneficiarioBoletoInscricaoStatus;
         private RepBeneficiarioBoletoAnuidadeGeradaStatus _repBeneficiarioBoletoAnuidadeGeradaStatus;
         private RepBeneficiarioCartaoInscricaoStatus _repBeneficiarioCartaoInscricaoStatus;
@@ -95,6 +95,11 @@ namespace Business
         {
             _context = new SgunEntities();
             _context.Database.Log = s => { }; // Desabilita o envio de mensagem do framework Entity
+        }
+
+        public static UnitOfWork Create()
+        {
+            return new UnitOfWork();
         }
 
         #region GetChamadasRepositori
@@ -306,9 +311,9 @@ namespace Business
             return _repAnuidadeCategoriaprazo;
         }
 
-        public RepRepasseMelromexXml GetRepRepasseMelromexXml()
+        public RepRepasseFebrasgoXml GetRepRepasseFebrasgoXml()
         {
-            _repRepasseMelromexXml = _repRepasseMelromexXml ?? new RepRepasseMelromexXml(_context);
+            _repRepasseMelromexXml = _repRepasseMelromexXml ?? new RepRepasseFebrasgoXml(_context);
             return _repRepasseMelromexXml;
         }
 
@@ -874,6 +879,14 @@ namespace Business
         public int SaveChanges()
         {
             return _context.SaveChanges();
+        }
+
+        public T Return<T>(Func<UnitOfWork, T> func)
+        {
+            using (this)
+            {
+                return func(this);
+            }
         }
     }
 }

@@ -1,43 +1,22 @@
 using Business;
-using Business.Jobs.Collections;
-using Business.Jobs.Helpers;
-using Business.Services;
-using Business.Services.Payments;
-using Business.Services.Payments.Returns;
 using Business.Utils;
 using Data.Entities;
-using Data.Entities.Audit;
 using Data.Entities.Financeiro;
-using Data.Entities.Financeiro.Digital;
-using Data.Entities.Mail;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CaltevoModels.Models;
-using CaltevoModels.Models.Application;
 using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Web;
 using System.Data.SqlClient;
-using Data.Entities.Dapper;
 using Uol.PagSeguro.Domain;
 using Data.Entities.Anuidade;
 using DocumentoFinanceiro = Data.Entities.Financeiro.DocumentoFinanceiro;
 using System.Data;
-using CaltevoModels.Models.Crm;
-using Business.Domain.Financeiro;
-using Business.Domain.Financeiro.IntegracoesExternas.Pagamento;
-using Business.Jobs.CollectionsRemake;
-using Business.Services.Spas;
-using Business.Services.Spas.Crm.Reports;
-using Business.Services.Spas.Dto;
 using System.IO;
 using System.Security.Cryptography;
 using Boleto.Net;
-using Business.Utils.PagSeguro;
-using CaltevoModels.EnumDto;
-using Data.Entities.Log;
-using Domain.Service.Webservice;
 
 
 namespace WebServiceBusiness
@@ -78,6 +57,7 @@ namespace WebServiceBusiness
             }
         }
 
+/*
         public string ValidaArquivoResidente(int accessUserId, int usuarioId, AprovarOuRecusarModel model, int usuarioLogadoId, bool isAprovarEmLote = false)
         {
             ResultadoValidacaoAprovacao message = new ResultadoValidacaoAprovacao()
@@ -148,6 +128,7 @@ namespace WebServiceBusiness
 
             return message.MsgRetorno;
         }
+*/
 
         public string ValidaArquivoResidente(int usuarioId, string motivoReprovacao, int usuarioLogadoId)
         {
@@ -173,7 +154,7 @@ namespace WebServiceBusiness
                 if (relUsuarioAssociado != null) { isResidenteAgregado = unit.GetRepUsuario().IsAgregadoOrResidenteOrCorrespondente(relUsuarioAssociado.AssociadoId, true); }
                 if (isResidenteAgregado && string.IsNullOrEmpty(motivoReprovacao))
                 {
-                    GeraCobrancaAgregadoOrResidenteOrCorrespondente(unit, usuario, atendente);
+                    new SgunServiceBusiness().GeraCobrancaAgregadoOrResidenteOrCorrespondente(unit, usuario, atendente);
                 }
 
                 return message;

@@ -4,13 +4,11 @@ namespace WebServiceBusiness
     using Business.Domain;
     using Business.Financeiro;
     using Business.Repositories;
-    using Business.Repositories.InterfacesRep;
     using Business.Utils;
     using Data.Entities;
     using Data.Entities.Anuidade;
     using Data.Entities.Evento;
     using Data.Entities.Financeiro;
-    using Data.Repositories;
     using Newtonsoft.Json;
     using SgunModels;
     using SgunModels.Models;
@@ -24,7 +22,7 @@ namespace WebServiceBusiness
 
     public partial class SgunServiceBusiness
     {
-        private void GeraCobrancaAgregadoOrResidenteOrCorrespondente(UnitOfWork unit, Usuario user, string atendente = null)
+        internal void GeraCobrancaAgregadoOrResidenteOrCorrespondente(UnitOfWork unit, Usuario user, string atendente = null)
         {
             var usrAssociado = user.RelUsuarioAssociado.Where(x => x.DataFim == null).FirstOrDefault();
             var anuidadeDomain = unit.GetAnuidadeDomain();
@@ -74,10 +72,12 @@ namespace WebServiceBusiness
             });
         }
 
+        /*
         public EstatisticasModel GetEstatisticas()
         {
             return Execute("GetEstatisticas", null, e => e.GetEstatisticas());
         }
+        */
 
         public ListModel<EventoModel> GetAllEvento(ListModel model)
         {

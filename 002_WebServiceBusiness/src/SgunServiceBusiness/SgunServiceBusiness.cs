@@ -7,7 +7,6 @@ using Business;
 using System.Web;
 using Business.Utils;
 using Data;
-using Data.Context;
 using Data.Entities;
 using Data.Entities.Anuidade;
 using Data.Entities.Global;

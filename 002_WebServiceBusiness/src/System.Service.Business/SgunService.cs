@@ -10,14 +10,9 @@ using Business.Repositories;
 using Business.Utils;
 using Data.Entities;
 using Data.Entities.Anuidade;
-using Data.Entities.CategoriaAssociado;
-using Data.Entities.Enumeradores;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
 using Data.Entities.Global;
-using Data.Entities.Habilidades;
-using Data.Entities.Vehicle;
-using Data.Entities.Wizard;
 using DateTime = System.DateTime;
 
 namespace WebServiceBusiness

@@ -33,7 +33,7 @@ namespace WebServiceBusiness
                     AnuidadeGerada anualGerada = anuidadeDomain.GetAnuidadeGeradaByCobrancaId(model.Key);
                     if (anualGerada != null)
                     {
-                        VerifyDoc(anualGerada);
+                        new CaltevoServiceBusiness(_test).VerifyDoc(anualGerada);
 
                         bool isPagSeguro = anualGerada.BeneficiariosBoletoAnuidade != null ? anualGerada.BeneficiariosBoletoAnuidade.BeneficiarioBoleto.IsPagSeguro : anualGerada.BeneficiariosCartaoAnuidade.BeneficiarioCartao.IsPagSeguro;
 
@@ -95,7 +95,7 @@ namespace WebServiceBusiness
                 var anuidadeGerada = anuidadeDomain.GetAnuidadeGeradaByTokenCobranca(model.Key);
                 if (anuidadeGerada != null)
                 {
-                    VerifyDoc(anuidadeGerada);
+                    new CaltevoServiceBusiness(_test).VerifyDoc(anuidadeGerada);
 
                     var isPagSeguro = anuidadeGerada.BeneficiariosBoletoAnuidade != null
                         ? anuidadeGerada.BeneficiariosBoletoAnuidade.BeneficiarioBoleto.IsPagSeguro

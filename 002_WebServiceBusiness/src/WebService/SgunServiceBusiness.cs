@@ -1,14 +1,9 @@
 using Business;
-using Business.Domains.Usuarios;
 using Business.Utils;
-using Data.Data;
 using Data.Entities;
-using Data.Entities.Cursos;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
-using Data.Entities.Modulos;
 using Newtonsoft.Json;
-using SgunModels.Financeiro;
 using SgunModels.Models;
 using SgunModels.Reports;
 using System;
@@ -257,6 +252,7 @@ namespace WebServiceBusiness
             });
         }
 
+        /*
         public ListModel<CupomItemListModel> GetAllCupom(ListModelWithFilter<CupomFiltroModel> model)
         {
             return Execute<ListModel<CupomItemListModel>>("GetAllCupom", model, unit => {
@@ -264,6 +260,7 @@ namespace WebServiceBusiness
                 return unit.GetRepCupom().GetCupons(model.Filtro.EventoId, model.Filtro.CategoriaId, model.Filtro.ResponsavelId, model.Filtro.Sigla);
             });
         }
+        */
 
         public string UpdateCupom(CupomModel model)
         {

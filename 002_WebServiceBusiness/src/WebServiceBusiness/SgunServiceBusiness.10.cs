@@ -1,20 +1,15 @@
 using Data;
 using Business;
-using Data.Contracts;
 using Data.Entities;
-using Data.Entities.Common.Endereco;
+using Data.Entities.Financeiro;
 using Data.Entities.Global;
-using Data.Entities.Saas;
-using Business.View.ViewPage;
 using System.Linq;
-using Business.FilterEntities;
 using Business.Utils;
 using SgunModels.Models;
-using Business.View.ViewClass;
 
 namespace WebServiceBusiness
 {
-    public class SgunServiceBusiness
+    public partial class SgunServiceBusiness
     {
         public ListModel<ListaUsuarioModel> ListUsuario(ListModel<ListaUsuarioModel> model)
         {

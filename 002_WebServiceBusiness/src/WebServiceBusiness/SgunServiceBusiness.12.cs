@@ -6,7 +6,7 @@ using System.Configuration;
 
 namespace WebServiceBusiness
 {
-    public class SgunServiceBusiness
+    public partial class SgunServiceBusiness
     {
         public ListModel<ListaResidentePendenteModel> Pendente(ListModel model)
         {

@@ -4,30 +4,18 @@ using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using SgunModels.Models;
-using SgunModels.Models.Common;
-using SgunModels.Enumns;
-using SGUAM.Shared;
 using Business;
 using System.ServiceModel.Channels;
-using SgunModels.Enumns.Common;
-using SgunModels.Models.HATEOAS;
 using Data.Entities.Financeiro;
 using Boleto.Net;
 using Business.Domain;
 using Data.Entities;
-using Business.Shared.Pagseguro;
 using Business.Utils;
-using Data.EF;
 using System.Data.Entity;
 using Data;
-using Business.WebApplicationServices;
-using Business.Utils.Messages;
-using SgunModels.Models.Utils;
 using Data.Entities.Evento;
-using Data.Entities.Common;
 using System.Data.SqlClient;
 using Dapper;
-using Business.Utils.FilterExtension;
 
 namespace WebServiceBusiness
 {
@@ -91,7 +79,7 @@ namespace WebServiceBusiness
                 CobrancaDomain domain = unit.GetCobrancaDomain();
                 Cobranca cob = model.ConvertChilds<Cobranca>();
 
-                URetornoProcessoDePagamento retorno = domain.SaveCobrancaManualEletronico(ref cob, model.DataVencimento, model.EventoId, model.UsuarioId, responsavelId: model.ResponsavelId, meioPagamentoId: 6, hashPagseguro: model.HashPagseguro);
+                URetornoProcessoDePagamento retorno = domain.SaveCobrancaManualEletronico(ref cob, model.DataVencimento, model.EventoId, model.UsuarioId, responsavelId: model.ResponsavelId, appId: 6, hash: model.HashPagseguro);
                 if (UError.HasErrors())
                 {
                     retorno.Mensagem = UMessage.SendMessage("Não foi possível salvar a Cobrança.", UMessageType.Error);
@@ -105,6 +93,7 @@ namespace WebServiceBusiness
             return ExecutaServico(act, true);
         }
 
+/*
         public ReturnModel BuscaAvancadaCobranca(ListModelWithFilter<BuscaAvancadaCobrancaFiltroModel> model)
         {
             AssertUsuarioLogado();
@@ -173,6 +162,7 @@ namespace WebServiceBusiness
 
             return ExecutaServico(act, true);
         }
+*/
         #endregion
 
     }

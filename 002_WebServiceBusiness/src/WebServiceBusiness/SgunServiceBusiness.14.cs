@@ -2,10 +2,8 @@ using Business;
 using Business.Utils;
 using Data;
 using Data.Entities;
-using Data.Entities.Cobranca;
 using Dapper;
 using Newtonsoft.Json;
-using SgunModels.IK7;
 using SgunModels.Models;
 using System;
 using System.Collections.Generic;
@@ -14,14 +12,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.ServiceModel;
-using Data.Entities.Cartao;
-using Data.Entities.Cupom;
-using Data.Entities.Seccional;
-using SgunModels.CiverWeb;
-using SgunModels.Enum;
-using SgunModels.Request;
-using SgunModels.Response;
-using WebServiceBusiness.Utils;
 
 namespace WebServiceBusiness
 {
@@ -144,6 +134,7 @@ namespace WebServiceBusiness
 
 
         #endregion
+        /*
         public string UpdateBeneficiariosEvento(int EventoId, int BeneficiarioBoletoId, int BeneficiarioCartaoId, int Parcelas, int Desconto)
         {
             var model = new { EventoId = EventoId, BeneficiarioBoletoId = BeneficiarioBoletoId, BeneficiarioCartaoId = BeneficiarioCartaoId, Parcelas = Parcelas, Desconto = Desconto };
@@ -152,6 +143,7 @@ namespace WebServiceBusiness
                 return unit.GetEventoDomain().UpdateBeneficiariosEvento(model.EventoId, model.BeneficiarioBoletoId, model.BeneficiarioCartaoId, model.Parcelas, model.Desconto);
             });
         }
+        */
 
         #region [ Anuidade ]
         public string BeneficiariosBoletoAnuidadeSave(int anuidadeId, int beneficiarioBoletoId)

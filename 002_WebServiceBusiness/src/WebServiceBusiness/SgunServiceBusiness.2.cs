@@ -103,6 +103,7 @@ namespace WebServiceBusiness
             return retorno;
         }
 
+        /*
         public CobrancaManualEletronico SaveCobrancaManualEletronico(CobrancaManualEletronico model)
         {
             var retorno = Execute<URetornoProcessoDePagamento>("SaveCobrancaManualEletronico", model, delegate (UnitOfWork unit)
@@ -119,6 +120,7 @@ namespace WebServiceBusiness
 
             return model;
         }
+        */
 
         public bool UpdateCobrancaManualEletronico(CobrancaManualEletronico model)
         {
@@ -419,13 +421,13 @@ namespace WebServiceBusiness
             {
                 var domain = unit.GetCobrancaDomain();
                 var query = new UDataTable<Cobranca, CobrancaListaModel>(domain.GetCobrancaByFilter(model.Filter.ConvertChilds<CobrancaFiltro>()), 25);
-                return query.GetResultModel(model);
+                return query.GetResultModel(model, unit);
             });
         }
 
         public ListModel<TrabalhoModel> GetAllTrabalhosByEvento(ListModelWithFilter<int> model)
         {
-            return Execute("GetAllTrabalhosByEvento", null, (unit) =>
+            return Execute<ListModel<TrabalhoModel>>("GetAllTrabalhosByEvento", null, (unit) =>
             {
                 return null;
             });

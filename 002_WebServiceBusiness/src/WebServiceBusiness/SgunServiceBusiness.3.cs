@@ -1,15 +1,11 @@
 using System.IO;
 using Business;
 using Business.Domain;
-using Business.Entity;
 using Business.Utils;
 using Data;
 using Data.Entities;
 using Data.Entities.Anuidade;
 using Data.Entities.Evento;
-using Data.Entities.Identity;
-using Data.Enum;
-using Data.Utils;
 using Dapper;
 using SgunModels.Models;
 using System;
@@ -17,7 +13,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using AuthenticateUserResult = WebServiceBusiness.Models.AuthenticateUserResult;
 
 namespace WebServiceBusiness
 {
@@ -238,7 +233,7 @@ namespace WebServiceBusiness
                 RepAnuidade repAnuidade = unit.GetRepAnuidade();
                 RepRegional repRegional = unit.GetRepRegional();
                 result.AnoAnuidade = repAnuidade.GetListAnoAnuidade();
-                result.CategoriaAssociado = GetAllAssociados();
+                result.CategoriaAssociado = new CaltevoServiceBusiness(_test).GetAllAssociados();
                 result.Regional = repRegional.GetAll().ToList().ConvertChilds<List<RegionalModel>>();
                 return result;
             });
@@ -502,6 +497,15 @@ namespace WebServiceBusiness
                 }
                 return UMessage.SendMessage("Id de Usuário Inválido");
             });
+        }
+
+        private void SendMailToUser(Data.Entities.Usuario usuario, string motivoReprovacao, UnitOfWork unit)
+        {
+            string emails = string.Join(";", usuario.Emails.Select(x => x.Descricao));
+            if (!string.IsNullOrEmpty(emails))
+            {
+                new EmailUsuario(emails, usuario.Nome).EnviarValidacaoGarnezo(motivoReprovacao);
+            }
         }
         #endregion
     }

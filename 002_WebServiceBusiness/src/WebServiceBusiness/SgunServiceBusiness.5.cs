@@ -9,13 +9,8 @@ using Business.Utils;
 using Data.Entities;
 using Data.Entities.Financeiro;
 using Data.Entities.Evento;
-using SGUNServices;
 using SgunModels.Models;
 using Business.Repositories;
-using Live.Services;
-using Business.Utils.SentLogs;
-using Business.Utils.Boleto;
-using Business.Domains;
 
 namespace WebServiceBusiness
 {
@@ -104,7 +99,7 @@ namespace WebServiceBusiness
                         }
 
                         string returnFilePath = string.Format("{0}{1}", UAppSettings.GetSetting("UrlPath"), "/Arquivos/PDF/Nao-inscritos-" + model.EventoId + ".xls");
-                        repUser.Where(x => x.IsAdmin && x.Categoria == (int) Categorias.SgunCentral).ToList().ForEach(u =>
+                        repUser.Where(x => x.IsAdmin && x.Categoria == (int) Categoria.SgunCentral).ToList().ForEach(u =>
                         {
                             repNotificacao.Add(u, "<a href='" + returnFilePath + "'>O upload de inscritos foi finalizado. Clique aqui para obter a lista de usuários nao inscritos</a>");
                         });
@@ -177,7 +172,7 @@ namespace WebServiceBusiness
                         }
 
                         string returnFilePath = string.Format("{0}{1}", UAppSettings.GetSetting("UrlPath"), "/Arquivos/PDF/Nao-inscritos-para-presenca-" + model.EventoId + ".xls");
-                        repUser.Where(x => x.IsAdmin && x.Categoria == (int) Categorias.SgunCentral).ToList().ForEach(u =>
+                        repUser.Where(x => x.IsAdmin && x.Categoria == (int) Categoria.SgunCentral).ToList().ForEach(u =>
                         {
                             repNotificacao.Add(u, "<a href='" + returnFilePath + "'>O Upload de Presenças foi finalizado. Clique aqui para obter a lista de usuários nao inscritos</a>");
                         });
@@ -186,7 +181,7 @@ namespace WebServiceBusiness
                     }
                     catch (Exception e)
                     {
-                        repUser.Where(x => x.IsAdmin && x.Categoria == (int) Categorias.SgunCentral).ToList().ForEach(u =>
+                        repUser.Where(x => x.IsAdmin && x.Categoria == (int) Categoria.SgunCentral).ToList().ForEach(u =>
                         {
                             repNotificacao.Add(u, "No Upload de Presenças, ocorreu o seguinte erro:<br/>" + e.Message);
                         });
@@ -251,7 +246,7 @@ namespace WebServiceBusiness
                 var repInscricao = unit.GetRepInscricao();
                 var repUsuario = unit.GetRepUsuario();
 
-                var cobrancas = repCobranca.Where(x => x.AplicacaoId == (int) Aplicacoes.Eventos && x.StatusCobranca == (int) StatusCobrancaView.Paga && !x.HasSentEmail);
+                var cobrancas = repCobranca.Where(x => x.AplicacaoId == (int) EnumAplicacao.Eventos && x.StatusCobranca == (int) StatusCobranca.Paga && !x.HasSentEmail);
                 try
                 {
                     int count = 10;

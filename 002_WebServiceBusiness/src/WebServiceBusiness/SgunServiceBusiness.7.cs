@@ -8,27 +8,14 @@ using Business;
 using Business.Utils;
 using System.Transactions;
 using static Business.Utils.Extensions;
-using Business.Utils.Pdf;
-using static Business.ComprovanteAnuidadeQuery;
-using Business.Utils.Pdf.Anuidade;
-using Business.Utils.TEF.Comprovantes;
-using Business.MailService;
-using Data.Entities.BenefDepDespachante;
 using System.Data.SqlClient;
 using Dapper;
-using Data.Entities.TCADespachante;
-using Business.Utils.ExceptionExt;
 using Data.Entities.Anuidade;
-using Data.Entities.Renovacao;
-using Data.Entities.Despachante;
-using Business.Utils.Pdf.Despachantes;
-using Business.Utils.TEF.Boleto;
 using Boleto.Net;
-using static Business.Utils.Ftp;
 
 namespace WebServiceBusiness
 {
-    public class SgunServiceBusiness
+    public partial class SgunServiceBusiness
     {
         public string AtualizarAssociacaoAgregado()
         {

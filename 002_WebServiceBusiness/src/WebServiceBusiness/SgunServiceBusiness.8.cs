@@ -1,6 +1,5 @@
 using Boleto.Net;
 using Business;
-using Business.IService;
 using Business.Repositories;
 using Business.Utils;
 using Dapper;
@@ -10,16 +9,7 @@ using Data.Entities.Financeiro;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using SgunModels;
-using SgunModels.Admin;
-using SgunModels.DTO;
-using SgunModels.Eleicoes;
-using SgunModels.Eventos;
-using SgunModels.Eventos.Certificados;
-using SgunModels.Eventos.Financeiro;
-using SgunModels.Filter;
 using SgunModels.Models;
-using SgunModels.Models.Eventos;
-using SgunModels.Models.Eventos.Financeiro;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -32,7 +22,7 @@ namespace WebServiceBusiness
     {
         public List<EventoModel> GetEventos()
         {
-            using (var unit = RepFactory.CreateUnitOfWork())
+            using (var unit = CreateUnitOfWork())
             {
                 return unit.GetRepEvento().GetAll().Select(x => new EventoModel
                 {
@@ -49,7 +39,7 @@ namespace WebServiceBusiness
 
         public List<EventoModel> GetEventosAbertos()
         {
-            using (var unit = RepFactory.CreateUnitOfWork())
+            using (var unit = CreateUnitOfWork())
             {
 
                 var repEvento = unit.GetRepEvento();

@@ -1,18 +1,7 @@
-using SgunModels.Application;
 using SgunModels.Models;
 using Business;
 using Data;
 using Data.Entities.Anuidade;
-using Data.Entities.FormacaoPolicial;
-using Data.Entities.GeradorCodigoBarras;
-using Data.Entities.ModuloTreinamento;
-using SgunModels.Models.Anuidade;
-using SgunModels.Models.FormacaoPolicial;
-using SgunModels.Models.GeradorCodigoBarras;
-using SgunModels.Models.Horta;
-using SgunModels.Models.ModuloTreinamento;
-using SgunModels.Models.PortalTransparencia;
-using SgunModels.StaticClasses;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
@@ -22,7 +11,6 @@ using Uol.PagSeguro.Service;
 using Uol.PagSeguro.Domain.Direct;
 using Uol.PagSeguro.Exception;
 using Uol.PagSeguro.Resources;
-using RUES.Business;
 using Newtonsoft.Json;
 
 namespace WebServiceBusiness

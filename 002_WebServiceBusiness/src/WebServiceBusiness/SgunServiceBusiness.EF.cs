@@ -246,7 +246,7 @@ namespace WebServiceBusiness
                 }
                 else
                 {
-                    GetCompleteListNaoAssociadosAndAssociados();
+                    new CaltevoServiceBusiness(_test).GetCompleteListNaoAssociadosAndAssociados();
 
                     foreach (Associado associado in repAssociado.GetAll())
                     {
@@ -350,7 +350,7 @@ namespace WebServiceBusiness
                     if (!string.IsNullOrWhiteSpace(inscricao.TokenCobranca))
                     {
                         var cobranca = repCobranca.GetCobrancaByTokenCobranca(inscricao.TokenCobranca);
-                        returnModel.StatusCobranca = cobranca == null ? (int)StatusCobrancaE.InscricaoAndamento : (int)cobranca.StatusCobranca;
+                        returnModel.StatusCobranca = cobranca == null ? 0 : (int)cobranca.StatusCobranca;
                     }
 
                     return returnModel;
@@ -375,7 +375,7 @@ namespace WebServiceBusiness
                     foreach (var inscricao in returnModel.Where(x => !string.IsNullOrWhiteSpace(x.TokenCobranca)))
                     {
                         var cobranca = repCobranca.GetCobrancaByTokenCobranca(inscricao.TokenCobranca);
-                        inscricao.StatusCobranca = cobranca == null ? (int)StatusCobrancaE.InscricaoAndamento : (int)cobranca.StatusCobranca;
+                        inscricao.StatusCobranca = cobranca == null ? 0 : (int)cobranca.StatusCobranca;
                     }
 
                     return returnModel;

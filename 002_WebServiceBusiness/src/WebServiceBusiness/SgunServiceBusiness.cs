@@ -4,27 +4,16 @@ using System.Configuration;
 using System.Linq;
 using System.Web;
 using SgunModels.Models;
-using SgunModels.Models.AcaoSocial;
-using SgunModels.Models.Carteira;
-using SgunModels.Models.Configuracoes;
-using SgunModels.Models.Financeiro;
-using SgunModels.Models.Validacao;
-using SgunModels.Models.Cobrancas;
 using Business;
 using Business.Domain;
-using Business.Log;
 using Business.Repositories;
 using Business.Utils;
 using Data.Entities;
 using Data.Entities.Anuidade;
-using Data.Entities.Carteira;
-using Data.Entities.Configuracoes;
 using Data.Entities.Financeiro;
 using BoletoViaEmail = SgunModels.Models.Anuidade.BoletoViaEmail;
 using PerfilNavegacaoModel = SgunModels.Models.PerfilNavegacaoModel;
-using Business.Enums;
 using Data.Entities.Global;
-using SgunModels.Enums;
 
 namespace WebServiceBusiness
 {
@@ -62,7 +51,7 @@ namespace WebServiceBusiness
         {
             return Execute("UpdateAsoociacaoAgregados", null, unit =>
             {
-                var result = unit.GetUsuarioDomain().UpdateAssociacaoAgregados();
+                var result = unit.GetUsuarioDomain().UpdateAssociacaoAgregados(unit);
                 return result;
             });
         }

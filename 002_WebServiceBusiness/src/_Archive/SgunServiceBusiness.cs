@@ -8,19 +8,14 @@ using System.Data.Entity;
 using System.Web;
 using Uol.PagSeguro.Protocol.Query;
 using Uol.PagSeguro.Constants;
-using Business.Helpers;
 using BoletoNet;
 using Business.Utils;
-using WebServiceModels;
 using System.Data;
 using Data;
-using WebServiceModels.Authentication;
 using System.Configuration;
-using WebServiceModels.Authentication.RecuperarSenha;
 using System.Security.Cryptography;
 using System.Transactions;
 using SgunModels.Reports;
-using SgunModels.Financeiro;
 
 namespace WebServiceBusiness
 {

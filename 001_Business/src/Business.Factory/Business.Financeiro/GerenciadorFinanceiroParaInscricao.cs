@@ -3,7 +3,6 @@ using System.Linq;
 using Business.Financeiro.ServicosBoleto;
 using Business.Financeiro.ServicosCartao;
 using Business.Utils;
-using Common.Util;
 using Data.Entities;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;

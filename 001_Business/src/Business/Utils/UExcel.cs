@@ -7,12 +7,9 @@ using System.Linq;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
 using Data.Entities;
-using Data.Filter;
 using System.Data.Entity;
 using LinqKit;
 using System.Linq.Expressions;
-using Data.Filter.Congresso;
-using Data.Entities.Palestra;
 using NPOI.SS.Util;
 
 namespace Business.Utils

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
+using Data.Entities.Financeiro;
 
 namespace Business.Utils
 {

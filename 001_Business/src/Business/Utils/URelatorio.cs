@@ -18,8 +18,6 @@ using System.Globalization;
 using br.com.arcnet.barcodegenerator;
 using Data;
 using System.Drawing.Imaging;
-using Business.Enum;
-using WorkFiles.Excel;
 using System.Drawing;
 
 namespace Business.Utils

@@ -10,7 +10,6 @@ using Uol.PagSeguro.Exception;
 using Uol.PagSeguro.Constants;
 using Uol.PagSeguro.Domain.Direct;
 using Business.Utils;
-using Business.Queries;
 
 namespace Business.Financeiro.ServicosBoleto
 {

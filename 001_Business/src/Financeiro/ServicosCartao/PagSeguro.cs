@@ -11,7 +11,6 @@ using Uol.PagSeguro.Exception;
 using Uol.PagSeguro.Constants;
 using Uol.PagSeguro.Domain.Direct;
 using Business.Utils;
-using Business.Queries;
 
 namespace Business.Financeiro.ServicosCartao
 {

@@ -1,4 +1,3 @@
-using Business.QueryModels;
 using Business.Repositories;
 using Data;
 using Data.Entities;

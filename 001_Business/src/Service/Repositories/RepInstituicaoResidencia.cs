@@ -4,7 +4,6 @@ using Data.Entities;
 using Business.Repositories;
 using TNValidate;
 using Business.Utils;
-using Data.Entities.Enums;
 
 namespace Business
 {

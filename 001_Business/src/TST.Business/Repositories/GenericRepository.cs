@@ -18,7 +18,7 @@ namespace Business.Repositories
 
         #region [ HelpersMethod ]
 
-        public abstract bool IsInvalid(T pEntity);
+        public virtual bool IsInvalid(T pEntity) { return false; }
 
         public virtual void Add(T pEntity)
         {
@@ -144,9 +144,9 @@ namespace Business.Repositories
             return _context.Set<T>().SingleOrDefault(where);
         }
 
-        public virtual T First(Expression<Func<T, bool>> where)
+        public virtual T First(Expression<Func<T, bool>> predicate)
         {
-            return _context.Set<T>().FirstOrDefault(where);
+            return _context.Set<T>().FirstOrDefault(predicate);
         }
 
         public virtual bool Any(Expression<Func<T, bool>> where)

@@ -7,7 +7,6 @@ using Data;
 using Data.Entities;
 using Business.Repositories;
 using LinqKit;
-using Modelos;
 using TNValidate;
 using Business.Utils;
 

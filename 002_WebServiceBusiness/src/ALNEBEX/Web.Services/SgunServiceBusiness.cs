@@ -11,31 +11,11 @@ using UolPagSeguro = Uol.PagSeguro;
 using Uol.PagSeguro.Constants;
 using Data.Entities;
 using Data.Entities.Evento;
-using Business.Boleto;
 using Data.Entities.Anuidade;
 using SgunModels.Models;
-using Data.Entities.Anuidade.Boleto;
-using Data.Entities.Cielo;
-using Data.Entities.Cielo.ApiCielo;
-using SgunModels.Models.Eventos;
-using SgunModels.Models.Cielo;
 using System.Xml.Serialization;
-using SgunModels.Models.ServiceReferenceSgunData;
-using SgunModels.Models.EmailNewsletter;
-using Data.Entities.Execoes;
-using SgunModels.Models.AssociadosSite;
-using SgunModels.Models.Filters;
-using Data.Entities.Alunos;
 using Business.Interfaces;
-using SgunModels.Models.Alunos;
-using SgunModels.Models.Geral;
-using Data.Entities.Eventos.Certificados;
-using Data.Entities.CartaoFidelidade;
 using Data.Entities.Financeiro;
-using Data.Entities.Financeiro.Carnes;
-using SgunModels.Models.Financeiro.Launch;
-using WebServiceBusiness.Classes;
-using SgunModels.Models.Financeiro;
 
 namespace WebServiceBusiness
 {
@@ -59,16 +39,16 @@ namespace WebServiceBusiness
                 switch (categoriaCadastro)
                 {
                     case 2: /*(Acadêmico) PÓS*/
-                        tipoId = model.CategoriaResidente > 0 ? model.CategoriaResidente : (int)Category.Academic;/* Como o cartão fidelidade tera acesso também na categoria do acadêmico, colocaremos o residente*/ ;
+                        tipoId = model.CategoriaResidente > 0 ? model.CategoriaResidente : (int)Categoria.Academic;/* Como o cartão fidelidade tera acesso também na categoria do acadêmico, colocaremos o residente*/ ;
                         break;
                     case 3: /*(Residente) PÓS*/
                         tipoId = model.CategoriaResidente; /*(Residente(1) ou Residente(2))*/
                         break;
                     case 7: /*Graduandos*/
-                        tipoId = (int)Category.Academic;
+                        tipoId = (int)Categoria.Academic;
                         break;
                     case 13: /*Academico Camara*/
-                        tipoId = model.CategoriaResidente > 0 ? model.CategoriaResidente : (int)Category.Academic;/* Como o cartão fidelidade tera acesso também na categoria do acadêmico, colocaremos o residente*/ ;
+                        tipoId = model.CategoriaResidente > 0 ? model.CategoriaResidente : (int)Categoria.Academic;/* Como o cartão fidelidade tera acesso também na categoria do acadêmico, colocaremos o residente*/ ;
                         break;
                     default: break;
                 }
@@ -184,7 +164,7 @@ namespace WebServiceBusiness
                 }
                 else
                 {
-                    model.TipoId = (int)Category.Academic; //Todos que se cadastram no site são acadêmicos.
+                    model.TipoId = (int)Categoria.Academic; //Todos que se cadastram no site são acadêmicos.
 
                     if (repUsuarioDomain.IsValidAssociacao(model.TipoId, model.CategoriaUsuarioId))
                     {
@@ -193,7 +173,7 @@ namespace WebServiceBusiness
                             Nome = model.Nome,
                             Login = model.Login,
                             Senha = model.Senha,
-                            Categoria = (int)Category.Default,
+                            Categoria = (int)Categoria.Default,
                             DataNascimento = model.DtNascimento,
                             Rg = model.Rg,
                             Crm = model.Crm,
@@ -261,7 +241,7 @@ namespace WebServiceBusiness
                             {
                                 var repBeneficiariosBoletoAnuidade = unit.GetRepBeneficiariosBoletoAnuidade();
 
-                                geraAnuidade.AplicacaoId = (int)BoletoAplication.Pf;
+                                geraAnuidade.AplicacaoId = (int)AplicacaoEnum.MinhaArea;
                                 geraAnuidade.BeneficiarioBoletoId =
                                     repBeneficiariosBoletoAnuidade.GetListBeneficiariosBoletoByAnuidadeId(
                                         geraAnuidade.AnuidadeId)
@@ -271,7 +251,7 @@ namespace WebServiceBusiness
 
                                 anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit,
                                                                          lastAnnuity,
-                                                                         usuario, (int)BoletoAplication.Pf, boleto.BeneficiarioBoletoId,
+                                                                         usuario, (int)AplicacaoEnum.MinhaArea, boleto.BeneficiarioBoletoId,
                                                                          false);
 
                                 anuidadeRepository.SaveChanges();
@@ -464,6 +444,7 @@ namespace WebServiceBusiness
             repModeloCertificado.SaveChanges();
         }
 
+        /*
         public string UpdateCargoUsuario(CargoUsuarioModel model)
         {
             return Execute<string>("UpdateCargoUsuario", model, (unit) =>
@@ -490,6 +471,7 @@ namespace WebServiceBusiness
                 }
             });
         }
+        */
 
         public List<CargoModel> GetCargos()
         {

@@ -5,85 +5,20 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using SgunModels.Models;
 using Business;
-using Business.Utils.EnumTypes;
 using Business.Utils;
 using Data.Entities;
-using SgunModels.Models.Logs;
-using Data.Entities.VisitadorMedico;
-using Data.Entities.QuestionarioMensal;
-using Data.Entities.QuestionarioMensalAssociado;
-using SgunModels.Models.BoletosModel;
-using Business.Domain.CodigoBarraDomain;
-using Business.Resources;
-using Business.Utils.ErrorTreatment;
-using Business.Utils.MessageLog;
-using Business.Utils.RelatorioResult;
 using Data.Entities.Global;
-using Data.Entities.InformativoDownload;
-using SgunModels.Models.Membro;
-using Business.Utils.UserUtils;
-using SgunModels.Models.Metas;
-using Business.Utils.MetasUtils;
-using SgunModels.Models.PermissaoSistemas;
-using Business.Utils.SessionValues;
 using Business.Domain;
-using Business.Utils.EventosUtils;
-using Business.Domain.Arquivo;
-using SgunModels.Models.Anuidade;
 using Boleto.Net;
-using Business.Utils.WebServiceUtils;
-using Data.Entities.RastreamentoAT;
-using Business.Testes;
-using SgunModels.Models.PDV.RelatorioPDVPorPeriodo;
 using System.Data.Entity.Infrastructure.Interception;
-using Business.Utils.IntegrationLogUtils;
-using Business.Utils.CancelAnnuity;
 using System.Linq.Expressions;
-using Business.Extensions;
-using Data.Entities.CrmAnalise;
-using Data.Entities.Crm;
 using Data.Entities.Anuidade;
-using Business.Utils.Pagamentos;
-using Data.Entities.Processos;
-using SgunModels.Models.FormsAuth;
-using SgunModels.Models.Processo;
-using SgunModels.Models.Eventos;
-using SgunModels.Models.Pagamento;
-using SgunModels.Models.Pdv;
-using SgunModels.Models.RequisicoesEmprestimo;
-using SgunModels.Models.RequisicoesEmprestimo.Enums;
-using SgunModels.Models.RequisicoesEmprestimo.InOut;
-using SgunModels.Models.Statement;
-using SgunModels.Models.Statement.Enums;
 using System.Transactions;
-using Data.Entities.Crm.Enum;
 using Data.Entities.Financeiro;
-using Data.Entities.Pdv;
-using SgunModels.Models.Pdv.RelatorioGeralVendas;
-using Business.Domain.ValePresenteDomain;
-using Business.DTOs;
-using Data.Entities.Media;
-using SgunModels.Models.PDV.TributosModel;
-using Data.Entities.PDV;
-using Business.Utils.CrmUtils;
-using Business.Utils.UAuthUtils;
 using System.ServiceModel.Activation;
-using Data.Entities.BlueCard;
-using SgunModels.Models.BlueCard;
-using Data.Entities.IntegracaoWmsCartoes;
-using SgunModels.Models.RequisicoesEmprestimo.Integracoes.Stonecard;
 using Newtonsoft.Json;
-using Business.Utils.PhoneNumberUtils;
-using Business.Security;
-using Business.Cieloo;
 using Newtonsoft.Json.Serialization;
 using System.Web;
-using Business.Utils.ArquivosUtils;
-using Business.Extensions.Data;
-using Data.Entities.NegociacaoAcordo;
-using Data.Entities.NegociacaoAcordo.InadimplenciaParcelamento;
-using Data.Entities.MatriculoOnLine;
-using static Business.Utils.AnuidadeUtils.EnumDescricao;
 
 namespace WebServiceBusiness  {
     public partial class SgunServiceBusiness {
@@ -91,8 +26,7 @@ namespace WebServiceBusiness  {
         #region Atualização dos dados do associado
 
         public string AtualizarDadosUsuario(AtualizacaoUserModel model) {
-            var securityMiddleware = model.SecurityMiddleware();
-            return ExecActionWithAspect(securityMiddleware.AuthMiddleware, UserSession.CurrentUser, model.Usuario, (Func<Business.UnitOfWork, string>)
+            return Execute("AtualizarDadosUsuario", model, (Func<Business.UnitOfWork, string>)
             delegate (Business.UnitOfWork unit) {
                 var repUsuario = unit.GetRepUsuario();
                 var repTelefone = unit.GetRepTelefone();
@@ -216,9 +150,9 @@ namespace WebServiceBusiness  {
                             var associado = usr.RelUsuarioAssociado.First(x => !x.DataFim.HasValue);
 
                             if ((associado.AssociadoId == 2 || associado.AssociadoId == 3 || associado.AssociadoId == 4) && associado.ValidacaoGarnezo == ValidacaoGarnezo.Sim) {
-                                anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, _anuidade.Id, usr.Id, (int)EnumOrigemPagamento.TelemarketingBoleto, benefTemp.BeneficiarioBoletoId, true);
+                                anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, _anuidade.Id, usr.Id, (int)AplicacaoEnum.SistemaGarnezo, benefTemp.BeneficiarioBoletoId, true);
                             } else if (associado.IsAgregado && associado.ValidacaoGarnezo == ValidacaoGarnezo.Sim) {
-                                anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, _anuidade.Id, usr.Id, (int)EnumOrigemPagamento.TelemarketingBoleto, benefTemp.BeneficiarioBoletoId, true);
+                                anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, _anuidade.Id, usr.Id, (int)AplicacaoEnum.SistemaGarnezo, benefTemp.BeneficiarioBoletoId, true);
                             }
                         }
                     }
@@ -229,8 +163,7 @@ namespace WebServiceBusiness  {
         }
 
         public string AtualizarDadosUsuarioV2(AtualizacaoUserModel model) {
-            var securityMiddleware = model.SecurityMiddleware();
-            return ExecActionWithAspect(securityMiddleware.AuthMiddleware, UserSession.CurrentUser, model.Usuario, (Func<Business.UnitOfWork, string>)
+            return Execute("AtualizarDadosUsuarioV2", model, (Func<Business.UnitOfWork, string>)
             delegate (Business.UnitOfWork unit) {
                 var repUsuario = unit.GetRepUsuario();
                 var repTelefone = unit.GetRepTelefone();
@@ -349,9 +282,9 @@ namespace WebServiceBusiness  {
                             var associado = usr.RelUsuarioAssociado.First(x => !x.DataFim.HasValue);
 
                             if ((associado.AssociadoId == 2 || associado.AssociadoId == 3 || associado.AssociadoId == 4) && associado.ValidacaoGarnezo == ValidacaoGarnezo.Sim) {
-                                anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, _anuidade.Id, usr.Id, (int)EnumOrigemPagamento.TelemarketingBoleto, benefTemp.BeneficiarioBoletoId, true);
+                                anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, _anuidade.Id, usr.Id, (int)AplicacaoEnum.SistemaGarnezo, benefTemp.BeneficiarioBoletoId, true);
                             } else if (associado.IsAgregado && associado.ValidacaoGarnezo == ValidacaoGarnezo.Sim) {
-                                anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, _anuidade.Id, usr.Id, (int)EnumOrigemPagamento.TelemarketingBoleto, benefTemp.BeneficiarioBoletoId, true);
+                                anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, _anuidade.Id, usr.Id, (int)AplicacaoEnum.SistemaGarnezo, benefTemp.BeneficiarioBoletoId, true);
                             }
                         }
                     }

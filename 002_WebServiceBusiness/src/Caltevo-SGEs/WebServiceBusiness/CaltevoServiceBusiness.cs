@@ -1,13 +1,11 @@
 using Business;
 using Business.Financeiro;
-using Business.Schedule;
 using Business.Utils;
 using Data.Entities;
 using Data.Entities.Anuidade;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
 using Data.Entities.Global;
-using Data.Entities.Schedule;
 using Dapper;
 using CaltevoModels.Models;
 using System;
@@ -83,7 +81,7 @@ namespace WebServiceBusiness
         {
             return Execute<string>("GetIdsCobrancaByFilter", model, (unit) => {
                 var repository = unit.GetRepCobranca();
-                var list = repository.GetCobrancaByFilter(model.Filtro).Where(p => p.AplicacaoId == (int)Application.CongressoSociedade && p.OrigemCobranca == "Sistema Garnezo" && p.StatusCobranca != (int)StatusCobranca.Cancelada).Select(x => x.Id);
+                var list = repository.GetCobrancaByFilter(model.Filtro).Where(p => p.AplicacaoId == (int)AplicacaoEnum.SistemaGarnezo && p.OrigemCobranca == "Sistema Garnezo" && p.StatusCobranca != (int)StatusCobranca.Cancelada).Select(x => x.Id);
                 var helper = new UDataTable<int, int>(list, 25);
                 model.RowsDisplay = 0;
                 model.RowStart = 0;

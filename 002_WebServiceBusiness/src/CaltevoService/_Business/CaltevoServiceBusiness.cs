@@ -5,11 +5,8 @@ namespace WebServiceBusiness
     using Business.Utils;
     using Data.Entities;
     using Data.Entities.Anuidade;
-    using Data.Entities.Enums;
     using Data.Entities.Evento;
     using Data.Entities.Financeiro;
-    using Data.Entities.PagSeguro;
-    using Data.Entities.Views;
     using Newtonsoft.Json;
     using CaltevoModels.Models;
     using System;
@@ -220,7 +217,7 @@ namespace WebServiceBusiness
 
                 if (model.LoginByAdmin)
                 {
-                    model.Password = Decode(model.Password, "Keyword");
+                    model.Password = Cripto.XoftDecode(model.Password, ConfigurationManager.AppSettings["Keyword"]);
                 }
 
                 var user = _Usuarios.GetUsuarioWithAnuidades(model.UserName, model.Password, "");
@@ -1270,6 +1267,51 @@ namespace WebServiceBusiness
             });
         }
 
+        #endregion
+
+        #region Metodos Base
+
+        public T Execute<T>(string methodName, object model, Func<UnitOfWork, T> func)
+        {
+            UError.ClearMessages();
+
+            T retorno = default(T);
+            try
+            {
+                using (var unit = new UnitOfWork())
+                {
+                    RepAplicacao repAplicacao = unit.GetRepAplicacao();
+
+                    var originDomain = "";
+                    string[] credentials = new string[2];
+
+                    if (!_test)
+                    {
+                        originDomain = ServiceUtils.GetUrlReferer();
+                        credentials = ServiceUtils.GetDecodedCredentialsForHeader("Basic") ?? new string[2];
+                    }
+
+                    if (repAplicacao.AllowAccess(originDomain, credentials[0], credentials[1], _serviceName, methodName, new object[] { JsonConvert.SerializeObject(model) }) || _test)
+                    {
+                        retorno = func.Invoke(unit);
+                    }
+                    else
+                    {
+                        System.ServiceModel.Web.OutgoingWebResponseContext response = System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse;
+                        response.StatusCode = System.Net.HttpStatusCode.Unauthorized;
+                        response.StatusDescription = "Esta aplicação não tem acesso a este serviço!";
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                System.ServiceModel.Web.OutgoingWebResponseContext response = System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse;
+                response.StatusCode = System.Net.HttpStatusCode.InternalServerError;
+                response.StatusDescription = ex.Message;
+            }
+
+            return retorno;
+        }
         #endregion
     }
 }

@@ -16,13 +16,9 @@ using Data.Entities.Financeiro;
 using Data.Entities.Evento;
 using System.Transactions;
 using System.Configuration;
-using Data.Entities.Sync;
 using Data.Entities.Anuidade;
 using Dapper;
-using SgunModels.Views;
 using SgunModels.Reports;
-using Data.Entities.Carteirinha;
-using Data.Entities.LiveTime;
 
 namespace WebServiceBusiness
 {

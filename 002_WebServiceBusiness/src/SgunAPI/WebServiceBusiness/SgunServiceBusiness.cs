@@ -1,17 +1,8 @@
 using Business;
 using Business.Repositories;
 using Business.Utils;
-using Business.Utils.Pagination;
-using Business.Validations;
 using Data.Entities;
-using Data.Entities.Congresso;
-using Data.Entities.Estacionamento;
-using Faturamento;
-using PDFMaker;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
-using PagSeguroServices;
-using SgunModels.CredenciamentoModels;
 using SgunModels.Models;
 using System;
 using System.Linq;
@@ -19,19 +10,8 @@ using System.ServiceModel;
 using System.Security.Cryptography;
 using System.Data.Entity.Core.Objects;
 using System.Data.Entity.SqlServer;
-using Data.Entities.ControleAcesso;
-using SgunModels.Models.ControleAcesso;
-using Data.Entities.WAF;
 using System.Runtime.CompilerServices;
-using Data.Entities.Contabilidade;
-using SgunModels.Models.Contabilidade;
-using Data.Entities.Web;
-using ServiceStack;
-using SgunModels.Models.Anuidade;
 using Data.Entities.Anuidade;
-using Business.Utils.ApiTotvs;
-using SGUN.Helpers;
-using Data.Entities.Webmail;
 
 namespace WebServiceBusiness
 {

@@ -6,24 +6,14 @@ using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using Business;
-using Business.BackgroundTask;
-using Business.BaseServices;
 using Business.Domain;
 using Business.Utils;
-using Business.Validation;
 using Data.Entities;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
-using Data.Entities.Historico;
-using Data.Entities.Organizations;
-using Data.Entities.Representatividade;
-using Data.Entities.StuffTable;
-using Microsoft.Reporting.WebForms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SgunModels;
-using SgunModels.Csv;
-using SgunModels.Helper;
 using SgunModels.Models;
 using SgunModels.Reports;
 using Uol.PagSeguro.Domain;
@@ -31,22 +21,9 @@ using Uol.PagSeguro.Exception;
 using Uol.PagSeguro.Resources;
 using Uol.PagSeguro.Service;
 using System.Net.Http;
-using WebServiceBusiness.Models;
 using System.Web;
 using System.Data.Entity;
 using System.ServiceModel.Web;
-using Business.BackgroundTask.Contract;
-using Business.Contract;
-using Microsoft.Reporting.WebForms;
-using WebServiceBusiness.Data.Domain;
-using SgunModels.Financeiro;
-using Business.Utils.Contract;
-using Business.Utils.PagamentoApi;
-using Business.Utils.TypesHelper;
-using Microsoft.Reporting.WebForms;
-using Business.Utils.Contract;
-using Business.Utils.Contract.RelatorioUtilities;
-using Business.Utils.TypesHelper;
 
 namespace WebServiceBusiness
 {
@@ -71,7 +48,7 @@ namespace WebServiceBusiness
                     var usuario = repUsuario.GetUsuarioById(model);
                     var repEvento = unit.GetRepEvento();
                     var repInscricao = unit.GetRepInscricao();
-                    var ids = repCobranca.Where(x => x.StatusCobranca == EnumStatusCobranca.PagamentoOk &&
+                    var ids = repCobranca.Where(x => x.StatusCobranca == StatusCobranca.Paga &&
                         (x.AplicacaoId == (int)EnumAplicacao.Eventos || x.AplicacaoId == (int)EnumAplicacao.Extensao ||
                         x.AplicacaoId == (int)EnumAplicacao.Assinaturas && x.OrigemCobranca == "Eventos"))
                         .Join(unit.GetRepInscricao().Where(i => i.UsuarioEvento.LoginUsuario == usuario.Login),
@@ -193,7 +170,7 @@ namespace WebServiceBusiness
                 {
                     var eventoId = Convert.ToInt32(UAppSettings.GetSetting("EventoLiberadoAPC"));
                     var cobrancas = unit.GetRepCobranca()
-                        .Where(x => x.StatusCobranca == EnumStatusCobranca.PagamentoOk &&
+                        .Where(x => x.StatusCobranca == StatusCobranca.Paga &&
                                     (x.AplicacaoId == (int)EnumAplicacao.Eventos ||
                                      x.AplicacaoId == (int)EnumAplicacao.Extensao));
                     var inscricao = unit.GetRepInscricao()

@@ -1,14 +1,11 @@
 using Business;
 using Business.Domain;
 using Business.Financeiro;
-using Business.Mail;
 using Business.Utils;
-using Data.CartaoDeCredito;
 using Data.Entities;
 using Data.Entities.Anuidade;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
-using Data.PagSeguro;
 using Newtonsoft.Json;
 using SgunModels.Models;
 using System;

@@ -9,14 +9,12 @@ using UMessage = Business.Utils.UMessage;
 using UMessageType = Business.Utils.UMessageType;
 using UEmail = Business.Utils.UEmail;
 using UError = Business.Utils.UError;
-using ULinkBoleto = Business.Utils.ULinkBoleto;
 using Itau = Business.Utils.Itau;
 
 using Business;
 using Business.Domain;
 using Business.Repositories;
 using Business.Financeiro;
-using Business.Sessions;
 using Data.Entities;
 using Data.Entities.AcaoSocial;
 using Data.Entities.Anuidade;

@@ -5,9 +5,6 @@ using Business.Utils;
 using Data.Entities;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
-using Data.Entities.Log;
-using Data.Entities.Vendas;
-using Data.Interfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SgunModels.Models;
@@ -25,7 +22,6 @@ using Newtonsoft.Json.Bson;
 using System.Security.Cryptography.X509Certificates;
 using System.Net;
 using Boleto.Net;
-using Business.WSGestor;
 
 namespace WebServiceBusiness
 {
@@ -311,7 +307,7 @@ namespace WebServiceBusiness
                                 NomeCracha = nomeCracha,
                                 Associado = usuAssoc != null || lstCatImpedidas.Contains(usuNaoAssoc.NaoAssociadoId), /* warning: precaução com dados legados */
                                 TipoCategoria = usuAssoc != null ? "Associado" : "Não Associado",
-                                SituacaoCategoria = usuAssoc != null ? (int)Sistemas_Enums.SituacaoCategoria.Associado : (int)Sistemas_Enums.SituacaoCategoria.NaoAssociado,
+                                SituacaoCategoria = usuAssoc != null ? (int)CategoriaInscricaoE.Associado : (int)CategoriaInscricaoE.NaoAssociado,
                                 CategoriaUsuario = usuAssoc != null ? usuAssoc.Associado.Tipo : usuNaoAssoc.NaoAssociado.Tipo,
                                 CategoriaId = usuAssoc != null ? usuAssoc.AssociadoId : usuNaoAssoc.NaoAssociadoId,
                                 AnuidadeEmDia = anu_atraso,

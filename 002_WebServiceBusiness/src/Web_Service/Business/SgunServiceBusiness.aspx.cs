@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Data.Config;
 using Data.Entities;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
-using Data.Infrastructure;
 using SgunModels;
 using SgunModels.Reports;
-using SgunModels.DataModels;
-using SgunModels.FilterModel;
 using Newtonsoft.Json;
 using Data;
 
@@ -17,6 +13,8 @@ namespace WebServiceBusiness
 {
     public partial class SgunServiceBusiness
     {
+        private SgunEntities _context = new SgunEntities();
+
         public SgunServiceBusiness()
         {
         }

@@ -7,7 +7,6 @@ using CaltevoModels.Models;
 using Data.Entities;
 using Business.Repositories;
 using System.Reflection;
-using CaltevoModels;
 using Data.Entities.Evento;
 
 namespace WebServiceBusiness

@@ -5,8 +5,6 @@ using System.Transactions;
 using Data;
 using Data.Entities.Anuidade;
 using Data.Entities;
-using Data.Repositories.Anuidade;
-using Data.Repositories;
 using SgunModels.Models;
 using System.IO;
 using System.Web;

@@ -5,8 +5,6 @@ using System.Configuration;
 using System.Linq;
 using System.Transactions;
 using Business.Utils;
-using Business.Domain.Evento;
-using Data.Domains;
 using Data.Entities;
 using Business.Financeiro;
 using Data.Entities.Anuidade;
@@ -333,6 +331,15 @@ namespace Business.Domain
         public string ConfirmaSocio(int inscricao)
         {
             return repUsuario.ConfirmaSocio(inscricao);
+        }
+
+        public string UpdateAssociacaoAgregados(UnitOfWork unit)
+        {
+            int[] agregados = new int[] { 17, 18, 19, 20, 21 };
+            var users = repUsuario.Where(x => x.Enderecos.Any(e => e.Tipo == "Residencial" && e.Estado != "SP") &&
+                x.RelUsuarioAssociado.Any(a => a.DataFim == null && !agregados.Contains(a.AssociadoId)));
+
+            return UpdateAssociacaoAgregados(unit, users);
         }
 
         public string UpdateAssociacaoAgregados(UnitOfWork unit, IQueryable<Usuario> users)

@@ -5,7 +5,6 @@ using Business.Repositories;
 using Business.Utils;
 using Data;
 using Data.Entities;
-using Data.Repositories;
 using TNValidate;
 
 namespace Business

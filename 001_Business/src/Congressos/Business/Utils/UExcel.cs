@@ -1,27 +1,19 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
-using Melromex.Dto.Eventos;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
-using SgunModels.Dtos;
 using SgunModels.Models;
 using System.Linq;
-using Melromex.Interfaces;
 using Newtonsoft.Json.Serialization;
 using System;
-using Melromex.Dto.Endereco;
 using System.Drawing;
 using System.Data.SqlClient;
 using System.Data;
-using SgunModels.Interfaces;
-using Data.Entities.AreaRestrita;
-using Data.Entities.Eventos;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
 using TNValidate;
-using Business.Communicator;
 
 
 namespace Business.Utils

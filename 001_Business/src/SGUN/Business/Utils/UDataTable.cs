@@ -2,6 +2,7 @@ using SgunModels.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Dynamic.Core;
 using System.Reflection;
 
 namespace Business.Utils
@@ -13,10 +14,10 @@ namespace Business.Utils
         private ListModel<TOut> _resultModel;
         private IQueryable<T> _source;
 
-        public UDataTable(IQueryable<T> source, int display = 25)
+        public UDataTable(IQueryable<T> source, int registersPerPage = 25)
         {
             _source = source; 
-            _resultModel = new ListModel<TOut>{ RowsDisplay = display };
+            _resultModel = new ListModel<TOut>{ RowsDisplay = registersPerPage };
         }
 
         public IQueryable<T> ProcessSource(ListModel model)

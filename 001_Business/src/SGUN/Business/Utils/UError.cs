@@ -22,6 +22,14 @@ namespace Business.Utils
         {
             Messages.Clear();
         }
+        public static void RemoveAllMessages()
+        {
+            Messages.Clear();
+        }
+        public static List<String> GetMessages()
+        {
+            return Messages.ToList();
+        }
         public static Boolean HasErrors()
         {
             return Messages.Any();

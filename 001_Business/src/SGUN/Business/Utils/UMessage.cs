@@ -17,6 +17,11 @@ namespace Business.Utils
             });
         }
 
+        public static String SendMessage(object responseObject)
+        {
+            return SendMessage(responseObject, UMessageType.Fault);
+        }
+
         public static String SendSuccess(object responseObject)
         {
             return SendMessage(responseObject, UMessageType.Success);

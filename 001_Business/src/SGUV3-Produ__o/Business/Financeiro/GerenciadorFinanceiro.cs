@@ -1,14 +1,11 @@
 using Business.Financeiro.ServicosBoleto;
 using Business.Financeiro.ServicosCartao;
-using Business.Rules;
-using Business.Services;
 using Business.Utils;
 using Data.Entities;
 using Data.Entities.Anuidade;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
 using Data.Entities.Global;
-using Data.Entities.Secretaria;
 using System;
 using System.Linq;
 using System.ServiceModel;
@@ -157,7 +154,7 @@ namespace Business.Financeiro
         }
 
 
-        public static void FinalizarCobranca(UnitOfWork unit, Cobranca cobranca, TipoBaixa tipo, decimal desconto, decimal valor, DateTime data, string obs,OpcaoPagamento? opcao = null, string atendente = null)
+        public static void FinalizarCobranca(UnitOfWork unit, Cobranca cobranca, TipoBaixa tipo, decimal desconto, decimal valor, DateTime data, string obs = null, OpcaoPagamento? opcao = null, string atendente = null)
         {
             var manager = new GerenciadorFinanceiro(unit);
             manager.FinalizarCobranca(cobranca, tipo, desconto, valor, data, obs, opcao, atendente);
@@ -610,7 +607,7 @@ namespace Business.Financeiro
             GerenciadorFinanceiro.FinalizarCobranca(_unit, _cobranca, TipoBaixa.MANUAL, _cobranca.ValorDesconto, _cobranca.ValorLiquido, data, obs);
         }
 
-        public void DarBaixaAutomaticoValorTotal(DateTime data, string obs)
+        public void DarBaixaAutomaticoValorTotal(DateTime data, string obs = null)
         {
             GerenciadorFinanceiro.FinalizarCobranca(_unit, _cobranca, TipoBaixa.AUTOMATICO, _cobranca.ValorDesconto, _cobranca.ValorLiquido, data, obs);
         }

@@ -8,11 +8,8 @@ using System.Runtime.Serialization.Json;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Web;
-using Data.Entities.Sgun;
 using Data.Entities.Financeiro;
 using Business.Utils;
-using WebServiceBusiness.Service;
-using Data.Entities.Eventos;
 using SgunModels.Models;
 using System.IO;
 using Data.Entities.Anuidade;
@@ -23,8 +20,6 @@ using Uol.PagSeguro.Service;
 using Uol.PagSeguro.Constants;
 using Uol.PagSeguro;
 using Business.Repositories;
-using Business.Domain.InscricaoEventoDomainNamespace;
-using InscricaoWeb.Service;
 
 namespace WebServiceBusiness
 {
@@ -389,7 +384,7 @@ namespace WebServiceBusiness
                                     OpcaoPagamento = (SgunModels.Models.EnumGlobalModel.OpcaoPagamento)opcaoPagamento,
                                     Observacao = "Baixa automática PagSeguro"
                                 };
-                                ProcessRecebimentoBoletoOuCartao(processarRecebimentoBoletoPagSeguro);
+                                new CaltevoServiceBusiness(_test).ProcessRecebimentoBoletoOuCartao(processarRecebimentoBoletoPagSeguro);
                                 break;
                             case 7:
                                 //Cancela cobrança
@@ -501,6 +496,30 @@ namespace WebServiceBusiness
 
         #region Metodos Base
 
+        private const string _serviceName = "SgunService";
+
+        private bool _test;
+
+        private UnitOfWork CreateUnitOfWork()
+        {
+            return new UnitOfWork();
+        }
+
+        private T Execute<T>(Func<UnitOfWork, T> func, [System.Runtime.CompilerServices.CallerMemberName] string methodName = "")
+        {
+            return Execute(methodName, null, func);
+        }
+
+        private T UDataTable<T>(Func<UnitOfWork, T> func, [System.Runtime.CompilerServices.CallerMemberName] string methodName = "")
+        {
+            return Execute(methodName, null, func);
+        }
+
+        private T Session<T>(Func<UnitOfWork, T> func, [System.Runtime.CompilerServices.CallerMemberName] string methodName = "")
+        {
+            return Execute(methodName, null, func);
+        }
+
         public T Execute<T>(string methodName, object model, Func<UnitOfWork, T> func)
         {
             UError.ClearMessages();
@@ -541,6 +560,46 @@ namespace WebServiceBusiness
             }
 
             return retorno;
+        }
+
+        private ReturnModel ExecutaServico<T>(Func<UnitOfWork, T> act, bool salvar = false, [System.Runtime.CompilerServices.CallerMemberName] string methodName = "")
+        {
+            return Execute(methodName, null, unit =>
+            {
+                T dados = act(unit);
+                if (salvar && !UError.HasErrors())
+                {
+                    unit.SaveChanges();
+                }
+
+                return new ReturnModel { Sucesso = !UError.HasErrors(), Mensagem = UError.GetErrors(" "), Retorno = dados };
+            });
+        }
+
+        private void AssertUsuarioLogado()
+        {
+            if (_test)
+            {
+                return;
+            }
+
+            WebHeaderCollection headers = WebOperationContext.Current.IncomingRequest.Headers;
+            string guid = headers["guid"];
+            string usCookie = headers["us_cookie"];
+            if (string.IsNullOrEmpty(guid) || string.IsNullOrEmpty(usCookie))
+            {
+                throw new UnauthorizedAccessException("Usuário não está logado.");
+            }
+
+            using (var unit = new UnitOfWork())
+            {
+                RepUsuario repUsuario = unit.GetRepUsuario();
+                int usuarioId = repUsuario.GetCookie(guid, usCookie).Id;
+                if (!repUsuario.Any(x => x.Id == usuarioId))
+                {
+                    throw new UnauthorizedAccessException("Usuário não está logado.");
+                }
+            }
         }
         #endregion
     }

@@ -5,24 +5,18 @@ using Business.Financeiro.ServicosBoleto;
 using Business.Financeiro.ServicosCartao;
 using Business.Repositories;
 using Business.Utils;
-using Business.Utils.Files;
 using Data;
 using Data.Entities;
 using Data.Entities.Anuidade;
-using Data.Entities.Email;
 using Data.Entities.Evento;
 using Data.Entities.Financeiro;
 using Data.Entities.Global;
-using Data.Entities.Usuario;
 using Dapper;
-using DbUtils;
-using SgunModels.Enums;
 using SgunModels.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Transactions;
-using Data.Entities.Importacao;
 
 namespace WebServiceBusiness
 {
@@ -204,6 +198,7 @@ namespace WebServiceBusiness
 
             return eventos.FirstOrDefault(x => x.DataInicial == lastEvento);
         }
+        /*
         public EventoModel GetEventoById(int eventoId)
         {
             var unit = CreateUnitOfWork();
@@ -279,6 +274,7 @@ namespace WebServiceBusiness
 
             return noEvento;
         }
+        */
 
         public string UpdateInscricaoById(UpdateInscricaoModel model)
         {
@@ -401,7 +397,7 @@ namespace WebServiceBusiness
                 return UMessage.SendErrors();
             }
         }
-        public void LoadInscricaoModel(ref InscricaoModel model, Data.Entities.Usuario.Usuario usuario, Evento evento)
+        public void LoadInscricaoModel(ref InscricaoModel model, Data.Entities.Usuario usuario, Evento evento)
         {
             model.Nome = usuario.Nome;
             model.NomeCracha = usuario.NomeCracha;
@@ -412,7 +408,7 @@ namespace WebServiceBusiness
             model.Cidade = usuario.EnderecoResidencial.Cidade;
             model.Cep = usuario.EnderecoResidencial.Cep;
             model.Estado = usuario.EnderecoResidencial.Estado;
-            model.Telefone = !usuario.Telefones.Any() ? "" : usuario.Telefones.FirstOrDefault(x => x.TipoTelefoneId == (int)TipoTelefoneEF.Celular).Ddi + " " + usuario.Telefones.FirstOrDefault(x => x.TipoTelefoneId == (int)TipoTelefoneEF.Celular).Numero;
+            model.Telefone = !usuario.Telefones.Any() ? "" : usuario.Telefones.FirstOrDefault(x => x.TipoTelefoneId == (int)EnumTipoTelefone.Celular).Ddi + " " + usuario.Telefones.FirstOrDefault(x => x.TipoTelefoneId == (int)EnumTipoTelefone.Celular).Numero;
             model.Email = !usuario.Emails.Any() ? "" : usuario.Emails.First().Descricao;
             model.Id = evento.Id;
             model.Data = evento.DataInicial.ToString("dd/MM/yyyy");
@@ -426,7 +422,7 @@ namespace WebServiceBusiness
             model.Inscricao = new Random().Next().ToString();
         }
 
-        private decimal CalcularValorInscricao(Evento evento, Data.Entities.Usuario.Usuario usuario)
+        private decimal CalcularValorInscricao(Evento evento, Data.Entities.Usuario usuario)
         {
             var dt = DateTime.Now;
             var escolha = "associado";

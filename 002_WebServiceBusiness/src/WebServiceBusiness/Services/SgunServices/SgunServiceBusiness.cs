@@ -7,8 +7,6 @@ using System.Linq;
 
 
 using SgunModels.Models;
-using SgunModels.Models.AjusteDeDadosUsuario;
-using SgunModels.Models.AcaoSocial;
 
 using Business;
 using Business.Utils;

@@ -1,19 +1,12 @@
 using Business;
-using Business.IExternalServices;
-using Business.LegacyCode;
-using Business.Model;
 using Business.Repositories;
-using Business.Services;
 using Business.Utils;
 using Data.Entities.Evento;
-using SgunModels.Enums;
 using System;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Linq.Dynamic;
 using System.Web;
 using SgunModels.Models;
-using Business.Services.Exting;
 using Newtonsoft.Json.Linq;
 using System.Data.Entity;
 
@@ -21,7 +14,7 @@ namespace WebServiceBusiness
 {
     public partial class SgunServiceBusiness
     {
-        public ListModel<CupomItemListModel> GetAllCupom(ListModel<CupomItemListModel> model)
+        public ListModel<CupomItemListModel> GetAllCupom(ListModelWithFilter<CupomFiltroModel> model)
         {
             return Execute(unit =>
             {

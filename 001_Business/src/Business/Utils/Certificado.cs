@@ -1,0 +1,21 @@
+using System;
+
+namespace Business.Utils
+{
+    public class Certificado
+    {
+        public int EventoId { get; set; }
+        public int UsuarioId { get; set; }
+        public int TrabalhoId { get; set; }
+        public bool IsTrabalho { get; set; }
+        public bool IsCna { get; set; }
+        public string Modelo { get; set; }
+        public string LoginUsuario { get; set; }
+        public string NomeUsuario { get; set; }
+        public int CategoriaAssociado { get; set; }
+        public DateTime DataInicioEvento { get; set; }
+        public DateTime DataTerminoEvento { get; set; }
+        public string DescricaoEvento { get; set; }
+        public int PontuacaoCNA { get; set; }
+    }
+}

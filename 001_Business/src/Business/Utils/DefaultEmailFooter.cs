@@ -1,0 +1,10 @@
+namespace Business.Utils
+{
+    public class DefaultEmailFooter : IEmailFooter
+    {
+        public string GetEmailFooter()
+        {
+            return string.Empty;
+        }
+    }
+}

@@ -1,0 +1,15 @@
+namespace Data.Entities.AcaoSocial
+{
+    public class EnderecoRetirada
+    {
+        public int Id { get; set; }
+        public string Logradouro { get; set; }
+        public string Numero { get; set; }
+        public string Complemento { get; set; }
+        public string PontoReferencia { get; set; }
+        public string Bairro { get; set; }
+        public string Cidade { get; set; }
+        public string Estado { get; set; }
+        public string Cep { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Data.Entities.AcaoSocial
+{
+    public enum TipoDoacao
+    {
+        EntregarNaRegional = 1,
+        RetirarNoLocal = 2
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+
+namespace Data.Entities
+{
+    public class Aplicacao
+    {
+        public Aplicacao()
+        {
+            Servicos = new List<AplicacaoServico>();
+        }
+
+        public int Id { get; set; }
+        public string Nome { get; set; }
+        public string Url { get; set; }
+        public string TestUrl { get; set; }
+        public Guid Token { get; set; }
+        public Guid SecretToken { get; set; }
+        public Guid TestToken { get; set; }
+        public Guid TestSecretToken { get; set; }
+        public virtual ICollection<AplicacaoServico> Servicos { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Data.Entities
+{
+    public enum AssociadoEnum
+    {
+        MelromexUrogin = 1,
+        MelromexUrology = 2
+    }
+}

@@ -1,0 +1,7 @@
+namespace Data.Entities
+{
+    public enum BeneficiarioCartaoType
+    {
+        Evento = 1
+    }
+}

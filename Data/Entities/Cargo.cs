@@ -1,0 +1,10 @@
+namespace Data.Entities
+{
+    public class Cargo
+    {
+        public int Id { get; set; }
+        public string Nome { get; set; }
+        public string Descricao { get; set; }
+        public int Ordem { get; set; }
+    }
+}

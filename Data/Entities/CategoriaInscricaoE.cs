@@ -1,0 +1,8 @@
+namespace Data.Entities
+{
+    public enum CategoriaInscricaoE
+    {
+        Associado = 1,
+        NaoAssociado = 2
+    }
+}

@@ -1,0 +1,8 @@
+namespace Data.Entities
+{
+    public enum CategoriaUsuario
+    {
+        Aposentado = 1,
+        EmeritoPermanente = 2
+    }
+}

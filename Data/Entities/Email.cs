@@ -1,0 +1,9 @@
+namespace Data.Entities
+{
+    public class Email
+    {
+        public int Id { get; set; }
+        public string Descricao { get; set; }
+        public bool IsPublic { get; set; }
+    }
+}

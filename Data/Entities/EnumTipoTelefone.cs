@@ -1,0 +1,9 @@
+namespace Data.Entities
+{
+    public enum EnumTipoTelefone
+    {
+        Residencial = 0,
+        Celular = 1,
+        Comercial = 2
+    }
+}

@@ -1,0 +1,16 @@
+namespace Data.Entities.Evento
+{
+    public class EnderecoEvento
+    {
+        public int Id { get; set; }
+        public string Logradouro { get; set; }
+        public string Numero { get; set; }
+        public string Complemento { get; set; }
+        public string Bairro { get; set; }
+        public string Cidade { get; set; }
+        public string Estado { get; set; }
+        public string Cep { get; set; }
+        public string Pais { get; set; }
+        public string Telefone { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Data.Entities.Evento
+{
+    public enum TipoAssociacaoNaoAssociado
+    {
+        Normal = 1
+    }
+}

@@ -1,0 +1,9 @@
+namespace Data.Entities.Financeiro
+{
+    public enum CnabStatus
+    {
+        AguardandoProcessamento = 1,
+        EmProcessamento = 2,
+        Processado = 3
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+
+namespace Data.Entities.Financeiro
+{
+    public class CobrancaFiltro
+    {
+        public int CobrancaId { get; set; }
+        public int UsuarioCobrancaId { get; set; }
+        public int Regional { get; set; }
+        public string LoginUsuario { get; set; }
+        public TipoAssociacao TipoAssociacao { get; set; }
+        public int CategoriaAssociado { get; set; }
+        public StatusCobranca StatusCobranca { get; set; }
+        public string CodigoIdentificadorCupom { get; set; }
+        public string DescricaoCobranca { get; set; }
+        public int AplicacaoId { get; set; }
+        public string Token { get; set; }
+        public DateTime DataCadastroInicial { get; set; }
+        public DateTime DataCadastroFinal { get; set; }
+        public DateTime DataPagamentoInicial { get; set; }
+        public DateTime DataPagamentoFinal { get; set; }
+        public DateTime DataVencimentoInicial { get; set; }
+        public DateTime DataVencimentoFinal { get; set; }
+        public OpcaoPagamento OpcaoPagamento { get; set; }
+        public string AgenciaBeneficiarioBoleto { get; set; }
+        public string ContaCorrenteBeneficiarioBoleto { get; set; }
+        public int NumeroAfiliacaoBeneficiarioCartao { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Xml.Serialization;
+
+namespace Data.Entities.Financeiro
+{
+    public class DadosEc
+    {
+        [XmlElement("numero")]
+        public string Numero { get; set; }
+        [XmlElement("chave")]
+        public string Chave { get; set; }
+    }
+}

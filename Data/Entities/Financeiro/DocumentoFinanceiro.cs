@@ -1,0 +1,6 @@
+namespace Data.Entities.Financeiro
+{
+    public class DocumentoFinanceiro
+    {
+    }
+}

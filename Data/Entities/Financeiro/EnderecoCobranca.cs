@@ -1,0 +1,15 @@
+namespace Data.Entities.Financeiro
+{
+    public class EnderecoCobranca
+    {
+        public int Id { get; set; }
+        public string Logradouro { get; set; }
+        public string Numero { get; set; }
+        public string Complemento { get; set; }
+        public string Bairro { get; set; }
+        public string Cidade { get; set; }
+        public string Estado { get; set; }
+        public string Cep { get; set; }
+        public string Pais { get; set; }
+    }
+}

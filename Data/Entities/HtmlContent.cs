@@ -1,0 +1,7 @@
+namespace Data.Entities
+{
+    public class HtmlContent
+    {
+        public int Id { get; set; }
+    }
+}

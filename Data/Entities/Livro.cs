@@ -1,0 +1,7 @@
+namespace Data.Entities
+{
+    public class Livro
+    {
+        public int Id { get; set; }
+    }
+}

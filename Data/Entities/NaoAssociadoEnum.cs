@@ -1,0 +1,9 @@
+namespace Data.Entities
+{
+    public enum NaoAssociadoEnum
+    {
+        Estudante = 1,
+        NaoAssociadoMelromex = 2,
+        Nutricionista = 3
+    }
+}

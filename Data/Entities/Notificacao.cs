@@ -1,0 +1,13 @@
+using System;
+
+namespace Data.Entities
+{
+    public class Notificacao
+    {
+        public int Id { get; set; }
+        public string Descricao { get; set; }
+        public DateTime DataCadastro { get; set; }
+        public bool Lida { get; set; }
+        public virtual Usuario Usuario { get; set; }
+    }
+}

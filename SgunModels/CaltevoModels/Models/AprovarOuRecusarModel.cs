@@ -1,0 +1,7 @@
+namespace CaltevoModels.Models
+{
+    public class AprovarOuRecusarModel
+    {
+        public string MotivoReprovacao { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CaltevoModels.Models
+{
+    public class PagamentoCartaoModel
+    {
+        public RecebimentoModel Recebimento { get; set; }
+        public CedenteCartaoModel CedenteCartao { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace CaltevoModels.Models
+{
+    public class RetornoUsuariosComPendenciaModel
+    {
+    }
+}

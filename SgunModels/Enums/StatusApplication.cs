@@ -1,0 +1,7 @@
+namespace SgunModels.Enums
+{
+    public enum StatusApplication
+    {
+        Normal
+    }
+}

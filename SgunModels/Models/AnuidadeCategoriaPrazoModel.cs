@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+
+namespace SgunModels.Models
+{
+    public class AnuidadeCategoriaPrazoModel
+    {
+        public int Id { get; set; }
+        public int CategoriaAssociado { get; set; }
+        public DateTime Prazo { get; set; }
+        public decimal ValorMelromex { get; set; }
+        public decimal ValorGarnezo { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace SgunModels.Models
+{
+    public class BeneficiariosCartaoAnuidadeModel
+    {
+    }
+}

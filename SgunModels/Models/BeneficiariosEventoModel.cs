@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace SgunModels.Models
+{
+    public class BeneficiariosEventoModel
+    {
+        public List<BeneficiarioBoletoModel> BeneficiariosBoleto { get; set; }
+        public List<BeneficiarioCartaoModel> BeneficiariosCartao { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+
+namespace SgunModels.Models
+{
+    public class CobrancaNovaModel
+    {
+        public int UsuarioId { get; set; }
+        public bool AtualizaEnderecoUsuario { get; set; }
+        public int BeneficiarioBoletoId { get; set; }
+        public int BeneficiarioCartaoId { get; set; }
+        public CedenteBoletoModel CedenteBoleto { get; set; }
+        public CedenteCartaoModel CedenteCartao { get; set; }
+        public string Token { get; set; }
+    }
+}

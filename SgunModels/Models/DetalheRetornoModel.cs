@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+
+namespace SgunModels.Models
+{
+    public class DetalheRetornoModel
+    {
+        public string NossoNumero { get; set; }
+    }
+}

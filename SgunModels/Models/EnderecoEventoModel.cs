@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+
+namespace SgunModels.Models
+{
+    public class EnderecoEventoModel
+    {
+        public string Logradouro { get; set; }
+        public string Numero { get; set; }
+        public string Complemento { get; set; }
+        public string Bairro { get; set; }
+        public string Cidade { get; set; }
+        public string Estado { get; set; }
+        public string Pais { get; set; }
+        public string Cep { get; set; }
+    }
+}

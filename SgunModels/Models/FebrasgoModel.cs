@@ -1,0 +1,8 @@
+namespace SgunModels.Models
+{
+    public class FebrasgoModel
+    {
+        public string Event { get; set; }
+        public string Data { get; set; }
+    }
+}

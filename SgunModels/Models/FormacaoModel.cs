@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+
+namespace SgunModels.Models
+{
+    public class FormacaoModel
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace SgunModels.Models
+{
+    public class ImportaAnuidadeSendModel
+    {
+        public string Arquivo { get; set; }
+        public byte[] Data { get; set; }
+    }
+}

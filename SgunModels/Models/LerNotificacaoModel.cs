@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace SgunModels.Models
+{
+    public class LerNotificacaoModel
+    {
+        public string UserCookie { get; set; }
+        public int[] UltimaAtualizacao { get; set; }
+    }
+}

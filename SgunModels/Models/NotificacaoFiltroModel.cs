@@ -1,0 +1,7 @@
+namespace SgunModels.Models
+{
+    public class NotificacaoFiltroModel
+    {
+        public string userCookie { get; set; }
+    }
+}

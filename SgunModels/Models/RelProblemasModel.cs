@@ -1,0 +1,9 @@
+namespace SgunModels.Models
+{
+    public class RelProblemasModel
+    {
+        public string Path { get; set; }
+        public string Link { get; set; }
+        public int RelType { get; set; }
+    }
+}

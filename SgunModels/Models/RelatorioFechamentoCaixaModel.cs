@@ -1,0 +1,9 @@
+namespace SgunModels.Models
+{
+    public class RelatorioFechamentoCaixaModel
+    {
+        public string Data { get; set; }
+        public string Path { get; set; }
+        public string Link { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace SgunModels.Models
+{
+    public class RelatorioParticipantesModel
+    {
+        public string Path { get; set; }
+        public string Link { get; set; }
+        public string ParticipantesSgunIds { get; set; }
+    }
+}

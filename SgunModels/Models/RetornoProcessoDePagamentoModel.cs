@@ -1,0 +1,8 @@
+namespace SgunModels.Models
+{
+    public class RetornoProcessoDePagamentoModel
+    {
+        public string HtmlBoleto { get; set; }
+        public string Mensagem { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace SgunModels.Models
+{
+    public class UserProblemModel
+    {
+        public string Nome { get; set; }
+        public string Login { get; set; }
+        public string Problem { get; set; }
+        public List<EnderecoModel> ListEndereco { get; set; }
+        public List<TelefoneModel> ListTelefone { get; set; }
+        public List<EmailModel> ListEmail { get; set; }
+    }
+}

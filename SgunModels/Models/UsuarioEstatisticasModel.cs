@@ -1,0 +1,13 @@
+namespace SgunModels.Models
+{
+    public class UsuarioEstatisticasModel
+    {
+        public decimal CreditosUtilizados { get; set; }
+        public decimal CreditosAdquiridos { get; set; }
+        public int Anuidades { get; set; }
+        public int InscricoesEventos { get; set; }
+        public int InscricoesParceiros { get; set; }
+        public int EventosAbertos { get; set; }
+        public int NumberCobrancasPendentes { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace SgunModels.Models
+{
+    public class ValorCreditoInscricaoModel
+    {
+        public int InscricaoId { get; set; }
+        public int UserId { get; set; }
+        public decimal Valor { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace SgunModels.Models
+{
+    public class ZerarCreditosModel
+    {
+        public int UserId { get; set; }
+        public string UserLoggedName { get; set; }
+    }
+}

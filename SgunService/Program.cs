@@ -1,0 +1,149 @@
+// The start: self-hosts SgunServiceBusiness and CaltevoServiceBusiness over HTTP with WCF's WebServiceHost.
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Web;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using WebServiceBusiness;
+
+namespace SgunService
+{
+    [ServiceContract]
+    public interface IOperationHost
+    {
+        [OperationContract]
+        [WebInvoke(Method = "POST", UriTemplate = "{operation}")]
+        Stream Invoke(string operation, Stream body);
+    }
+
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class SgunHost : IOperationHost
+    {
+        public Stream Invoke(string operation, Stream body)
+        {
+            return OperationDispatcher.Invoke(new SgunServiceBusiness(), operation, body);
+        }
+    }
+
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class CaltevoHost : IOperationHost
+    {
+        public Stream Invoke(string operation, Stream body)
+        {
+            return OperationDispatcher.Invoke(new CaltevoServiceBusiness(), operation, body);
+        }
+    }
+
+    // Calls the public method named by the URL, its parameters read from the JSON body
+    // (one parameter: the body is its value; several: an object by parameter name), and answers its result as JSON.
+    public static class OperationDispatcher
+    {
+        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
+
+        public static Stream Invoke(object service, string operation, Stream body)
+        {
+            var response = WebOperationContext.Current.OutgoingResponse;
+            response.ContentType = "application/json; charset=utf-8";
+            string json;
+            using (var reader = new StreamReader(body))
+                json = reader.ReadToEnd();
+            var token = string.IsNullOrWhiteSpace(json) ? null : JToken.Parse(json);
+            var methods = service.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                .Where(m => m.Name == operation && !m.IsGenericMethod).ToList();
+            if (methods.Count == 0)
+            {
+                response.StatusCode = HttpStatusCode.NotFound;
+                return Write(JsonConvert.SerializeObject(new { error = "Operação desconhecida: " + operation }));
+            }
+            var method = methods.OrderByDescending(m => Fits(m, token)).First();
+            var parameters = method.GetParameters();
+            try
+            {
+                var args = parameters.Select(p => Argument(p, token, parameters.Length)).ToArray();
+                var result = method.Invoke(service, args);
+                return Write(result as string ?? JsonConvert.SerializeObject(result, Settings));
+            }
+            catch (Exception e)
+            {
+                var error = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+                response.StatusCode = e is TargetInvocationException ? HttpStatusCode.InternalServerError : HttpStatusCode.BadRequest;
+                return Write(JsonConvert.SerializeObject(new { error = error.GetType().Name + ": " + error.Message }));
+            }
+        }
+
+        private static int Fits(MethodInfo method, JToken token)
+        {
+            var parameters = method.GetParameters();
+            var names = token is JObject ? ((JObject)token).Properties().Select(p => p.Name).ToList() : null;
+            if (parameters.Length > 1)
+                return names != null && parameters.All(p => names.Contains(p.Name) || p.IsOptional) ? 2 : 0;
+            return parameters.Length == (token == null ? 0 : 1) ? 1 : 0;
+        }
+
+        private static object Argument(ParameterInfo parameter, JToken token, int count)
+        {
+            var value = count == 1 ? token : (token as JObject)?[parameter.Name];
+            if (value == null || value.Type == JTokenType.Null)
+                return parameter.IsOptional ? parameter.DefaultValue : (parameter.ParameterType.IsValueType ? Activator.CreateInstance(parameter.ParameterType) : null);
+            return value.ToObject(parameter.ParameterType);
+        }
+
+        private static Stream Write(string text)
+        {
+            return new MemoryStream(Encoding.UTF8.GetBytes(text));
+        }
+    }
+
+    // Every request body reaches the operation raw, whatever its Content-Type.
+    public class RawContentTypeMapper : WebContentTypeMapper
+    {
+        public override WebContentFormat GetMessageFormatForContentType(string contentType)
+        {
+            return WebContentFormat.Raw;
+        }
+    }
+
+    public static class Program
+    {
+        public static WebServiceHost[] Start(int port)
+        {
+            foreach (var key in new[] { "PathPdf", "PathCredenciais" })
+            {
+                var folder = ConfigurationManager.AppSettings[key];
+                if (!string.IsNullOrEmpty(folder))
+                    Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder));
+            }
+            using (var context = new Data.SgunEntities())
+                context.Database.Initialize(false);
+            return new[] { Open(typeof(SgunHost), port, "sgun"), Open(typeof(CaltevoHost), port, "caltevo") };
+        }
+
+        private static WebServiceHost Open(Type service, int port, string path)
+        {
+            var host = new WebServiceHost(service, new Uri("http://127.0.0.1:" + port + "/" + path + "/"));
+            var binding = new WebHttpBinding { ContentTypeMapper = new RawContentTypeMapper(), MaxReceivedMessageSize = int.MaxValue, TransferMode = TransferMode.Buffered };
+            binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
+            binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
+            host.AddServiceEndpoint(typeof(IOperationHost), binding, "");
+            host.Open();
+            return host;
+        }
+
+        public static void Main(string[] args)
+        {
+            var port = int.Parse(ConfigurationManager.AppSettings["Port"]);
+            Start(port);
+            Console.WriteLine("SgunService listening on http://127.0.0.1:" + port + "/sgun/ and /caltevo/");
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
