@@ -32,9 +32,14 @@ namespace Data
         public DbSet<Faculdade> Faculdade { get; set; }
         public DbSet<Fatura> Faturas { get; set; }
         public DbSet<Formacao> Formacao { get; set; }
+        public DbSet<HtmlContent> HtmlContent { get; set; }
+        public DbSet<ImportTipoSanguineo> ImportTipoSanguineo { get; set; }
         public DbSet<InstituicaoResidencia> InstituicaoResidencia { get; set; }
         public DbSet<Livro> Livro { get; set; }
         public DbSet<Log> Logs { get; set; }
+        public DbSet<UsuarioEmAtendimento> UsuarioEmAtendimento { get; set; }
+        public DbSet<UsuarioAtendimentoHistorico> UsuarioAtendimentoHistorico { get; set; }
+        public DbSet<AtividadeLog> AtividadeLog { get; set; }
         public DbSet<Notificacao> Notificacao { get; set; }
         public DbSet<ObservacaoLida> ObservacaoLida { get; set; }
         public DbSet<PerfilNavegacao> PerfilNavegacao { get; set; }
@@ -93,6 +98,7 @@ namespace Data
         public DbSet<CedenteCartao> CedenteCartao { get; set; }
         public DbSet<Cnab> Cnab { get; set; }
         public DbSet<Cobranca> Cobranca { get; set; }
+        public DbSet<CobrancaErroSchedule> CobrancaErroSchedule { get; set; }
         public DbSet<DetalheRemessaItau> DetalheRemessaItau { get; set; }
         public DbSet<EnderecoCobranca> EnderecoCobranca { get; set; }
         public DbSet<LogTransacao> LogTransacao { get; set; }

@@ -13,6 +13,7 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using PdfSharp.Fonts;
 using WebServiceBusiness;
 
 namespace SgunService
@@ -112,6 +113,22 @@ namespace SgunService
         }
     }
 
+    // PDFsharp finds no font by itself under Mono: every family is drawn with the machine's DejaVu Sans.
+    public class SystemFontResolver : IFontResolver
+    {
+        private const string Folder = "/usr/share/fonts/truetype/dejavu/";
+
+        public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic)
+        {
+            return new FontResolverInfo(isBold ? "DejaVuSans-Bold" : "DejaVuSans");
+        }
+
+        public byte[] GetFont(string faceName)
+        {
+            return File.ReadAllBytes(Folder + faceName + ".ttf");
+        }
+    }
+
     public static class Program
     {
         public static WebServiceHost[] Start(int port)
@@ -122,6 +139,8 @@ namespace SgunService
                 if (!string.IsNullOrEmpty(folder))
                     Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder));
             }
+            if (GlobalFontSettings.FontResolver == null)
+                GlobalFontSettings.FontResolver = new SystemFontResolver();
             using (var context = new Data.SgunEntities())
                 context.Database.Initialize(false);
             return new[] { Open(typeof(SgunHost), port, "sgun"), Open(typeof(CaltevoHost), port, "caltevo") };

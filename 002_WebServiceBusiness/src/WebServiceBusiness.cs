@@ -65,8 +65,8 @@ namespace WebServiceBusiness
                     CategoriaId = (user.Associado != null ? user.Associado.Associado.Id : user.NaoAssociado.NaoAssociado.Id),
                     RequerDocumento = (user.Associado != null ? user.Associado.Associado.RequerDocumento : user.NaoAssociado.NaoAssociado.RequerDocumento),
                     DocumentacaoAprovada = user.Associado != null
-                                            ? (!user.Associado.Associado.RequerDocumento || user.Associado.ValidacaoGarnezo == (int?)ValidacaoGarnezo.Validado)
-                                            : (!user.NaoAssociado.NaoAssociado.RequerDocumento || user.NaoAssociado.ValidacaoGarnezo == (int?)ValidacaoGarnezo.Validado),
+                                            ? (!user.Associado.Associado.RequerDocumento || user.Associado.ValidacaoGarnezo == ValidacaoGarnezo.Validado)
+                                            : (!user.NaoAssociado.NaoAssociado.RequerDocumento || user.NaoAssociado.ValidacaoGarnezo == ValidacaoGarnezo.Validado),
                     InscricaoId = user.Inscricao == null ? 0 : user.Inscricao.Id,
                     InscricaoTokenCobranca = user.Inscricao == null ? "" : user.Inscricao.TokenCobranca.ToLower(),
                     AnuidadePaga = user.Associado != null

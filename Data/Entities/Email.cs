@@ -5,5 +5,6 @@ namespace Data.Entities
         public int Id { get; set; }
         public string Descricao { get; set; }
         public bool IsPublic { get; set; }
+        public virtual Usuario Usuario { get; set; }
     }
 }

@@ -12,6 +12,7 @@ namespace Data.Entities
         public string Estado { get; set; }
         public string Cep { get; set; }
         public string Pais { get; set; }
+        public int Ano { get; set; }
         public bool DeCobranca { get; set; }
         public bool IsPublic { get; set; }
         public virtual Usuario Usuario { get; set; }

@@ -50,6 +50,7 @@ namespace Data.Entities
         public bool IsPublicLattes { get; set; }
         public string SecretariaNome { get; set; }
         public string SecretariaEmail { get; set; }
+        public bool NewsLetter { get; set; }
         public bool IsAdmin { get; set; }
         public bool IsInativo { get; set; }
         public bool IsDeleted { get; set; }

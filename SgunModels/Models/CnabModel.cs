@@ -19,5 +19,6 @@ namespace SgunModels.Models
         public string DetalhesErros { get; set; }
         public string DetalhesSucessos { get; set; }
         public string UsuarioCadastro { get; set; }
+        public RecebivelModel Recebivel { get; set; }
     }
 }

@@ -14,6 +14,6 @@ namespace SgunModels.Models
         public decimal ValorPago { get; set; }
         public decimal ValorCredito { get; set; }
         public bool CreditoDisponivel { get; set; }
-        public int StatusCobranca { get; set; }
+        public EnumGlobalModel.StatusCobranca StatusCobranca { get; set; }
     }
 }

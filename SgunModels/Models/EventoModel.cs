@@ -41,6 +41,8 @@ namespace SgunModels.Models
         public List<BeneficiariosCartaoEventoModel> BeneficiariosCartaoEvento { get; set; }
         public List<EventoCategoriaPrazoModel> CategoriaPrazoEvento { get; set; }
         public List<LocalEventoMultiploModel> EnderecosMultiplos { get; set; }
+        public List<MaterialEventoModel> Materiais { get; set; }
+        public List<ModeloCertificadoModel> ModelosCertificado { get; set; }
         public Dictionary<int, string> ResponsaveisCupons { get; set; }
         public List<TrabalhoModel> Trabalhos { get; set; }
         public List<string> LotesCupons { get; set; }

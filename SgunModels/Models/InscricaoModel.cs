@@ -31,6 +31,7 @@ namespace SgunModels.Models
         public int StatusCobranca { get; set; }
         public int AcompanhantesRestantes { get; set; }
         public bool ReceberCrachaEmCasa { get; set; }
+        public UsuarioEventoModel UsuarioEvento { get; set; }
         public EventoModel Evento { get; set; }
         public List<AcompanhanteModel> Acompanhantes { get; set; }
     }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace SgunModels.Models
 {
     public class UsuarioEstatisticasModel
@@ -7,7 +9,7 @@ namespace SgunModels.Models
         public int Anuidades { get; set; }
         public int InscricoesEventos { get; set; }
         public int InscricoesParceiros { get; set; }
-        public int EventosAbertos { get; set; }
+        public List<string> EventosAbertos { get; set; }
         public int NumberCobrancasPendentes { get; set; }
     }
 }

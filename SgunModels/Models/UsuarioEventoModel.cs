@@ -16,5 +16,10 @@ namespace SgunModels.Models
         public int TelefoneDDD { get; set; }
         public string TelefoneNumero { get; set; }
         public int CategoriaAssociado { get; set; }
+        public int? CategoriaAssociadoId { get; set; }
+        public int? CategoriaNaoAssociadoId { get; set; }
+        public AssociadoModel RelUsuarioAssociado { get; set; }
+        public NaoAssociadoModel RelUsuarioNaoAssociado { get; set; }
+        public EnderecoEventoModel EnderecoEvento { get; set; }
     }
 }

@@ -16,5 +16,7 @@ namespace SgunModels.Reports
         public int? CobrancaId { get; set; }
         public DateTime? DataAtualizacao { get; set; }
         public decimal? ValorLiquido { get; set; }
+        public StatusCobranca? StatusCobranca { get; set; }
+        public OpcaoPagamento? OpcaoPagamento { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace SgunModels.Reports
         public string Label { get; set; }
         public string Cupom { get; set; }
         public int Ano { get; set; }
-        public int Inscritos { get; set; }
+        public decimal Inscritos { get; set; }
         public decimal Valor1 { get; set; }
         public decimal Valor2 { get; set; }
         public decimal Valor3 { get; set; }

@@ -141,7 +141,7 @@ namespace Business
 
                 if (busca != null)
                 {
-                    list = list.Where(x => (x.PresencaEvento == busca || x.StatusImpressaoCertificado == busca || x.TipoAssociacao == TipoAssociacao.Associado == busca));
+                    list = list.Where(x => (x.PresencaEvento == busca || x.StatusImpressaoCertificado == busca || x.TipoAssociacao == TipoAssociacaoE.Associado == busca));
                 }
                 else
                 {
@@ -407,6 +407,11 @@ namespace Business
         {
             if (Single(x => (x.TokenCobranca ?? "").ToLower() == tokenCobranca.ToLower()) == null) return false;
             return true;
+        }
+
+        public bool ExisteCrm(string crm, int eventoId, string tokenCobranca)
+        {
+            return Any(x => x.EventoId == eventoId && x.UsuarioEvento.Crm == crm && (x.TokenCobranca ?? "") != (tokenCobranca ?? ""));
         }
 
     }

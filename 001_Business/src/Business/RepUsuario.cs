@@ -627,6 +627,56 @@ namespace Business
             return retval;
         }
 
+        public IQueryable<Usuario> GetListUsuario(UsuarioFiltroModel filtro)
+        {
+            var query = GetAll();
+
+            if (filtro == null)
+            {
+                return query;
+            }
+
+            if (filtro.Ids != null && filtro.Ids.Any())
+            {
+                var ids = filtro.Ids;
+                query = query.Where(x => ids.Contains(x.Id));
+            }
+
+            var associados = (filtro.CategoriaAssociados ?? new List<AssociadoModel>()).Select(x => x.Id).ToList();
+            var naoAssociados = (filtro.CategoriaNaoAssociados ?? new List<NaoAssociadoModel>()).Select(x => x.Id).ToList();
+            if (associados.Any() || naoAssociados.Any())
+            {
+                query = query.Where(x => x.RelUsuarioAssociado.Any(y => y.DataFim == null && associados.Contains(y.AssociadoId)) ||
+                                         x.RelUsuarioNaoAssociado.Any(y => y.DataFim == null && naoAssociados.Contains(y.NaoAssociadoId)));
+            }
+
+            var regionais = (filtro.Regionais ?? new List<RegionalModel>()).Select(x => x.Id).ToList();
+            if (regionais.Any())
+            {
+                query = query.Where(x => regionais.Contains(x.Regional));
+            }
+
+            if (!string.IsNullOrWhiteSpace(filtro.Busca))
+            {
+                var busca = filtro.Busca.Trim().ToLower();
+                query = query.Where(x => x.Nome.ToLower().Contains(busca) || x.Login.ToLower().Contains(busca));
+            }
+
+            return query;
+        }
+
+        public IQueryable<Usuario> GetUsuarioByOutraFederada(int ano)
+        {
+            return Where(x => x.UsuarioAnos.Any(y => y.Ano == ano &&
+                                                     ((y.RelUsuarioAssociado != null && y.RelUsuarioAssociado.AssociadoId == 17) ||
+                                                      (y.RelUsuarioNaoAssociado != null && y.RelUsuarioNaoAssociado.NaoAssociadoId == 2))));
+        }
+
+        public string GetNameGroupById(int id)
+        {
+            return Where(x => x.Id == id).Select(x => x.Nome).FirstOrDefault();
+        }
+
         public IQueryable<Usuario> GetQueryByFilter(TipoAssociacao tipoAssociacao,
             int categoriaAssociacao, int regional, string busca, int lastAnnuityYear, bool? inativo)
         {

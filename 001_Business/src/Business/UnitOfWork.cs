@@ -21,6 +21,7 @@ namespace Business
         private RepRegional _repRegional;
         private RepCidadeRegional _repCidadeRegional;
         private RepCobranca _repCobranca;
+        private RepCobrancaErroSchedule _repCobrancaErroSchedule;
         private RepLogTransacao _repLogTransacao;
         private RepPagamento _repPagamento;
         private RepRecebivel _repRecebivel;
@@ -89,6 +90,8 @@ namespace Business
         private RepLocalEventoMultiplo _repLocalEventoMultiplo;
         private RepEventoApcInscricao _repEventoApcInscricao;
         private RepTrabalho _repTrabalho;
+        private RepHtmlContent _repHtmlContent;
+        private RepImportTipoSanguineo _repImportTipoSanguineo;
         private RepImportaAnuidade _repImportaAnuidade;
 
         public UnitOfWork()
@@ -100,6 +103,24 @@ namespace Business
         public static UnitOfWork Create()
         {
             return new UnitOfWork();
+        }
+
+        private Data.Entities.Usuario _usuario;
+
+        public Data.Entities.Usuario Usuario
+        {
+            get
+            {
+                if (_usuario == null && System.ServiceModel.Web.WebOperationContext.Current != null)
+                {
+                    var headers = System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.Headers;
+                    if (!string.IsNullOrEmpty(headers["guid"]) && !string.IsNullOrEmpty(headers["us_cookie"]))
+                    {
+                        _usuario = GetRepUsuario().GetUsuarioById(GetRepUsuario().GetCookie(headers["guid"], headers["us_cookie"]).Id);
+                    }
+                }
+                return _usuario;
+            }
         }
 
         #region GetChamadasRepositori
@@ -199,6 +220,12 @@ namespace Business
         {
             _repCobranca = _repCobranca ?? new RepCobranca(_context);
             return _repCobranca;
+        }
+
+        public RepCobrancaErroSchedule GetRepCobrancaErroSchedule()
+        {
+            _repCobrancaErroSchedule = _repCobrancaErroSchedule ?? new RepCobrancaErroSchedule(_context);
+            return _repCobrancaErroSchedule;
         }
 
         public RepLogTransacao GetRepLogTransacao()
@@ -550,6 +577,28 @@ namespace Business
             return _repCargo;
         }
 
+        private RepUsuarioEmAtendimento _repUsuarioEmAtendimento;
+        private RepUsuarioAtendimentoHistorico _repUsuarioAtendimentoHistorico;
+        private RepAtividadeLog _repAtividadeLog;
+
+        public RepUsuarioEmAtendimento GetRepUsuarioEmAtendimento()
+        {
+            _repUsuarioEmAtendimento = _repUsuarioEmAtendimento ?? new RepUsuarioEmAtendimento(_context);
+            return _repUsuarioEmAtendimento;
+        }
+
+        public RepUsuarioAtendimentoHistorico GetRepUsuarioAtendimentoHistorico()
+        {
+            _repUsuarioAtendimentoHistorico = _repUsuarioAtendimentoHistorico ?? new RepUsuarioAtendimentoHistorico(_context);
+            return _repUsuarioAtendimentoHistorico;
+        }
+
+        public RepAtividadeLog GetRepAtividadeLog()
+        {
+            _repAtividadeLog = _repAtividadeLog ?? new RepAtividadeLog(_context);
+            return _repAtividadeLog;
+        }
+
         public RepUsuarioMobile GetRepUsuarioMobile()
         {
             _repUsuarioMobile = _repUsuarioMobile ?? new RepUsuarioMobile(_context);
@@ -584,6 +633,18 @@ namespace Business
         {
             _repImportaAnuidade = _repImportaAnuidade ?? new RepImportaAnuidade(_context);
             return _repImportaAnuidade;
+        }
+
+        public RepHtmlContent GetRepHtmlContent()
+        {
+            _repHtmlContent = _repHtmlContent ?? new RepHtmlContent(_context);
+            return _repHtmlContent;
+        }
+
+        public RepImportTipoSanguineo GetRepImportTipoSanguineo()
+        {
+            _repImportTipoSanguineo = _repImportTipoSanguineo ?? new RepImportTipoSanguineo(_context);
+            return _repImportTipoSanguineo;
         }
         #endregion
 

@@ -5,6 +5,7 @@ using Data.Entities.Financeiro;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CaltevoModels.Models;
+using SgunModels.Models;
 using System;
 using System.Data.Entity;
 using System.Linq;
@@ -16,7 +17,6 @@ using DocumentoFinanceiro = Data.Entities.Financeiro.DocumentoFinanceiro;
 using System.Data;
 using System.IO;
 using System.Security.Cryptography;
-using Boleto.Net;
 
 
 namespace WebServiceBusiness
@@ -27,7 +27,7 @@ namespace WebServiceBusiness
 
         public ListModel<ListRepasseModel> BuscarAnuidadesGeradas(ListModelWithFilter<AnuidadeGeradaFiltroModel> model)
         {
-            using (UnitOfWork unit = UnitOfWork.Create(true))
+            using (UnitOfWork unit = UnitOfWork.Create())
             {
                 var repAnuidadeGerada = unit.GetRepAnuidadeGerada();
                 var referenceRepository = unit.GetAssociados();

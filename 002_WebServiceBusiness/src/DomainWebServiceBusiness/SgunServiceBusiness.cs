@@ -89,7 +89,7 @@ namespace WebServiceBusiness
 
         public List<EventoModel> GetListAllEventos()
         {
-            return Execute("GetListAllEventos", null, e => e.GetListAllEventos());
+            return Execute("GetListAllEventos", null, e => e.GetRepEvento().GetAll().ToList().ConvertChilds<List<EventoModel>>());
         }
         public string ConvertXmlToHtmlTableByPath(string path)
         {
@@ -226,7 +226,7 @@ namespace WebServiceBusiness
         {
             return Execute("GetListEventosParaEmissaoCertificado", new { loginUsuario, statusImpressaoCertificado }, (unit) =>
                 {
-                    return unit.GetRepEvento().GetListEventosParaEmissaoCertificado(loginUsuario, statusImpressaoCertificado);
+                    return unit.GetRepEvento().GetListEventosParaEmissaoCertificado(unit.GetRepUsuario().Where(x => x.Login == loginUsuario).Select(x => x.Id).FirstOrDefault(), loginUsuario, statusImpressaoCertificado).ConvertChilds<List<EventoModel>>();
                 });
         }
 
@@ -234,7 +234,7 @@ namespace WebServiceBusiness
         {
             return Execute("GetListEventosParaInscricao", null, (unit) =>
                             {
-                                return unit.GetRepEvento().GetListEventosParaInscricao();
+                                return unit.GetRepEvento().GetListEventosParaInscricao().ConvertChilds<List<EventoModel>>();
                             }
             );
         }
@@ -259,7 +259,7 @@ namespace WebServiceBusiness
             return Execute(
                 "GetListEventos",
                 null,
-                e => e.GetListEventos()
+                e => e.GetRepEvento().Where(x => !x.IsDeleted && !x.IsHidden).ToList().ConvertChilds<List<EventoModel>>()
                 );
         }
 
@@ -272,7 +272,7 @@ namespace WebServiceBusiness
                 modelFake,
             (unit) =>
             {
-                return unit.GetRepCertificado().GetListCertificadosByListEvento(modelFake.listaEventoId, modelFake.loginUsuario, modelFake.statusImpressaoCertificado);
+                return unit.GetRepInscricao().GetListCertificadosByListEvento(modelFake.listaEventoId, modelFake.loginUsuario, modelFake.statusImpressaoCertificado).ConvertChilds<List<CertificadoModel>>();
             }
                 );
         }
@@ -299,7 +299,7 @@ namespace WebServiceBusiness
                 modelFake,
                 (unit) =>
                 {
-                    return unit.GetRepCertificado().GetListCertificadosByEventoId(modelFake.eventoId, modelFake.loginUsuario, modelFake.statusImpressaoCertificado);
+                    return unit.GetRepInscricao().GetListCertificadosByEventoId(modelFake.eventoId, modelFake.loginUsuario, modelFake.statusImpressaoCertificado).ConvertChilds<List<CertificadoModel>>();
                 });
         }
 
@@ -351,7 +351,7 @@ namespace WebServiceBusiness
            {
                var repEventoCategoriaPrazo = unit.GetRepEventoCategoriaPrazo();
 
-               if (model.TipoAssociacao == EnumGlobalModel.TipoAssociacao.Associados)
+               if (model.TipoAssociacao == (int)EnumGlobalModel.TipoAssociacao.Associados)
                {
                    var repAssociados = unit.GetAssociados();
                    model.CategoriaNome = repAssociados.GetAssociadoNameById(model.Categoria);
@@ -394,7 +394,7 @@ namespace WebServiceBusiness
                    StatusAtivo = true
                };
 
-               return repBeneficiariosBoletoAnuidade.SaveBeneficiariosBoletoAnuidade(beneficiariosBoletoAnuidade);
+               return repBeneficiariosBoletoAnuidade.BeneficiariosBoletoAnuidadeSave(beneficiariosBoletoAnuidade.AnuidadeId, beneficiariosBoletoAnuidade.BeneficiarioBoletoId);
            });
         }
 
@@ -406,7 +406,7 @@ namespace WebServiceBusiness
            {
                var eventoDomain = unit.GetEventoDomain();
 
-               return eventoDomain.SaveBeneficiariosBoletoEvento(model.eventoId, model.beneficiarioBoletoId);
+               return unit.GetRepBeneficiariosBoletoEvento().BeneficiariosBoletoEventoSave(model.eventoId, model.beneficiarioBoletoId, 0);
            });
         }
 
@@ -438,7 +438,7 @@ namespace WebServiceBusiness
                    StatusAtivo = true
                };
 
-               return repBeneficiariosCartaoAnuidade.SaveBeneficiariosCartaoAnuidade(beneficiariosCartaoAnuidade);
+               return repBeneficiariosCartaoAnuidade.BeneficiariosCartaoAnuidadeSave(beneficiariosCartaoAnuidade.AnuidadeId, beneficiariosCartaoAnuidade.BeneficiarioCartaoId);
            });
         }
 
@@ -450,7 +450,7 @@ namespace WebServiceBusiness
            {
                var eventoDomain = unit.GetEventoDomain();
 
-               return eventoDomain.SaveBeneficiariosCartaoEvento(model.eventoId, model.beneficiarioCartaoId);
+               return unit.GetRepBeneficiariosCartaoEvento().BeneficiariosCartaoEventoSave(model.eventoId, model.beneficiarioCartaoId, 1);
            });
         }
 
@@ -460,7 +460,7 @@ namespace WebServiceBusiness
 
             return Execute<string>("SaveBeneficiarioBoletoAnuidadeGeradaStatus", model, (unit) =>
            {
-               return unit.GetAnuidadeDomain().SaveBeneficiarioBoletoAnuidadeGeradaStatus(model.anuidadeGeradaId, model.beneficiarioBoletoAnuidadeId);
+               return unit.GetRepBeneficiarioBoletoAnuidadeGeradaStatus().BeneficiarioBoletoAnuidadeGeradaStatusSave(model.anuidadeGeradaId, model.beneficiarioBoletoAnuidadeId);
            });
         }
 
@@ -470,7 +470,7 @@ namespace WebServiceBusiness
 
             return Execute<string>("SaveBeneficiarioCartaoAnuidadeGeradaStatus", model, (unit) =>
             {
-                return unit.GetAnuidadeDomain().SaveBeneficiarioCartaoAnuidadeGeradaStatus(model.anuidadeGeradaId, model.beneficiarioCartaoAnuidadeId);
+                return unit.GetRepBeneficiarioCartaoAnuidadeGeradaStatus().BeneficiarioCartaoAnuidadeGeradaStatusSave(model.anuidadeGeradaId, model.beneficiarioCartaoAnuidadeId);
             });
         }
 
@@ -480,7 +480,7 @@ namespace WebServiceBusiness
 
             return Execute<string>("SaveBeneficiarioBoletoInscricaoStatus", model, (unit) =>
            {
-               return unit.GetEventoDomain().SaveBeneficiarioBoletoInscricaoStatus(model.InscricaoId, model.beneficiarioBoletoEventoId);
+               return unit.GetRepBeneficiarioBoletoInscricaoStatus().BeneficiarioBoletoInscricaoStatusSave(unit.GetRepInscricao().GetInscricaoByIdWithInclude(model.InscricaoId), model.beneficiarioBoletoEventoId);
            });
         }
 
@@ -490,7 +490,7 @@ namespace WebServiceBusiness
 
             return Execute<string>("SaveBeneficiarioCartaoInscricaoStatus", model, (unit) =>
             {
-                return unit.GetEventoDomain().SaveBeneficiarioCartaoInscricaoStatus(model.InscricaoId, model.beneficiarioCartaoEventoId);
+                return unit.GetRepBeneficiarioCartaoInscricaoStatus().BeneficiarioCartaoInscricaoStatusSave(model.InscricaoId, model.beneficiarioCartaoEventoId);
             });
         }
 

@@ -208,12 +208,12 @@ namespace WebServiceBusiness
                 {
 
                     inscricao = bza.SaveInscricaoSGEAndFinalizaCobranca(eventoId, usuario, model, unit,
-                        descontoInscricaoEvento: model.DescontoInscricao);
+                        desconto: model.DescontoInscricao);
 
                     foreach (var cursoId in model.Cursos)
                     {
                         var result = bza.SaveInscricaoSGEAndFinalizaCobranca(cursoId, usuario, model, unit,
-                            descontoInscricaoEvento: 0);
+                            desconto: 0);
                     }
 
                     unit.GetContext().Configuration.AutoDetectChangesEnabled = true;
@@ -242,7 +242,7 @@ namespace WebServiceBusiness
                         .Check(x => !string.IsNullOrEmpty(x.Nome))
                         .Check(x => !string.IsNullOrEmpty(x.NomeCracha))
                         .Check(x => x.DataNascimento > DateTime.MinValue)
-                        .Check(x => x.EstadoCivil > 0)
+                        .Check(x => !string.IsNullOrEmpty(x.EstadoCivil))
                         .Check(x => x.Sexo == "M" || x.Sexo == "F")
                         .Check(x => !String.IsNullOrWhiteSpace(x.PathFoto))
                         .Check(x => !String.IsNullOrWhiteSpace(x.Facebook) || !String.IsNullOrWhiteSpace(x.Twitter) ||

@@ -209,9 +209,9 @@ namespace WebServiceBusiness
 
         }
 
-        public ListModel<SgunModels.Models.CnabModel> GetAllCnab(ListModelWithFilter<SgunModels.Models.BuscaCnabModel> model)
+        public SgunModels.Models.ListModel<SgunModels.Models.CnabModel> GetAllCnab(SgunModels.Models.ListModelWithFilter<SgunModels.Models.BuscaCnabModel> model)
         {
-            return Execute<ListModel<SgunModels.Models.CnabModel>>("GetAllCnab", model, delegate(UnitOfWork unit)
+            return Execute<SgunModels.Models.ListModel<SgunModels.Models.CnabModel>>("GetAllCnab", model, delegate(UnitOfWork unit)
             {
                 var repCnab = unit.GetRepCnab();
                 var filter = ServiceUtils.ConvertChilds<BuscaCnab>(model.Filtro);
@@ -370,11 +370,9 @@ namespace WebServiceBusiness
                 add.BeneficiariosBoletoEvento = new List<SgunModels.Models.BeneficiariosBoletoEventoModel>();
                 evento.BeneficiariosBoletoEvento.ToList().ForEach(bol => add.BeneficiariosBoletoEvento.Add(new SgunModels.Models.BeneficiariosBoletoEventoModel
                 {
-                    Beneficiario = bol.Beneficiario,
-                    ValorBoleto = bol.ValorBoleto,
+                    BeneficiarioBoletoId = bol.BeneficiarioBoletoId,
+                    Desconto = bol.Desconto,
                     StatusAtivo = bol.StatusAtivo,
-                    IsBoletoEletronicoManual = bol.IsBoletoEletronicoManual,
-                    Carteira = bol.Carteira,
                 }));
 
 
@@ -383,8 +381,8 @@ namespace WebServiceBusiness
                     add.BeneficiariosCartaoEvento = new List<SgunModels.Models.BeneficiariosCartaoEventoModel>();
                     evento.BeneficiariosCartaoEvento.ToList().ForEach(bom => add.BeneficiariosCartaoEvento.Add(new SgunModels.Models.BeneficiariosCartaoEventoModel
                     {
-                        BeneficiarioCartao = bom.BeneficiarioCartao,
-                        ValorBoleto = bom.ValorBoleto,
+                        BeneficiarioCartaoId = bom.BeneficiarioCartaoId,
+                        Parcelas = bom.Parcelas,
                         StatusAtivo = bom.StatusAtivo,
                     }));
                 }
@@ -400,22 +398,19 @@ namespace WebServiceBusiness
                     add.EnderecosMultiplos = new List<SgunModels.Models.LocalEventoMultiploModel>();
                     evento.EnderecosMultiplos.ToList().ForEach(bon => add.EnderecosMultiplos.Add(new SgunModels.Models.LocalEventoMultiploModel
                     {
-                        LocalEvento = new SgunModels.Models.LocalEventoModel
+                        Nome = bon.Nome,
+                        TelefoneContato = bon.TelefoneContato,
+                        NumeroVagas = bon.NumeroVagas,
+                        EnderecoEvento = new SgunModels.Models.EnderecoEventoModel
                         {
-                            Nome = bon.LocalEvento.Nome,
-                            TelefoneContato = bon.LocalEvento.TelefoneContato,
-                            Descricao = bon.LocalEvento.Descricao,
-                            EnderecoEvento = new SgunModels.Models.EnderecoEventoModel
-                            {
-                                Bairro = bon.LocalEvento.EnderecoEvento.Bairro,
-                                Cep = bon.LocalEvento.EnderecoEvento.Cep,
-                                Cidade = bon.LocalEvento.EnderecoEvento.Cidade,
-                                Estado = bon.LocalEvento.EnderecoEvento.Estado,
-                                Logradouro = bon.LocalEvento.EnderecoEvento.Logradouro,
-                                Numero = bon.LocalEvento.EnderecoEvento.Numero,
-                                Complemento = bon.LocalEvento.EnderecoEvento.Complemento,
-                                Pais = bon.LocalEvento.EnderecoEvento.Pais,
-                            }
+                            Bairro = bon.EnderecoEvento.Bairro,
+                            Cep = bon.EnderecoEvento.Cep,
+                            Cidade = bon.EnderecoEvento.Cidade,
+                            Estado = bon.EnderecoEvento.Estado,
+                            Logradouro = bon.EnderecoEvento.Logradouro,
+                            Numero = bon.EnderecoEvento.Numero,
+                            Complemento = bon.EnderecoEvento.Complemento,
+                            Pais = bon.EnderecoEvento.Pais,
                         }
                     }));
                 }
@@ -446,12 +441,9 @@ namespace WebServiceBusiness
                     add.Materiais = new List<SgunModels.Models.MaterialEventoModel>();
                     evento.Materiais.ToList().ForEach(boo => add.Materiais.Add(new SgunModels.Models.MaterialEventoModel
                     {
-                        Descricao = boo.Descricao,
-                        Estoque = boo.Estoque,
-                        Item = boo.Item,
-                        PathImagem = boo.PathImagem,
-                        StatusAtivo = boo.StatusAtivo,
-                        Valor = boo.Valor,
+                        Name = boo.Name,
+                        UrlFile = boo.UrlFile,
+                        Group = boo.Group,
                     }));
                 }
 
@@ -467,8 +459,10 @@ namespace WebServiceBusiness
                     add.CategoriaPrazoEvento = new List<SgunModels.Models.EventoCategoriaPrazoModel>();
                     evento.CategoriaPrazoEvento.ToList().ForEach(bop => add.CategoriaPrazoEvento.Add(new SgunModels.Models.EventoCategoriaPrazoModel
                     {
-                        CategoriaEvento = bop.CategoriaEventoId,
-                        PrazoEvento = bop.PrazoEventoId,
+                        Categoria = bop.Categoria,
+                        Prazo = bop.Prazo,
+                        TipoAssociacao = (int)bop.TipoAssociacao,
+                        GanhaAnuidade = bop.GanhaAnuidade,
                         Valor = bop.Valor
                     }));
                 }

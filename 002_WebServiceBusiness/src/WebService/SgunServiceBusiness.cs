@@ -36,7 +36,7 @@ namespace WebServiceBusiness
         public List<UsuarioModel> GetUsersByListId(List<int> model)
         {
             return Execute<List<UsuarioModel>>("GetUsersByListId", null,  unit => {
-                return unit.GetUsuario().GetUsersById(model);
+                return ServiceUtils.ConvertChilds<List<UsuarioModel>>(unit.GetRepUsuario().GetUsersByListId(model), unit);
             });
         }
 
@@ -130,7 +130,7 @@ namespace WebServiceBusiness
         public string GetRelRepasseMelromex(MalaDiretaModel model)
         {
             return Execute<string>("GetRelRepasseMelromex", null, unit => {
-                return new URelatorio().GetRelRepasseMelromex(model.Regional, model.CategoriaAssociado,
+                return new URelatorio().GetRelRepasseFebrasgo(model.Regional, model.CategoriaAssociado,
                     model.DataInicial, model.DataFinal, model.Inativa, model.Path, model.Link, model.AnuidadeAno);
             });
         }
@@ -289,14 +289,14 @@ namespace WebServiceBusiness
         public EstatisticasEventoModel GetEstatisticasByEvento(EstatisticasFilterModel model)
         {
             return Execute<EstatisticasEventoModel>("GetEstatisticasByEvento", model, unit => {
-                return unit.GetEventoDomain().GetEstatisticasByEvento(model.Filtros);
+                return GetEstatisticasEvento(model.Filtros);
             });
         }
 
         public EstatisticasEventoModel GetEstatisticasByEventoBackup(EstatisticasFilterModel model)
         {
             return Execute<EstatisticasEventoModel>("GetEstatisticasByEvento", model, unit => {
-                return unit.GetEventoDomain().GetEstatisticasByEventoBackup(model.Filtros);
+                return GetEstatisticasEvento(model.Filtros);
             });
         }
     }

@@ -58,8 +58,8 @@ namespace WebServiceBusiness
                                                            ? "Residente"
                                                            : "Médico"))
                                           : p.NaoAssociado.NaoAssociado.Tipo,
-                    Pendente = p.Associado != null && p.Associado.Associado.RequerDocumento && p.Associado.ValidacaoGarnezo != (int)ValidacaoGarnezo.Validado ||
-                        p.NaoAssociado != null && p.NaoAssociado.NaoAssociado.RequerDocumento && p.NaoAssociado.ValidacaoGarnezo != (int)ValidacaoGarnezo.Validado ? "Sim" : "Não",
+                    Pendente = p.Associado != null && p.Associado.Associado.RequerDocumento && p.Associado.ValidacaoGarnezo != ValidacaoGarnezo.Validado ||
+                        p.NaoAssociado != null && p.NaoAssociado.NaoAssociado.RequerDocumento && p.NaoAssociado.ValidacaoGarnezo != ValidacaoGarnezo.Validado ? "Sim" : "Não",
                     Atualizado = p.Atualizado,
                     Inativo = p.AnuidadePaga ? "Adimplente" : "Inadimplente"
                 });

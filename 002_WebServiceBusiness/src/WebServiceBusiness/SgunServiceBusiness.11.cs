@@ -9,7 +9,7 @@ using System.Linq;
 using System.Web;
 using System.Configuration;
 using System.Linq.Expressions;
-using Boleto.Net;
+using BoletoNet;
 
 namespace WebServiceBusiness
 {

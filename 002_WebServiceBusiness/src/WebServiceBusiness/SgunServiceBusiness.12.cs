@@ -10,7 +10,7 @@ namespace WebServiceBusiness
     {
         public ListModel<ListaResidentePendenteModel> Pendente(ListModel model)
         {
-            return new UnitOfWork().Lock(unit =>
+            return Execute("Pendente", model, unit =>
             {
                 var repUsuario = unit.GetRepUsuario();           
                 string localHostPath = ConfigurationManager.AppSettings["UrlPath"];

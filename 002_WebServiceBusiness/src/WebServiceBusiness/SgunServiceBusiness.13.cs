@@ -7,7 +7,7 @@ using SgunModels.Models;
 using Business;
 using System.ServiceModel.Channels;
 using Data.Entities.Financeiro;
-using Boleto.Net;
+using BoletoNet;
 using Business.Domain;
 using Data.Entities;
 using Business.Utils;

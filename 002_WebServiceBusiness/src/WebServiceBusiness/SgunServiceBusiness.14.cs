@@ -71,10 +71,12 @@ namespace WebServiceBusiness
             });
         }
 
+        /*
         public List<EventosValidacaoCiverViewModel> GetEventoComCodigoValidacao(int usuarioId, string loginUsuario)
         {
             return this.requestServices.CiverApi.GetListCiverADM(loginUsuario).ToImCiverViewModel(usuarioId);
         }
+        */
 
         #endregion
 
@@ -260,6 +262,7 @@ namespace WebServiceBusiness
         /// </summary>
         /// <param name="idEvento"> id do evento que esta sendo editado.</param>
         /// <param name="idLote">lote selecionado do evento.</param>
+        /*
         public int getSomatorioCupom(int idEvento, int idLote)
         {
             int valorSomado = this.dataContext.SgunCupomNegociado
@@ -269,12 +272,14 @@ namespace WebServiceBusiness
 
             return valorSomado;
         }
+        */
 
         /// <summary>
         /// Calcula o somatorio de cupons (pelo lote) para o evento na criacao de cupons
         /// </summary>
         /// <param name="idEvento"> Id do evento que esta sendo criado.</param>
         /// <param name="idLote">Id do lote selecionado do evento.</param>
+        /*
         public int getSomatorioLoteCriarCupom(int idEvento, int idLote)
         {
             int valorSomado = this.dataContext.SgunCupomNegociado
@@ -285,6 +290,7 @@ namespace WebServiceBusiness
 
             return valorSomado;
         }
+        */
         #endregion
 
         #region [Buscar Cupom]
@@ -293,6 +299,7 @@ namespace WebServiceBusiness
         /// Busca os cupom para visualizar a opcao de cupom ativo na pesquisa de cupom.
         /// </summary>
         /// <param name="model">Filtro de pesquisa</param>
+        /*
         public SgunModels.Models.ListModelWithFilter<SgunModels.Models.CupomFiltroModel> BuscarCupomFiltrado(SgunModels.Models.ListModelWithFilter<SgunModels.Models.CupomFiltroModel> model)
         {
             List<CupomFiltroModel> CuponsFiltrados = new List<CupomFiltroModel>();
@@ -328,6 +335,7 @@ namespace WebServiceBusiness
             model.List = CuponsFiltrados;
             return model;
         }
+        */
         #endregion
 
         #region[Novo Responsavel-Cupom]
@@ -343,6 +351,7 @@ namespace WebServiceBusiness
 
         #region [ Alinhamento ]
 
+        /*
         public List<UsuarioModel> GetAlinhamentoModelList(AlinhamentoPageFilterModel model)
         {
             return new UnitOfWork().Return(unit =>
@@ -363,6 +372,7 @@ namespace WebServiceBusiness
 
             });
         }
+        */
 
 
 
@@ -386,6 +396,7 @@ namespace WebServiceBusiness
 
         #region Grupo Usuário - Vale Prorrogação
 
+        /*
         public int? GetExisteValePorInscricao(int inscricaoId)
         {
             return new UnitOfWork()
@@ -395,7 +406,9 @@ namespace WebServiceBusiness
                 => x.InscricaoId == inscricaoId)?.Id;
             });
         }
+        */
 
+        /*
         public GuSgunValeProrrogacaoModel GetDetalheValePorInscricao(int valeId)
         {
             return new UnitOfWork()
@@ -405,6 +418,7 @@ namespace WebServiceBusiness
                 => x.Id == valeId).ConvertChilds<GuSgunValeProrrogacaoModel>(unit);
             });
         }
+        */
 
         #endregion
 
@@ -412,13 +426,14 @@ namespace WebServiceBusiness
         #region [ Permissão Grupo Usuario ]
         public bool HasPermissionGrupoUsuario(int usuarioId, string permissao)
         {
-            return this.dataContext.Database.SqlQuery<int>("SELECT 1 from SgunTelaSistema tela\n                JOIN SgunPermissaoEspecial pe ON pe.TelaSistemaId = tela.Id\n                JOIN GuSgunAssociacaoGrupoPermissao gp ON gp.PermissaoEspecialId = pe.Id\n                JOIN GuUsuario u ON u.GrupoUsuarioId = gp.GrupoUsuarioId\n                WHERE u.UsuarioId = @p0 AND pe.Identificador = @p1", usuarioId, permissao).Any();
+            return new UnitOfWork().Return(unit => unit.GetContext().Database.SqlQuery<int>("SELECT 1 from SgunTelaSistema tela\n                JOIN SgunPermissaoEspecial pe ON pe.TelaSistemaId = tela.Id\n                JOIN GuSgunAssociacaoGrupoPermissao gp ON gp.PermissaoEspecialId = pe.Id\n                JOIN GuUsuario u ON u.GrupoUsuarioId = gp.GrupoUsuarioId\n                WHERE u.UsuarioId = @p0 AND pe.Identificador = @p1", usuarioId, permissao).Any());
         }
         #endregion
 
         /// <summary>
         /// Get Usuário Administradores de Cupom
         /// </summary>
+        /*
         public List<UsuarioModel> GetAdministradoresCupom(UserFilterModel model)
         {
             return new UnitOfWork().Return(unit =>
@@ -440,6 +455,19 @@ namespace WebServiceBusiness
 
             });
         }
+        */
 
+        private class EventoIdComparer : IEqualityComparer<Data.Entities.Evento.Evento>
+        {
+            public bool Equals(Data.Entities.Evento.Evento x, Data.Entities.Evento.Evento y)
+            {
+                return x?.Id == y?.Id;
+            }
+
+            public int GetHashCode(Data.Entities.Evento.Evento obj)
+            {
+                return obj == null ? 0 : obj.Id;
+            }
+        }
     }
 }

@@ -72,13 +72,7 @@ namespace WebServiceBusiness
                 #region Cobranca
                 var entity = model.ConvertChilds<Cobranca>();
 
-                Beneficiario beneficiario;
-                if (entity.Responsavel == null)
-                    beneficiario = entity.Usuario;
-                else
-                    beneficiario = entity.Responsavel;
-
-                retorno = unit.GetCobrancaDomain().SaveCobranca(entity, model.HasMigracao, beneficiario);
+                retorno = unit.GetCobrancaDomain().AddCobranca(ref entity);
                 #endregion
                 
                 return retorno;
@@ -94,8 +88,7 @@ namespace WebServiceBusiness
 
             var retorno = Execute<RetornoProcessoDePagamentoModel>("SaveCobranca", model, delegate (UnitOfWork unit)
             {
-                cob = unit.GetCobrancaDomain().SaveCobranca(cob, novaCobranca.Token, codSeguranca, cedenteCartao);
-                return unit.GetCobrancaDomain().ProcessarPagamento(cob, cedenteBoleto, cedenteCartao);
+                return unit.GetCobrancaDomain().SaveNewCobranca(novaCobranca.UsuarioId, ref cob, novaCobranca.BeneficiarioBoletoId, false, cedenteBoleto, novaCobranca.BeneficiarioCartaoId, cedenteCartao, codSeguranca).ConvertChilds<RetornoProcessoDePagamentoModel>();
             });
 
             model = cob.ConvertChilds<CobrancaNovaModel>();
@@ -420,7 +413,7 @@ namespace WebServiceBusiness
             return Execute("GetAllCobrancaByFilter", model, (UnitOfWork unit) =>
             {
                 var domain = unit.GetCobrancaDomain();
-                var query = new UDataTable<Cobranca, CobrancaListaModel>(domain.GetCobrancaByFilter(model.Filter.ConvertChilds<CobrancaFiltro>()), 25);
+                var query = new UDataTable<Cobranca, CobrancaListaModel>(unit.GetRepCobranca().GetCobrancaByFilter(model.Filter.ConvertChilds<CobrancaFiltro>()), 25);
                 return query.GetResultModel(model, unit);
             });
         }

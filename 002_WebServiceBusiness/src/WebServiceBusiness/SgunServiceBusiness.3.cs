@@ -268,7 +268,7 @@ namespace WebServiceBusiness
                             AnuidadeGeradaQuery.FromYear(unit.GetRepAnuidadeGerada().GetAll(), model.Filtro.AnoAnuidade),
                                                   model.Filtro.RegionalId), model.Filtro.CategoriaAssociado), model.Filtro.CpfCnpj);
 
-                return search.ConvertQueryToHtml(model);
+                return new UDataTable<AnuidadeGerada, ListaAnuidadeGeradaModel>(search, 25).GetResultModel(model, unit);
             });
         }
         #endregion AnuidadeGeradaList
@@ -305,7 +305,7 @@ namespace WebServiceBusiness
                                 model.Filtro.AnoAnuidade),
                                                   model.Filtro.RegionalId), model.Filtro.CategoriaAssociado), model.Filtro.CpfCnpj);
 
-                return search.ConvertQueryToHtml(model);
+                return new UDataTable<AnuidadeGerada, ListRepasseModel>(search, 25).GetResultModel(model, unit);
             });
 
         }
@@ -489,7 +489,7 @@ namespace WebServiceBusiness
                     usuario.UsuarioResidente.MotivoReprovacao = motivoReprovacao;
                     usuario.LastModifiedByUsuarioId = usuarioLogadoId;
                     usuario.DataAlteracao = DateTime.Now;
-                    var returnValidaArquivoResidente = unit.GetUsuarioDomain().ValidaArquivoResidente(usuario, atendente);
+                    var returnValidaArquivoResidente = unit.GetUsuarioDomain().ValidaArquivoResidente(usuario, motivoReprovacao, usuarioLogadoId);
 
                     SendMailToUser(usuario, motivoReprovacao, unit);
 

@@ -246,7 +246,7 @@ namespace WebServiceBusiness
                 var repInscricao = unit.GetRepInscricao();
                 var repUsuario = unit.GetRepUsuario();
 
-                var cobrancas = repCobranca.Where(x => x.AplicacaoId == (int) EnumAplicacao.Eventos && x.StatusCobranca == (int) StatusCobranca.Paga && !x.HasSentEmail);
+                var cobrancas = repCobranca.Where(x => x.AplicacaoId == (int) EnumAplicacao.Eventos && x.StatusCobranca == StatusCobranca.Paga && !x.HasSentEmail);
                 try
                 {
                     int count = 10;

@@ -11,7 +11,7 @@ using static Business.Utils.Extensions;
 using System.Data.SqlClient;
 using Dapper;
 using Data.Entities.Anuidade;
-using Boleto.Net;
+using BoletoNet;
 
 namespace WebServiceBusiness
 {

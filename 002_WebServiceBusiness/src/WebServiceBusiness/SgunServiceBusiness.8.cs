@@ -1,4 +1,4 @@
-using Boleto.Net;
+using BoletoNet;
 using Business;
 using Business.Repositories;
 using Business.Utils;

@@ -27,7 +27,7 @@ namespace WebServiceBusiness
                 Arquivo = x.Arquivo,
                 DataCadastro = x.DataCadastro,
                 Total = JsonConvert.DeserializeObject<List<ImportaAnuidadeSucessoModel>>(x.DetalhesSucessos).Sum(c => c.ValorLiquido) + JsonConvert.DeserializeObject<List<ImportaAnuidadeSucessoModel>>(x.DetalhesErros).Sum(c => c.ValorLiquido),
-                Status = x.Status,
+                Status = (int)x.Status,
                 DetalhesErros = x.DetalhesErros,
                 DetalhesSucessos = x.DetalhesSucessos
             }).ToList();
@@ -48,7 +48,7 @@ namespace WebServiceBusiness
                 Arquivo = x.Arquivo,
                 DataCadastro = x.DataCadastro,
                 Total = JsonConvert.DeserializeObject<List<ImportaAnuidadeSucessoModel>>(x.DetalhesSucessos).Sum(c => c.ValorLiquido) + JsonConvert.DeserializeObject<List<ImportaAnuidadeSucessoModel>>(x.DetalhesErros).Sum(c => c.ValorLiquido),
-                Status = x.Status,
+                Status = (int)x.Status,
                 DetalhesErros = x.DetalhesErros,
                 DetalhesSucessos = x.DetalhesSucessos
             }).ToList();

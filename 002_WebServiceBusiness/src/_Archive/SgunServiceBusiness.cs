@@ -6,7 +6,6 @@ using Data.Entities.Evento;
 using Data.Entities.Financeiro;
 using System.Data.Entity;
 using System.Web;
-using Uol.PagSeguro.Protocol.Query;
 using Uol.PagSeguro.Constants;
 using BoletoNet;
 using Business.Utils;
@@ -165,7 +164,7 @@ namespace WebServiceBusiness
 
                 var _cupons = from s in (sqlTotal.Where(x => x.CodigoIdentificadorCupom != null))
                               join c in cupons on s.CodigoIdentificadorCupom equals c.CodigoIdentificador
-                              select new { TipoAssociacao = s.TipoAssociacao, Ano = c.Ano, CodigoIdentificadorCupom = s.CodigoIdentificadorCupom, Patrocinado = c.Patrocinado };
+                              select new { TipoAssociacao = s.TipoAssociacao, Ano = c.DataEmissao.Year, CodigoIdentificadorCupom = s.CodigoIdentificadorCupom, Patrocinado = c.Patrocinado };
 
                 var _categorias2 = from h in _cupons
                                    group h by new { h.CodigoIdentificadorCupom, h.TipoAssociacao } into g

@@ -16,7 +16,7 @@ namespace Data.Entities.Evento
         public string Descricao { get; set; }
         public int EventoId { get; set; }
         public virtual Evento Evento { get; set; }
-        public int ResponsavelCupomId { get; set; }
+        public int? ResponsavelCupomId { get; set; }
         public virtual Usuario ResponsavelCupom { get; set; }
         public int CategoriaAssociado { get; set; }
         public DateTime DataEmissao { get; set; }

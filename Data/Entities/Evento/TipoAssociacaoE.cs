@@ -5,6 +5,7 @@ namespace Data.Entities.Evento
         Associado = 1,
         NaoAssociado = 2,
         Socio = 3,
-        NaoSocio = 4
+        NaoSocio = 4,
+        Espontaneo = 5
     }
 }

@@ -16,5 +16,6 @@ namespace Data.Entities.Financeiro
         public virtual BeneficiarioBoleto BeneficiarioBoleto { get; set; }
         public int CedenteBoletoId { get; set; }
         public virtual CedenteBoleto CedenteBoleto { get; set; }
+        public string CodigoBarra { get; set; }
     }
 }

@@ -17,10 +17,14 @@ namespace Data.Entities.Financeiro
         public string Observacoes { get; set; }
         public DateTime DataCadastro { get; set; }
         public DateTime? DataAtualizacao { get; set; }
+        public DateTime? DataCobranca { get; set; }
+        public DateTime? DataPagamento { get; set; }
+        public int TipoRecebimentoCobranca { get; set; }
         public decimal ValorBruto { get; set; }
         public decimal ValorDesconto { get; set; }
         public decimal ValorCredito { get; set; }
         public decimal ValorLiquido { get; set; }
+        public decimal ValorSemParcelamento { get; set; }
         public StatusCobranca StatusCobranca { get; set; }
         public bool Inativa { get; set; }
         public bool IsDeleted { get; set; }

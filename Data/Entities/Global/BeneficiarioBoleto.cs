@@ -15,5 +15,7 @@ namespace Data.Entities.Global
         public bool IsPagSeguro { get; set; }
         public bool IsSandbox { get; set; }
         public string EmailPagSeguro { get; set; }
+        public string CodigoEmpresa { get; set; }
+        public string ChaveCriptografia { get; set; }
     }
 }

@@ -251,6 +251,11 @@ namespace Business.Domain
 
             return model;
         }
+
+        public IQueryable<Cobranca> GetCobrancasManualEletronicoForUpdate(int appId = 6)
+        {
+            return repCobranca.Where(x => x.AplicacaoId == appId && !x.IsDeleted && x.StatusCobranca != StatusCobranca.Finalizado && x.StatusCobranca != StatusCobranca.Cancelada);
+        }
         #endregion
 
         public URetornoProcessoDePagamento SaveNewCobranca(int usuarioId, ref Cobranca cobranca, int beneficiarioBoletoId, bool darBaixaUpload, CedenteBoleto cedenteBoleto, int beneficiarioCartaoId, CedenteCartao cedenteCartao, string codSeguranca, Data.Entities.Evento.Inscricao inscricao = null, int appId = (int)AplicacaoEnum.SistemaGarnezo, bool _test = false)
@@ -1647,6 +1652,11 @@ namespace Business.Domain
                 repUsuario.Include("Emails").Where(
                     x => x.UsuarioEvento.Any(y => y.LoginUsuario == x.Login && inscricoesPagas.Any(z => z.UsuarioEvento == y))).ToList();
             return usuariosWithInscricaoPaga;
+        }
+
+        public List<Usuario> GetAssociadosWithInscricoesPagas(int model)
+        {
+            return GetUsuariosWithInscricoesPagas(model).Where(x => x.RelUsuarioAssociado.Any(y => !y.DataFim.HasValue)).ToList();
         }
 
         private void SendEmailToInsricaoPaga(Pagamento pagamento, bool saveChanges = true)

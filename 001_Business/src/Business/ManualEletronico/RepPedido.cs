@@ -1,4 +1,3 @@
-using Boleto.Net;
 using Business.Repositories;
 using System;
 using System.Linq;

@@ -18,6 +18,19 @@ namespace Business.Utils
             return ServiceUtils.ConvertChilds<T>(obj, unit);
         }
 
+        public static byte[] GetBytes(this System.IO.Stream stream)
+        {
+            using (var memory = new System.IO.MemoryStream())
+            {
+                if (stream.CanSeek)
+                {
+                    stream.Position = 0;
+                }
+                stream.CopyTo(memory);
+                return memory.ToArray();
+            }
+        }
+
         public static string ToJson(this object obj)
         {
             return JsonConvert.SerializeObject(obj);

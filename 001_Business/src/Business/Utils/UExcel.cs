@@ -200,8 +200,8 @@ namespace Business.Utils
                 var cell5 = row1Data.CreateCell(6);
                 cell5.SetCellValue(anoAnterior);
 
-                var palestrantesAnoAtual = inscricoes.Where(x => x.EventoId == congressoId && x.CategoriaAssociado == 16 && x.TipoAssociacao == Data.Entities.TipoAssociacao.Espontaneo);
-                var palestrantesAnoAnterior = inscricoes.Where(x => x.EventoId == congressoAnteriorId && x.CategoriaAssociado == 16 && x.TipoAssociacao == Data.Entities.TipoAssociacao.Espontaneo);
+                var palestrantesAnoAtual = inscricoes.Where(x => x.EventoId == congressoId && x.CategoriaAssociado == 16 && x.TipoAssociacao == TipoAssociacaoE.Espontaneo);
+                var palestrantesAnoAnterior = inscricoes.Where(x => x.EventoId == congressoAnteriorId && x.CategoriaAssociado == 16 && x.TipoAssociacao == TipoAssociacaoE.Espontaneo);
 
                 //PALESTRANTES PATROCINADOS
                 var totalInscricoesPatrocinadoresPalestrantesAnoAtual = palestrantesAnoAtual.Count(x => cuponsPatrocinados.Select(c => c.CodigoIdentificador).Contains(x.CodigoIdentificadorCupom));
@@ -237,9 +237,9 @@ namespace Business.Utils
                 row4Data.CreateCell(5).SetCellValue(cortesiaAnoAtualCount);
                 row4Data.CreateCell(6).SetCellValue(cortesiaAnoAnteriorCount);
 
-                var visitantes = inscricoesBase.Where(x => x.EventoId == congressoId && x.CategoriaAssociado == 15 && x.TipoAssociacao == Data.Entities.TipoAssociacao.Espontaneo);
+                var visitantes = inscricoesBase.Where(x => x.EventoId == congressoId && x.CategoriaAssociado == 15 && x.TipoAssociacao == TipoAssociacaoE.Espontaneo);
 
-                var visitantesAnoAnterior = inscricoesBase.Where(x => x.EventoId == congressoAnteriorId && x.CategoriaAssociado == 15 && x.TipoAssociacao == Data.Entities.TipoAssociacao.Espontaneo);
+                var visitantesAnoAnterior = inscricoesBase.Where(x => x.EventoId == congressoAnteriorId && x.CategoriaAssociado == 15 && x.TipoAssociacao == TipoAssociacaoE.Espontaneo);
 
                 var novosInscritosEspontaneos = inscricoesBase.Where(x => x.EventoId == congressoId && x.CategoriaAssociado != 16
                                             && cobrancasPagas.Any(c => c.TokenCobranca == x.TokenCobranca && c.Pagamento.Recebivel.DataPagamento >= x.Evento.DataInicial))

@@ -228,7 +228,7 @@ namespace Business.Utils
                                 //CRIA UM PDF EM BRANCO NA MEMORIA
                                 PdfDocument pdfObj = new PdfDocument();
                                 //DEFINE A FONTE
-                                XFont font = new XFont("Arial", 10, XFontStyle.Regular);
+                                XFont font = new XFont("Arial", 10, XFontStyleEx.Regular);
 
                                 //SE TIVER DADOS DENTRO DO PELO MENOS 1 REGISTRO, EXECUTA AS FUNÇOES DENTRO DO IF
                                 if (dr.HasRows)
@@ -240,8 +240,8 @@ namespace Business.Utils
                                         PdfPage pdfPage = pdfObj.AddPage();
                                         //ADICIONA GRAFICOS PARA IMPRIMIR O QUE VAI SER ADICIONADO NO PDF
                                         XGraphics xGraphics = XGraphics.FromPdfPage(pdfPage);
-                                        xGraphics.MUH = PdfFontEncoding.Unicode;
-                                        xGraphics.MFEH = PdfFontEmbedding.Always;
+                                        //xGraphics.MUH = PdfFontEncoding.Unicode;
+                                        //xGraphics.MFEH = PdfFontEmbedding.Always;
 
                                         //DEFINE TAMANHO DA ETIQUETA 85MM X 35MM
                                         pdfPage.Width = XUnit.FromMillimeter(85);
@@ -377,7 +377,7 @@ namespace Business.Utils
                     //CRIA UM PDF EM BRANCO NA MEMORIA
                     PdfDocument pdfObj = new PdfDocument();
                     //DEFINE A FONTE
-                    XFont font = new XFont("Arial", 10, XFontStyle.Regular);
+                    XFont font = new XFont("Arial", 10, XFontStyleEx.Regular);
 
                     userAdresses.ForEach((Endereco element) =>
                     {
@@ -385,8 +385,8 @@ namespace Business.Utils
                         PdfPage pdfPage = pdfObj.AddPage();
                         //ADICIONA GRAFICOS PARA IMPRIMIR O QUE VAI SER ADICIONADO NO PDF
                         XGraphics xGraphics = XGraphics.FromPdfPage(pdfPage);
-                        xGraphics.MUH = PdfFontEncoding.Unicode;
-                        xGraphics.MFEH = PdfFontEmbedding.Always;
+                        //xGraphics.MUH = PdfFontEncoding.Unicode;
+                        //xGraphics.MFEH = PdfFontEmbedding.Always;
 
                         //DEFINE TAMANHO DA ETIQUETA 85MM X 35MM
                         pdfPage.Width = XUnit.FromMillimeter(85);
@@ -805,7 +805,7 @@ namespace Business.Utils
 
                             cobr.UsuarioCobranca = new UsuarioCobranca();
                             cobr.UsuarioCobranca.CategoriaAssociado = inscricao.UsuarioEvento.CategoriaAssociado;
-                            cobr.UsuarioCobranca.TipoAssociacao = inscricao.UsuarioEvento.TipoAssociacao;
+                            cobr.UsuarioCobranca.TipoAssociacao = (TipoAssociacao)inscricao.UsuarioEvento.TipoAssociacao;
                             cobr.UsuarioCobranca.LoginUsuario = inscricao.UsuarioEvento.LoginUsuario;
                             cobr.UsuarioCobranca.Nome = inscricao.UsuarioEvento.Nome;
                             cobr.UsuarioCobranca.TelefoneDDD = inscricao.UsuarioEvento.TelefoneDDD.ToString();
@@ -904,7 +904,7 @@ namespace Business.Utils
                             //CRIA UM PDF EM BRANCO NA MEMORIA
                             PdfDocument pdfObj = new PdfDocument();
                             //DEFINE A FONTE
-                            XFont font = new XFont("Arial", 10, XFontStyle.Regular);
+                            XFont font = new XFont("Arial", 10, XFontStyleEx.Regular);
 
                             for (int i = 0; i < numVias; i++)
                             {
@@ -912,8 +912,8 @@ namespace Business.Utils
                                 PdfPage pdfPage = pdfObj.AddPage();
                                 //ADICIONA GRAFICOS PARA IMPRIMIR O QUE VAI SER ADICIONADO NO PDF
                                 XGraphics xGraphics = XGraphics.FromPdfPage(pdfPage);
-                                xGraphics.MUH = PdfFontEncoding.Unicode;
-                                xGraphics.MFEH = PdfFontEmbedding.Always;
+                                //xGraphics.MUH = PdfFontEncoding.Unicode;
+                                //xGraphics.MFEH = PdfFontEmbedding.Always;
 
                                 //DEFINE TAMANHO DA ETIQUETA 85MM X 35MM
                                 pdfPage.Width = XUnit.FromMillimeter(85);
@@ -1053,7 +1053,7 @@ namespace Business.Utils
 
                     PdfDocument pdfObj = new PdfDocument();
                     //DEFINE A FONTE
-                    XFont font = new XFont("Arial", 10, XFontStyle.Regular);
+                    XFont font = new XFont("Arial", 10, XFontStyleEx.Regular);
 
                     string[] diretoria = new[] {
                         "00000000001", "00000000002", "00000000003", "00000000004", "00000000005", "00000000006",
@@ -1150,8 +1150,8 @@ namespace Business.Utils
                                     PdfPage pdfPage = pdfObj.AddPage();
                                     //ADICIONA GRAFICOS PARA IMPRIMIR O QUE VAI SER ADICIONADO NO PDF
                                     XGraphics xGraphics = XGraphics.FromPdfPage(pdfPage);
-                                    xGraphics.MUH = PdfFontEncoding.Unicode;
-                                    xGraphics.MFEH = PdfFontEmbedding.Always;
+                                    //xGraphics.MUH = PdfFontEncoding.Unicode;
+                                    //xGraphics.MFEH = PdfFontEmbedding.Always;
 
                                     //DEFINE TAMANHO DA ETIQUETA 85MM X 35MM
                                     pdfPage.Width = XUnit.FromMillimeter(85);

@@ -247,12 +247,28 @@ namespace Business
                 .ToList();
         }
 
+        public List<Evento> GetListEventosParaInscricao()
+        {
+            var dataAtual = DateTime.Now;
+
+            return Include("LocalEvento.EnderecoEvento")
+                .Where(ev => !ev.IsDeleted && !ev.IsHidden && ev.DataInicialInscricoesInternet <= dataAtual && ev.DataFinalInscricoesInternet >= dataAtual)
+                .ToList();
+        }
+
         public IQueryable<Evento> GetListEventosAbertos()
         {
             var dataAtual = DateTime.Now.Date;
 
             return Include("LocalEvento.EnderecoEvento", "CategoriaPrazoEvento", "EnderecosMultiplos.EnderecoEvento", "Materiais", "RequerInscricaoEvento")
                 .Where(ev => ev.DataFinal >= dataAtual);
+        }
+
+        public IQueryable<Evento> GetEventosComInscricoesAbertas()
+        {
+            var agora = DateTime.Now;
+
+            return Where(ev => !ev.IsDeleted && ev.DataInicialInscricoesInternet <= agora && ev.DataFinalInscricoesInternet >= agora);
         }
 
         public override bool IsInvalid(Evento evento)

@@ -4,6 +4,7 @@ namespace Business
     {
         SemPendencia,
         ProblemaDocumentacao,
-        EnderecoInvalido
+        EnderecoInvalido,
+        Todos
     }
 }

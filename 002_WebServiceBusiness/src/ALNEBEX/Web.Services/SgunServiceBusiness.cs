@@ -359,7 +359,6 @@ namespace WebServiceBusiness
             return Execute<UsuarioEstatisticasModel>("GetEstatisticasByUser", model, (unit) =>
             {
                 var repEvento = unit.GetRepEvento();
-                var repExecao = unit.GetRepExecao();
 
                 return new UsuarioEstatisticasModel
                 {

@@ -9,7 +9,7 @@ using Business.Utils;
 using Data.Entities;
 using Data.Entities.Global;
 using Business.Domain;
-using Boleto.Net;
+using BoletoNet;
 using System.Data.Entity.Infrastructure.Interception;
 using System.Linq.Expressions;
 using Data.Entities.Anuidade;

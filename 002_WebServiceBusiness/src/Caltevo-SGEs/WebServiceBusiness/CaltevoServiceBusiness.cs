@@ -8,6 +8,7 @@ using Data.Entities.Financeiro;
 using Data.Entities.Global;
 using Dapper;
 using CaltevoModels.Models;
+using SgunModels.Models;
 using System;
 using System.Collections.Generic;
 using System.Data.OleDb;
@@ -81,7 +82,7 @@ namespace WebServiceBusiness
         {
             return Execute<string>("GetIdsCobrancaByFilter", model, (unit) => {
                 var repository = unit.GetRepCobranca();
-                var list = repository.GetCobrancaByFilter(model.Filtro).Where(p => p.AplicacaoId == (int)AplicacaoEnum.SistemaGarnezo && p.OrigemCobranca == "Sistema Garnezo" && p.StatusCobranca != (int)StatusCobranca.Cancelada).Select(x => x.Id);
+                var list = repository.GetCobrancaByFilter(model.Filtro).Where(p => p.AplicacaoId == (int)AplicacaoEnum.SistemaGarnezo && p.OrigemCobranca == "Sistema Garnezo" && (int)p.StatusCobranca != (int)StatusCobranca.Cancelada).Select(x => x.Id);
                 var helper = new UDataTable<int, int>(list, 25);
                 model.RowsDisplay = 0;
                 model.RowStart = 0;
@@ -160,7 +161,7 @@ namespace WebServiceBusiness
                 var token = model.Token;
 
                 var repBoleto = unit.GetRepBoleto();
-                var boleto = repBoleto.First(x => x.CobrancaId == cobrancaId);
+                var boleto = repBoleto.First(x => x.Cobranca.Id == cobrancaId);
                 var cobrancaExistente = repBoleto.GetBoletoByCodigoBarras(boleto.CodigoBarra);
 
                 var repCobranca = unit.GetRepCobranca();
@@ -176,7 +177,7 @@ namespace WebServiceBusiness
                 
                 cobranca.DataCobranca = DateTime.Now;
                 cobranca.TipoRecebimentoCobranca = 3;                
-                cobranca.StatusCobranca = 3;
+                cobranca.StatusCobranca = (StatusCobranca)3;
                 cobranca.DataPagamento = DateTime.Now;
                 
                 repCobrancaErroSchedule.Add(new CobrancaErroSchedule()

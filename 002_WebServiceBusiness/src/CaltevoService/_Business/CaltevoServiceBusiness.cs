@@ -9,6 +9,7 @@ namespace WebServiceBusiness
     using Data.Entities.Financeiro;
     using Newtonsoft.Json;
     using CaltevoModels.Models;
+    using SgunModels.Models;
     using System;
     using System.Collections.Generic;
     using System.Configuration;
@@ -358,7 +359,7 @@ namespace WebServiceBusiness
                 {
                     var dt = new UDataTable<Usuario, UsuarioModel>(
                         model.Filter.Ids.Any() ?
-                        unit.GetRepUsuario().GetUsuarioByOutraFederada(model.Filter.Ano).Where(x => x.Id.In(model.Filter.Ids)) :
+                        unit.GetRepUsuario().GetUsuarioByOutraFederada(model.Filter.Ano).Where(x => model.Filter.Ids.Contains(x.Id)) :
                         unit.GetRepUsuario().GetUsuarioByOutraFederada(model.Filter.Ano), registersPerPage: int.MaxValue);
                     return dt.GetResultModel(model, unit);
                 });
@@ -396,7 +397,7 @@ namespace WebServiceBusiness
                 {
                     if (user != null && model.EventoId > 0)
                     {
-                        if (user.EventosLiberados.All(x => x.Evento.Id != model.EventoId))
+                        if (user.EventosLiberados.All(x => x.EventoId != model.EventoId))
                         {
                             user.EventosLiberados.Add(ServiceUtils.ConvertChilds<UsuarioLiberadoEvento>(model));
                             _Users.Update(user);
@@ -648,7 +649,7 @@ namespace WebServiceBusiness
 					)
 				";// filtro para nao apresentar abormados caso falte o certificado do ano anterior 2017-02-24
                 
-                var result = unit.Database.SqlQuery<ListaResidentePendenteModel>(sql).ToList();
+                var result = unit.GetContext().Database.SqlQuery<ListaResidentePendenteModel>(sql).ToList();
 
                 var listModel = new ListModel<ListaResidentePendenteModel>
                 {
@@ -839,7 +840,7 @@ namespace WebServiceBusiness
 				)
 				";
 
-                var result = unit.Database.SqlQuery<ListaResidentePendenteModel>(sql).ToList();
+                var result = unit.GetContext().Database.SqlQuery<ListaResidentePendenteModel>(sql).ToList();
 
                 var listModel = new ListModel<ListaResidentePendenteModel>
                 {
@@ -1035,7 +1036,7 @@ namespace WebServiceBusiness
 				)
 				";
 
-                var result = unit.Database.SqlQuery<ListaResidentePendenteModel>(sql).ToList();
+                var result = unit.GetContext().Database.SqlQuery<ListaResidentePendenteModel>(sql).ToList();
 
                 var listModel = new ListModel<ListaResidentePendenteModel>
                 {
@@ -1220,7 +1221,7 @@ namespace WebServiceBusiness
 				)
 				";
 
-                var result = unit.Database.SqlQuery<ListaResidentePendenteModel>(sql).ToList();
+                var result = unit.GetContext().Database.SqlQuery<ListaResidentePendenteModel>(sql).ToList();
 
                 var listModel = new ListModel<ListaResidentePendenteModel>
                 {

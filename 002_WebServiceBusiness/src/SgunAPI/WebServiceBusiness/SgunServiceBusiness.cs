@@ -32,7 +32,7 @@ namespace WebServiceBusiness
 
 
                        ((x.AnuidadePaga != true ||
-                         x.RelUsuarioAssociado.FirstOrDefault(y => y.DataFim == null).ValidacaoGarnezo != (int)ValidacaoGarnezo.NaoConferido) && x.RelUsuarioAssociado.Any(y => y.DataFim == null && (y.AssociadoId >= 17 && y.AssociadoId <= 20))
+                         x.RelUsuarioAssociado.FirstOrDefault(y => y.DataFim == null).ValidacaoGarnezo != Data.Entities.Global.ValidacaoGarnezo.NaoConferido) && x.RelUsuarioAssociado.Any(y => y.DataFim == null && (y.AssociadoId >= 17 && y.AssociadoId <= 20))
                        ));
 
                 query = query1.Concat(query);

@@ -32,8 +32,7 @@ namespace WebServiceBusiness
       
         public EstatisticasAnuidadeModel GetEstatisticasByAnuidadeBackup(EstatisticasFilterModel model)
         {
-            return Execute("GetEstatisticasByAnuidade", model,
-                unit => unit.GetAssociados().GetEstatisticasByAnuidadeBackup(model));
+            return GetEstatisticasByAnuidade(model);
         }
 
 

@@ -222,7 +222,7 @@ namespace WebServiceBusiness
                                 break;
                             case 3:
                             case 13:
-                                permissao = user.RequerDocumentacao && user.DocumentacaoAprovada || user.PagouMelromex;
+                                permissao = user.RequerDocumentacao && user.DocumentacaoAprovada || user.PagouFebrasgo;
                                 UError.AddMessage("Declaração da residência do ano vigente. ");
                                 break;
                         }

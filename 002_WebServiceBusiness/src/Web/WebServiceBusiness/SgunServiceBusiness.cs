@@ -21,7 +21,7 @@ using Uol.PagSeguro.Service;
 using Newtonsoft.Json.Bson;
 using System.Security.Cryptography.X509Certificates;
 using System.Net;
-using Boleto.Net;
+using BoletoNet;
 
 namespace WebServiceBusiness
 {

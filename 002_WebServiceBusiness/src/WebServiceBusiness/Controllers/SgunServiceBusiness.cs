@@ -16,6 +16,7 @@ namespace WebServiceBusiness
 {
     public partial class SgunServiceBusiness
     {
+        /*
         /// <summary>Convert <see cref="Data.Entities.Financeiro.Cobranca"/> into <see cref="CobrancaModel"/></summary>
         public List<CobrancaModel> RetornarListaCobrancasPorDataPagamentoSemAlocacao(DateTime data)
         {
@@ -57,5 +58,6 @@ namespace WebServiceBusiness
 
             return cs;
         }
+        */
     }
 }

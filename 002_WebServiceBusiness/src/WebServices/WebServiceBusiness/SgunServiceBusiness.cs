@@ -12,7 +12,6 @@ using Data.Entities.Global;
 using Newtonsoft.Json;
 using Uol.PagSeguro.Constants;
 using Uol.PagSeguro.Domain;
-using Uol.PagSeguro.Domain.Checkout;
 using Uol.PagSeguro.Service;
 
 namespace WebServiceBusiness
@@ -21,11 +20,7 @@ namespace WebServiceBusiness
     {
         public object SalvarAtualizacaoUser(SgunModels.Models.AtualizacaoUserModel model)
         {
-            UnitOfWork unitOfWork = new UnitOfWork();
-            
-            Artefato com = new Artefato();
-
-            return com.Executar(unit =>
+            return Execute(unit =>
             {
                 var repositorioUsuario = unit.GetRepUsuario();
                 var repositorioTelefone = unit.GetRepTelefone();
@@ -40,7 +35,7 @@ namespace WebServiceBusiness
                 {
                     if (repositorioUsuario.GetUsuarioByLogin(usuarioserializado.Login) != null)
                     {
-                        return UMessage.SendMessage("Não foi possivel salvar as alterações pois já existe um usuário cadastrado com esse CPF.", UMessageType.Normal);
+                        return UMessage.SendMessage("Não foi possivel salvar as alterações pois já existe um usuário cadastrado com esse CPF.", UMessageType.Information);
                     }
                 }
 
@@ -76,10 +71,10 @@ namespace WebServiceBusiness
                 {
                     telefone.Numero = telefone.Numero.LimparTelefone();
                 }
-                usuario.Telefones.Where(x => x.Tipo == (int)TelefoneTipo.Residencial).ToList().ForEach(repositorioTelefone.Delete); // Removendo os Telefones Residenciais do usuario.
-                usuario.Telefones.Add(usuarioserializado.Telefones.First(x => x.Tipo == (int)TelefoneTipo.Residencial));
-                usuario.Telefones.Where(x => x.Tipo == (int)TelefoneTipo.Celular).ToList().ForEach(repositorioTelefone.Delete); // Removendo os Telefones Celulares do usuario.
-                usuario.Telefones.Add(usuarioserializado.Telefones.First(x => x.Tipo == (int)TelefoneTipo.Celular));
+                usuario.Telefones.Where(x => x.Tipo == (int)TipoTelefone.Residencial).ToList().ForEach(repositorioTelefone.Delete); // Removendo os Telefones Residenciais do usuario.
+                usuario.Telefones.Add(usuarioserializado.Telefones.First(x => x.Tipo == (int)TipoTelefone.Residencial));
+                usuario.Telefones.Where(x => x.Tipo == (int)TipoTelefone.Celular).ToList().ForEach(repositorioTelefone.Delete); // Removendo os Telefones Celulares do usuario.
+                usuario.Telefones.Add(usuarioserializado.Telefones.First(x => x.Tipo == (int)TipoTelefone.Celular));
 
                 // Endereços Fases 1 e 2
                 usuario.Enderecos.Where(x => x.Tipo == "Residencial").ToList().ForEach(repositorioEndereco.Delete);
@@ -123,27 +118,18 @@ namespace WebServiceBusiness
                 }
 
                 return UMessage.SendSuccess("Atualização do usuário salva com sucesso.");
-            }, unitOfWork, Artefato.categoria.WebService, Artefato.nivel.Erro, Artefato.fatalidade.Desconhecida, Artefato.acao.Execucao);
+            });
         }
         
         public object BuscarCobrancaAvulsaUsuario(SgunModels.Models.BuscaAvancadaCobrancaFiltroModel filtroModel)
         {
-            UnitOfWork unitOfWork = new UnitOfWork();
-            
-            Artefato com = new Artefato();
-            return com.Executar(unit =>
+            return Execute(unit =>
             {
                 filtroModel.UsuarioId = unit.Usuario.Id;
                 var cobrancas = new RepConsultaCobrancaAvulsa(unit).GetBuscaCobrancaAvulsa(filtroModel);
 
                 return cobrancas;
-            },
-            unitOfWork,
-            Artefato.categoria.WebService,
-            Artefato.nivel.Erro,
-            Artefato.fatalidade.Desconhecida,
-            Artefato.acao.Execucao
-            );
+            });
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using Business.Utils;
 using Business;
 using CaltevoModels.Models;
+using SgunModels.Models;
 using Data.Entities;
 using Business.Repositories;
 using System.Reflection;
@@ -279,7 +280,7 @@ namespace WebServiceBusiness
                         //Filtrar apenas os nomes que não estao no rep
                         var cidadesASeremSalvas = listCidade.Where(y => !nomesCidadesRep.Contains(y.Cidade)).ToList();
 
-                        regional.Cidades.AddRange(cidadesASeremSalvas);
+                        cidadesASeremSalvas.ForEach(regional.Cidades.Add);
 
                         repRegional.Update(regional);
                         repRegional.SaveChanges();

@@ -1455,8 +1455,8 @@ namespace Business.Domain
         XGraphics bkgGraph = XGraphics.FromPdfPage(bkg);
 
         // Aqui é que entra o charset correto!
-        bkgGraph.MUH = PdfSharp.Pdf.PdfFontEncoding.Unicode;
-        bkgGraph.MFEH = PdfSharp.Pdf.PdfFontEmbedding.Always;
+        //bkgGraph.MUH = PdfSharp.Pdf.PdfFontEncoding.Unicode;
+        //bkgGraph.MFEH = PdfSharp.Pdf.PdfFontEmbedding.Always;
 
         bkg.Width = XUnit.FromMillimeter((image.Width * 0.2645833333333));
         bkg.Height = XUnit.FromMillimeter(image.Height * 0.2645833333333);

@@ -49,5 +49,15 @@ namespace Business
         {
             return First(x => x.Cobranca.TokenCobranca == cobrancaToken && x.Ativo);
         }
+
+        public Boleto GetBoletoByCodigoBarras(string codigoBarras)
+        {
+            if (string.IsNullOrEmpty(codigoBarras))
+            {
+                return null;
+            }
+
+            return Where(x => x.CodigoBarra == codigoBarras && x.Ativo).FirstOrDefault();
+        }
     }
 }

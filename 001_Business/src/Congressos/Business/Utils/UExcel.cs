@@ -38,11 +38,11 @@ namespace Business.Utils
             if (oColor == null)
             {
                 oColor = oPalette.FindSimilarColor(SystemColour.R, SystemColour.G, SystemColour.B);
-                s = oColor.GetIndex();
+                s = oColor.Indexed;
             }
             else
             {
-                s = oColor.GetIndex();
+                s = oColor.Indexed;
             }
             return s;
         }

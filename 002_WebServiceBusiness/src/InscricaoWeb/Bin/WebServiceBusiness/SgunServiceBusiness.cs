@@ -479,7 +479,7 @@ namespace WebServiceBusiness
 
                 return new UDataTable<ImportaAnuidadeModel, ImportaAnuidadeModel>(
                        repImport.GetImportaAnuidadeByFilter(f)
-                       .ToList().Select(m => m.ConvertModel<ImportaAnuidadeModel>())
+                       .ToList().Select(m => m.ConvertChilds<ImportaAnuidadeModel>())
                        .AsQueryable(), 25)
                        .GetResultModel(model, unit, true);
             });

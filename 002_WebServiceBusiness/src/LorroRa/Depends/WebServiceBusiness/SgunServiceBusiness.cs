@@ -26,7 +26,7 @@ namespace WebServiceBusiness
         {
             var unit = CreateUnitOfWork();
             var repHtml = unit.GetRepHtmlContent();
-            var usoModel = repHtml.GetTermoDeUsoByApplicationId(applicationId).GetFirstOrDefault<HtmlContent>(true);
+            var usoModel = repHtml.GetTermoDeUsoByApplicationId(applicationId).FirstOrDefault();
             return usoModel;
         }
 
@@ -34,7 +34,7 @@ namespace WebServiceBusiness
         {
             var unit = CreateUnitOfWork();
             var repHtml = unit.GetRepHtmlContent();
-            var politicaModel = repHtml.GetPoliticaDePrivacidadeByApplicationId(applicationId).GetFirstOrDefault<HtmlContent>(true);
+            var politicaModel = repHtml.GetPoliticaDePrivacidadeByApplicationId(applicationId).FirstOrDefault();
             return politicaModel;
         }
 
@@ -74,8 +74,7 @@ namespace WebServiceBusiness
         {
             var repAnuidadeGerada = unit.GetRepAnuidadeGerada();
             var cobrancaDomain = unit.GetCobrancaDomain();
-            cobrancaDomain.GerarAnuidadeBrindeApartirToken(tokenCobranca, anuidadeId);
-            return 0;
+            return new CaltevoServiceBusiness(_test).GenerateAnuidadeBrindeToInscricaoByToken(unit, tokenCobranca);
         }
 
         public bool ProcessarRecebimentoBoleto(ProcessarRecebimentoBoletoModel model)
@@ -172,12 +171,12 @@ namespace WebServiceBusiness
             var repUsuario = unit.GetRepUsuario();
             if (Business.Utils.ValidateUtils.ValidEmail(model.Login) || Business.Utils.ValidateUtils.ValidCPF(model.Login))
             {
-                model.Login = repUsuario.First(x => x.CPF == model.Login || x.Login == model.Login).Login;
+                model.Login = repUsuario.First(x => x.Emails.Any(e => e.Descricao == model.Login) || x.Login == model.Login).Login;
             }
             var dto = repAnuidadeGerada.ByLoginUsuario(model.Login, model.AnoInicial, model.AnoFinal)
-            .Where(x => x.StatusAnuidadeId == model.StatusAnuidadeId && x.Anuidade.AnoAnuidade == DateTime.Now.Year+1).Select(x => new GetMemberShipRecentModel
+            .Where(x => (int)x.Cobranca.StatusCobranca == model.StatusAnuidadeId && x.Anuidade.AnoAnuidade == DateTime.Now.Year+1).Select(x => new GetMemberShipRecentModel
             {
-                StatusAnuidadeId = x.StatusAnuidadeId,                
+                StatusAnuidadeId = (int)x.Cobranca.StatusCobranca,                
                 Login = x.Usuario.Login,
                 AnoInicial = x.Anuidade.AnoAnuidade            
             })
@@ -196,7 +195,7 @@ namespace WebServiceBusiness
             var eventos = repEvento.GetEventosComInscricoesAbertas();
             var lastEvento = eventos.Max(x => (DateTime?)x.DataInicial);
 
-            return eventos.FirstOrDefault(x => x.DataInicial == lastEvento);
+            return ServiceUtils.ConvertChilds<EventoModel>(eventos.FirstOrDefault(x => x.DataInicial == lastEvento), unit, true);
         }
         /*
         public EventoModel GetEventoById(int eventoId)
@@ -403,12 +402,13 @@ namespace WebServiceBusiness
             model.NomeCracha = usuario.NomeCracha;
             model.Categoria = "Sócio doutor";
             model.Tipo = "PRESENCIAL";
-            model.Endereco = usuario.EnderecoResidencial.Logradouro;
-            model.Bairro = usuario.EnderecoResidencial.Bairro;
-            model.Cidade = usuario.EnderecoResidencial.Cidade;
-            model.Cep = usuario.EnderecoResidencial.Cep;
-            model.Estado = usuario.EnderecoResidencial.Estado;
-            model.Telefone = !usuario.Telefones.Any() ? "" : usuario.Telefones.FirstOrDefault(x => x.TipoTelefoneId == (int)EnumTipoTelefone.Celular).Ddi + " " + usuario.Telefones.FirstOrDefault(x => x.TipoTelefoneId == (int)EnumTipoTelefone.Celular).Numero;
+            var enderecoResidencial = usuario.Enderecos.FirstOrDefault(x => x.Tipo == "Residencial");
+            model.Endereco = enderecoResidencial.Logradouro;
+            model.Bairro = enderecoResidencial.Bairro;
+            model.Cidade = enderecoResidencial.Cidade;
+            model.Cep = enderecoResidencial.Cep;
+            model.Estado = enderecoResidencial.Estado;
+            model.Telefone = !usuario.Telefones.Any() ? "" : usuario.Telefones.FirstOrDefault(x => x.Tipo == (int)EnumTipoTelefone.Celular).TelefoneDDI + " " + usuario.Telefones.FirstOrDefault(x => x.Tipo == (int)EnumTipoTelefone.Celular).Numero;
             model.Email = !usuario.Emails.Any() ? "" : usuario.Emails.First().Descricao;
             model.Id = evento.Id;
             model.Data = evento.DataInicial.ToString("dd/MM/yyyy");
@@ -422,6 +422,7 @@ namespace WebServiceBusiness
             model.Inscricao = new Random().Next().ToString();
         }
 
+        /*
         private decimal CalcularValorInscricao(Evento evento, Data.Entities.Usuario usuario)
         {
             var dt = DateTime.Now;
@@ -439,6 +440,7 @@ namespace WebServiceBusiness
             var valor = evento.CategoriaPrazoEvento.FirstOrDefault(x => x.Categoria == escolha && x.Prazo >= dt);
             return (valor != null ? valor.Valor : def);
         }
+        */
         #endregion
 
         #region Paginacao
@@ -455,6 +457,7 @@ namespace WebServiceBusiness
         }
         #endregion
 
+        /*
         public WSaudeResponse WSGestaoRespondeAco(string chave, int idtest, int linhas)
         {
             var unit = CreateUnitOfWork();
@@ -585,7 +588,9 @@ namespace WebServiceBusiness
 
             return resultado;
         }
+        */
 
+        /*
         public WSaudeResponse WSGestaoRespondeAcoGetIdsRealizados(string chave, int linhas)
         {
             var unit = CreateUnitOfWork();
@@ -642,7 +647,9 @@ namespace WebServiceBusiness
             return resultado;
 
         }
+        */
 
+        /*
         public WSaudeResponse WSGestaoRespondeAcoSync(string chave, int idtest, int linhas)
         {
             var unit = CreateUnitOfWork();
@@ -772,9 +779,11 @@ namespace WebServiceBusiness
 
             return resultado;
         }
+        */
 
         #region EDIS
 
+        /*
         public TesteInfantilModel CarregarTesteInfantil(int id)
         {
             var unit = CreateUnitOfWork();
@@ -783,10 +792,12 @@ namespace WebServiceBusiness
 
             return repTeste.CarregarTesteEInfantil(id);
         }
+        */
 
         #endregion
 
         #region ImportacaoEstoque
+        /*
         public bool ImportarEstoqueLote(int siguhid, CnElo.ImportEstoque[] importEstoqueList)
         {
             var unit = CreateUnitOfWork();
@@ -831,6 +842,7 @@ namespace WebServiceBusiness
             if (unit.Save()) return true;
             return false;
         }
+        */
 
         #endregion
 
@@ -845,7 +857,7 @@ namespace WebServiceBusiness
                 var foiInserido = repImportTipoSangue.Insert(importTipoSangue);
             }
 
-            if (unit.Save())
+            if (unit.SaveChanges() > 0)
             {
                 return true;
             }
@@ -857,8 +869,8 @@ namespace WebServiceBusiness
         {
             importTipoSangue.DataCadastro = DateTime.Now;
             importTipoSangue.DataAlteracao = DateTime.Now;
-            importTipoSangue.CrmRecepcao = RemoveB(importTipoSangue.CrmRecepcao);
-            importTipoSangue.CrmSolicitante = RemoveB(importTipoSangue.CrmSolicitante);
+            importTipoSangue.CrmRecepcao = RemoveB(importTipoSangue.CrmRecepcao).ToString();
+            importTipoSangue.CrmSolicitante = RemoveB(importTipoSangue.CrmSolicitante).ToString();
             switch (importTipoSangue.CodAboRec)
             {
                 case 1:

@@ -173,6 +173,11 @@ namespace Business
 
             return query;
         }
+
+        public IQueryable<AnuidadeGerada> ByLoginUsuario(string login, int anoInicial, int anoFinal)
+        {
+            return Where(x => x.Usuario.Login == login && x.Anuidade.AnoAnuidade >= anoInicial && x.Anuidade.AnoAnuidade <= anoFinal);
+        }
     }
 
     public static class AnuidadeGeradaQuery
@@ -225,14 +230,14 @@ namespace Business
         {
             return query.Where(a => a.Usuario.UsuarioAnos.Any(x => x.Ano == a.Anuidade.AnoAnuidade &&
                                                                     (!x.RelUsuarioAssociado.Associado.RequerDocumento ||
-                                                                     x.RelUsuarioAssociado.ValidacaoGarnezo == (int)ValidacaoGarnezo.Aprovado)));
+                                                                     x.RelUsuarioAssociado.ValidacaoGarnezo == ValidacaoGarnezo.Aprovado)));
         }
 
         public static IQueryable<AnuidadeGerada> WithDocumentPending(this IQueryable<AnuidadeGerada> query)
         {
             return query.Where(a => a.Usuario.UsuarioAnos.Any(x => x.Ano == a.Anuidade.AnoAnuidade &&
                                                                 x.RelUsuarioAssociado.Associado.RequerDocumento &&
-                                                                x.RelUsuarioAssociado.ValidacaoGarnezo != (int)ValidacaoGarnezo.Aprovado));
+                                                                x.RelUsuarioAssociado.ValidacaoGarnezo != ValidacaoGarnezo.Aprovado));
         }
 
         public static IQueryable<AnuidadeGerada> WithValidAddress(this IQueryable<AnuidadeGerada> query)
@@ -269,12 +274,12 @@ namespace Business
 
         public static IQueryable<AnuidadeGerada> OnlyFinalizadas(this IQueryable<AnuidadeGerada> query)
         {
-            return query.Where(x => x.Cobranca.StatusCobranca == Data.Entities.StatusCobranca.Finalizada);
+            return query.Where(x => x.Cobranca.StatusCobranca == Data.Entities.Financeiro.StatusCobranca.Finalizada);
         }
 
         public static IQueryable<AnuidadeGerada> OnlyPendentes(this IQueryable<AnuidadeGerada> query)
         {
-            return query.Where(x => x.Cobranca.StatusCobranca != Data.Entities.StatusCobranca.Finalizada);
+            return query.Where(x => x.Cobranca.StatusCobranca != Data.Entities.Financeiro.StatusCobranca.Finalizada);
         }
     }
 }

@@ -236,6 +236,7 @@ namespace WebServiceBusiness
 
         #region Inscrição
 
+        /*
         public string SaveFormaPagamentoInscricao(UpdateInscricaoModel model)
         {
             return Execute(MethodBase.GetCurrentMethod().Name, model, unit =>
@@ -454,6 +455,7 @@ namespace WebServiceBusiness
                 }
             });
         }
+        */
 
         public string RemoveInscricao(int model)
         {
@@ -507,7 +509,9 @@ namespace WebServiceBusiness
 
                 inscricao.UsuarioEvento.NomeCracha = model.UsuarioEvento.NomeCracha;
 
+                /*
                 inscricao.PessoaJuridica = ConvertToPessoaJuridica(model.PessoaJuridica);
+                */
 
                 if (model.UsuarioEvento.Crm != null)
                 {
@@ -541,7 +545,7 @@ namespace WebServiceBusiness
                 }
 
                 if (errors.Count > 0)
-                    return UMessage.SendSuccess(errors, "Inscrição atualizada com sucesso, porém algumas configurações de internet não foram aplicadas.");
+                    return UMessage.SendSuccess(new List<string> { "Inscrição atualizada com sucesso, porém algumas configurações de internet não foram aplicadas." }.Concat(errors).ToList());
 
                 return UMessage.SendSuccess("Inscrição atualizada com sucesso.");
             });
@@ -760,13 +764,13 @@ namespace WebServiceBusiness
                 int[] ids = idsEventosCongressosInclusos.Split(',').Select(x => Convert.ToInt32(x)).ToArray();
 
                 var evento = repEvento
-                                .Include(x => x.CategoriaPrazoEvento)
+                                .Include("CategoriaPrazoEvento")
                                 .FirstOrDefault(x => x.DataInicial.Year == model.EventoAno && ids.Contains(x.Id));
 
                 Guid[] usuariosGuids = Array.ConvertAll(model.UsuariosGuids, id => new Guid(id));
 
                 var usuarios = repUsuarioEvento
-                            .Include(x => x.Categoria)
+                            .Include("Usuario")
                             .Where(x => usuariosGuids.Contains(x.Guid)).ToList();
 
                 return usuarios.Select(x=> x.Usuario.Guid).ToList();
@@ -810,7 +814,7 @@ namespace WebServiceBusiness
                     : (int)repCobranca.GetCobrancaByTokenCobranca(inscricao.TokenCobranca).StatusCobranca;
 
                 result.Acompanhantes = new List<AcompanhanteModel>();
-                inscricao.Acompanhantes.ForEach(x =>
+                inscricao.Acompanhantes.ToList().ForEach(x =>
                 {
                     var cobranca = repCobranca.GetCobrancaById(x.CobrancaId);
 
