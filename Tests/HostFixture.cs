@@ -10,6 +10,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     // The SgunService host started in-process on a free port, with one client application allowed to call every operation.
@@ -34,7 +36,7 @@ namespace Tests
                 var repAplicacao = unit.GetRepAplicacao();
                 if (!repAplicacao.Where(x => x.Url == Referer).Any())
                 {
-                    var app = new Aplicacao { Nome = "Tests", Url = Referer, Token = new Guid(Token), SecretToken = new Guid(Secret) };
+                    var app = new Aplicacao { Nome = "Tests", Url = Referer, TestUrl = Referer, Token = new Guid(Token), SecretToken = new Guid(Secret) };
                     foreach (var service in new[] { typeof(WebServiceBusiness.SgunServiceBusiness), typeof(WebServiceBusiness.CaltevoServiceBusiness) })
                     {
                         var name = service == typeof(WebServiceBusiness.SgunServiceBusiness) ? "SgunService" : "CaltevoService";
@@ -43,6 +45,7 @@ namespace Tests
                     }
                     repAplicacao.Add(app);
                     repAplicacao.SaveChanges();
+                    Assert.False(Business.Utils.UError.HasErrors(), Business.Utils.UError.GetErrors("; "));
                 }
             }
         }
