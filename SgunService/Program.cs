@@ -14,6 +14,7 @@ using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PdfSharp.Fonts;
+using Business;
 using WebServiceBusiness;
 
 namespace SgunService
@@ -48,10 +49,11 @@ namespace SgunService
     // (one parameter: the body is its value; several: an object by parameter name), and answers its result as JSON.
     public static class OperationDispatcher
     {
-        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
+        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore, Error = (sender, e) => e.ErrorContext.Handled = e.ErrorContext.Error.InnerException is ObjectDisposedException };
 
         public static Stream Invoke(object service, string operation, Stream body)
         {
+            Business.Utils.UError.ClearMessages();
             var response = WebOperationContext.Current.OutgoingResponse;
             response.ContentType = "application/json; charset=utf-8";
             string json;
@@ -71,6 +73,17 @@ namespace SgunService
             {
                 var args = parameters.Select(p => Argument(p, token, parameters.Length)).ToArray();
                 var result = method.Invoke(service, args);
+                var deferred = result as Delegate;
+                if (deferred != null && deferred.GetType().IsGenericType && deferred.GetType().GetGenericTypeDefinition() == typeof(Func<,>)
+                    && deferred.GetType().GetGenericArguments()[0] == typeof(UnitOfWork))
+                {
+                    // An operation written as Func<UnitOfWork, T> runs through the service's Execute (access check, unit of work).
+                    var execute = service.GetType().GetMethods().Single(m => m.Name == "Execute" && m.IsGenericMethod && m.GetParameters().Length == 3)
+                        .MakeGenericMethod(deferred.GetType().GetGenericArguments()[1]);
+                    result = execute.Invoke(service, new object[] { operation, args.FirstOrDefault(), deferred });
+                }
+                foreach (var unit in args.OfType<Business.UnitOfWork>())
+                    unit.Dispose();
                 return Write(result as string ?? JsonConvert.SerializeObject(result, Settings));
             }
             catch (Exception e)
@@ -92,6 +105,8 @@ namespace SgunService
 
         private static object Argument(ParameterInfo parameter, JToken token, int count)
         {
+            if (parameter.ParameterType == typeof(Business.UnitOfWork))
+                return new Business.UnitOfWork();
             var value = count == 1 ? token : (token as JObject)?[parameter.Name];
             if (value == null || value.Type == JTokenType.Null)
                 return parameter.IsOptional ? parameter.DefaultValue : (parameter.ParameterType.IsValueType ? Activator.CreateInstance(parameter.ParameterType) : null);
@@ -141,6 +156,7 @@ namespace SgunService
             }
             if (GlobalFontSettings.FontResolver == null)
                 GlobalFontSettings.FontResolver = new SystemFontResolver();
+            JsonConvert.DefaultSettings = () => new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
             using (var context = new Data.SgunEntities())
                 context.Database.Initialize(false);
             return new[] { Open(typeof(SgunHost), port, "sgun"), Open(typeof(CaltevoHost), port, "caltevo") };
