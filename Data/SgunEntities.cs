@@ -16,6 +16,7 @@ namespace Data
     {
         public SgunEntities() : base("name=SgunEntities")
         {
+            Database.Connection.Open();
         }
 
         public DbSet<Aplicacao> Aplicacao { get; set; }
@@ -28,6 +29,10 @@ namespace Data
         public DbSet<CargoUsuario> CargoUsuario { get; set; }
         public DbSet<CidadeRegional> CidadeRegional { get; set; }
         public DbSet<Email> Email { get; set; }
+        public DbSet<GuSgunAssociacaoGrupoPermissao> GuSgunAssociacaoGrupoPermissao { get; set; }
+        public DbSet<GuUsuario> GuUsuario { get; set; }
+        public DbSet<SgunPermissaoEspecial> SgunPermissaoEspecial { get; set; }
+        public DbSet<SgunTelaSistema> SgunTelaSistema { get; set; }
         public DbSet<Endereco> Endereco { get; set; }
         public DbSet<Faculdade> Faculdade { get; set; }
         public DbSet<Fatura> Faturas { get; set; }

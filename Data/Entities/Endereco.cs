@@ -15,6 +15,7 @@ namespace Data.Entities
         public int Ano { get; set; }
         public bool DeCobranca { get; set; }
         public bool IsPublic { get; set; }
+        [System.Runtime.Serialization.IgnoreDataMember]
         public virtual Usuario Usuario { get; set; }
     }
 }

@@ -17,6 +17,7 @@ namespace Data.Entities
             RelUsuarioAssociado = new List<RelUsuarioAssociado>();
             RelUsuarioNaoAssociado = new List<RelUsuarioNaoAssociado>();
             UsuarioAnos = new List<UsuarioAno>();
+            Anuidades = new List<AnuidadeGerada>();
         }
 
         public int Id { get; set; }
@@ -75,6 +76,8 @@ namespace Data.Entities
         public virtual UsuarioMobile UsuarioMobile { get; set; }
         public virtual UsuarioResidente UsuarioResidente { get; set; }
         public virtual UsuarioCargo Cargo { get; set; }
+        public virtual Associado Associado { get; set; }
+        public virtual NaoAssociado NaoAssociado { get; set; }
         public virtual ICollection<CargoUsuario> Cargos { get; set; }
         public virtual ICollection<Telefone> Telefones { get; set; }
         public virtual ICollection<Email> Emails { get; set; }

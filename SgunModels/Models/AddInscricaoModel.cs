@@ -14,7 +14,7 @@ namespace SgunModels.Models
         public int EnderecoId { get; set; }
         public string NecessidadeEspecial { get; set; }
         public bool PresencaEvento { get; set; }
-        public bool ReceberCrachaEmCasa { get; set; }
+        public bool? ReceberCrachaEmCasa { get; set; }
         public string TipoAssociacao { get; set; }
         public int BeneficiarioBoletoEventoId { get; set; }
     }

@@ -6,9 +6,12 @@ namespace SgunModels.Models
     public class AnuidadeCategoriaPrazoModel
     {
         public int Id { get; set; }
+        public int AnuidadeId { get; set; }
         public int CategoriaAssociado { get; set; }
+        public string CategoriaAssociadoNome { get; set; }
         public DateTime Prazo { get; set; }
         public decimal ValorMelromex { get; set; }
         public decimal ValorGarnezo { get; set; }
+        public decimal ValorFebrasgo { get; set; }
     }
 }

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 
 namespace SgunModels.Models
 {
-    public class AtualizacaoUserModel
+    public class AtualizacaoUserModel : UsuarioModel
     {
         public UsuarioModel Usuario { get; set; }
+        public CategoriaAtualizacaoModel CategoriaAtualizacao { get; set; }
         public int AssociadoId { get; set; }
         public int NaoAssociadoId { get; set; }
         public string CodigoAtendente { get; set; }
-        public string Especialidade { get; set; }
         public string Origem { get; set; }
         public string HashPagseguro { get; set; }
         public bool HasCrm { get; set; }

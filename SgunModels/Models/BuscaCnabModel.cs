@@ -1,9 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace SgunModels.Models
 {
     public class BuscaCnabModel
     {
+        public string Busca { get; set; }
+        public string TipoBuscaCnab { get; set; }
     }
 }

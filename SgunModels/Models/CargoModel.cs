@@ -2,5 +2,9 @@ namespace SgunModels.Models
 {
     public class CargoModel
     {
+        public int Id { get; set; }
+        public string Nome { get; set; }
+        public string Descricao { get; set; }
+        public int Ordem { get; set; }
     }
 }

@@ -5,6 +5,7 @@ namespace SgunModels.Models
 {
     public class EnderecoEventoModel
     {
+        public int Id { get; set; }
         public string Logradouro { get; set; }
         public string Numero { get; set; }
         public string Complemento { get; set; }

@@ -5,6 +5,8 @@ namespace SgunModels.Models
 {
     public class EventoCategoriaPrazoModel
     {
+        public int Id { get; set; }
+        public int EventoId { get; set; }
         public int Categoria { get; set; }
         public string CategoriaNome { get; set; }
         public int CategoriaEvento { get; set; }

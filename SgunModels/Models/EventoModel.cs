@@ -10,11 +10,12 @@ namespace SgunModels.Models
         public string Login { get; set; }
         public string Observacao { get; set; }
         public DateTime DataCadastro { get; set; }
-        public DateTime? DataAtualizacao { get; set; }
+        public DateTime DataAtualizacao { get; set; }
         public DateTime DataInicial { get; set; }
         public DateTime DataFinal { get; set; }
         public DateTime DataInicialInscricoesInternet { get; set; }
         public DateTime DataFinalInscricoesInternet { get; set; }
+        public DateTime DataLimiteAcompanhantes { get; set; }
         public DateTime? DataLimiteEntregaCracha { get; set; }
         public DateTime? DataLimiteManualEletronico { get; set; }
         public bool EntregaCrachaEmCasa { get; set; }
@@ -33,7 +34,7 @@ namespace SgunModels.Models
         public int? RequerInscricaoEventoId { get; set; }
         public decimal ValorAcompanhante { get; set; }
         public decimal ValorSegundaViaCracha { get; set; }
-        public int? LocalEventoId { get; set; }
+        public int LocalEventoId { get; set; }
         public LocalEventoModel LocalEvento { get; set; }
         public EventoApcModel Apc { get; set; }
         public List<InscricaoModel> Inscricoes { get; set; }

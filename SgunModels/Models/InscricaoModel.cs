@@ -7,6 +7,18 @@ namespace SgunModels.Models
     {
         public int Id { get; set; }
         public int EventoId { get; set; }
+        public int UsuarioEventoId { get; set; }
+        public int TipoAssociacao { get; set; }
+        public int FormaPagamento { get; set; }
+        public decimal ValorBruto { get; set; }
+        public decimal ValorLiquido { get; set; }
+        public decimal ValorCredito { get; set; }
+        public DateTime DataCadastro { get; set; }
+        public string CodigoIdentificadorCupom { get; set; }
+        public decimal PorcentagemDescontoCupom { get; set; }
+        public string NecessidadeEspecial { get; set; }
+        public bool PresencaEvento { get; set; }
+        public bool Inativa { get; set; }
         public string Inscricao { get; set; }
         public string Tipo { get; set; }
         public string Categoria { get; set; }
@@ -30,6 +42,7 @@ namespace SgunModels.Models
         public string TokenCobranca { get; set; }
         public int StatusCobranca { get; set; }
         public int AcompanhantesRestantes { get; set; }
+        [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
         public bool ReceberCrachaEmCasa { get; set; }
         public UsuarioEventoModel UsuarioEvento { get; set; }
         public EventoModel Evento { get; set; }

@@ -6,6 +6,6 @@ namespace SgunModels.Models
     public class LerNotificacaoModel
     {
         public string UserCookie { get; set; }
-        public int[] UltimaAtualizacao { get; set; }
+        public DateTime UltimaAtualizacao { get; set; }
     }
 }

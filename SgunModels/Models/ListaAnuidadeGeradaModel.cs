@@ -1,6 +1,17 @@
+using System;
+
 namespace SgunModels.Models
 {
     public class ListaAnuidadeGeradaModel
     {
+        public int Id { get; set; }
+        public int AnuidadeId { get; set; }
+        public int UsuarioId { get; set; }
+        public int? CobrancaId { get; set; }
+        public string TokenCobranca { get; set; }
+        public DateTime DataCadastro { get; set; }
+        public bool GeradaEmLote { get; set; }
+        public bool Inativa { get; set; }
+        public bool RepasseFebrasgo { get; set; }
     }
 }

@@ -8,6 +8,7 @@ namespace SgunModels.Models
         public int Id { get; set; }
         public Guid Guid { get; set; }
         public string Login { get; set; }
+        public string Senha { get; set; }
         public string Nome { get; set; }
         public string NomeCracha { get; set; }
         public string Sexo { get; set; }

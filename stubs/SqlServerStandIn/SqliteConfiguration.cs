@@ -30,6 +30,7 @@ namespace SqlServerStandIn
             SetProviderServices("System.Data.SQLite.EF6", SqliteProviderServices.Instance);
             SetProviderFactoryResolver(new FactoryResolver());
             AddInterceptor(new SqliteCommandInterceptor());
+            AddInterceptor(new SqliteConnectionInterceptor());
             AddDependencyResolver(new InitializerResolver());
             SqliteFunctions.Register();
         }
@@ -156,6 +157,40 @@ namespace SqlServerStandIn
         }
     }
 
+    // Enlist=False keeps SQLite out of TransactionScope; EF enlists open connections itself, which would lock the file for the other connections.
+    public class SqliteConnectionInterceptor : IDbConnectionInterceptor
+    {
+        public void EnlistingTransaction(DbConnection connection, EnlistTransactionInterceptionContext interceptionContext)
+        {
+            if (connection is SQLiteConnection)
+                interceptionContext.SuppressExecution();
+        }
+
+        public void EnlistedTransaction(DbConnection connection, EnlistTransactionInterceptionContext interceptionContext) { }
+        public void BeginningTransaction(DbConnection connection, BeginTransactionInterceptionContext interceptionContext) { }
+        public void BeganTransaction(DbConnection connection, BeginTransactionInterceptionContext interceptionContext) { }
+        public void Closing(DbConnection connection, DbConnectionInterceptionContext interceptionContext) { }
+        public void Closed(DbConnection connection, DbConnectionInterceptionContext interceptionContext) { }
+        public void ConnectionStringGetting(DbConnection connection, DbConnectionInterceptionContext<string> interceptionContext) { }
+        public void ConnectionStringGot(DbConnection connection, DbConnectionInterceptionContext<string> interceptionContext) { }
+        public void ConnectionStringSetting(DbConnection connection, DbConnectionPropertyInterceptionContext<string> interceptionContext) { }
+        public void ConnectionStringSet(DbConnection connection, DbConnectionPropertyInterceptionContext<string> interceptionContext) { }
+        public void ConnectionTimeoutGetting(DbConnection connection, DbConnectionInterceptionContext<int> interceptionContext) { }
+        public void ConnectionTimeoutGot(DbConnection connection, DbConnectionInterceptionContext<int> interceptionContext) { }
+        public void DatabaseGetting(DbConnection connection, DbConnectionInterceptionContext<string> interceptionContext) { }
+        public void DatabaseGot(DbConnection connection, DbConnectionInterceptionContext<string> interceptionContext) { }
+        public void DataSourceGetting(DbConnection connection, DbConnectionInterceptionContext<string> interceptionContext) { }
+        public void DataSourceGot(DbConnection connection, DbConnectionInterceptionContext<string> interceptionContext) { }
+        public void Disposing(DbConnection connection, DbConnectionInterceptionContext interceptionContext) { }
+        public void Disposed(DbConnection connection, DbConnectionInterceptionContext interceptionContext) { }
+        public void Opening(DbConnection connection, DbConnectionInterceptionContext interceptionContext) { }
+        public void Opened(DbConnection connection, DbConnectionInterceptionContext interceptionContext) { }
+        public void ServerVersionGetting(DbConnection connection, DbConnectionInterceptionContext<string> interceptionContext) { }
+        public void ServerVersionGot(DbConnection connection, DbConnectionInterceptionContext<string> interceptionContext) { }
+        public void StateGetting(DbConnection connection, DbConnectionInterceptionContext<System.Data.ConnectionState> interceptionContext) { }
+        public void StateGot(DbConnection connection, DbConnectionInterceptionContext<System.Data.ConnectionState> interceptionContext) { }
+    }
+
     // Creates the tables of the EF store model that a database file lacks.
     public static class SqliteSchema
     {
@@ -199,6 +234,9 @@ namespace SqlServerStandIn
             var type = property.Attribute("Type").Value;
             if (keys.Count == 1 && keys[0] == name && (string)property.Attribute("StoreGeneratedPattern") == "Identity")
                 return "\"" + name + "\" INTEGER PRIMARY KEY AUTOINCREMENT";
+            // A computed text column stands for a SQL Server default such as NEWID(): the database gives a new GUID.
+            if ((string)property.Attribute("StoreGeneratedPattern") == "Computed" && type == "nvarchar")
+                return "\"" + name + "\" nvarchar DEFAULT (lower(hex(randomblob(4)) || '-' || hex(randomblob(2)) || '-4' || substr(hex(randomblob(2)), 2) || '-a' || substr(hex(randomblob(2)), 2) || '-' || hex(randomblob(6))))";
             return "\"" + name + "\" " + type + ((string)property.Attribute("Nullable") == "false" ? " NOT NULL" : "");
         }
     }

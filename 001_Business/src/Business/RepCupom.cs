@@ -32,7 +32,7 @@ namespace Business
         /// <returns></returns>
         public Cupom GetCupomById(int id)
         {
-            return Include(new[] { "Evento", "ResponsavelCupom", "UsuariosCobranca", "DestinatarioCupom" }).Single(x => x.Id == id);
+            return Include(new[] { "Evento", "ResponsavelCupom", "UsuariosCobranca", "DestinatarioCupom" }).SingleOrDefault(x => x.Id == id);
         }
 
         /// <summary>

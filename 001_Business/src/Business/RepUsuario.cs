@@ -292,7 +292,7 @@ namespace Business
             {
                 "Anuidades.Anuidade", "Anuidades.Cobranca.Pagamento.Recebivel"
             };
-            return Include(includes).First(x => x.Login == login);
+            return Include(includes).FirstOrDefault(x => x.Login == login);
         }
 
         public string GetLoginUsuarioById(int id)

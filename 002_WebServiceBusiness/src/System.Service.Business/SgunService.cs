@@ -68,7 +68,7 @@ namespace WebServiceBusiness
 
                 if (dom.AddAnuidade(anuidade))
                 {
-                    usrDom.GenerateNewYear(lastAnuidade.AnoAnuidade, anuidade.AnoAnuidade);
+                    usrDom.GenerateNewYear(lastAnuidade != null ? lastAnuidade.AnoAnuidade : 0, anuidade.AnoAnuidade);
                     usrDom.AtualizarCategoriasAnual(anuidade.AnoAnuidade);
                 }
 
@@ -293,9 +293,7 @@ namespace WebServiceBusiness
                 var repBB = unit.GetRepBeneficiarioBoleto();
                 var obj = model.ConvertChilds<BeneficiarioBoleto>();
 
-                repBB.UpdateBeneficiarioBoleto(obj);
-
-                return UMessage.SendSuccess("Beneficiário do Boleto alterado com sucesso.");
+                return repBB.UpdateBeneficiarioBoleto(obj);
             });
         }
 
@@ -306,9 +304,7 @@ namespace WebServiceBusiness
                 var repBC = unit.GetRepBeneficiarioCartao();
                 var obj = model.ConvertChilds<BeneficiarioCartao>();
 
-                repBC.UpdateBeneficiarioCartao(obj);
-
-                return UMessage.SendSuccess("Beneficiário do Cartão alterado com sucesso.");
+                return repBC.UpdateBeneficiarioCartao(obj);
             });
         }
 
@@ -319,9 +315,7 @@ namespace WebServiceBusiness
                 var repBB = unit.GetRepBeneficiarioBoleto();
                 var obj = model.ConvertChilds<BeneficiarioBoleto>();
 
-                repBB.AddBeneficiarioBoleto(obj);
-
-                return UMessage.SendSuccess("Beneficiário do Boleto adicionado com sucesso.");
+                return repBB.AddBeneficiarioBoleto(obj);
             });
         }
 
@@ -332,9 +326,7 @@ namespace WebServiceBusiness
                 var repBC = unit.GetRepBeneficiarioCartao();
                 var obj = model.ConvertChilds<BeneficiarioCartao>();
 
-                repBC.UpdateBeneficiarioCartao(obj);
-
-                return UMessage.SendSuccess("Beneficiário do Cartão alterado com sucesso.");
+                return repBC.AddBeneficiarioCartao(obj);
             });
         }
 

@@ -89,7 +89,7 @@ namespace WebServiceBusiness
                 var eventosTrabalho =
                     repEvento.GetAll().SelectMany(x => x.Trabalhos).Where(x => x.CpfAutor == model.Login);
 
-                var eventos = eventosTrabalho.ToList().Select(x => x.Evento).Distinct(new EventoIdComparer());
+                var eventos = eventosTrabalho.ToList().Select(x => x.Evento).Distinct(new EventoIdComparer()).ToList();
 
                 return eventos.ConvertChilds<List<EventoModel>>(unit);
             });
@@ -104,7 +104,7 @@ namespace WebServiceBusiness
                 var eventosTrabalho =
                  repEvento.GetAll().SelectMany(x => x.Trabalhos).Where(x => x.CpfApresentador == model.Login);
 
-                var eventos = eventosTrabalho.ToList().Select(x => x.Evento).Distinct(new EventoIdComparer());
+                var eventos = eventosTrabalho.ToList().Select(x => x.Evento).Distinct(new EventoIdComparer()).ToList();
 
                 return eventos.ConvertChilds<List<EventoModel>>(unit);
             });

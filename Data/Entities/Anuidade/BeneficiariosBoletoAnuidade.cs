@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 using Data.Entities.Global;
 
 namespace Data.Entities.Anuidade
@@ -7,6 +8,7 @@ namespace Data.Entities.Anuidade
     {
         public int Id { get; set; }
         public int AnuidadeId { get; set; }
+        [IgnoreDataMember]
         public virtual Anuidade Anuidade { get; set; }
         public int BeneficiarioBoletoId { get; set; }
         public virtual BeneficiarioBoleto BeneficiarioBoleto { get; set; }

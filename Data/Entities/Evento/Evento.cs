@@ -51,5 +51,6 @@ namespace Data.Entities.Evento
         public virtual ICollection<MaterialEvento> Materiais { get; set; }
         public virtual ICollection<Trabalho> Trabalhos { get; set; }
         public virtual ICollection<ModeloCertificado> ModelosCertificado { get; set; }
+        public virtual ICollection<UsuarioLiberadoEvento> UsuariosLiberados { get; set; }
     }
 }

@@ -4,6 +4,11 @@ namespace Data.Entities.Evento
 {
     public class UsuarioEvento
     {
+        public UsuarioEvento()
+        {
+            Guid = Guid.NewGuid();
+        }
+
         public int Id { get; set; }
         public Guid Guid { get; set; }
         public string LoginUsuario { get; set; }

@@ -12,6 +12,7 @@ namespace Data.Entities.Financeiro
         public string OrigemCobranca { get; set; }
         public string DescricaoCobranca { get; set; }
         public string CodigoIdentificadorCupomDesconto { get; set; }
+        [System.ComponentModel.DataAnnotations.Schema.DatabaseGenerated(System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedOption.Computed)]
         public string TokenCobranca { get; set; }
         public string Atendente { get; set; }
         public string Observacoes { get; set; }

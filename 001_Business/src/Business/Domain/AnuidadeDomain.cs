@@ -1939,7 +1939,7 @@ namespace Business.Domain
         {
             var nomeArquivo = DateTime.Now.ToString("dd-MM-yyyy-hh-mm-ss") + "-RepasseFebrasgo.xml";
 
-            var fullPath = string.Format("{0}{1}\\{2}", localPath, folder, nomeArquivo);
+            var fullPath = string.Format("{0}{1}/{2}", localPath, folder, nomeArquivo);
             var hostPath1 = string.Format("{0}{1}/{2}", hostPath, folder, nomeArquivo);
 
             using (var saveFile = new FileStream(fullPath, FileMode.Create))
@@ -1996,7 +1996,7 @@ namespace Business.Domain
 
             var nomeArquivo = DateTime.Now.ToString("dd-MM-yyyy-hh-mm-ss") + "-DocsResidentes.zip";
 
-            var fullPath = string.Format("{0}{1}\\{2}", localPath, folder, nomeArquivo);
+            var fullPath = string.Format("{0}{1}/{2}", localPath, folder, nomeArquivo);
             var hostPath1 = string.Format("{0}{1}/{2}", hostPath, folder, nomeArquivo);
 
             using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile())
@@ -2016,7 +2016,7 @@ namespace Business.Domain
         {
             var nomeArquivo = DateTime.Now.ToString("dd-MM-yyyy-hh-mm-ss") + "-UsuariosSemDoc.txt";
 
-            var fullPath = string.Format("{0}{1}\\{2}", localPath, folder, nomeArquivo);
+            var fullPath = string.Format("{0}{1}/{2}", localPath, folder, nomeArquivo);
             var hostPath1 = string.Format("http://{0}{1}/{2}", hostPath, folder, nomeArquivo);
 
             using (StreamWriter sw = new StreamWriter(fullPath, true))

@@ -1096,6 +1096,11 @@ namespace Business.Domain
 
                 if (cobranca.Pagamento != null)
                 {
+                    if (cobranca.Pagamento.Recebivel != null)
+                    {
+                        repRecebivel.Delete(cobranca.Pagamento.Recebivel);
+                    }
+
                     var pagamentoAntigo = repBoleto.GetBoletoByCobrancaId(cobranca.Id);
                     if (pagamentoAntigo != null)
                     {
@@ -1104,11 +1109,6 @@ namespace Business.Domain
                             pagamentoAntigo.DetalheRemessaItau.ToList().ForEach(_repDetalheRemessaItau.Delete);
                         }
                         repBoleto.Delete(pagamentoAntigo);
-                    }
-
-                    if (cobranca.Pagamento.Recebivel != null)
-                    {
-                        repRecebivel.Delete(cobranca.Pagamento.Recebivel);
                     }
 
                     repPagamento.Delete(cobranca.Pagamento);

@@ -18,7 +18,7 @@ namespace Business
         Benemerito = 13,
         Emerito = 14,
         SgunCentral = 15,
-        Academic = 16
+        Academic = 2
     }
 
     public enum StatusAprovacao

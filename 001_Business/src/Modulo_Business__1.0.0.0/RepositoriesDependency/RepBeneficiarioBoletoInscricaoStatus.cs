@@ -117,7 +117,7 @@ namespace Business
         {
             if (inscricao == null || beneficiarioBoletoEventoId == 0)
             {
-                Utils.UMessage.SendMessage("Dados informados inválidos.", Utils.UMessageType.Fault);
+                return Utils.UMessage.SendMessage("Dados informados inválidos.", Utils.UMessageType.Fault);
             }
             else
             {

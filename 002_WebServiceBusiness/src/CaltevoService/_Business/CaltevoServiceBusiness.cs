@@ -409,7 +409,7 @@ namespace WebServiceBusiness
                     {
                         var _Eventos = unit.GetRepEvento();
 
-                        var liberados = user.EventosLiberados.Select(x => x.Id);
+                        var liberados = user.EventosLiberados.Select(x => x.EventoId);
                         DateTime today = DateTime.Now;
                         _Eventos.Where(x => x.DataFinal > today && !liberados.Contains(x.Id)).ToList().ForEach(y =>
                         {

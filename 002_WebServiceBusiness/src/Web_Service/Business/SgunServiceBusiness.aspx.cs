@@ -45,7 +45,7 @@ namespace WebServiceBusiness
                  CategoriaAssociado = af.Associado.CategoriaAssociadoId,
                  Nome = af.Associado.Nome,
                  Patrocinado = af.Patrocinado
-             }).Union(lstAssociadosGrupoFatura).Where(x=>x.TipoAssociacao == TipoAssociacaoE.Associado).ToList(); // Lista de Associado Inscrito na Feira. Concatena os dois.
+             }).AsEnumerable().Union(lstAssociadosGrupoFatura).Where(x=>x.TipoAssociacao == TipoAssociacaoE.Associado).ToList(); // Lista de Associado Inscrito na Feira. Concatena os dois.
             // Lista queryAssociados contem:
             // TIPO Associado
             // CATEGORIA Associado

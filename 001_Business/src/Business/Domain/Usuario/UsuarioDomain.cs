@@ -1211,7 +1211,7 @@ namespace Business.Domain
             try
             {
                 _context.Database.ExecuteSqlCommand(@"
-                                                    Insert UsuarioAno
+                                                    Insert into UsuarioAno ([Ano], [UsuarioId], [RelUsuarioAssociadoId], [RelUsuarioNaoAssociadoId], [RegionalId], [LiberacaoEventos], [LiberacaoBoleto])
                                                         SELECT @p1, [UsuarioId], 
                                                         [RelUsuarioAssociadoId], 
                                                         [RelUsuarioNaoAssociadoId], 
@@ -1518,10 +1518,13 @@ namespace Business.Domain
                         {
                             currentValueCategoria -= currentValueCredit;
                             result += currentValueCredit;
+                            objctCredit.CreditoUtilizados.Add(new UsuarioCreditoUtilizado { CobrancaId = cobrancaId, Valor = currentValueCredit, Observacao = observacao });
                         }
                         else
                         {
                             result += currentValueCategoria;
+                            objctCredit.CreditoUtilizados.Add(new UsuarioCreditoUtilizado { CobrancaId = cobrancaId, Valor = currentValueCategoria, Observacao = observacao });
+                            currentValueCategoria = 0;
                         }
                     }
                 }

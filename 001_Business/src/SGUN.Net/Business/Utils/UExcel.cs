@@ -14,7 +14,7 @@ namespace Business.Utils
         public void ExportExcel(string path, string nomeArq, System.Array lista)
         {
             HSSFWorkbook workbook = new HSSFWorkbook();
-            ISheet workbookSheet = workbook.CreateSheet(string.Format("{0}{1}{2}-{3}", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day, nomeArq));
+            ISheet workbookSheet = workbook.CreateSheet(NPOI.SS.Util.WorkbookUtil.CreateSafeSheetName(string.Format("{0}{1}{2}-{3}", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day, nomeArq)));
             ICellStyle dateStyle = workbook.CreateCellStyle();
             dateStyle.DataFormat = workbook.CreateDataFormat().GetFormat("dd/MM/yyyy");
             if (lista.Length < 65536)
