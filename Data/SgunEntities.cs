@@ -31,6 +31,7 @@ namespace Data
         public DbSet<Email> Email { get; set; }
         public DbSet<GuSgunAssociacaoGrupoPermissao> GuSgunAssociacaoGrupoPermissao { get; set; }
         public DbSet<GuUsuario> GuUsuario { get; set; }
+        public DbSet<GuSgunValeProrrogacao> GuSgunValeProrrogacoes { get; set; }
         public DbSet<SgunPermissaoEspecial> SgunPermissaoEspecial { get; set; }
         public DbSet<SgunTelaSistema> SgunTelaSistema { get; set; }
         public DbSet<Endereco> Endereco { get; set; }
@@ -39,6 +40,11 @@ namespace Data
         public DbSet<Formacao> Formacao { get; set; }
         public DbSet<HtmlContent> HtmlContent { get; set; }
         public DbSet<ImportTipoSanguineo> ImportTipoSanguineo { get; set; }
+        public DbSet<Aco> Aco { get; set; }
+        public DbSet<AcoResultado> AcoResultado { get; set; }
+        public DbSet<EDISTeste> EDISTeste { get; set; }
+        public DbSet<EstoqueProduto> EstoqueProduto { get; set; }
+        public DbSet<RegistroImportacaoEstoque> RegistroImportacaoEstoque { get; set; }
         public DbSet<InstituicaoResidencia> InstituicaoResidencia { get; set; }
         public DbSet<Livro> Livro { get; set; }
         public DbSet<Log> Logs { get; set; }
@@ -86,6 +92,7 @@ namespace Data
         public DbSet<BeneficiariosCartaoEvento> BeneficiariosCartaoEvento { get; set; }
         public DbSet<Cupom> Cupom { get; set; }
         public DbSet<DestinatarioCupom> DestinatarioCupom { get; set; }
+        public DbSet<SgunCupomNegociado> SgunCupomNegociado { get; set; }
         public DbSet<EnderecoEvento> EnderecoEvento { get; set; }
         public DbSet<Evento> Evento { get; set; }
         public DbSet<EventoCategoriaPrazo> EventoCategoriaPrazo { get; set; }

@@ -203,6 +203,7 @@ namespace Tests
         {
             var arquivo = "importa-" + Guid.NewGuid().ToString("N") + ".xlsx";
             var pasta = Path.Combine(Path.GetTempPath(), "sgun-importa");
+            Directory.CreateDirectory(pasta + "/Arquivos/TempAnuidade");
             object Envio() => new { model = new { Arquivo = arquivo, Data = new byte[] { 0x50, 0x4B, 3, 4 } }, path = pasta };
 
             Assert.Equal(0, (int)host.Msg("sgun/ProcessArquivoDeImportaAnuidade", Envio())["type"]);

@@ -184,5 +184,33 @@ namespace Tests
             Assert.Equal("<p>Privacidade</p>", (string)JObject.Parse(host.Post("sgun/GetPoliticaPrivacidade", 4242).Item2)["Conteudo"]);
             Assert.Equal("null", host.Post("sgun/GetTermosUso", 4243).Item2);
         }
+
+        [Fact]
+        public void AcoTestAnswersOnlyWithTheServiceKeyAndFlagsAnInvalidCpf()
+        {
+            Data.Entities.Global.Aco valido, invalido;
+            using (var unit = new UnitOfWork())
+            {
+                var testes = unit.GetContext().Set<Data.Entities.Global.Aco>();
+                valido = testes.Add(new Data.Entities.Global.Aco { CPF = "52998224725", Nome = Unique("Aco"), DataHoraInicioTeste = DateTime.Today, DataHoraTerminoTeste = DateTime.Today, SessionDateCreated = DateTime.Today });
+                invalido = testes.Add(new Data.Entities.Global.Aco { CPF = "12345678900", Nome = Unique("Aco"), DataHoraInicioTeste = DateTime.Today, DataHoraTerminoTeste = DateTime.Today, SessionDateCreated = DateTime.Today });
+                unit.GetContext().SaveChanges();
+                unit.GetContext().Set<Data.Entities.Global.AcoResultado>().Add(new Data.Entities.Global.AcoResultado { AcoId = valido.Id, Resposta = "5B", Quesito = "Vestir-se" });
+                unit.GetContext().SaveChanges();
+            }
+            var chave = UAppSettings.GetSetting("SIGUH_WSaude_ACO_KEY");
+
+            var recusado = JObject.Parse(host.Post("sgun/WSGestaoRespondeAco", new { chave = "errada", idtest = valido.Id, linhas = 1 }).Item2);
+            Assert.Equal("Chave inválida", (string)recusado["MsgErro"]);
+            Assert.Equal(JTokenType.Null, recusado["RegisterArrayResults"].Type);
+
+            var resposta = JObject.Parse(host.Post("sgun/WSGestaoRespondeAco", new { chave, idtest = valido.Id, linhas = 1 }).Item2);
+            Assert.Equal(1, (int)resposta["QtdTotal"]);
+            Assert.Equal("Vestir-se", (string)resposta["RegisterArrayResults"]["Quesito"]);
+            Assert.Equal("5-Com ajuda técnica (especifica)", (string)resposta["RegisterArrayResults"]["Resposta"]);
+
+            var cpfInvalido = JObject.Parse(host.Post("sgun/WSGestaoRespondeAco", new { chave, idtest = invalido.Id, linhas = 1 }).Item2);
+            Assert.Equal("CPF Invalido ", (string)cpfInvalido["RegisterArrayResults"]["MensagemErro"]);
+        }
     }
 }

@@ -190,6 +190,7 @@ namespace Tests
             Assert.Equal(0, (int)host.Msg("sgun/CancelaCobranca", new { Token = cancelled.TokenCobranca, Observation = "cancelada" })["type"]);
 
             var arquivo = "RET" + Unique() + ".RET";
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetTempPath() + "Arquivos/TempCnab");
             var sent = host.Msg("sgun/ProcessArquivoDeRetorno", new { model = new { Arquivo = arquivo, Data = CnabFile(Tuple.Create(open, 448m, 2m), Tuple.Create(cancelled.Id, 118m, 2m)) }, path = System.IO.Path.GetTempPath() });
             Assert.Equal(0, (int)sent["type"]);
             Cnab cnab = null;
@@ -215,6 +216,11 @@ namespace Tests
             Assert.Equal(120m, settled.Pagamento.Recebivel.ValorPago);
             Assert.Equal(DateTime.Today, settled.Pagamento.Recebivel.DataPagamento.Date);
             Assert.Equal(-1, (int)host.Msg("sgun/RemoveCobranca", paid.TokenCobranca)["type"]);
+
+            var paidToday = JArray.Parse(host.Post("sgun/RetornarListaCobrancasPorDataPagamentoSemAlocacao", DateTime.Today).Item2);
+            Assert.Contains(paidToday, c => (int)c["Id"] == cancelled.Id && (string)c["UsuarioCobranca"]["LoginUsuario"] == user.Login);
+            Assert.DoesNotContain(JArray.Parse(host.Post("sgun/RetornarListaCobrancasPorDataPagamentoSemAlocacao", DateTime.Today.AddDays(-1)).Item2), c => (int)c["Id"] == cancelled.Id);
+            Assert.Contains(JArray.Parse(host.Post("sgun/RetornarCnabs", new { page = 1, filtroPeriodo = "1" }).Item2), c => (string)c["Arquivo"] == arquivo && (decimal)c["Total"] > 0);
         }
 
         [Fact]

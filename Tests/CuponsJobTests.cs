@@ -174,6 +174,43 @@ namespace Tests
         }
 
         [Fact]
+        public void NegotiatedCouponsAreCountedByLotAndOnlyOpenLotsAreListed()
+        {
+            var negociadora = NovoUsuario("Negociadora");
+            var participante = NovoUsuario("Participante");
+            int aberto = 0, vencido = 0;
+            Executa(c =>
+            {
+                var evento = c.Set<Evento>().Find(eventoId);
+                foreach (var lote in new[] { new { Nome = "Aberto", Fim = 10, Cupons = 2 }, new { Nome = "Vencido", Fim = -1, Cupons = 1 } })
+                {
+                    var participanteLote = new ParticipanteLoteCupom { NomeLote = lote.Nome, LoteCupom = new LoteCupom { DataInicial = DateTime.Today.AddDays(-20), DataFinal = DateTime.Today.AddDays(lote.Fim), Quantidade = 30 } };
+                    evento.LotesCupons.Add(participanteLote.LoteCupom);
+                    for (int i = 0; i < lote.Cupons; i++)
+                        c.Set<SgunCupomNegociado>().Add(new SgunCupomNegociado { EventoId = eventoId, ParticipanteLoteCupom = participanteLote, Participante = c.Set<Usuario>().Find(participante.Id), Usuario = c.Set<Usuario>().Find(negociadora.Id) });
+                }
+                c.SaveChanges();
+                aberto = evento.LotesCupons.Single(l => l.Quantidade == 30 && l.DataFinal > DateTime.Today).Id;
+                vencido = evento.LotesCupons.Single(l => l.DataFinal < DateTime.Today).Id;
+            });
+
+            Assert.Equal(2, (int)Json("sgun/getSomatorioCupom", new { idEvento = eventoId, idLote = aberto }));
+            Assert.Equal(1, (int)Json("sgun/getSomatorioLoteCriarCupom", new { idEvento = eventoId, idLote = vencido }));
+            Assert.Equal(0, (int)Json("sgun/getSomatorioCupom", new { idEvento = eventoId + 1000, idLote = aberto }));
+
+            var listados = Json("sgun/BuscarCupomFiltrado", new { Filtro = new { } })["List"].Where(x => (int)x["IdEvento"] == eventoId).ToList();
+            Assert.Equal(2, listados.Count);
+            Assert.All(listados, x =>
+            {
+                Assert.Equal(aberto, (int)x["LoteCupom_Id"]);
+                Assert.Equal("Aberto", (string)x["NomeLote"]);
+                Assert.Equal(participante.Login, (string)x["LoginParticipante"]);
+                Assert.Equal("Negociadora", (string)x["NomeUsuario"]);
+                Assert.Equal(9, (int)x["DiasRestantes"]);
+            });
+        }
+
+        [Fact]
         public void DeletedCouponIsGoneAndAnUnknownOneIsReported()
         {
             var codigo = Codigo();

@@ -238,7 +238,7 @@ namespace Tests
             Directory.CreateDirectory(folder);
             var answer = host.Msg("sgun/GetRelAcompanhantes", new { EventoId = eventoId.ToString(), Path = folder, Link = "files.local" });
             Assert.Equal(0, (int)answer["type"]);
-            var sheet = new HSSFWorkbook(File.OpenRead(folder + "\\Acompanhantes.xls")).GetSheetAt(0);
+            var sheet = new HSSFWorkbook(File.OpenRead(folder + "/Acompanhantes.xls")).GetSheetAt(0);
             Assert.Equal("Acompanhante 2", sheet.GetRow(0).GetCell(7).StringCellValue);
             var rows = Enumerable.Range(1, sheet.LastRowNum).Select(r => sheet.GetRow(r)).ToDictionary(r => r.GetCell(2).StringCellValue);
             Assert.Equal("Pago", rows["Ana Inscrita"].GetCell(5).StringCellValue);
@@ -262,7 +262,7 @@ namespace Tests
             Directory.CreateDirectory(folder);
 
             Assert.Equal(0, (int)host.Msg("sgun/GetRelProblemasCadastrais", new { Path = folder, Link = "files.local", RelType = 5 })["type"]);
-            var sheet = new HSSFWorkbook(File.OpenRead(folder + "\\Problemas-Cadastrais.xls")).GetSheetAt(0);
+            var sheet = new HSSFWorkbook(File.OpenRead(folder + "/Problemas-Cadastrais.xls")).GetSheetAt(0);
             var rows = Enumerable.Range(1, sheet.LastRowNum).Select(r => sheet.GetRow(r)).ToList();
             Assert.Contains(rows, r => r.GetCell(1)?.StringCellValue == "Eva Sem Email" && r.GetCell(2).StringCellValue.Contains("email"));
             Assert.DoesNotContain(rows, r => r.GetCell(1)?.StringCellValue == "Fabio Com Email");

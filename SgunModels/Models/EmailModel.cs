@@ -8,5 +8,6 @@ namespace SgunModels.Models
         public int Id { get; set; }
         public string Descricao { get; set; }
         public bool IsPublic { get; set; }
+        public string EmailEnvioCobranca { get; set; }
     }
 }

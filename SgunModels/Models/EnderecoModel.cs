@@ -17,5 +17,6 @@ namespace SgunModels.Models
         public string Tipo { get; set; }
         public bool DeCobranca { get; set; }
         public bool IsPublic { get; set; }
+        public string Email { get; set; }
     }
 }

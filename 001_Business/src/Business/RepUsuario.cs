@@ -677,6 +677,16 @@ namespace Business
             return Where(x => x.Id == id).Select(x => x.Nome).FirstOrDefault();
         }
 
+        public IQueryable<Usuario> GetDictionariesDepartamentosUsuarios()
+        {
+            return Include("Enderecos").Where(x => _context.GuUsuario.Any(g => g.UsuarioId == x.Id));
+        }
+
+        public IQueryable<Usuario> GetAdministradoresCupomAll(int eventoId, string loginResponsavel, bool responsavelChecked)
+        {
+            return Include("Enderecos").Where(x => x.Cupoms.Any(c => eventoId == 0 || c.EventoId == eventoId) && (!responsavelChecked || x.Login == loginResponsavel));
+        }
+
         public IQueryable<Usuario> GetQueryByFilter(TipoAssociacao tipoAssociacao,
             int categoriaAssociacao, int regional, string busca, int lastAnnuityYear, bool? inativo)
         {

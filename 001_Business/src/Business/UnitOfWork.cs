@@ -92,6 +92,11 @@ namespace Business
         private RepTrabalho _repTrabalho;
         private RepHtmlContent _repHtmlContent;
         private RepImportTipoSanguineo _repImportTipoSanguineo;
+        private RepAco _repAco;
+        private RepAcoResultado _repAcoResultado;
+        private RepEDISTeste _repEDISTeste;
+        private RepImportacaoEstoque _repImportacaoEstoque;
+        private RepEstoqueProduto _repEstoqueProduto;
         private RepImportaAnuidade _repImportaAnuidade;
 
         public UnitOfWork()
@@ -645,6 +650,36 @@ namespace Business
         {
             _repImportTipoSanguineo = _repImportTipoSanguineo ?? new RepImportTipoSanguineo(_context);
             return _repImportTipoSanguineo;
+        }
+
+        public RepAco GetRepAco()
+        {
+            _repAco = _repAco ?? new RepAco(_context);
+            return _repAco;
+        }
+
+        public RepAcoResultado GetRepAcoResultado()
+        {
+            _repAcoResultado = _repAcoResultado ?? new RepAcoResultado(_context);
+            return _repAcoResultado;
+        }
+
+        public RepEDISTeste GetRepEDISTeste()
+        {
+            _repEDISTeste = _repEDISTeste ?? new RepEDISTeste(_context);
+            return _repEDISTeste;
+        }
+
+        public RepImportacaoEstoque GetRepImportacaoEstoque()
+        {
+            _repImportacaoEstoque = _repImportacaoEstoque ?? new RepImportacaoEstoque(_context);
+            return _repImportacaoEstoque;
+        }
+
+        public RepEstoqueProduto GetRepEstoqueProduto()
+        {
+            _repEstoqueProduto = _repEstoqueProduto ?? new RepEstoqueProduto(_context);
+            return _repEstoqueProduto;
         }
         #endregion
 

@@ -154,7 +154,7 @@ namespace WebServiceBusiness
                       return UMessage.SendMessage("Arquivo com fomato invalido, envie um  arquivo .jpg ou .png");
                   }
 
-                  var linkFile = @"\Arquivos\ImagesPerfil\";
+                  var linkFile = @"/Arquivos/ImagesPerfil/";
                   if (model.UsuarioId == 0)
                   {
                       return UMessage.SendMessage("É obrigatório informar o Id do usuário");
@@ -167,7 +167,7 @@ namespace WebServiceBusiness
                   }
 
                   var fileName = string.Format("User-{0}", user.Login);
-                  var imagePathLarge = string.Format(@"{0}\{1}{2}", path + linkFile, fileName, ".jpg");
+                  var imagePathLarge = string.Format(@"{0}/{1}{2}", path + linkFile, fileName, ".jpg");
                   if (!string.IsNullOrEmpty(model.Base64))
                   {
                       model.Buffer = Convert.FromBase64String(model.Base64);
@@ -183,7 +183,7 @@ namespace WebServiceBusiness
                       }
                   }
 
-                  var imagePathSmall = string.Format(@"{0}\{1}-200x300{2}", path + linkFile, fileName, ".jpg");
+                  var imagePathSmall = string.Format(@"{0}/{1}-200x300{2}", path + linkFile, fileName, ".jpg");
                   using (var ms = new MemoryStream(new UImage().ResizeImage(model.Buffer, 200, 300)))
                   {
                       using (var sw = new FileStream(imagePathSmall, FileMode.Create))

@@ -168,7 +168,7 @@ namespace WebServiceBusiness
             var del = new AsyncExecute(Execute<string>);
             _test = true;
 
-            string fileName = string.Format("{0}\\Arquivos\\TempCnab\\{1}.ret", path,
+            string fileName = string.Format("{0}/Arquivos/TempCnab/{1}.ret", path,
                 DateTime.Now.ToString().Replace("/", "-").Replace(" ", "_").Replace(":", "-"));
             using (var memory = new MemoryStream(model.Data))
             {

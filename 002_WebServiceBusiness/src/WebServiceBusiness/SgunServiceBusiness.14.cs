@@ -1,5 +1,6 @@
 using Business;
 using Business.Utils;
+using Civer;
 using Data;
 using Data.Entities;
 using Dapper;
@@ -9,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
+using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Linq;
 using System.ServiceModel;
@@ -17,6 +19,9 @@ namespace WebServiceBusiness
 {
     public partial class SgunServiceBusiness
     {
+        private SgunEntities dataContext { get { return _context; } }
+        private readonly RequestServices requestServices = new RequestServices();
+
         #region [ Eventos ]
 
         public List<EventoModel> GetEventoListParaEmissaoCertificado(string loginUsuario)
@@ -71,12 +76,10 @@ namespace WebServiceBusiness
             });
         }
 
-        /*
         public List<EventosValidacaoCiverViewModel> GetEventoComCodigoValidacao(int usuarioId, string loginUsuario)
         {
             return this.requestServices.CiverApi.GetListCiverADM(loginUsuario).ToImCiverViewModel(usuarioId);
         }
-        */
 
         #endregion
 
@@ -262,7 +265,6 @@ namespace WebServiceBusiness
         /// </summary>
         /// <param name="idEvento"> id do evento que esta sendo editado.</param>
         /// <param name="idLote">lote selecionado do evento.</param>
-        /*
         public int getSomatorioCupom(int idEvento, int idLote)
         {
             int valorSomado = this.dataContext.SgunCupomNegociado
@@ -272,14 +274,12 @@ namespace WebServiceBusiness
 
             return valorSomado;
         }
-        */
 
         /// <summary>
         /// Calcula o somatorio de cupons (pelo lote) para o evento na criacao de cupons
         /// </summary>
         /// <param name="idEvento"> Id do evento que esta sendo criado.</param>
         /// <param name="idLote">Id do lote selecionado do evento.</param>
-        /*
         public int getSomatorioLoteCriarCupom(int idEvento, int idLote)
         {
             int valorSomado = this.dataContext.SgunCupomNegociado
@@ -290,7 +290,6 @@ namespace WebServiceBusiness
 
             return valorSomado;
         }
-        */
         #endregion
 
         #region [Buscar Cupom]
@@ -299,7 +298,6 @@ namespace WebServiceBusiness
         /// Busca os cupom para visualizar a opcao de cupom ativo na pesquisa de cupom.
         /// </summary>
         /// <param name="model">Filtro de pesquisa</param>
-        /*
         public SgunModels.Models.ListModelWithFilter<SgunModels.Models.CupomFiltroModel> BuscarCupomFiltrado(SgunModels.Models.ListModelWithFilter<SgunModels.Models.CupomFiltroModel> model)
         {
             List<CupomFiltroModel> CuponsFiltrados = new List<CupomFiltroModel>();
@@ -335,7 +333,6 @@ namespace WebServiceBusiness
             model.List = CuponsFiltrados;
             return model;
         }
-        */
         #endregion
 
         #region[Novo Responsavel-Cupom]
@@ -351,7 +348,6 @@ namespace WebServiceBusiness
 
         #region [ Alinhamento ]
 
-        /*
         public List<UsuarioModel> GetAlinhamentoModelList(AlinhamentoPageFilterModel model)
         {
             return new UnitOfWork().Return(unit =>
@@ -372,7 +368,6 @@ namespace WebServiceBusiness
 
             });
         }
-        */
 
 
 
@@ -396,7 +391,6 @@ namespace WebServiceBusiness
 
         #region Grupo Usuário - Vale Prorrogação
 
-        /*
         public int? GetExisteValePorInscricao(int inscricaoId)
         {
             return new UnitOfWork()
@@ -406,9 +400,7 @@ namespace WebServiceBusiness
                 => x.InscricaoId == inscricaoId)?.Id;
             });
         }
-        */
 
-        /*
         public GuSgunValeProrrogacaoModel GetDetalheValePorInscricao(int valeId)
         {
             return new UnitOfWork()
@@ -418,7 +410,6 @@ namespace WebServiceBusiness
                 => x.Id == valeId).ConvertChilds<GuSgunValeProrrogacaoModel>(unit);
             });
         }
-        */
 
         #endregion
 
@@ -433,7 +424,6 @@ namespace WebServiceBusiness
         /// <summary>
         /// Get Usuário Administradores de Cupom
         /// </summary>
-        /*
         public List<UsuarioModel> GetAdministradoresCupom(UserFilterModel model)
         {
             return new UnitOfWork().Return(unit =>
@@ -455,7 +445,6 @@ namespace WebServiceBusiness
 
             });
         }
-        */
 
         private class EventoIdComparer : IEqualityComparer<Data.Entities.Evento.Evento>
         {

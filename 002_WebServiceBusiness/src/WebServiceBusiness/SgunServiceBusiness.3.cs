@@ -394,7 +394,7 @@ namespace WebServiceBusiness
             {
 
                 #region Cria Diretório Caso não exista
-                string newPath = $@"\Arquivos\DocumentosResidentes\{model.Ano}";
+                string newPath = $@"/Arquivos/DocumentosResidentes/{model.Ano}";
 
                 if (!Directory.Exists(path + newPath))
                 {
@@ -440,7 +440,7 @@ namespace WebServiceBusiness
 
         private string SaveFile(string path, string newPath, string fileName, byte[] buffer, string extension, int ano, string index)
         {
-            string pathDocumento = $@"{path + newPath}\{fileName + "-" + index}{extension}";
+            string pathDocumento = $@"{path + newPath}/{fileName + "-" + index}{extension}";
             string diretorio = Path.GetFullPath(path + newPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             if (!string.Equals(Path.GetDirectoryName(Path.GetFullPath(pathDocumento)), diretorio, StringComparison.OrdinalIgnoreCase))
             {

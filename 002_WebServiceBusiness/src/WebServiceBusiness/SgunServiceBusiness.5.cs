@@ -93,7 +93,7 @@ namespace WebServiceBusiness
                         {
                             byte[] buffer = new UExcel().ExportNaoInscritos(listNaoInscritos);
 
-                            FileStream f = File.Create(path + "\\Arquivos\\PDF\\Nao-inscritos-" + model.EventoId + ".xls");
+                            FileStream f = File.Create(path + "/Arquivos/PDF/Nao-inscritos-" + model.EventoId + ".xls");
                             f.Write(buffer, 0, buffer.Length);
                             f.Close();
                         }
@@ -166,7 +166,7 @@ namespace WebServiceBusiness
                         {
                             byte[] buffer = new UExcel().ExportNaoInscritos(listNaoInscritos);
 
-                            FileStream f = File.Create(path + "\\Arquivos\\PDF\\Nao-inscritos-para-presenca-" + model.EventoId + ".xls");
+                            FileStream f = File.Create(path + "/Arquivos/PDF/Nao-inscritos-para-presenca-" + model.EventoId + ".xls");
                             f.Write(buffer, 0, buffer.Length);
                             f.Close();
                         }

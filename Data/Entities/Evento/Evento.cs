@@ -52,5 +52,7 @@ namespace Data.Entities.Evento
         public virtual ICollection<Trabalho> Trabalhos { get; set; }
         public virtual ICollection<ModeloCertificado> ModelosCertificado { get; set; }
         public virtual ICollection<UsuarioLiberadoEvento> UsuariosLiberados { get; set; }
+        [System.Runtime.Serialization.IgnoreDataMember]
+        public virtual ICollection<LoteCupom> LotesCupons { get; set; }
     }
 }

@@ -10,6 +10,7 @@ namespace Data.Entities.Financeiro
         public string Tipo { get; set; }
         public string CodigoBanco { get; set; }
         public DateTime Data { get; set; }
+        [System.ComponentModel.DataAnnotations.Schema.DatabaseGenerated(System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedOption.Computed)]
         public DateTime DataCadastro { get; set; }
         public DateTime? DataModificado { get; set; }
         public bool CadastroManual { get; set; }

@@ -2003,7 +2003,7 @@ namespace Business.Domain
             {
                 docs.ForEach(x =>
                 {
-                    zip.AddFile(string.Format("{0}\\{1}", localPath, x), "\\");
+                    zip.AddFile(string.Format("{0}/{1}", localPath, x), "\\");
                 });
 
                 zip.Save(fullPath);

@@ -1457,7 +1457,7 @@ namespace Business.Utils
                     }
                     else
                     {
-                        FileStream _arq = File.Create(path + "\\Controle-Inscricoes" + eventoId + ".xls");
+                        FileStream _arq = File.Create(path + "/Controle-Inscricoes" + eventoId + ".xls");
                         _arq.Write(excel, 0, excel.Length);
                         _arq.Close();
 
@@ -1489,7 +1489,7 @@ namespace Business.Utils
                     var repEndereco = uow.GetRepEndereco();
 
                     var filename = "";
-                    filename = $@"{path}\Problemas-Cadastrais.xls";
+                    filename = $@"{path}/Problemas-Cadastrais.xls";
 
                     var export = new UExcel();
 
@@ -1604,7 +1604,7 @@ namespace Business.Utils
                     var repCobranca = uow.GetRepCobranca();
 
                     var filename = "";
-                    filename = $@"{path}\Acompanhantes.xls";
+                    filename = $@"{path}/Acompanhantes.xls";
 
                     int idEvento = 0;
                     int.TryParse(eventoId, out idEvento);

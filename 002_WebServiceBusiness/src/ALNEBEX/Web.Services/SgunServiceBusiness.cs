@@ -73,7 +73,7 @@ namespace WebServiceBusiness
 
                 if (model.Buffer != null)
                 {
-                    var pathDownload = string.Format(@"\Arquivos\DocumentosResidentes\{0}", DateTime.Now.Year);
+                    var pathDownload = string.Format(@"/Arquivos/DocumentosResidentes/{0}", DateTime.Now.Year);
 
                     if (!Directory.Exists(path + pathDownload))
                     {
@@ -97,7 +97,7 @@ namespace WebServiceBusiness
                         });
 
                     var fileName = string.Format("Login{0}-{1}", userOnDb.Login, DateTime.Now.ToString("ddMMyyyy-hhmmss"));
-                    var pathName = string.Format(@"{0}\{1}{2}", path + pathDownload, fileName, model.Extension);
+                    var pathName = string.Format(@"{0}/{1}{2}", path + pathDownload, fileName, model.Extension);
 
                     var ms = new MemoryStream(model.Buffer);
                     var fs = new FileStream(pathName, FileMode.Create);
@@ -390,8 +390,8 @@ namespace WebServiceBusiness
                         if (!new string[] { ".jpg", ".png", ".jpeg" }.Contains(imagem.Extension.ToLower()))
                             return UMessage.SendMessage("Arquivo com fomato invalido, envie um  arquivo .jpg ou .png", UMessageType.error);
 
-                        var pathFiles = "\\Arquivos\\certificado\\modelos\\";
-                        var fullpath = string.Format(@"{0}\{1}{2}", path + pathFiles, imagem.NameFile, imagem.Extension);
+                        var pathFiles = "/Arquivos/certificado/modelos/";
+                        var fullpath = string.Format(@"{0}/{1}{2}", path + pathFiles, imagem.NameFile, imagem.Extension);
 
                         using (var ms = new MemoryStream(imagem.Buffer))
                         {

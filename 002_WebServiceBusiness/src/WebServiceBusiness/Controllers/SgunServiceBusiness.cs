@@ -4,6 +4,7 @@ using SgunModels.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Business;
 using Business.Utils;
 using System.Linq.Expressions;
 using System.Web.Configuration;
@@ -16,7 +17,6 @@ namespace WebServiceBusiness
 {
     public partial class SgunServiceBusiness
     {
-        /*
         /// <summary>Convert <see cref="Data.Entities.Financeiro.Cobranca"/> into <see cref="CobrancaModel"/></summary>
         public List<CobrancaModel> RetornarListaCobrancasPorDataPagamentoSemAlocacao(DateTime data)
         {
@@ -35,7 +35,7 @@ namespace WebServiceBusiness
                 ValorDesconto = x.ValorDesconto,
                 ValorLiquido = x.ValorLiquido,
                 UsuarioCobrancaId = x.UsuarioCobrancaId,
-                StatusCobranca = x.StatusCobranca,
+                StatusCobranca = (int)x.StatusCobranca,
                 UsuarioCobranca = Business.Utils.ServiceUtils.ConvertChilds<UsuarioCobrancaModel>(x.UsuarioCobranca)
             }).ToList();
             return cs;
@@ -51,13 +51,12 @@ namespace WebServiceBusiness
                 Arquivo = x.Arquivo,
                 DataCadastro = x.DataCadastro,
                 Total = JsonConvert.DeserializeObject<List<CnabSucessoModel>>(x.DetalhesSucessos).Sum(c => c.ValorLiquido) + JsonConvert.DeserializeObject<List<CnabSucessoModel>>(x.DetalhesErros).Sum(c => c.ValorLiquido),
-                Status = x.Status,
+                Status = (int)x.Status,
                 DetalhesErros = x.DetalhesErros,
                 DetalhesSucessos = x.DetalhesSucessos
             }).ToList();
 
             return cs;
         }
-        */
     }
 }

@@ -1634,7 +1634,7 @@ namespace Business.Domain
 
       excel.ExportExcel(localPath, exportedFile, associados.ToArray());
 
-      return string.Format("{0}\\{1}", hostPath, exportedFile);
+      return string.Format("{0}/{1}", hostPath, exportedFile);
     }
 
     public string ExportTodasCategoriasExcel(string localPath, string hostPath)
@@ -1654,7 +1654,7 @@ namespace Business.Domain
 
       excel.ExportExcel(localPath, exportedFile, assoc.ToArray());
 
-      return string.Format("{0}\\{1}", hostPath, exportedFile);
+      return string.Format("{0}/{1}", hostPath, exportedFile);
     }
 
     public Data.Entities.Evento.Inscricao SaveInscricaoSGE(Usuario user, int eventoId, TipoAssociacaoE tipoAssociacaoInscricao, int categoriaInscricao, int sgeId, string codCupom = "", string observacoes = "", string atendente = "", bool anuidadePaga = false, int tipoPagamento = 0, int categoriaResidente = 0)

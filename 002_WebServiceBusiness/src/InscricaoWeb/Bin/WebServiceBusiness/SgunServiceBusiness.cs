@@ -439,7 +439,7 @@ namespace WebServiceBusiness
             var delegat = new AsyncExecute(Execute<string>);
             _test = true;
             //Part 1
-            string short_path = path + "\\Arquivos\\TempAnuidade\\" + DateTime.Now.ToString().Replace("/", "-").Replace(" ", "_").Replace(":", "-") + ".xls";
+            string short_path = path + "/Arquivos/TempAnuidade/" + DateTime.Now.ToString().Replace("/", "-").Replace(" ", "_").Replace(":", "-") + ".xls";
             using (MemoryStream ms = new MemoryStream(model.Data))
             {
                 using (FileStream file = new FileStream(short_path, FileMode.Create, FileAccess.ReadWrite))

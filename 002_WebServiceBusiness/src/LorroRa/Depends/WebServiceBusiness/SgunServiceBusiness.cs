@@ -457,7 +457,6 @@ namespace WebServiceBusiness
         }
         #endregion
 
-        /*
         public WSaudeResponse WSGestaoRespondeAco(string chave, int idtest, int linhas)
         {
             var unit = CreateUnitOfWork();
@@ -588,9 +587,7 @@ namespace WebServiceBusiness
 
             return resultado;
         }
-        */
 
-        /*
         public WSaudeResponse WSGestaoRespondeAcoGetIdsRealizados(string chave, int linhas)
         {
             var unit = CreateUnitOfWork();
@@ -647,9 +644,7 @@ namespace WebServiceBusiness
             return resultado;
 
         }
-        */
 
-        /*
         public WSaudeResponse WSGestaoRespondeAcoSync(string chave, int idtest, int linhas)
         {
             var unit = CreateUnitOfWork();
@@ -779,11 +774,9 @@ namespace WebServiceBusiness
 
             return resultado;
         }
-        */
 
         #region EDIS
 
-        /*
         public TesteInfantilModel CarregarTesteInfantil(int id)
         {
             var unit = CreateUnitOfWork();
@@ -792,12 +785,10 @@ namespace WebServiceBusiness
 
             return repTeste.CarregarTesteEInfantil(id);
         }
-        */
 
         #endregion
 
         #region ImportacaoEstoque
-        /*
         public bool ImportarEstoqueLote(int siguhid, CnElo.ImportEstoque[] importEstoqueList)
         {
             var unit = CreateUnitOfWork();
@@ -839,10 +830,9 @@ namespace WebServiceBusiness
                 };
                 repImportEstoque.Insert(importEstoqueEntidade);
             }
-            if (unit.Save()) return true;
+            if (unit.SaveChanges() > 0) return true;
             return false;
         }
-        */
 
         #endregion
 

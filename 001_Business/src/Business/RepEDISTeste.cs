@@ -1,0 +1,21 @@
+using System.Linq;
+using Business.Repositories;
+using Data;
+using Data.Entities.Global;
+using SgunModels.Models;
+
+namespace Business
+{
+    public class RepEDISTeste : GenericRepository<EDISTeste>
+    {
+        public RepEDISTeste(SgunEntities context)
+            : base(context)
+        {
+        }
+
+        public TesteInfantilModel CarregarTesteEInfantil(int id)
+        {
+            return Any(x => x.Id == id) ? new TesteInfantilModel() : null;
+        }
+    }
+}

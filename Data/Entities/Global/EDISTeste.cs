@@ -1,0 +1,7 @@
+namespace Data.Entities.Global
+{
+    public class EDISTeste
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Data.Entities
+{
+    public class GuSgunValeProrrogacao
+    {
+        public int Id { get; set; }
+        public int InscricaoId { get; set; }
+    }
+}
