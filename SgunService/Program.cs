@@ -99,8 +99,16 @@ namespace SgunService
             var parameters = method.GetParameters();
             var names = token is JObject ? ((JObject)token).Properties().Select(p => p.Name).ToList() : null;
             if (parameters.Length > 1)
-                return names != null && parameters.All(p => names.Contains(p.Name) || p.IsOptional) ? 2 : 0;
-            return parameters.Length == (token == null ? 0 : 1) ? 1 : 0;
+                return names != null && parameters.All(p => names.Contains(p.Name) || p.IsOptional) ? 1000 : 0;
+            if (parameters.Length != (token == null ? 0 : 1))
+                return 0;
+            // Between overloads of one parameter: the one whose type holds the most of the body's fields.
+            return 1 + (names == null ? 0 : names.Count(n => TypeOf(parameters[0]).GetProperties().Any(p => string.Equals(p.Name, n, StringComparison.OrdinalIgnoreCase))));
+        }
+
+        private static Type TypeOf(ParameterInfo parameter)
+        {
+            return parameter.ParameterType.IsByRef ? parameter.ParameterType.GetElementType() : parameter.ParameterType;
         }
 
         private static object Argument(ParameterInfo parameter, JToken token, int count)
@@ -109,8 +117,8 @@ namespace SgunService
                 return new Business.UnitOfWork();
             var value = count == 1 ? token : (token as JObject)?[parameter.Name];
             if (value == null || value.Type == JTokenType.Null)
-                return parameter.IsOptional ? parameter.DefaultValue : (parameter.ParameterType.IsValueType ? Activator.CreateInstance(parameter.ParameterType) : null);
-            return value.ToObject(parameter.ParameterType);
+                return parameter.IsOptional ? parameter.DefaultValue : (TypeOf(parameter).IsValueType ? Activator.CreateInstance(TypeOf(parameter)) : null);
+            return value.ToObject(TypeOf(parameter));
         }
 
         private static Stream Write(string text)
