@@ -8,7 +8,7 @@ namespace SgunModels.Models
         public int SgunId { get; set; }
         public string Nome { get; set; }
         public string Login { get; set; }
-        public string Guid { get; set; }
+        public Guid Guid { get; set; }
         public string PathFoto { get; set; }
         public string Categoria { get; set; }
         public int CategoriaId { get; set; }

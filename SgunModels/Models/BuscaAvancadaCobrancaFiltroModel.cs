@@ -8,12 +8,12 @@ namespace SgunModels.Models
         public int AplicacaoId { get; set; }
         public string Associacao { get; set; }
         public string Busca { get; set; }
-        public DateTime? DataCadastroInicial { get; set; }
-        public DateTime? DataCadastroFinal { get; set; }
-        public DateTime? DataPagamentoInicial { get; set; }
-        public DateTime? DataPagamentoFinal { get; set; }
-        public DateTime? DataVencimentoInicial { get; set; }
-        public DateTime? DataVencimentoFinal { get; set; }
+        public DateTime DataCadastroInicial { get; set; }
+        public DateTime DataCadastroFinal { get; set; }
+        public DateTime DataPagamentoInicial { get; set; }
+        public DateTime DataPagamentoFinal { get; set; }
+        public DateTime DataVencimentoInicial { get; set; }
+        public DateTime DataVencimentoFinal { get; set; }
         public bool? Inativa { get; set; }
         public bool IsBuscaAvancada { get; set; }
         public string OpcaoPagamento { get; set; }

@@ -1263,7 +1263,7 @@ namespace Business.Domain
             {
                 Nome = user.Nome,
                 Login = user.Login,
-                Guid = user.Guid.ToString(),
+                Guid = user.Guid,
                 PathFoto = user.PathFoto + "?lastmod=" + DateTime.Now.ToString("ddMMyyyyhhmmss"),
                 Categoria = associado != null ? associado.Associado.Tipo : notAssociado != null ? notAssociado.NaoAssociado.Tipo : null,
                 TipoAssociacao = associado != null ? "Associado" : notAssociado != null ? "Não Associado" : " ---- ",

@@ -331,12 +331,12 @@ namespace Business
                 filtroCobranca.OpcaoPagamento = (OpcaoPagamento)Enum.Parse(typeof(OpcaoPagamento), filtro.OpcaoPagamento);
             }
             filtroCobranca.AplicacaoId = filtro.AplicacaoId;
-            filtroCobranca.DataVencimentoInicial = filtro.DataVencimentoInicial.GetValueOrDefault();
-            filtroCobranca.DataVencimentoFinal = filtro.DataVencimentoFinal.GetValueOrDefault();
-            filtroCobranca.DataCadastroInicial = filtro.DataCadastroInicial.GetValueOrDefault();
-            filtroCobranca.DataCadastroFinal = filtro.DataCadastroFinal.GetValueOrDefault();
-            filtroCobranca.DataPagamentoInicial = filtro.DataPagamentoInicial.GetValueOrDefault();
-            filtroCobranca.DataPagamentoFinal = filtro.DataPagamentoFinal.GetValueOrDefault();
+            filtroCobranca.DataVencimentoInicial = filtro.DataVencimentoInicial;
+            filtroCobranca.DataVencimentoFinal = filtro.DataVencimentoFinal;
+            filtroCobranca.DataCadastroInicial = filtro.DataCadastroInicial;
+            filtroCobranca.DataCadastroFinal = filtro.DataCadastroFinal;
+            filtroCobranca.DataPagamentoInicial = filtro.DataPagamentoInicial;
+            filtroCobranca.DataPagamentoFinal = filtro.DataPagamentoFinal;
             if (string.IsNullOrWhiteSpace(filtro.Associacao))
             {
                 filtroCobranca.TipoAssociacao = TipoAssociacao.Servico;
