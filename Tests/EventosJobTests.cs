@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Business;
 using Data.Entities.Evento;
-using Data.Entities.Global;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -23,10 +22,8 @@ namespace Tests
                 var context = unit.GetContext();
                 context.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO Associado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) VALUES (61, 'Residente J6', 0, 0, 0)");
                 context.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO NaoAssociado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) VALUES (61, 'Estudante J6', 0, 0, 0)");
-                var b = context.Set<BeneficiarioBoleto>().Add(new BeneficiarioBoleto { CodigoBanco = "341", Agencia = "0001", ContaCorrente = "55555", Carteira = 109, NomeTitular = "SGUN" });
-                context.SaveChanges();
-                beneficiario = b.Id;
             }
+            beneficiario = HostFixture.NewBeneficiarioBoleto();
         }
 
         private static string Unique(string name)

@@ -50,6 +50,17 @@ namespace Tests
             }
         }
 
+        // An Itaú bank-slip payee (carteira 109) saved for a test; its id.
+        public static int NewBeneficiarioBoleto()
+        {
+            using (var unit = new UnitOfWork())
+            {
+                var beneficiario = unit.GetContext().Set<Data.Entities.Global.BeneficiarioBoleto>().Add(new Data.Entities.Global.BeneficiarioBoleto { CodigoBanco = "341", Agencia = "1234", ContaCorrente = "12345", Carteira = 109, NomeTitular = "SGUN" });
+                unit.GetContext().SaveChanges();
+                return beneficiario.Id;
+            }
+        }
+
         // POSTs a JSON body to /sgun/<operation> or /caltevo/<operation>; returns the status and the answer.
         public Tuple<HttpStatusCode, string> Post(string path, object body, bool credentials = true)
         {

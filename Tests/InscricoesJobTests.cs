@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Business;
 using Data.Entities.Evento;
-using Data.Entities.Global;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -24,10 +23,8 @@ namespace Tests
                 var context = unit.GetContext();
                 context.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO NaoAssociado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) VALUES (62, 'Médico J6b', 0, 0, 1)");
                 context.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO Regional (Id, Descricao) VALUES (1, 'Brasil')");
-                var b = context.Set<BeneficiarioBoleto>().Add(new BeneficiarioBoleto { CodigoBanco = "341", Agencia = "0001", ContaCorrente = "55555", Carteira = 109, NomeTitular = "SGUN" });
-                context.SaveChanges();
-                beneficiario = b.Id;
             }
+            beneficiario = HostFixture.NewBeneficiarioBoleto();
         }
 
         private static string Cpf()

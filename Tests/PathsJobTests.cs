@@ -5,7 +5,6 @@ using System.Threading;
 using Business;
 using Data.Entities;
 using Data.Entities.Evento;
-using Data.Entities.Global;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -51,15 +50,14 @@ namespace Tests
         public void ResidentDocumentIsSavedUnderTheYearFolderAndGoesIntoTheRepasseZip()
         {
             var ano = Interlocked.Increment(ref lastYear);
-            int beneficiario, usuarioId;
+            var beneficiario = HostFixture.NewBeneficiarioBoleto();
+            int usuarioId;
             var login = "82" + ano + "00001";
             using (var unit = new UnitOfWork())
             {
                 var context = unit.GetContext();
-                var b = context.Set<BeneficiarioBoleto>().Add(new BeneficiarioBoleto { CodigoBanco = "341", Agencia = "1234", ContaCorrente = "12345", Carteira = 109, NomeTitular = "SGUN" });
                 var user = context.Usuario.Add(NovoUsuario(ResidenteDoc, ano, login, "Renata Residente"));
                 context.SaveChanges();
-                beneficiario = b.Id;
                 usuarioId = user.Id;
             }
             var anuidadeId = int.Parse((string)host.Msg("sgun/AddAnuidade", new { AnoAnuidade = ano, Descricao = "Anuidade " + ano, BeneficiariosBoletoAnuidade = new[] { new { BeneficiarioBoletoId = beneficiario } } })["body"][0]);

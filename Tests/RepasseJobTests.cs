@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using Business;
 using Data.Entities;
-using Data.Entities.Global;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -35,14 +34,7 @@ namespace Tests
         private Tuple<int, int, int> AnuidadeIsenta()
         {
             var ano = Interlocked.Increment(ref lastYear);
-            int beneficiario;
-            using (var unit = new UnitOfWork())
-            {
-                var context = unit.GetContext();
-                var b = context.Set<BeneficiarioBoleto>().Add(new BeneficiarioBoleto { CodigoBanco = "341", Agencia = "1234", ContaCorrente = "12345", Carteira = 109, NomeTitular = "SGUN" });
-                context.SaveChanges();
-                beneficiario = b.Id;
-            }
+            var beneficiario = HostFixture.NewBeneficiarioBoleto();
             var id = int.Parse((string)host.Msg("sgun/AddAnuidade", new { AnoAnuidade = ano, Descricao = "Anuidade " + ano, BeneficiariosBoletoAnuidade = new[] { new { BeneficiarioBoletoId = beneficiario } } })["body"][0]);
             host.Msg("sgun/AddAnuidadeCategoriaPrazo", new { AnuidadeId = id, ListCategoriaPrazo = new[] { new { AnuidadeId = id, CategoriaAssociado = Remido, Prazo = ano + "-12-31", ValorGarnezo = 0, ValorFebrasgo = 80 } } });
             var anuidade = JObject.Parse(host.Post("sgun/GetAnuidadeById", id).Item2);
