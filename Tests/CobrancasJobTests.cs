@@ -264,7 +264,7 @@ namespace Tests
         [Fact]
         public void DuesSlipBeneficiarySwitchLeavesOnlyTheNewOneActive()
         {
-            var anuidade = Add(new Data.Entities.Anuidade.Anuidade { AnoAnuidade = 2300 + serial % 500, Descricao = "Anuidade " + Unique() });
+            var anuidade = Add(new Data.Entities.Anuidade.Anuidade { AnoAnuidade = 2500 + serial % 400, Descricao = "Anuidade " + Unique() });
             var antigo = NewSlipPayee();
             var novo = NewSlipPayee();
             Assert.Equal(0, (int)host.Msg("sgun/AddBeneficiarioBoletoAnuidade", new { anuidadeId = anuidade.Id, beneficiarioBoletoId = antigo.Id })["type"]);
