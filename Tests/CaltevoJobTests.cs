@@ -253,6 +253,25 @@ namespace Tests
         }
 
         [Fact]
+        public void UsersWithPendingDocumentsOrDuesAreListedAndThoseInOrderAreNot()
+        {
+            var emDia = ApprovedMemberWithSlip("Gil Em Dia");
+            var pendente = NewUser("Hugo Documento Pendente", true, "PR");
+            Func<JToken> pendentes = () => JObject.Parse(host.Post("caltevo/GetListUsuariosComPendencia", null).Item2)["Usuarios"];
+            Assert.Contains(pendentes(), u => (int)u["Id"] == emDia.Item1);
+            using (var unit = new UnitOfWork())
+            {
+                unit.GetContext().Set<AnuidadeGerada>().Include("Cobranca").Single(x => x.UsuarioId == emDia.Item1).Cobranca.StatusCobranca = StatusCobranca.Paga;
+                unit.GetContext().SaveChanges();
+            }
+
+            Assert.Contains(pendentes(), u => (int)u["Id"] == pendente.Item1 && (string)u["Nome"] == "Hugo Documento Pendente");
+            Assert.DoesNotContain(pendentes(), u => (int)u["Id"] == emDia.Item1);
+            host.Msg("caltevo/ValidaArquivoResidente", new { usuarioId = emDia.Item1, motivoReprovacao = "Documento ilegível", usuarioLogadoId = emDia.Item1 });
+            Assert.Contains(pendentes(), u => (int)u["Id"] == emDia.Item1);
+        }
+
+        [Fact]
         public void RegistrationInCategoryThatGivesDuesMakesTheUserAnAssociate()
         {
             EnsureAnuidadeCorrente();

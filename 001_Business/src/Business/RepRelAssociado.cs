@@ -5,6 +5,9 @@ using Business.Repositories;
 using CaltevoModels.Models;
 using Data;
 using Data.Entities;
+using Data.Entities.Financeiro;
+using Data.Entities.Global;
+using SgunModels.Models;
 
 namespace Business
 {
@@ -49,7 +52,20 @@ namespace Business
 
         public RetornoUsuariosComPendenciaModel GetListUsuariosComPendencia()
         {
-            return new RetornoUsuariosComPendenciaModel();
+            int ano = DateTime.Now.Year;
+            var usuarios = this.Where(x => x.DataFim == null
+                    && ((x.Associado.RequerDocumento && x.ValidacaoGarnezo != ValidacaoGarnezo.Aprovado)
+                        || !x.Usuario.Anuidades.Any(a => a.Anuidade.AnoAnuidade == ano && a.Cobranca.StatusCobranca == StatusCobranca.Paga)))
+                .Select(x => new ListaResidentePendenteModel
+                {
+                    Id = x.UsuarioId,
+                    Nome = x.Usuario.Nome,
+                    Login = x.Usuario.Login,
+                    PathDocumentoComprobatorio = x.PathDocumentoComprobatorio,
+                    RelUsuarioAssociado = new RelUsuarioAssociadoModel { Id = x.Id, UsuarioId = x.UsuarioId, AssociadoId = x.AssociadoId, DataIni = x.DataIni, ValidacaoGarnezo = (int?)x.ValidacaoGarnezo }
+                }).ToList();
+
+            return new RetornoUsuariosComPendenciaModel { Usuarios = usuarios };
         }
     }
 }
