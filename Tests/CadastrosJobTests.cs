@@ -186,6 +186,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ChildTestIsLoadedByItsIdAndAnUnknownIdAnswersNull()
+        {
+            Data.Entities.Global.EDISTeste teste;
+            using (var unit = new UnitOfWork())
+            {
+                teste = unit.GetContext().Set<Data.Entities.Global.EDISTeste>().Add(new Data.Entities.Global.EDISTeste());
+                unit.GetContext().SaveChanges();
+            }
+            Assert.Equal(teste.Id, (int)JObject.Parse(host.Post("sgun/CarregarTesteInfantil", teste.Id).Item2)["Id"]);
+            Assert.Equal("null", host.Post("sgun/CarregarTesteInfantil", teste.Id + 1000).Item2);
+        }
+
+        [Fact]
         public void AcoTestAnswersOnlyWithTheServiceKeyAndFlagsAnInvalidCpf()
         {
             Data.Entities.Global.Aco valido, invalido;

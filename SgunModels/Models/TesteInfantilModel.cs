@@ -2,5 +2,6 @@ namespace SgunModels.Models
 {
     public class TesteInfantilModel
     {
+        public int Id { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using System.Linq;
 using Business.Repositories;
+using Business.Utils;
 using Data;
 using Data.Entities.Global;
 using SgunModels.Models;
@@ -15,7 +16,7 @@ namespace Business
 
         public TesteInfantilModel CarregarTesteEInfantil(int id)
         {
-            return Any(x => x.Id == id) ? new TesteInfantilModel() : null;
+            return First(x => x.Id == id).ConvertChilds<TesteInfantilModel>();
         }
     }
 }
