@@ -121,6 +121,42 @@ namespace Tests
             }
         }
 
+        // A one-message SMTP server on the App.config address (127.0.0.1:2525) for the time of a call.
+        private static void WithSmtpServer(Action call)
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 2525);
+            listener.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                using (var reader = new System.IO.StreamReader(client.GetStream()))
+                using (var writer = new System.IO.StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                {
+                    writer.WriteLine("220 localhost");
+                    for (string line; (line = reader.ReadLine()) != null; writer.WriteLine(line.StartsWith("QUIT") ? "221 bye" : "250 ok"))
+                        if (line.StartsWith("DATA"))
+                            for (writer.WriteLine("354 go"); (line = reader.ReadLine()) != null && line != ".";) { }
+                }
+            });
+            try { call(); }
+            finally { listener.Stop(); }
+        }
+
+        [Fact]
+        public void DonationEmailIsMarkedSentOnlyWhenTheServerTakesIt()
+        {
+            string semServidor = new Random().Next(100000000, 999999999).ToString() + "04", comServidor = new Random().Next(100000000, 999999999).ToString() + "05";
+            Func<string, object> doacao = cpf => new { Nome = "Rita", Cpf = cpf, Email = "rita@example.com", TipoDoacao = 2, EnderecoRetirada = new { Logradouro = "Rua D", Numero = "7", PontoReferencia = "Praça", Bairro = "Centro", Cidade = "Santos", Estado = "SP", Cep = "11000000" } };
+            Assert.Equal(0, (int)host.Msg("sgun/SaveDoacao", doacao(semServidor))["type"]);
+            WithSmtpServer(() => Assert.Equal(0, (int)host.Msg("sgun/SaveDoacao", doacao(comServidor))["type"]));
+
+            using (var unit = new UnitOfWork())
+            {
+                Assert.False(unit.GetContext().Set<Data.Entities.AcaoSocial.Doacao>().Single(d => d.Cpf == semServidor).EmailEnviado);
+                Assert.True(unit.GetContext().Set<Data.Entities.AcaoSocial.Doacao>().Single(d => d.Cpf == comServidor).EmailEnviado);
+            }
+        }
+
         [Fact]
         public void NotebookProtocolChecksTheCompanyAndItsRequiredFields()
         {

@@ -21,7 +21,7 @@ namespace Business.Utils
             Para = email;
             Titulo = "[GARNEZO] - Doação registrada";
             Texto = TextoDoacao(string.Format("<p>Sua doação deverá ser entregue na regional <b>{0}</b>.</p>", WebUtility.HtmlEncode(regional)));
-            Enviar(false);
+            if (!Enviar(false)) throw new InvalidOperationException("Não foi possível enviar o e-mail.");
         }
 
         public void EnviarNotificaoRetirarNoLocal()
@@ -29,7 +29,7 @@ namespace Business.Utils
             Para = email;
             Titulo = "[GARNEZO] - Doação registrada";
             Texto = TextoDoacao("<p>Sua doação será retirada no local informado no cadastro.</p>");
-            Enviar(false);
+            if (!Enviar(false)) throw new InvalidOperationException("Não foi possível enviar o e-mail.");
         }
 
         public void EnviarNotificaoLaboratorios(string urlBoleto)
@@ -37,7 +37,7 @@ namespace Business.Utils
             Para = email;
             Titulo = "[GARNEZO] - Doação registrada";
             Texto = TextoDoacao(string.Format("<p>Para concluir a doação, emita o boleto pelo link: <a href=\"{0}\">{0}</a></p>", WebUtility.HtmlEncode(urlBoleto)));
-            Enviar(false);
+            if (!Enviar(false)) throw new InvalidOperationException("Não foi possível enviar o e-mail.");
         }
 
         private string TextoDoacao(string instrucao)
