@@ -132,13 +132,14 @@ namespace SqlServerStandIn
         }
     }
 
-    // SQLite has no last_rows_affected(); changes() gives the same count after an insert or update.
+    // SQLite has no last_rows_affected(); changes() gives the same count after an insert or update. Stored procedures run as their SQLite query.
     public class SqliteCommandInterceptor : DbCommandInterceptor
     {
         private static void Rewrite(DbCommand command)
         {
             if (command.CommandText.Contains("last_rows_affected()"))
                 command.CommandText = command.CommandText.Replace("last_rows_affected()", "changes()");
+            StoredProcedures.Rewrite(command);
         }
 
         public override void NonQueryExecuting(DbCommand command, DbCommandInterceptionContext<int> interceptionContext)
@@ -149,6 +150,11 @@ namespace SqlServerStandIn
         public override void ReaderExecuting(DbCommand command, DbCommandInterceptionContext<DbDataReader> interceptionContext)
         {
             Rewrite(command);
+        }
+
+        public override void ReaderExecuted(DbCommand command, DbCommandInterceptionContext<DbDataReader> interceptionContext)
+        {
+            interceptionContext.Result = StoredProcedures.Result(command, interceptionContext.Result);
         }
 
         public override void ScalarExecuting(DbCommand command, DbCommandInterceptionContext<object> interceptionContext)
