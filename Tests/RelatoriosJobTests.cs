@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -8,6 +9,7 @@ using Data.Entities.Evento;
 using Data.Entities.Financeiro;
 using Newtonsoft.Json.Linq;
 using NPOI.HSSF.UserModel;
+using NPOI.XSSF.UserModel;
 using PdfSharp.Pdf.IO;
 using Xunit;
 
@@ -269,6 +271,155 @@ namespace Tests
 
             var unknown = host.Msg("sgun/GetRelProblemasCadastrais", new { Path = folder, Link = "files.local", RelType = 9 });
             Assert.Equal(-1, (int)unknown["type"]);
+        }
+
+        // The rows of the sheet a report wrote into folder (its name is the answer's third item), each by column title.
+        private static List<Dictionary<string, string>> Planilha(string folder, JToken answer)
+        {
+            Assert.True((int)answer["type"] == 0, answer.ToString());
+            var sheet = new XSSFWorkbook(File.OpenRead(Path.Combine(folder, (string)answer["body"][2]))).GetSheetAt(0);
+            var titles = sheet.GetRow(0).Cells.Select(c => c.StringCellValue).ToList();
+            return Enumerable.Range(1, sheet.LastRowNum).Select(r => titles.Select((t, c) => new { t, v = sheet.GetRow(r).GetCell(c)?.ToString() ?? "" }).ToDictionary(x => x.t, x => x.v)).ToList();
+        }
+
+        private static string Pasta(string nome)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), nome + "-" + Tag());
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        // A user signed up through sgun/SaveUserAtualizacaoSimplesForInscricao in the given non-associate category; answers (id, login).
+        private Tuple<int, string> Participante(string nome, int categoria)
+        {
+            var login = "7" + (BitConverter.ToUInt64(Guid.NewGuid().ToByteArray(), 0) % 10000000000UL).ToString("0000000000");
+            var saved = host.Msg("sgun/SaveUserAtualizacaoSimplesForInscricao", new { Login = login, Senha = "segredo123", Nome = nome, Sexo = "F", DataNascimento = "1985-05-05T00:00:00", NaoAssociadoId = categoria,
+                Emails = new[] { new { Descricao = login + "@test.local" } }, Telefones = new[] { new { Tipo = 0, TelefoneDDI = "55", TelefoneDDD = "11", Numero = "988887777" } },
+                Enderecos = new[] { new { Tipo = "Residencial", Logradouro = "Rua A", Numero = "1", Cidade = "Santos", Estado = "SP", Cep = "11000000", DeCobranca = true } } });
+            Assert.True((int)saved["type"] == 0, saved.ToString());
+            return Tuple.Create(int.Parse((string)saved["body"][1]), login);
+        }
+
+        [Fact]
+        public void EventReportsListRegistrationsAttendanceCouponsAndSpeakers()
+        {
+            var tag = Tag();
+            using (var context = new SgunEntities())
+                context.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO NaoAssociado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) VALUES (64, 'Residente R3', 0, 0, 1), (65, 'Estudante R3', 0, 0, 1); INSERT OR IGNORE INTO Regional (Id, Descricao) VALUES (1, 'Brasil')");
+            var added = host.Msg("sgun/AddEvento", new { Descricao = "Jornada " + tag, DataInicial = DateTime.Today.AddDays(40).ToString("s"), DataFinal = DateTime.Today.AddDays(41).ToString("s"), DataInicialInscricoesInternet = DateTime.Today.AddDays(-5).ToString("s"),
+                DataFinalInscricoesInternet = DateTime.Today.AddDays(39).ToString("s"), NumeroVagas = 10, LocalEvento = new { Nome = "Centro" }, BeneficiariosBoletoEvento = new[] { new { BeneficiarioBoletoId = HostFixture.NewBeneficiarioBoleto() } } });
+            var eventoId = int.Parse((string)added["body"][1]);
+            var prazos = new[] { 64, 65 }.Select(c => new { EventoId = eventoId, Categoria = c, TipoAssociacao = 2, Prazo = DateTime.Today.AddDays(39).ToString("s"), Valor = 300m }).ToArray();
+            Assert.Equal(0, (int)host.Msg("sgun/AddEventoCategoriaPrazo", new { EventoId = eventoId, EventoCategoriaPrazos = prazos })["type"]);
+            var ana = Participante("Ana Residente " + tag, 64);
+            var bia = Participante("Bia Estudante " + tag, 65);
+            var caio = Participante("Caio Ausente " + tag, 64);
+            var inscricaoAna = (int)host.Msg("sgun/AddInscricao", new { UsuarioId = ana.Item1, EventoId = eventoId })["body"];
+            host.Msg("sgun/AddInscricao", new { UsuarioId = bia.Item1, EventoId = eventoId });
+            host.Msg("sgun/UpdateStatusPresenca", new[] { inscricaoAna });
+            host.Msg("sgun/AddCupom", new { EventoId = eventoId, Cupons = new[] { "RA" + tag, "RB" + tag }.Select(c => new { EventoId = eventoId, CodigoIdentificador = c, Descricao = "Cupom " + c, DataEmissao = DateTime.Today, DataValidade = DateTime.Today.AddMonths(1), QuantidadeInscricoes = 3, TipoControle = 2, DescontoPorPorcentagem = 25 }) });
+            var folder = Pasta("eventos");
+
+            var inscritos = Planilha(folder, host.Msg("sgun/GetRelInscritos", new { EventoId = eventoId.ToString(), Path = folder, Link = "files.local" }));
+            Assert.Equal(new[] { ana.Item2, bia.Item2 }, inscritos.Select(r => r["CPF"]));
+            Assert.Equal(new[] { inscricaoAna.ToString(), "Não Sócio", "Residente R3", "Pendente", "Grande São Paulo" }, new[] { "Inscrição", "Associado", "Categoria", "Status", "Regional" }.Select(c => inscritos[0][c]));
+            var residentes = Planilha(folder, host.Msg("sgun/GetRelInscritos", new { EventoId = eventoId.ToString(), Associacao = "NaoSocio", CategoriaNaoAssociado = "64", Path = folder, Link = "files.local" }));
+            Assert.Equal(ana.Item2, residentes.Single()["CPF"]);
+            Assert.Empty(Planilha(folder, host.Msg("sgun/GetRelInscritos", new { EventoId = eventoId.ToString(), Status = "Pago", Path = folder, Link = "files.local" })));
+
+            var naoInscritos = Planilha(folder, host.Msg("sgun/GetRelNaoInscritos", new { EventoId = eventoId.ToString(), Path = folder, Link = "files.local" }));
+            Assert.Contains(naoInscritos, r => r["CPF"] == caio.Item2 && r["Categoria"] == "Residente R3");
+            Assert.DoesNotContain(naoInscritos, r => r["CPF"] == ana.Item2 || r["CPF"] == bia.Item2);
+
+            var certificados = Planilha(folder, host.Msg("sgun/GetRelCertificados", new { EventoId = eventoId, Path = folder, Link = "files.local" }));
+            Assert.Equal(new[] { "Sim", "Não" }, certificados.Select(r => r["Presença"]));
+            Assert.Equal("Não", certificados[0]["Certificado Impresso"]);
+
+            var cupons = Planilha(folder, host.Msg("sgun/GetRelCupons", new { EventoId = eventoId, Sigla = "RB", Path = folder, Link = "files.local" }));
+            Assert.Equal(new[] { "RB" + tag, "Cupom RB" + tag, "3", "0" }, new[] { "Cupom", "Descrição", "Quantidade de Inscrições", "Utilizados" }.Select(c => cupons.Single()[c]));
+            Assert.Equal(2, Planilha(folder, host.Msg("sgun/GetRelCupons", new { EventoId = eventoId, Path = folder, Link = "files.local" })).Count);
+
+            var palestrantes = Planilha(folder, host.Msg("sgun/GetRelPalestrantes", new { ParticipantesSgunIds = ana.Item1 + "," + caio.Item1, Path = folder, Link = "files.local" }));
+            Assert.Equal(new[] { ana.Item2, caio.Item2 }, palestrantes.Select(r => r["CPF"]));
+            Assert.Equal("11 988887777", palestrantes[0]["Telefone"]);
+            Assert.Empty(Planilha(folder, host.Msg("sgun/GetRelPalestrantes", new { Path = folder, Link = "files.local" })));
+        }
+
+        [Fact]
+        public void DonationReportsListEachKindWithItsFilters()
+        {
+            var tag = Tag();
+            using (var context = new SgunEntities())
+                context.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO Regional (Id, Descricao) VALUES (1, 'Brasil')");
+            Assert.Equal(0, (int)host.Msg("sgun/SaveDoacao", new { Nome = "Doadora Regional " + tag, Cpf = "1" + tag, Email = "a@example.com", TipoDoacao = 1, RegionalEntregaId = 1 })["type"]);
+            Assert.Equal(0, (int)host.Msg("sgun/SaveDoacao", new { Nome = "Doador Retira " + tag, Cpf = "2" + tag, Email = "b@example.com", TipoDoacao = 2, EnderecoRetirada = new { Logradouro = "Rua C", Numero = "5", PontoReferencia = "Praça", Bairro = "Centro", Cidade = "Campinas", Estado = "SP", Cep = "13000000" } })["type"]);
+            var folder = Pasta("doacoes");
+
+            var todas = Planilha(folder, host.Msg("sgun/GetRelDoacoes", new { Modelo = 0, Path = folder, Link = "files.local" }));
+            Assert.Equal("Entregar na Regional", todas.Single(r => r["CPF"] == "1" + tag)["Tipo de Doação"]);
+            Assert.Equal("Brasil", todas.Single(r => r["CPF"] == "1" + tag)["Regional"]);
+            Assert.Equal("Retirar no Local", todas.Single(r => r["CPF"] == "2" + tag)["Tipo de Doação"]);
+            var retiradas = Planilha(folder, host.Msg("sgun/GetRelDoacoes", new { Modelo = 0, Tipo = 2, Path = folder, Link = "files.local" }));
+            Assert.Contains(retiradas, r => r["CPF"] == "2" + tag);
+            Assert.DoesNotContain(retiradas, r => r["CPF"] == "1" + tag);
+            Assert.DoesNotContain(Planilha(folder, host.Msg("sgun/GetRelDoacoes", new { Modelo = 0, Regional = 1, Path = folder, Link = "files.local" })), r => r["CPF"] == "2" + tag);
+
+            host.Msg("sgun/AddAnuidade", new { AnoAnuidade = 2560 + sequence, Descricao = "Anuidade " + tag, BeneficiariosBoletoAnuidade = new[] { new { BeneficiarioBoletoId = HostFixture.NewBeneficiarioBoleto() } } });
+            var laboratorio = host.Msg("sgun/SaveDoacaoLaboratorio", new { Cnpj = "11222333000181", Contato = "Lab " + tag, Email = "lab@example.com", Telefone = "1133334444", ValorDoacao = 1500m });
+            Assert.True((int)laboratorio["type"] == 0, laboratorio.ToString());
+            var labs = Planilha(folder, host.Msg("sgun/GetRelDoacoes", new { Modelo = 1, Path = folder, Link = "files.local" }));
+            Assert.Equal(new[] { "11222333000181", "1500", "Pendente" }, new[] { "CNPJ", "Valor da Doação", "Status" }.Select(c => labs.Single(r => r["Contato"] == "Lab " + tag)[c]));
+        }
+
+        [Fact]
+        public void DuesReportsListPaidMembersTheirTransferAndTheDaysCash()
+        {
+            var tag = Tag();
+            var ano = 2460 + sequence;
+            using (var context = new SgunEntities())
+                context.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO Associado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) VALUES (6, 'Remido', 0, 0, 1); INSERT OR IGNORE INTO Regional (Id, Descricao) VALUES (1, 'Brasil')");
+            var anuidadeId = int.Parse((string)host.Msg("sgun/AddAnuidade", new { AnoAnuidade = ano, Descricao = "Anuidade " + ano, BeneficiariosBoletoAnuidade = new[] { new { BeneficiarioBoletoId = HostFixture.NewBeneficiarioBoleto() } } })["body"][0]);
+            host.Msg("sgun/AddAnuidadeCategoriaPrazo", new { AnuidadeId = anuidadeId, ListCategoriaPrazo = new[] { new { AnuidadeId = anuidadeId, CategoriaAssociado = 6, Prazo = ano + "-12-31", ValorGarnezo = 0, ValorFebrasgo = 80 } } });
+            var beneficiario = (int)JObject.Parse(host.Post("sgun/GetAnuidadeById", anuidadeId).Item2)["BeneficiariosBoletoAnuidade"][0]["Id"];
+            var pagos = new[] { "Paula Paga " + tag, "Pedro Pago " + tag, "Nina Nao Paga " + tag }.Select(nome =>
+            {
+                var user = NewUsuario(nome);
+                using (var context = new SgunEntities())
+                {
+                    var rel = new RelUsuarioAssociado { AssociadoId = 6, DataIni = DateTime.Now };
+                    user.RelUsuarioAssociado.Add(rel);
+                    user.UsuarioAnos.Add(new UsuarioAno { Ano = ano, RelUsuarioAssociado = rel, RegionalId = 1 });
+                    user.Enderecos.Add(new Endereco { Tipo = "Residencial", Logradouro = "Av. Paulista", Numero = "1000", Bairro = "Bela Vista", Cidade = "São Paulo", Estado = "SP", Cep = "01310100", DeCobranca = true });
+                    user.Emails.Add(new Email { Descricao = user.Login + "@example.com" });
+                    context.Usuario.Add(user);
+                    context.SaveChanges();
+                }
+                return user;
+            }).ToList();
+            foreach (var user in pagos.Take(2))
+                host.Post("sgun/GenerateAnuidadeUnica", new { UsuarioId = user.Id, AnuidadeId = anuidadeId, AplicacaoId = 1, BeneficiarioBoletoId = beneficiario });
+            var folder = Pasta("anuidades");
+
+            var adimplentes = Planilha(folder, host.Msg("sgun/GetRelAdimplentes", new { AnuidadeAno = ano.ToString(), Path = folder, Link = "files.local" }));
+            Assert.Equal(new[] { pagos[0].Login, pagos[1].Login }, adimplentes.Select(r => r["CPF"]));
+            Assert.Equal(new[] { "Sócio", "Remido", "Sem Pendecias" }, new[] { "Associado", "Categoria", "Status" }.Select(c => adimplentes[0][c]));
+            Assert.Empty(Planilha(folder, host.Msg("sgun/GetRelAdimplentes", new { AnuidadeAno = ano.ToString(), Associacao = "NaoSocio", Path = folder, Link = "files.local" })));
+
+            var repasse = Planilha(folder, host.Msg("sgun/GetRelRepasseMelromex", new { AnuidadeAno = ano.ToString(), Path = folder, Link = "files.local" }));
+            Assert.Equal(new[] { pagos[0].Login, pagos[1].Login }, repasse.Select(r => r["CPF"]));
+            Assert.Equal(new[] { "80", "Anuidade " + ano }, new[] { "Valor do Repasse", "Anuidade" }.Select(c => repasse[0][c]));
+            Assert.Empty(Planilha(folder, host.Msg("sgun/GetRelRepasseMelromex", new { AnuidadeAno = ano.ToString(), DataFinal = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), Path = folder, Link = "files.local" })));
+
+            using (var context = new SgunEntities())
+                if (!context.Anuidade.Any(x => x.AnoAnuidade == DateTime.Today.Year))
+                    host.Msg("sgun/AddAnuidade", new { AnoAnuidade = DateTime.Today.Year, Descricao = "Anuidade corrente", BeneficiariosBoletoAnuidade = new[] { new { BeneficiarioBoletoId = HostFixture.NewBeneficiarioBoleto() } } });
+            var caixa = Planilha(folder, host.Msg("sgun/GetRelFechamentoCaixa", new { Data = DateTime.Today.ToString("yyyy-MM-dd"), Path = folder, Link = "files.local" }));
+            Assert.Equal(new[] { "Anuidade " + ano, "Anuidade " + ano }, caixa.Where(r => r["Nome"].EndsWith(tag)).Select(r => r["Descrição"]));
+            Assert.DoesNotContain(caixa, r => r["CPF"] == pagos[2].Login);
+
+            var mala = host.Msg("sgun/GetRelMalaDireta", new { AnuidadeAno = ano.ToString(), Path = folder, Link = "files.local" });
+            Assert.Equal(-2, (int)mala["type"]);
+            Assert.StartsWith("Falha na exportação.Keyword not supported", (string)mala["body"]);
         }
     }
 }
