@@ -211,6 +211,7 @@ namespace Tests
             for (var i = 0; i < 40 && importado == null; i++, Thread.Sleep(250))
                 importado = JObject.Parse(host.Post("sgun/GetAllImportaAnuidade", new { Filtro = new { Busca = arquivo, TipoBuscaCnab = "" }, RowStart = 0 }).Item2)["List"].FirstOrDefault();
             Assert.NotNull(importado);
+            Assert.Equal(DateTime.Today, ((DateTime)importado["DataCadastro"]).Date);
             Assert.Equal((int)Data.Entities.Anuidade.ImportaAnuidadeStatus.Aguardando, (int)importado["Status"]);
             Assert.Equal(arquivo, (string)JObject.Parse(host.Post("sgun/GetImportaAnuidadeById", (int)importado["Id"]).Item2)["Arquivo"]);
 

@@ -85,15 +85,18 @@ namespace Tests
             {
                 var context = unit.GetContext();
                 var eu = context.Set<Usuario>().Find(usuario.Id);
-                context.Set<Notificacao>().Add(new Notificacao { Descricao = "Antiga", DataCadastro = new DateTime(2026, 1, 10), Usuario = eu });
-                context.Set<Notificacao>().Add(new Notificacao { Descricao = "Recente", DataCadastro = new DateTime(2026, 3, 10), Usuario = eu });
-                context.Set<Notificacao>().Add(new Notificacao { Descricao = "De outro", DataCadastro = new DateTime(2026, 1, 10), Usuario = context.Set<Usuario>().Find(outro.Id) });
+                var antiga = context.Set<Notificacao>().Add(new Notificacao { Descricao = "Antiga", Usuario = eu });
+                context.Set<Notificacao>().Add(new Notificacao { Descricao = "Recente", Usuario = eu });
+                context.Set<Notificacao>().Add(new Notificacao { Descricao = "De outro", Usuario = context.Set<Usuario>().Find(outro.Id) });
                 context.SaveChanges();
+                // The store dates a notice when it is added: the old one is dated back by hand.
+                context.Database.ExecuteSqlCommand("UPDATE Notificacao SET DataCadastro = {0} WHERE Id = {1}", new DateTime(2026, 1, 10), antiga.Id);
             }
             var cookie = Cookie(usuario);
 
             var ultimas = JArray.Parse(host.Post("sgun/GetLastNotificacoes", cookie).Item2);
             Assert.Equal(new[] { "Recente", "Antiga" }, ultimas.Select(n => (string)n["Descricao"]));
+            Assert.Equal(DateTime.Today, ((DateTime)ultimas[0]["DataCadastro"]).Date);
 
             Assert.Equal(0, (int)host.Msg("sgun/ReadAllNotificacoes", new { UserCookie = cookie, UltimaAtualizacao = new DateTime(2026, 2, 1) })["type"]);
             var todas = JObject.Parse(host.Post("sgun/GetAllNotificacoes", new { Filtro = new { userCookie = cookie } }).Item2)["List"];

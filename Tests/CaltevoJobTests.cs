@@ -145,6 +145,12 @@ namespace Tests
             Assert.Equal(user.Item2, (string)ok["body"]["sessionData"]["Login"]);
             var wrong = host.Msg("caltevo/Login", new { UserName = user.Item2, Password = "errada" });
             Assert.Equal("Login e/ou senha inválidos.", (string)wrong["body"][0]["Msg"]);
+            // The store gives each user its own Guid and the sign-up date: two users' cookies differ.
+            var segundo = host.Msg("caltevo/Login", new { UserName = NewUser("Caio Login", true).Item2, Password = "senha123" })["body"];
+            Assert.NotEqual((string)segundo["guid"], (string)ok["body"]["guid"]);
+            Assert.Equal(DateTime.Today, ((DateTime)ok["body"]["sessionData"]["DataInclusao"]).Date);
+            var porGuid = JArray.Parse(host.Post("sgun/GetUsersByListGuid", new[] { (string)ok["body"]["sessionData"]["Guid"] }).Item2);
+            Assert.Equal(user.Item1, (int)Assert.Single(porGuid)["Id"]);
 
             var other = host.Msg("caltevo/LoginOtherUserByCpf", user.Item2);
             Assert.Equal(0, (int)other["type"]);

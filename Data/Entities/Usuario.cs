@@ -21,6 +21,7 @@ namespace Data.Entities
         }
 
         public int Id { get; set; }
+        [System.ComponentModel.DataAnnotations.Schema.DatabaseGenerated(System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedOption.Computed)]
         public Guid Guid { get; set; }
         public string Login { get; set; }
         public string Senha { get; set; }
@@ -31,6 +32,7 @@ namespace Data.Entities
         public string Pis { get; set; }
         public string EstadoCivil { get; set; }
         public DateTime DataNascimento { get; set; }
+        [System.ComponentModel.DataAnnotations.Schema.DatabaseGenerated(System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedOption.Computed)]
         public DateTime DataInclusao { get; set; }
         public DateTime DataAlteracao { get; set; }
         public int Categoria { get; set; }

@@ -240,9 +240,9 @@ namespace SqlServerStandIn
             var type = property.Attribute("Type").Value;
             if (keys.Count == 1 && keys[0] == name && (string)property.Attribute("StoreGeneratedPattern") == "Identity")
                 return "\"" + name + "\" INTEGER PRIMARY KEY AUTOINCREMENT";
-            // A computed text column stands for a SQL Server default such as NEWID(): the database gives a new GUID.
-            if ((string)property.Attribute("StoreGeneratedPattern") == "Computed" && type == "nvarchar")
-                return "\"" + name + "\" nvarchar DEFAULT (lower(hex(randomblob(4)) || '-' || hex(randomblob(2)) || '-4' || substr(hex(randomblob(2)), 2) || '-a' || substr(hex(randomblob(2)), 2) || '-' || hex(randomblob(6))))";
+            // A computed text or GUID column stands for a SQL Server default such as NEWID(): the database gives a new GUID.
+            if ((string)property.Attribute("StoreGeneratedPattern") == "Computed" && (type == "nvarchar" || type == "uniqueidentifier"))
+                return "\"" + name + "\" " + type + " DEFAULT (lower(hex(randomblob(4)) || '-' || hex(randomblob(2)) || '-4' || substr(hex(randomblob(2)), 2) || '-a' || substr(hex(randomblob(2)), 2) || '-' || hex(randomblob(6))))";
             // A computed date column stands for a SQL Server default GETDATE(): the database gives the local time of the insert.
             if ((string)property.Attribute("StoreGeneratedPattern") == "Computed" && type == "datetime")
                 return "\"" + name + "\" datetime NOT NULL DEFAULT (strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime'))";

@@ -10,6 +10,7 @@ namespace Data.Entities.Anuidade
         public ImportaAnuidadeStatus Status { get; set; }
         public string DetalhesErros { get; set; }
         public string DetalhesSucessos { get; set; }
+        [System.ComponentModel.DataAnnotations.Schema.DatabaseGenerated(System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedOption.Computed)]
         public DateTime DataCadastro { get; set; }
         public DateTime? DataModificado { get; set; }
     }
