@@ -80,6 +80,9 @@ namespace Tests
             var anuidade = AnuidadeIsenta();
             var paulista = MembroComAnuidade(anuidade, "81" + anuidade.Item2 + "00001", "Beatriz Paulista", "SP");
             var carioca = MembroComAnuidade(anuidade, "81" + anuidade.Item2 + "00002", "Carlos Carioca", "RJ");
+            var prazo = (int)JArray.Parse(host.Post("sgun/GetAllAnuidadeCategoriaPrazoByAnuidadeId", anuidade.Item1).Item2).Single()["Id"];
+            Assert.Equal(0, (int)host.Msg("sgun/UpdateAnuidadeCategoriaPrazo", new { Id = prazo, CategoriaAssociado = Remido, Prazo = anuidade.Item2 + "-12-31", ValorGarnezo = 0, ValorFebrasgo = 95 })["type"]);
+            Assert.Equal(95m, (decimal)JObject.Parse(host.Post("sgun/GetAnuidadeCategoriaPrazoById", prazo).Item2)["ValorFebrasgo"]);
 
             var pendentes = host.Msg("sgun/GetIdsAnuidadeGeradaToRepasseByFilter", new { Filtro = new { AnoAnuidade = anuidade.Item2 } });
             Assert.Equal(new[] { paulista, carioca }.OrderBy(x => x), pendentes["body"].Select(x => (int)x).OrderBy(x => x));
@@ -88,7 +91,7 @@ namespace Tests
             host.Post("sgun/GenerateArquivoFebrasgoXml", new { localPath, hostPath = "/", folder = "repasse", model = new[] { paulista, carioca } });
             var arquivo = ArquivoCom(paulista);
             Assert.NotNull(arquivo);
-            Assert.Equal(80m, (decimal)arquivo["ValorRepasse"]);
+            Assert.Equal(95m, (decimal)arquivo["ValorRepasse"]);
             Assert.DoesNotContain(arquivo["AnuidadeGerada"], g => (int)g["Id"] == carioca);
             Assert.True((bool)arquivo["AnuidadeGerada"].Single()["RepasseFebrasgo"]);
 

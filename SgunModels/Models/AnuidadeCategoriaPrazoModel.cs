@@ -10,7 +10,7 @@ namespace SgunModels.Models
         public int CategoriaAssociado { get; set; }
         public string CategoriaAssociadoNome { get; set; }
         public DateTime Prazo { get; set; }
-        public decimal ValorMelromex { get; set; }
+        public decimal ValorMelromex { get { return ValorFebrasgo; } set { ValorFebrasgo = value; } }
         public decimal ValorGarnezo { get; set; }
         public decimal ValorFebrasgo { get; set; }
     }

@@ -12,6 +12,8 @@ namespace Data.Entities.Anuidade
         public DateTime Prazo { get; set; }
         public decimal ValorGarnezo { get; set; }
         public decimal ValorFebrasgo { get; set; }
-        public decimal ValorMelromex { get; set; }
+        // One value: the code writes Melromex where it means Febrasgo.
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public decimal ValorMelromex { get { return ValorFebrasgo; } set { ValorFebrasgo = value; } }
     }
 }
