@@ -231,6 +231,8 @@ namespace Tests
             NewCharge(user, 300, new { DataVencimento = DateTime.Today.AddDays(10) }, slip.Id);
             var id = LastChargeOf(user);
             var novoVencimento = DateTime.Today.AddDays(40);
+            Assert.Equal(0, (int)host.Msg("caltevo/GenerateNovaViaBoletoById", id)["type"]);
+            slip = NewSlipPayee();
 
             var answer = host.Msg("sgun/UpdateDadosCobranca", new { Cobranca = new { Id = id, DescricaoCobranca = "Curso com desconto", ValorBruto = 300, ValorDesconto = 30, ValorLiquido = 270 }, BeneficiarioBoletoId = slip.Id, CedenteBoleto = new { DataVencimento = novoVencimento } });
 

@@ -11,7 +11,7 @@ namespace Data.Entities.Financeiro
         WebCartao = 5,
         WebService = 6,
         MULTIPLA = 7,
-        BOLETO = 8,
+        BOLETO = Boleto,
         CartaoCredito = 9,
         CartaoDeCredito = 10,
         BoletoDeposito = 11,
