@@ -23,7 +23,7 @@ namespace Tests
             {
                 var database = unit.GetContext().Database;
                 database.ExecuteSqlCommand("insert or ignore into Regional (Id, Descricao) values (1, 'Brasil'), (35, 'Correspondente')");
-                database.ExecuteSqlCommand("insert or ignore into Associado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) values (1, 'Titular', 0, 0, 1), (3, 'Aspirante', 1, 0, 0)");
+                database.ExecuteSqlCommand("insert or ignore into Associado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) values (1, 'Titular', 0, 0, 1), (3, 'Aspirante', 1, 0, 0), (6, 'Remido', 0, 0, 1)");
                 database.ExecuteSqlCommand("insert or ignore into NaoAssociado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) values (1, 'Medico', 0, 0, 0)");
                 if (!unit.GetRepAnuidade().GetAll().Any())
                 {
@@ -187,6 +187,28 @@ namespace Tests
             }
             var status = JObject.Parse(host.Post("sgun/GetStatusUsuario", id).Item2);
             Assert.Equal(3, (int)status["CategoriaCadastro"]);
+        }
+
+        [Fact]
+        public void SgeLookupCountsDuesAsPaidOnlyForTheExemptCategories()
+        {
+            using (var unit = new UnitOfWork())
+            {
+                // The lookup reads the congress of this year that the setting EventosCongressos names (Id 1).
+                var context = unit.GetContext();
+                var congresso = context.Set<Data.Entities.Evento.Evento>().Find(1) ?? context.Set<Data.Entities.Evento.Evento>().Add(new Data.Entities.Evento.Evento { Descricao = "Congresso", DataCadastro = DateTime.Now, DataAtualizacao = DateTime.Now, DataFinal = DateTime.Today });
+                congresso.DataInicial = congresso.DataInicial.Year == DateTime.Today.Year ? congresso.DataInicial : DateTime.Today;
+                context.SaveChanges();
+            }
+            string titular = Cpf(), remido = Cpf();
+            NovoUsuario(titular);
+            host.Msg("sgun/UpdateAssociado", new { IdUsuario = NovoUsuario(remido), IsAssociado = true, IdTipo = 6, UsuarioLogadoId = 1 });
+
+            var naoPagou = host.Msg("sgun/GetUsuarioSGEByCpf", titular);
+            Assert.Equal(1, (int)naoPagou["body"]["CategoriaId"]);
+            Assert.False((bool)naoPagou["body"]["AnuidadeEmDia"]);
+            Assert.True((bool)host.Msg("sgun/GetUsuarioSGEByCpf", remido)["body"]["AnuidadeEmDia"]);
+            Assert.Equal("Usuário não encontrado no SGUn.", (string)host.Msg("sgun/GetUsuarioSGEByCpf", Cpf())["body"][0]["Msg"]);
         }
 
         [Fact]

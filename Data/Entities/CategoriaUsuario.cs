@@ -2,7 +2,7 @@ namespace Data.Entities
 {
     public enum CategoriaUsuario
     {
-        Aposentado = 1,
-        EmeritoPermanente = 2
+        Aposentado = 6,
+        EmeritoPermanente = 7
     }
 }

@@ -15,9 +15,9 @@ namespace Business
         Integrante = 10,
         Solletro = 11,
         Colaborador = 12,
-        Benemerito = 13,
-        Emerito = 14,
-        SgunCentral = 15,
+        Benemerito = 6,
+        Emerito = 7,
+        SgunCentral = 1,
         Academic = 2
     }
 
