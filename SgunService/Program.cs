@@ -1,6 +1,7 @@
 // The start: self-hosts SgunServiceBusiness and CaltevoServiceBusiness over HTTP with WCF's WebServiceHost.
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -165,6 +166,8 @@ namespace SgunService
             if (GlobalFontSettings.FontResolver == null)
                 GlobalFontSettings.FontResolver = new SystemFontResolver();
             JsonConvert.DefaultSettings = () => new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
+            // The code formats money and dates with the current culture, written for a Brazilian server: every request thread takes the configured one.
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(ConfigurationManager.AppSettings["Culture"]);
             using (var context = new Data.SgunEntities())
                 context.Database.Initialize(false);
             return new[] { Open(typeof(SgunHost), port, "sgun"), Open(typeof(CaltevoHost), port, "caltevo") };

@@ -124,14 +124,14 @@ namespace Tests
 
             var caro = Prazo(id, Pago, ano + "-06-30", 700);
             Assert.Equal(-1, (int)caro["type"]);
-            Assert.Equal("O valor Garnezo deve ser menor que R$ 600.00.", (string)caro["body"]);
+            Assert.Equal("O valor Garnezo deve ser menor que R$ 600,00.", (string)caro["body"]);
             var semPrazo = host.Msg("sgun/AddAnuidadeCategoriaPrazo", new { AnuidadeId = id, ListCategoriaPrazo = new[] { new { AnuidadeId = id, CategoriaAssociado = Pago, ValorGarnezo = 100 } } });
             Assert.Contains("Prazo", semPrazo["body"].ToString());
 
             var prazos = JArray.Parse(host.Post("sgun/GetAllAnuidadeCategoriaPrazoByAnuidadeId", id).Item2);
             var dezembro = prazos.Single(p => ((DateTime)p["Prazo"]).Month == 12);
             var barato = host.Msg("sgun/UpdateAnuidadeCategoriaPrazo", new { Id = (int)dezembro["Id"], CategoriaAssociado = Pago, Prazo = ano + "-12-31", ValorGarnezo = 400 });
-            Assert.Equal("O valor Garnezo deve ser maior que R$ 500.00.", (string)barato["body"]);
+            Assert.Equal("O valor Garnezo deve ser maior que R$ 500,00.", (string)barato["body"]);
             Assert.Equal(0, (int)host.Msg("sgun/UpdateAnuidadeCategoriaPrazo", new { Id = (int)dezembro["Id"], CategoriaAssociado = Pago, Prazo = ano + "-12-31", ValorGarnezo = 650 })["type"]);
             Assert.Equal(650m, (decimal)JObject.Parse(host.Post("sgun/GetAnuidadeCategoriaPrazoById", (int)dezembro["Id"]).Item2)["ValorGarnezo"]);
 
@@ -168,6 +168,8 @@ namespace Tests
             Assert.Equal(600m, cobranca.ValorBruto);
             Assert.Equal(500m, cobranca.ValorLiquido);
             Assert.Equal(100m, cobranca.ValorDesconto);
+            var instrucao = (string)JObject.Parse(host.Post("sgun/GetCobrancaUpdate", cobranca.Id).Item2)["CedenteBoleto"]["Instrucao1"];
+            Assert.StartsWith("Até 31/03/" + ano + ", Desc. de R$ 100,00 - Cobrar R$ ", instrucao);
             var doIsento = (int)JArray.Parse(host.Post("sgun/GetListAnuidadeGeradaByUsuarioId", isento).Item2).Single()["Id"];
             Assert.Equal(StatusCobranca.Finalizada, CobrancaOf(doIsento).StatusCobranca);
 
