@@ -146,6 +146,22 @@ namespace Data
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Entity<Pagamento>().HasRequired(p => p.Cobranca).WithOptional(c => c.Pagamento).Map(m => m.MapKey("CobrancaId"));
             modelBuilder.Entity<Recebivel>().HasRequired(r => r.Pagamento).WithOptional(p => p.Recebivel).Map(m => m.MapKey("PagamentoId"));
+            modelBuilder.Entity<Usuario>().HasMany(u => u.Cargos).WithRequired().HasForeignKey(c => c.UsuarioId);
+        }
+
+        // One value under two names, as the code writes only one of them: Usuario.Cargo is the user's position of
+        // Usuario.Cargos with no end (UpdateCargoUsuario adds CargoUsuario rows), UsuarioEvento.Usuario the user whose
+        // Login the registration holds (the registrations set LoginUsuario).
+        public override int SaveChanges()
+        {
+            foreach (var entry in ChangeTracker.Entries().Where(e => e.State == EntityState.Added || e.State == EntityState.Modified).ToList())
+            {
+                if (entry.Entity is CargoUsuario cargo && entry.State == EntityState.Added && cargo.DataFim == null)
+                    Usuario.Find(cargo.UsuarioId).Cargo = cargo;
+                if (entry.Entity is UsuarioEvento usuarioEvento)
+                    usuarioEvento.Usuario = Usuario.Local.FirstOrDefault(u => u.Login == usuarioEvento.LoginUsuario) ?? Usuario.FirstOrDefault(u => u.Login == usuarioEvento.LoginUsuario);
+            }
+            return base.SaveChanges();
         }
     }
 }

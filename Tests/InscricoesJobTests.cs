@@ -181,6 +181,20 @@ namespace Tests
         }
 
         [Fact]
+        public void UserOfAPaidInscricaoIsListedAndOnlyAssociatesAmongThem()
+        {
+            var eventoId = NewEvento();
+            var pagante = NewUsuario(Cpf());
+            var paga = Inscrever(pagante, eventoId);
+            Inscrever(NewUsuario(Cpf()), eventoId);
+            using (var unit = new UnitOfWork())
+                unit.GetContext().Database.ExecuteSqlCommand("UPDATE Cobranca SET StatusCobranca = 3 WHERE TokenCobranca = (SELECT TokenCobranca FROM Inscricao WHERE Id = " + paga + ")");
+
+            Assert.Equal(new[] { pagante }, JArray.Parse(host.Post("sgun/GetUsuariosWithInscricoesPaga", eventoId).Item2).Select(u => (int)u["Id"]));
+            Assert.Empty(JArray.Parse(host.Post("sgun/GetAssociadosWithInscricoesPaga", eventoId).Item2));
+        }
+
+        [Fact]
         public void ApcActivitiesAreAddedOnceAndRemoved()
         {
             int apcId, atividade1, atividade2;

@@ -77,7 +77,7 @@ namespace Data.Entities
         public virtual CategoriaAtualizacao CategoriaAtualizacao { get; set; }
         public virtual UsuarioMobile UsuarioMobile { get; set; }
         public virtual UsuarioResidente UsuarioResidente { get; set; }
-        public virtual UsuarioCargo Cargo { get; set; }
+        public virtual CargoUsuario Cargo { get; set; }
         public virtual Associado Associado { get; set; }
         public virtual NaoAssociado NaoAssociado { get; set; }
         public virtual ICollection<CargoUsuario> Cargos { get; set; }
