@@ -244,6 +244,34 @@ namespace Tests
         }
 
         [Fact]
+        public void ChargeSavedWithItsPayerKeepsItsApplicationOnUpdateAndIsFoundByName()
+        {
+            var user = NewUser();
+            var slip = NewSlipPayee();
+            NewCharge(NewUser(), 80, new { DataVencimento = DateTime.Today.AddDays(15) }, slip.Id);
+            Func<int, JObject> save = usuarioId => JObject.Parse(host.Post("sgun/SaveCobranca", new { UsuarioId = usuarioId, BeneficiarioBoletoId = slip.Id, CedenteBoleto = new { DataVencimento = DateTime.Today.AddDays(15) },
+                DescricaoCobranca = "Avulsa " + Unique(), ValorBruto = 150, ValorLiquido = 150, UsuarioCobranca = new { EnderecoCobranca = new { Logradouro = "Rua B", Numero = "20", Bairro = "Centro", Cidade = "São Paulo", Estado = "SP", Cep = "01001000", Pais = "Brasil" } } }).Item2);
+
+            Assert.Equal("Sucesso", (string)save(user.Id)["Mensagem"]);
+            Assert.Equal("O Id do usuário é inválido.", (string)save(0)["Mensagem"]);
+            var id = LastChargeOf(user);
+            var charge = JObject.Parse(host.Post("sgun/GetCobranca", id).Item2);
+            Assert.Equal(user.Nome, (string)charge["UsuarioCobranca"]["Nome"]);
+            Assert.Equal("Rua B", (string)charge["UsuarioCobranca"]["EnderecoCobranca"]["Logradouro"]);
+            var aplicacao = (int)charge["AplicacaoId"];
+            Assert.NotEqual(0, aplicacao);
+
+            charge["DescricaoCobranca"] = "Avulsa revista";
+            Assert.Equal(0, (int)host.Msg("sgun/UpdateCobranca", charge)["type"]);
+            Assert.Equal(aplicacao, Charge(id).AplicacaoId);
+
+            var porNome = JArray.Parse(host.Post("sgun/GetListCobrancaByFilter", new { Busca = user.Nome, TipoBuscaCobranca = "Nome" }).Item2);
+            var porLogin = JObject.Parse(host.Post("sgun/GetAllCobrancaByFilter", new { Filter = new { Busca = user.Login }, RowStart = 0 }).Item2);
+            Assert.Equal("Avulsa revista", (string)porNome.Single()["DescricaoCobranca"]);
+            Assert.Equal(id, (int)porLogin["List"].Single()["Id"]);
+        }
+
+        [Fact]
         public void BillingAddressChangeIsKeptAndAnIncompleteOneRefused()
         {
             var user = NewUser();

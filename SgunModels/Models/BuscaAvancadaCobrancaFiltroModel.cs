@@ -3,8 +3,12 @@ using System.Collections.Generic;
 
 namespace SgunModels.Models
 {
+    // Copied by name into CobrancaFiltro (GetListCobrancaByFilter, GetAllCobrancaByFilter): a string left out stays out of
+    // its enums, and the search text is the login or name searched.
+    [Newtonsoft.Json.JsonObject(ItemNullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
     public class BuscaAvancadaCobrancaFiltroModel
     {
+        public string LoginUsuario => Busca;
         public int AplicacaoId { get; set; }
         public string Associacao { get; set; }
         public string Busca { get; set; }

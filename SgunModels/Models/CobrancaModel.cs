@@ -6,6 +6,7 @@ namespace SgunModels.Models
     public class CobrancaModel
     {
         public int Id { get; set; }
+        public int AplicacaoId { get; set; }
         public string DescricaoCobranca { get; set; }
         public bool IsDeleted { get; set; }
         public string OrigemCobranca { get; set; }
