@@ -78,7 +78,7 @@ namespace SqlServerStandIn
 
         protected override DbCommandDefinition CreateDbCommandDefinition(DbProviderManifest providerManifest, DbCommandTree commandTree)
         {
-            return Inner.CreateCommandDefinition(providerManifest, commandTree);
+            return Inner.CreateCommandDefinition(providerManifest, SqliteApply.Rewrite(commandTree));
         }
 
         protected override string GetDbProviderManifestToken(DbConnection connection)
