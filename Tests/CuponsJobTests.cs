@@ -149,6 +149,24 @@ namespace Tests
         }
 
         [Fact]
+        public void CouponListNamesWhoRegisteredWithEachCouponOfTheEvent()
+        {
+            string usado = Codigo(), livre = Codigo();
+            host.Msg("sgun/AddCupom", new { EventoId = eventoId, Cupons = new[] { Cupom(usado, 2, 1), Cupom(livre, 2, 1) } });
+            Executa(c => c.Set<Inscricao>().Add(new Inscricao { EventoId = eventoId, CodigoIdentificadorCupom = usado, DataCadastro = DateTime.Now, UsuarioEvento = new UsuarioEvento { LoginUsuario = "cupom-usado", Nome = "Inscrita Cupom" } }));
+
+            var lista = Json("sgun/GetAllCupom", new { Filtro = new { EventoId = eventoId }, RowStart = 0 })["List"];
+            Assert.Equal(2, lista.Count());
+            var doUsado = lista.Single(c => (string)c["CodigoIdentificador"] == usado);
+            Assert.Equal("Inscrita Cupom", (string)doUsado["InscritoPara"]);
+            Assert.False((bool)doUsado["CanEdit"]);
+            // No registration with this coupon: the registration's OUTER APPLY finds no row, the coupon stays listed.
+            var doLivre = lista.Single(c => (string)c["CodigoIdentificador"] == livre);
+            Assert.Equal(" --- ", (string)doLivre["InscritoPara"]);
+            Assert.True((bool)doLivre["CanEdit"]);
+        }
+
+        [Fact]
         public void PersonalCouponIsValidOnlyForItsRecipientAndGenericOneUntilItIsUsedUp()
         {
             var destinatario = NovoUsuario("Destinatária");

@@ -39,7 +39,7 @@ namespace Tests
                 return Numbers.Next(100000000, 999999999) + "07";
         }
 
-        private object Cadastro(string login, string nome, string senha = "abc123")
+        private object Cadastro(string login, string nome, string senha = "abc123", int categoria = 1, bool associado = true)
         {
             var usuario = new
             {
@@ -48,7 +48,8 @@ namespace Tests
                 Emails = new[] { new { Descricao = login + "@teste.local" } },
                 Enderecos = new[] { new { Logradouro = "Rua A", Numero = "1", Bairro = "Centro", Cidade = "Sao Paulo", Estado = "SP", Cep = "01000000", Tipo = "Residencial" } }
             };
-            return new { model = new { Usuario = usuario, RelUsuarioAssociado = new { Associado = new { Id = 1 } } }, path = (string)null };
+            var model = associado ? (object)new { Usuario = usuario, RelUsuarioAssociado = new { Associado = new { Id = categoria } } } : new { Usuario = usuario, RelNaoAssociado = new { NaoAssociado = new { Id = categoria }, Especialidade = "GO" } };
+            return new { model, path = (string)null };
         }
 
         private int NovoUsuario(string login, string senha = "abc123")
@@ -77,6 +78,21 @@ namespace Tests
             var associacoes = JArray.Parse(host.Post("sgun/GetAssociadosByUsuario", id).Item2);
             Assert.Equal(1, (int)associacoes.Single()["AssociadoId"]);
             Assert.Equal("true", host.Post("sgun/IsSocio", id).Item2);
+        }
+
+        [Fact]
+        public void UserListShowsTheCurrentCategoryOfAnAssociateAndOfANonAssociate()
+        {
+            var tag = Cpf();
+            Assert.Equal(0, (int)host.Msg("sgun/SaveUser", Cadastro(Cpf(), "Aspirante " + tag, categoria: 3))["type"]);
+            Assert.Equal(0, (int)host.Msg("sgun/SaveUser", Cadastro(Cpf(), "Medica " + tag, associado: false))["type"]);
+
+            // Each user's current association (FirstOrDefault, an OUTER APPLY) or none: the non-associate has no associate row.
+            var lista = JObject.Parse(host.Post("sgun/ListUsuario", new { Filtro = new { Busca = tag }, RowStart = 0 }).Item2)["List"].OrderBy(u => (string)u["Nome"]).ToList();
+            Assert.Equal(new[] { "Aspirante " + tag, "Medica " + tag }, lista.Select(u => (string)u["Nome"]));
+            Assert.Equal(new[] { "Residente", "Medico" }, lista.Select(u => (string)u["CategoriaAssociacao"]));
+            Assert.Equal(new[] { "Sim", "Não" }, lista.Select(u => (string)u["Pendente"]));
+            Assert.All(lista, u => Assert.Equal("Não Sócio", (string)u["TipoAssociacao"]));
         }
 
         [Fact]
