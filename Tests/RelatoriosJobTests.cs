@@ -236,8 +236,7 @@ namespace Tests
             Assert.Equal(500m, (decimal)estatisticas["Recebido"]["Total"]);
             Assert.Equal(HttpStatusCode.InternalServerError, host.Post("sgun/GetEstatisticasByEvento", new { Id = eventoId }).Item1);
 
-            var folder = Path.Combine(Path.GetTempPath(), "acomp-" + tag);
-            Directory.CreateDirectory(folder);
+            var folder = Pasta("acomp");
             var answer = host.Msg("sgun/GetRelAcompanhantes", new { EventoId = eventoId.ToString(), Path = folder, Link = "files.local" });
             Assert.Equal(0, (int)answer["type"]);
             var sheet = new HSSFWorkbook(File.OpenRead(folder + "/Acompanhantes.xls")).GetSheetAt(0);
@@ -260,8 +259,7 @@ namespace Tests
                 context.Usuario.Add(comEmail);
                 context.SaveChanges();
             }
-            var folder = Path.Combine(Path.GetTempPath(), "problemas-" + Tag());
-            Directory.CreateDirectory(folder);
+            var folder = Pasta("problemas");
 
             Assert.Equal(0, (int)host.Msg("sgun/GetRelProblemasCadastrais", new { Path = folder, Link = "files.local", RelType = 5 })["type"]);
             var sheet = new HSSFWorkbook(File.OpenRead(folder + "/Problemas-Cadastrais.xls")).GetSheetAt(0);
