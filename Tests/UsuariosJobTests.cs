@@ -286,5 +286,42 @@ namespace Tests
             Assert.Contains(JArray.Parse(host.Post("sgun/GetCargos", null).Item2), c => (int)c["Id"] == tesoureiro && (string)c["Nome"] == "Tesoureiro");
             Assert.Contains(JArray.Parse(host.Post("sgun/GetUsuariosCargo", null).Item2), u => (int)u["Id"] == id && (int)u["CargoId"] == tesoureiro && (string)u["CargoNome"] == "Tesoureiro");
         }
+    
+
+        [Fact]
+        public void PendingDocumentListsShowEachKindOfMemberOnlyWhereItsRuleHolds()
+        {
+            var tag = "Pendencia " + Cpf();
+            int naoAssociado, residente;
+            using (var unit = new UnitOfWork())
+            {
+                var context = unit.GetContext();
+                context.Database.ExecuteSqlCommand("insert or ignore into Associado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) values (46, 'Residente com documento', 1, 0, 1)");
+                context.Database.ExecuteSqlCommand("insert or ignore into NaoAssociado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) values (66, 'Estudante com documento', 1, 0, 0)");
+                Func<string, Usuario> novo = nome => context.Usuario.Add(new Usuario { Login = Cpf(), Nome = nome + " " + tag, DataNascimento = new DateTime(1990, 1, 1), DataInclusao = DateTime.Now, DataAlteracao = DateTime.Now });
+                var a = novo("Nina");
+                a.RelUsuarioNaoAssociado.Add(new RelUsuarioNaoAssociado { NaoAssociadoId = 66, DataIni = DateTime.Now, ValidacaoGarnezo = Data.Entities.Global.ValidacaoGarnezo.Pendente, PathDocumentoComprobatorio = "/doc-nina.pdf" });
+                var b = novo("Rui");
+                var rel = new RelUsuarioAssociado { AssociadoId = 46, DataIni = DateTime.Now, ValidacaoGarnezo = Data.Entities.Global.ValidacaoGarnezo.Pendente, PathDocumentoComprobatorio = "/doc-rui.pdf" };
+                b.RelUsuarioAssociado.Add(rel);
+                b.UsuarioAnos.Add(new UsuarioAno { Ano = DateTime.Now.Year, RelUsuarioAssociado = rel, RegionalId = 1, LiberacaoBoleto = false });
+                var c = novo("Tito");
+                c.RelUsuarioAssociado.Add(new RelUsuarioAssociado { AssociadoId = 1, DataIni = DateTime.Now, ValidacaoGarnezo = Data.Entities.Global.ValidacaoGarnezo.Pendente, PathDocumentoComprobatorio = "/doc-tito.pdf" });
+                context.SaveChanges();
+                naoAssociado = a.Id;
+                residente = b.Id;
+            }
+            Func<string, int[]> lista = operacao => JObject.Parse(host.Post("sgun/" + operacao, new { Search = tag, SearchCols = new[] { "Nome" }, RowStart = 0 }).Item2)["List"].Select(u => (int)u["Id"]).ToArray();
+
+            Assert.Equal(new[] { naoAssociado }, lista("ListarResidentePendente"));
+            Assert.Equal(new[] { residente }, lista("ListaResidentePendenteAssociado"));
+            Assert.Equal(new[] { residente }, lista("Pendente"));
+            using (var unit = new UnitOfWork())
+            {
+                unit.GetContext().Set<UsuarioAno>().Single(x => x.UsuarioId == residente).LiberacaoBoleto = true;
+                unit.GetContext().SaveChanges();
+            }
+            Assert.Empty(lista("Pendente"));
+        }
     }
 }
