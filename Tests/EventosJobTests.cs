@@ -230,5 +230,37 @@ namespace Tests
             var eventos = JArray.Parse(host.Post("sgun/GetListEventoAutor", new { Login = "61000000002" }).Item2);
             Assert.Equal(new[] { a, b }, eventos.Select(e => (int)e["Id"]).OrderBy(x => x));
         }
+    
+
+        [Fact]
+        public void OpenEventsListEachItsOwnCouponLotsResponsiblesAndRegistrations()
+        {
+            int primeiro = NewEvento(Unique("Aberto A")), segundo = NewEvento(Unique("Aberto B")), semCupons = NewEvento(Unique("Aberto C")), encerrado;
+            Data.Entities.Usuario responsavel;
+            using (var unit = new UnitOfWork())
+            {
+                var context = unit.GetContext();
+                responsavel = context.Usuario.Add(new Data.Entities.Usuario { Login = "84" + Guid.NewGuid().ToString("N").Substring(0, 9), Nome = "Rosa Responsável", DataNascimento = new DateTime(1980, 1, 1), DataInclusao = DateTime.Now, DataAlteracao = DateTime.Now });
+                var fechado = context.Set<Evento>().Add(new Evento { Descricao = Unique("Encerrado"), DataCadastro = DateTime.Now, DataAtualizacao = DateTime.Now, DataInicial = DateTime.Today.AddDays(-9), DataFinal = DateTime.Today.AddDays(-7), LocalEvento = new LocalEvento { Nome = "Centro", EnderecoEvento = new EnderecoEvento { Cidade = "Recife", Estado = "PE" } } });
+                context.SaveChanges();
+                encerrado = fechado.Id;
+                foreach (var cupom in new[] { Tuple.Create(primeiro, "LOTA", 3), Tuple.Create(primeiro, "LOTB", 2), Tuple.Create(segundo, "LOTC", 1), Tuple.Create(encerrado, "LOTX", 1) })
+                    for (var n = 0; n < cupom.Item3; n++)
+                        context.Set<Cupom>().Add(new Cupom { EventoId = cupom.Item1, CodigoIdentificador = cupom.Item2 + cupom.Item1.ToString("D4") + n.ToString("D4"), DataEmissao = DateTime.Today, DataValidade = DateTime.Today.AddMonths(1), QuantidadeInscricoes = 1, ResponsavelCupomId = cupom.Item2 == "LOTA" ? responsavel.Id : (int?)null });
+                context.SaveChanges();
+            }
+            Participante(primeiro, "84000000001", "Ana Inscrita");
+            Participante(primeiro, "84000000002", "Bia Inscrita");
+
+            var abertos = JArray.Parse(host.Post("sgun/GetEventosAbertos", null).Item2);
+            Func<int, JToken> evento = id => abertos.Single(e => (int)e["Id"] == id);
+            Assert.Equal(new[] { "LOTA", "LOTB" }, evento(primeiro)["LotesCupons"].Select(l => (string)l).OrderBy(l => l));
+            Assert.Equal(new[] { "LOTC" }, evento(segundo)["LotesCupons"].Select(l => (string)l));
+            Assert.Empty(evento(semCupons)["LotesCupons"]);
+            Assert.DoesNotContain(abertos, e => (int)e["Id"] == encerrado);
+            Assert.Equal("Rosa Responsável/" + responsavel.Login, (string)evento(primeiro)["ResponsaveisCupons"][responsavel.Id.ToString()]);
+            Assert.Empty(evento(segundo)["ResponsaveisCupons"]);
+            Assert.Equal(new[] { 2, 0 }, new[] { primeiro, segundo }.Select(id => (int)evento(id)["NumInscritos"]));
+        }
     }
 }
