@@ -230,7 +230,6 @@ namespace Tests
             var eventos = JArray.Parse(host.Post("sgun/GetListEventoAutor", new { Login = "61000000002" }).Item2);
             Assert.Equal(new[] { a, b }, eventos.Select(e => (int)e["Id"]).OrderBy(x => x));
         }
-    
 
         [Fact]
         public void OpenEventsListEachItsOwnCouponLotsResponsiblesAndRegistrations()

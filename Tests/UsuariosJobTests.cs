@@ -286,7 +286,6 @@ namespace Tests
             Assert.Contains(JArray.Parse(host.Post("sgun/GetCargos", null).Item2), c => (int)c["Id"] == tesoureiro && (string)c["Nome"] == "Tesoureiro");
             Assert.Contains(JArray.Parse(host.Post("sgun/GetUsuariosCargo", null).Item2), u => (int)u["Id"] == id && (int)u["CargoId"] == tesoureiro && (string)u["CargoNome"] == "Tesoureiro");
         }
-    
 
         [Fact]
         public void PendingDocumentListsShowEachKindOfMemberOnlyWhereItsRuleHolds()
