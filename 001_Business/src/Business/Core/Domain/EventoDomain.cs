@@ -115,7 +115,7 @@ namespace Business.Domain
       {
         pEntity.EnderecosMultiplos = new List<LocalEventoMultiplo>();
       }
-      else
+      else if (pEntity.MultiplosEnderecos && pEntity.EnderecosMultiplos.Any())
       {
         pEntity.NumeroVagas = pEntity.EnderecosMultiplos.Sum(x => x.NumeroVagas);
       }
@@ -177,6 +177,7 @@ namespace Business.Domain
       catch (Exception ex)
       {
         UError.AddMessage(ex.Message);
+        return UMessage.SendErrors();
       }
 
       return UMessage.SendSuccess("Evento adicionado com sucesso");
@@ -1274,7 +1275,7 @@ namespace Business.Domain
       }
 
       UExcel excel = new UExcel();
-      var exportedFile = string.Format("{0}{1}{2}-ListaPresenca-{3}.xls", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day, inscricoes.First(x => x.EventoId == eventoId).Evento.Descricao);
+      var exportedFile = string.Format("{0}{1}{2}-ListaPresenca-{3}.xls", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day, inscricoes.FirstOrDefault(x => x.EventoId == eventoId)?.Evento.Descricao);
 
       excel.ExportExcel(path, exportedFile, listaPresenca.ToArray());
 
@@ -1733,7 +1734,7 @@ namespace Business.Domain
       var isPalestranteOrVisitante = TipoAssociacao == TipoAssociacaoE.NaoAssociado && (categoriaInscricao == 16 || categoriaInscricao == 17 || categoriaInscricao == 19);
       var lastCategoria = GetLastCategoriaToUsuario(user, evento, anuidadePaga, isPalestranteOrVisitante , categoriaInscricao);
 
-      if (eventCategoriaPreco == null)
+      if (eventCategoriaPreco == null || lastCategoria == null)
       {
         UError.AddMessage("Não existe essa categoria cadastrada para este evento.");
       }
@@ -1814,7 +1815,7 @@ namespace Business.Domain
 
       var lastCategoria = GetLastCategoriaToUsuario(inscricao, anuidadePaga);
 
-      if (lastCategoria == null)
+      if (lastCategoria == null || eventCategoriaPreco == null)
       {
         UError.AddMessage("Evento com categorias nulas.");
       }
