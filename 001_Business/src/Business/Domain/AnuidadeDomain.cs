@@ -120,7 +120,7 @@ namespace Business.Domain
                         BeneficiarioBoletoId = pEntity.BeneficiariosBoletoAnuidade.First().BeneficiarioBoletoId
                     };
 
-                    var cartao = pEntity.BeneficiariosCartaoAnuidade != null ? new BeneficiariosCartaoAnuidade()
+                    var cartao = pEntity.BeneficiariosCartaoAnuidade != null && pEntity.BeneficiariosCartaoAnuidade.Any() ? new BeneficiariosCartaoAnuidade()
                     {
                         DataCadastro = DateTime.Now,
                         StatusAtivo = true,
@@ -814,7 +814,7 @@ namespace Business.Domain
             {
                 var cobrancas = gerados.Select(x => x.Cobranca).Where(y => y.StatusCobranca != StatusCobranca.Paga).ToList();
                 var lgTransacoes = cobrancas.SelectMany(x => x.LogTransacao).ToList();
-                var pagamentos = cobrancas.Select(x => x.Pagamento).ToList();
+                var pagamentos = cobrancas.Select(x => x.Pagamento).Where(x => x != null).ToList();
                 List<DetalheRemessaItau> remessasItau = null;
 
                 if (pagamentos.Any(x => x != null))
@@ -848,8 +848,10 @@ namespace Business.Domain
 
                     List<Boleto> boletos = repBoleto.Where(x => pagIds.Contains(x.Id)).ToList();
                     List<Cartao> cartoes = repCartao.Where(x => pagIds.Contains(x.Id)).ToList();
-                    IQueryable<CedenteBoleto> cedentesB = repCedenteBoleto.Where(x => pagIds.Contains(x.Id));
-                    IQueryable<CedenteCartao> cedentesC = repCedenteCartao.Where(x => pagIds.Contains(x.Id));
+                    var cedBoletoIds = boletos.Select(x => x.CedenteBoletoId).Except(cedentes.Select(x => x.Id)).ToArray();
+                    var cedCartaoIds = cartoes.Select(x => x.CedenteCartaoId).ToArray();
+                    IQueryable<CedenteBoleto> cedentesB = repCedenteBoleto.Where(x => cedBoletoIds.Contains(x.Id));
+                    IQueryable<CedenteCartao> cedentesC = repCedenteCartao.Where(x => cedCartaoIds.Contains(x.Id));
 
                     boletos.ForEach(x => {
                         x.CedenteBoleto = null;
@@ -1738,7 +1740,7 @@ namespace Business.Domain
                             repAnuidadeCategoriaPrazo.GetListAnuidadeCategoriaPrazo(categoriaId,
                                 anuidadeGerada.AnuidadeId);
 
-                        anuidade.pagamento.valor = anuCatPrazos.Any() ? anuCatPrazos.First(x => x.Prazo >= DateTime.Now).ValorFebrasgo : 0;
+                        anuidade.pagamento.valor = anuCatPrazos.Any() ? (anuCatPrazos.FirstOrDefault(x => x.Prazo >= DateTime.Now) ?? anuCatPrazos.OrderByDescending(x => x.Prazo).First()).ValorFebrasgo : 0;
 
                         switch (categoriaId)
                         {
@@ -1814,7 +1816,7 @@ namespace Business.Domain
 
                     listaRepasse.Add(anuidade);
 
-                    if (usuarioAno.RelUsuarioAssociado.Associado.RequerDocumento && usuarioAno.RelUsuarioAssociado.ValidacaoGarnezo == Data.Entities.Global.ValidacaoGarnezo.Aprovado)
+                    if (usuarioAno.RelUsuarioAssociado != null && usuarioAno.RelUsuarioAssociado.Associado.RequerDocumento && usuarioAno.RelUsuarioAssociado.ValidacaoGarnezo == Data.Entities.Global.ValidacaoGarnezo.Aprovado)
                     {
                         if (String.IsNullOrEmpty(usuarioAno.RelUsuarioAssociado.PathDocumentoComprobatorio) && String.IsNullOrEmpty(usuarioAno.RelUsuarioAssociado.PathDocumentoComprobatorio2) && String.IsNullOrEmpty(usuarioAno.RelUsuarioAssociado.PathDocumentoComprobatorio3))
                         {
@@ -2048,13 +2050,14 @@ namespace Business.Domain
 
                 array.RemoveAt(0);
 
-                StreamReader file = new StreamReader(localPath + string.Join("/", array));
-
                 XmlSerializer deserializer = new XmlSerializer(typeof(root));
 
                 var listaRepasse = new root();
 
-                listaRepasse = (root)deserializer.Deserialize(file);
+                using (StreamReader file = new StreamReader(localPath + string.Join("/", array)))
+                {
+                    listaRepasse = (root)deserializer.Deserialize(file);
+                }
 
                 StringBuilder t = new StringBuilder("\r\n");
 
