@@ -104,6 +104,11 @@ namespace Business.Domain
             URetornoProcessoDePagamento ret = new URetornoProcessoDePagamento();
 
             var cobranca = SaveCobrancaManualEletronico(model, usuarioId, responsavelId, appId);
+            if (cobranca == null)
+            {
+                ret.Mensagem = "Não foi possível salvar a Cobrança.";
+                return ret;
+            }
 
             var evento = _repEvento.GetEventoById(eventoId);
             if (evento.BeneficiariosBoletoEvento.Any(x => x.StatusAtivo))
@@ -162,6 +167,11 @@ namespace Business.Domain
             URetornoProcessoDePagamento ret = new URetornoProcessoDePagamento();
 
             Cobranca cobranca = SaveCobrancaManualEletronico(model, usuarioId, responsavelId, appId);
+            if (cobranca == null)
+            {
+                ret.Mensagem = "Não foi possível salvar a Cobrança.";
+                return ret;
+            }
 
             if (beneficiarioCartaoId > 0)
             {
@@ -187,10 +197,10 @@ namespace Business.Domain
                     {
                         LoginUsuario = responsavel.Login,
                         Nome = responsavel.Nome,
-                        TelefoneNumero = responsavel.Telefones.FirstOrDefault().Numero,
-                        TelefoneDDI = responsavel.Telefones.First().TelefoneDDI,
-                        TelefoneDDD = responsavel.Telefones.First().TelefoneDDD,
-                        Email = responsavel.Emails.FirstOrDefault().Descricao,
+                        TelefoneNumero = responsavel.Telefones.Any() ? responsavel.Telefones.First().Numero : null,
+                        TelefoneDDI = responsavel.Telefones.Any() ? responsavel.Telefones.First().TelefoneDDI : null,
+                        TelefoneDDD = responsavel.Telefones.Any() ? responsavel.Telefones.First().TelefoneDDD : null,
+                        Email = responsavel.Emails.Count == 0 ? "Sem Email" : responsavel.Emails.FirstOrDefault().Descricao,
                         EnderecoCobranca = responsavel.Enderecos.FirstOrDefault(x => x.DeCobranca).ConvertChilds<EnderecoCobranca>(),
                         TipoAssociacao = responsavel.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue) != null ? TipoAssociacao.Associado : TipoAssociacao.NaoAssociado,
                         CategoriaAssociado = responsavel.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue) != null ? responsavel.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue).Associado.Id : responsavel.RelUsuarioNaoAssociado.FirstOrDefault(p => !p.DataFim.HasValue).NaoAssociado.Id
@@ -218,10 +228,10 @@ namespace Business.Domain
                         {
                             LoginUsuario = user.Login,
                             Nome = user.Nome,
-                            TelefoneNumero = user.Telefones.FirstOrDefault().Numero,
-                            TelefoneDDI = user.Telefones.First().TelefoneDDI,
-                            TelefoneDDD = user.Telefones.First().TelefoneDDD,
-                            Email = user.Emails.FirstOrDefault().Descricao,
+                            TelefoneNumero = user.Telefones.Any() ? user.Telefones.First().Numero : null,
+                            TelefoneDDI = user.Telefones.Any() ? user.Telefones.First().TelefoneDDI : null,
+                            TelefoneDDD = user.Telefones.Any() ? user.Telefones.First().TelefoneDDD : null,
+                            Email = user.Emails.Count == 0 ? "Sem Email" : user.Emails.FirstOrDefault().Descricao,
                             EnderecoCobranca = user.Enderecos.FirstOrDefault(x => x.DeCobranca).ConvertChilds<EnderecoCobranca>(),
                             TipoAssociacao = user.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue) != null ? TipoAssociacao.Associado : TipoAssociacao.NaoAssociado,
                             CategoriaAssociado = user.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue) != null ? user.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue).Associado.Id : user.RelUsuarioNaoAssociado.FirstOrDefault(p => !p.DataFim.HasValue).NaoAssociado.Id
@@ -430,7 +440,7 @@ namespace Business.Domain
                     repLogTransacao.LogCobrancaAdd(cobranca.Id, 0, "Log de alteração de cobrança criado com sucesso");
 
                     //se for boleto, reinicia processamento
-                    if (pagamentoAntigo.OpcaoPagamento == OpcaoPagamento.Boleto)
+                    if (pagamentoAntigo != null && pagamentoAntigo.OpcaoPagamento == OpcaoPagamento.Boleto)
                     {
                         var beneficiarioBoleto = repBeneficiarioBoleto.GetBeneficiarioBoletoById(beneficiarioBoletoId);
                         ProcessarPagamentoBoleto(cobranca.Id, beneficiarioBoleto, cedenteBoleto);
@@ -942,10 +952,16 @@ namespace Business.Domain
             AddPagamentoBoleto(cobrancaId, beneficiarioBoleto, cedenteBoleto, saveChanges);
 
 
-            if (!UError.HasErrors())
+            if (UError.HasErrors())
             {
-                repLogTransacao.LogPagamentoAdd(cobrancaId, 0, "Log de solicitação de Pagamento adicionado com sucesso", OpcaoPagamento.Boleto, "", saveChanges);
+                return new URetornoProcessoDePagamento
+                {
+                    Mensagem = "Não foi possível adicionar o pagamento.",
+                    HtmlBoleto = String.Empty
+                };
             }
+
+            repLogTransacao.LogPagamentoAdd(cobrancaId, 0, "Log de solicitação de Pagamento adicionado com sucesso", OpcaoPagamento.Boleto, "", saveChanges);
 
             //ADICIONA BOLETO
             UBoletoNet app = new UBoletoNet();
@@ -1149,6 +1165,7 @@ namespace Business.Domain
             }
             catch (Exception ex)
             {
+                UError.AddMessage(ex.Message);
                 return UMessage.SendMessage(ex.Message, UMessageType.Error);
             }
         }
@@ -1977,8 +1994,9 @@ namespace Business.Domain
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                UError.AddMessage(ex.Message);
                 return false;
             }
         }
