@@ -347,6 +347,7 @@ namespace Business.Domain
             var categoriaSocio = 0;
             foreach (var user in users.Take(250).ToList())
             {
+                categoriaSocio = 0;
                 switch (user.RelUsuarioAssociado.Where(x => !x.DataFim.HasValue).FirstOrDefault().AssociadoId)
                 {
                     case 1: categoriaSocio = 17; break;
@@ -551,7 +552,8 @@ namespace Business.Domain
 
                                           x.RelUsuarioNaoAssociado.FirstOrDefault(z => z.DataFim == null).NaoAssociadoId == 18 ||
                                           x.RelUsuarioNaoAssociado.FirstOrDefault(z => z.DataFim == null).NaoAssociadoId == 16)
-                                          && x.RelUsuarioNaoAssociado.FirstOrDefault(r => r.DataFim == null).DataValidacaoGarnezo != null
+                                          && (x.RelUsuarioAssociado.FirstOrDefault(r => r.DataFim == null).DataValidacaoGarnezo != null ||
+                                          x.RelUsuarioNaoAssociado.FirstOrDefault(r => r.DataFim == null).DataValidacaoGarnezo != null)
                                           );
             return repUsuario.Any(x => x.Id == usuarioId && (x.RelUsuarioAssociado.Any(y => y.DataFim == null) &&
 
@@ -922,12 +924,16 @@ namespace Business.Domain
                         email = email + emails.Descricao + ";";
                     }
 
-                    EmailUsuario emailSoci = new EmailUsuario(email, user.Nome);
-                    emailSoci.EnviarValidacaoGarnezo(motivoReprovacao);
+                    if (!string.IsNullOrEmpty(email))
+                    {
+                        EmailUsuario emailSoci = new EmailUsuario(email, user.Nome);
+                        emailSoci.EnviarValidacaoGarnezo(motivoReprovacao);
+                    }
             }
             catch (Exception e)
             {
-                UMessage.SendMessage(e.Message, UMessageType.Error);
+                UError.AddMessage(e.Message);
+                return UMessage.SendErrors();
             }
 
             return UMessage.SendSuccess(mesage);
@@ -980,7 +986,8 @@ namespace Business.Domain
             }
             catch (Exception e)
             {
-                UMessage.SendMessage(e.Message, UMessageType.Error);
+                UError.AddMessage(e.Message);
+                return UMessage.SendErrors();
             }
             return UMessage.SendSuccess(mensagem);
         }
@@ -1082,6 +1089,9 @@ namespace Business.Domain
                 UError.AddMessage("Erro ao enviar documentação.");
                 UMessage.SendMessage(e.Message, UMessageType.Error);
             }
+
+            if (UError.HasErrors())
+                return UMessage.SendErrors();
 
             return UMessage.SendSuccess(new List<string>()
             {
@@ -1324,7 +1334,7 @@ namespace Business.Domain
                 }
                 else
                 {
-                    user.UsuarioMobile = new UsuarioMobile { PermitirCalendario = true, NotificacaoAula = 10 };
+                    user.UsuarioMobile = new UsuarioMobile { PermitirCalendario = permitir, NotificacaoAula = minutos };
                     repUsuarioMobile.Add(user.UsuarioMobile);
                 }
 
