@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.Entity;
 using Business;
 using Business.Utils;
 
@@ -28,7 +29,8 @@ namespace Business
                 usuario.Crm = row.ItemArray[7].ToString();
                 usuario.CrmUf = row.ItemArray[8].ToString();
                 usuario.DataNascimento = dateConvert(row.ItemArray[29]);
-                usuario.Senha = Business.Utils.Cripto.XoftEncode(row.ItemArray[3].ToString().Substring(5, 6), pwd);
+                string loginSenha = row.ItemArray[3].ToString();
+                usuario.Senha = Business.Utils.Cripto.XoftEncode(loginSenha.Substring(Math.Min(5, loginSenha.Length), Math.Min(6, Math.Max(0, loginSenha.Length - 5))), pwd);
                                 
                 //enderecos
                 usuario.Enderecos = new List<Endereco>();
@@ -149,6 +151,8 @@ namespace Business
                 }
                 catch
                 {
+                    foreach (var entry in context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added).ToList())
+                        entry.State = EntityState.Detached;
                     erros++;
                 }
             }
@@ -182,7 +186,7 @@ namespace Business
                    catch (Exception ex)
                    {
                        UError.AddMessage(ex.Message);
-                       return null;
+                       return new DataTable();
                    }
                    finally
                    {
