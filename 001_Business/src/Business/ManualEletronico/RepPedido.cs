@@ -1,5 +1,6 @@
 using Business.Repositories;
 using System;
+using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Transactions;
@@ -12,7 +13,7 @@ namespace Business
 {
     public class RepPedido : GenericRepository<Pedido>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepPedido(Data.SgunEntities context)
             : base(context)
@@ -44,7 +45,9 @@ namespace Business
 
         public IQueryable<Pedido> GetListPedido(DateTime dataInicial, DateTime dataFinal)
         {
-            return Where(x => x.DataCadastro.Date >= dataInicial.Date && x.DataCadastro.Date <= dataFinal.Date);
+            var inicio = dataInicial.Date;
+            var fim = dataFinal.Date;
+            return Where(x => DbFunctions.TruncateTime(x.DataCadastro) >= inicio && DbFunctions.TruncateTime(x.DataCadastro) <= fim);
         }
 
         public override void Add(Pedido pEntity)
