@@ -9,7 +9,7 @@ namespace Business
 {
     public class RepBeneficiariosBoletoAnuidade : Repositories.GenericRepository<BeneficiariosBoletoAnuidade>
     {
-        private static Validator Validator;
+        private Validator Validator;
         
         public RepBeneficiariosBoletoAnuidade(SgunEntities context)
             : base(context)
