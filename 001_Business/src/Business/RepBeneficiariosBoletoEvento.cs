@@ -13,7 +13,7 @@ namespace Business
 {
     public class RepBeneficiariosBoletoEvento : GenericRepository<BeneficiariosBoletoEvento>
     {
-        private static Validator Validator;
+        private Validator Validator;
         public RepBeneficiariosBoletoEvento(SgunEntities context)
             : base(context)
         {
@@ -134,7 +134,7 @@ namespace Business
                     // busca o que estiver, status true para bloquear.
                     UpdateStatusAtualParaFalse(eventoId);
                     AddBeneficiarioBoletoEvento(eventoId, beneficiarioBoletoId, desconto);
-                    UError.AddMessage("Alterações efetuadas com Sucesso");
+                    return UError.HasErrors() ? UMessage.SendErrors() : UMessage.SendSuccess("Alterações efetuadas com Sucesso");
                 }
                 // caso contrario, são do mesmo beneficiário e evento, ou seja, ajustar o valor e status
                 else
@@ -147,14 +147,12 @@ namespace Business
                         Update(beneficiarioEvento);
 
                         SaveChanges();
-
-                        UError.AddMessage("Alterações efetuadas com Sucesso");
                     }
                 }
             }
             catch (Exception ex)
             {
-                UMessage.SendMessage(ex.Message, UMessageType.Error);
+                return UMessage.SendMessage(ex.Message, UMessageType.Error);
             }
 
             if (UError.HasErrors())
