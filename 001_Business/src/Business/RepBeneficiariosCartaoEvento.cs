@@ -13,7 +13,7 @@ namespace Business
 {
     public class RepBeneficiariosCartaoEvento : GenericRepository<BeneficiariosCartaoEvento>
     {
-        private static Validator Validator;
+        private Validator Validator;
         public RepBeneficiariosCartaoEvento(SgunEntities context)
             : base(context)
         {
@@ -96,7 +96,7 @@ namespace Business
         {
             if (eventoId <= 0 || beneficiarioCartaoId <= 0 || parcelas <= 0)
             {
-                UMessage.SendMessage("É obrigatório informar os dados do Beneficiário de Cartão do Evento.", UMessageType.Fault);
+                return UMessage.SendMessage("É obrigatório informar os dados do Beneficiário de Cartão do Evento.", UMessageType.Fault);
             }
 
             try
@@ -108,7 +108,6 @@ namespace Business
                 if (beneficiariosCartaoEvento.Any() == false)
                 {
                     AddBeneficiarioCartaoEvento(eventoId, beneficiarioCartaoId, parcelas);
-                    UError.AddMessage("Alterações efetuadas com Sucesso");
                 }
                 else if (GetBeneficiarioCartaoEvento(eventoId, beneficiarioCartaoId) == null)
                 {
@@ -116,7 +115,6 @@ namespace Business
                     // busca o que estiver, status true para bloquear.
                     UpdateStatusAtualParaFalse(eventoId);
                     AddBeneficiarioCartaoEvento(eventoId, beneficiarioCartaoId, parcelas);
-                    UError.AddMessage("Alterações efetuadas com Sucesso");
                 }
                 else
                 {
@@ -133,13 +131,12 @@ namespace Business
 
                         Update(beneficiarioEvento);
                         SaveChanges();
-                        UError.AddMessage("Alterações efetuadas com Sucesso");
                     }
                 }
             }
             catch (Exception ex)
             {
-                UMessage.SendMessage(ex.Message, UMessageType.Error);
+                UError.AddMessage(ex.Message);
             }
 
             if (UError.HasErrors())
