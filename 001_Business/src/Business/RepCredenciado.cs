@@ -13,7 +13,7 @@ namespace Business
 {
     public class RepCredenciado : GenericRepository<Credenciado>
     {
-        static Validator Validator;
+        Validator Validator;
 
         public RepCredenciado(SgunEntities context)
             : base(context)
