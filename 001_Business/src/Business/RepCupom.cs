@@ -17,7 +17,7 @@ namespace Business
 {
     public class RepCupom : GenericRepository<Cupom>
     {
-        static Validator Validator;
+        Validator Validator;
         public RepCupom(SgunEntities context)
             : base(context)
         {
@@ -84,7 +84,7 @@ namespace Business
                 query = query.Where(x => x.UsuariosCobranca.Any(y => y.LoginUsuario == filtro.LoginUsuario));
             }
 
-            if(filtro.DataEmissaoInicio >= new DateTime(2000,1,1) && filtro.DataEmissaoFinal <= DateTime.Now)
+            if(filtro.DataEmissaoInicio >= new DateTime(2000,1,1) && filtro.DataEmissaoFinal >= filtro.DataEmissaoInicio)
             {
                 query = query.Where(x => x.DataEmissao >= filtro.DataEmissaoInicio && x.DataEmissao <= filtro.DataEmissaoFinal);
             }
@@ -170,6 +170,7 @@ namespace Business
             catch (Exception e)
             {
                 UError.AddMessage(e.Message);
+                return UMessage.SendErrors();
             }
 
             return UMessage.SendSuccess("Cupom adicionado com sucesso");
