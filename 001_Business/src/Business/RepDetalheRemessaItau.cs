@@ -12,7 +12,7 @@ namespace Business
 {
     public class RepDetalheRemessaItau : GenericRepository<DetalheRemessaItau>
     {
-        static TNValidate.Validator Validator;
+        TNValidate.Validator Validator;
         public RepDetalheRemessaItau(SgunEntities context)
            : base(context)
         {
@@ -21,7 +21,8 @@ namespace Business
 
         public IQueryable<DetalheRemessaItau> GetListByDataCobranca(DateTime dataCobranca)
         {
-            return Where(x => x.DataCobranca.Date == dataCobranca.Date);
+            var data = dataCobranca.Date;
+            return Where(x => DbFunctions.TruncateTime(x.DataCobranca) == data);
         }
 
         /// <summary>
