@@ -42,7 +42,7 @@ namespace Business
 
                     if (ValidateUpdateEnderecoCobranca(endereco))
                     {
-                        return UMessage.SendSuccess(UError.ListErrors());
+                        return UMessage.SendMessage(UError.ListErrors(), UMessageType.Fault);
                     }
 
                     Update(endereco);
