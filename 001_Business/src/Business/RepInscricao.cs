@@ -19,7 +19,7 @@ namespace Business
 {
     public class RepInscricao : GenericRepository<Data.Entities.Evento.Inscricao>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         #region constructor
         public RepInscricao(SgunEntities context) :base(context){
@@ -270,7 +270,7 @@ namespace Business
             }
             catch (Exception ex)
             {
-                UMessage.SendMessage(ex.Message, UMessageType.Error);
+                return UMessage.SendMessage(ex.Message, UMessageType.Error);
             }
 
             return UMessage.SendSuccess("Confirmação de Presença dos inscritos selecionados atualizado com sucesso.");
@@ -295,7 +295,7 @@ namespace Business
             }
             catch (Exception ex)
             {
-                UMessage.SendMessage(ex.Message, UMessageType.Error);
+                return UMessage.SendMessage(ex.Message, UMessageType.Error);
             }
 
             return UMessage.SendSuccess("Status de impressão do certificado gravado com sucesso.");
@@ -308,7 +308,7 @@ namespace Business
 
 
             var i = new UExcel();
-            var nomeArquivo = string.Format("{0}{1}{2}-ListaInscritosPontuacaoCna-{3}.xls", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day, lista.First(x => x.EventoId == eventoId).DescricaoEvento);
+            var nomeArquivo = string.Format("{0}{1}{2}-ListaInscritosPontuacaoCna-{3}.xls", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day, lista.Where(x => x.EventoId == eventoId).Select(x => x.DescricaoEvento).FirstOrDefault());
 
             i.ExportExcel(path, nomeArquivo, lista.ToArray());
 
