@@ -13,7 +13,7 @@ namespace Business
 {
     public class RepLogTransacao : GenericRepository<LogTransacao>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         #region construtor
         public RepLogTransacao(SgunEntities context) :base(context){
