@@ -13,7 +13,7 @@ namespace Business
 {
     public class RepMontadora : GenericRepository<Montadora>
     {
-        static Validator Validator;
+        Validator Validator;
 
         public RepMontadora(SgunEntities context)
             : base(context)
