@@ -15,7 +15,7 @@ namespace Business
 {
     public class RepRepasseFebrasgoXml : GenericRepository<RepasseFebrasgoXml>
     {
-        private static TNValidate.Validator Validator;
+        private TNValidate.Validator Validator;
 
         public RepRepasseFebrasgoXml(Data.SgunEntities context)
             : base(context)
@@ -57,10 +57,12 @@ namespace Business
         {
             try
             {
-                StreamReader r = new StreamReader(pathArquivoXml);
-                XmlSerializer s = new XmlSerializer(typeof(Business.Utils.RepasseFebrasgo.root));
                 Business.Utils.RepasseFebrasgo.root repasse = new Business.Utils.RepasseFebrasgo.root();
-                repasse = (Business.Utils.RepasseFebrasgo.root)s.Deserialize(r);
+                using (StreamReader r = new StreamReader(pathArquivoXml))
+                {
+                    XmlSerializer s = new XmlSerializer(typeof(Business.Utils.RepasseFebrasgo.root));
+                    repasse = (Business.Utils.RepasseFebrasgo.root)s.Deserialize(r);
+                }
 
                 StringBuilder stringExcel = new StringBuilder("\r\n");
                  stringExcel.Append("<div class='portlet-body'>\r\n");
