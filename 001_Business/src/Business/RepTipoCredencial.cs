@@ -13,7 +13,7 @@ namespace Business
 {
     public class RepTipoCredencial : GenericRepository<TipoCredencial>
     {
-        static Validator Validator;
+        Validator Validator;
 
         public RepTipoCredencial(SgunEntities context)
             : base(context)
