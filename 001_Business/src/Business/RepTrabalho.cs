@@ -44,7 +44,7 @@ namespace Business
         {
             validator.That(pEntity.CpfAutor, "Cpf").Not().IsEmpty("O Cpf do autor é obrigatório.");
             validator.That(pEntity.Sigla, "Sigla").Not().IsEmpty("A Sigla do trabalho é obrigatório.");
-            validator.That(pEntity.Sigla, "Tema").Not().IsEmpty("O tema do trabalho é obrigatório.");
+            validator.That(pEntity.Tema, "Tema").Not().IsEmpty("O tema do trabalho é obrigatório.");
             validator.That(pEntity.Autores, "Autores").Not().IsEmpty("O nome do(s) autor(es) do trabalho é obrigatório.");
             
             if (validator.HasErrors())
