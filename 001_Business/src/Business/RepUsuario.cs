@@ -27,7 +27,7 @@ namespace Business
 {
     public class RepUsuario : GenericRepository<Usuario>
     {
-        private static Validator Validator;
+        private Validator Validator;
         public RepUsuario(SgunEntities context) : base(context)
         {
             Validator = new Validator(ValidationLanguageEnum.pt);
@@ -90,7 +90,7 @@ namespace Business
                 i.Id = @inscricao and ue.LoginUsuario = u.Login and ue.Id = i.UsuarioEventoId and i.EventoId = 18",
                 new SqlParameter("@inscricao", inscricao)).FirstOrDefault();
 
-            if (!string.IsNullOrEmpty(data.Associado) && !string.IsNullOrEmpty(data.Anuidade))
+            if (data != null && !string.IsNullOrEmpty(data.Associado) && !string.IsNullOrEmpty(data.Anuidade))
             {
                 retorno = "liberado";
             }
@@ -1359,7 +1359,7 @@ namespace Business
             }
             catch (Exception e)
             {
-                UMessage.SendMessage(e.Message, UMessageType.Error);
+                return UMessage.SendMessage(e.Message, UMessageType.Error);
             }
 
             return UMessage.SendSuccess(ConfigurationManager.AppSettings["UrlPath"] + pathImage);
