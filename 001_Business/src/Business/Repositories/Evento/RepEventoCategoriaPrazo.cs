@@ -13,7 +13,7 @@ namespace Business
 {
     public class RepEventoCategoriaPrazo : GenericRepository<EventoCategoriaPrazo>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepEventoCategoriaPrazo(SgunEntities context)
             : base(context)
