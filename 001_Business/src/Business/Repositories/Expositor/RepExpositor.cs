@@ -10,7 +10,7 @@ namespace Business
 {
     public class RepExpositor: GenericRepository<Expositor>
     {
-        static Validator Validator;
+        Validator Validator;
 
         public RepExpositor(SgunEntities context)
             : base(context)
