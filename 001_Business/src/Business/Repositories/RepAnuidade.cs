@@ -11,7 +11,7 @@ namespace Business
 {
     public class RepAnuidade : GenericRepository<Anuidade>
     {
-        static TNValidate.Validator Validator;
+        TNValidate.Validator Validator;
 
         public RepAnuidade(SgunEntities context)
             : base(context)
