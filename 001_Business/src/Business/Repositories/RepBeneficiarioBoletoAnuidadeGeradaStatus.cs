@@ -9,7 +9,7 @@ namespace Business
 {
     public class RepBeneficiarioBoletoAnuidadeGeradaStatus : Repositories.GenericRepository<BeneficiarioBoletoAnuidadeGeradaStatus>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepBeneficiarioBoletoAnuidadeGeradaStatus(SgunEntities context)
             : base(context)
@@ -100,10 +100,12 @@ namespace Business
             if (pEntity.AnuidadeGeradaId <= 0)
             {
                 Utils.UError.AddMessage("AnuidadeGeradaId inválido");
+                return;
             }
             if (pEntity.BeneficiariosBoletoAnuidadeId <= 0)
             {
                 Utils.UError.AddMessage("BeneficiariosBoletoAnuidadeId inválido");
+                return;
             }
             try
             {
@@ -132,6 +134,7 @@ namespace Business
             if (anuidadeGeradaId <= 0 || beneficiarioBoletoAnuidadeId <= 0)
             {
                 Utils.UError.AddMessage("Dados informados inválidos.");
+                return Utils.UMessage.SendErrors();
             }
 
             try
@@ -172,7 +175,7 @@ namespace Business
             }
             catch (Exception ex)
             {
-                Utils.UMessage.SendMessage(ex.Message, Utils.UMessageType.Error);
+                Utils.UError.AddMessage(ex.Message);
             }
 
             if (Utils.UError.HasErrors())
