@@ -9,7 +9,7 @@ namespace Business
 {
     public class RepBeneficiarioCartaoAnuidadeGeradaStatus : Repositories.GenericRepository<BeneficiarioCartaoAnuidadeGeradaStatus>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepBeneficiarioCartaoAnuidadeGeradaStatus(SgunEntities context)
             : base(context)
@@ -89,10 +89,12 @@ namespace Business
             if (pEntity.AnuidadeGeradaId <= 0)
             {
                 Utils.UError.AddMessage("AnuidadeGeradaId inválido");
+                return;
             }
             if (pEntity.BeneficiariosCartaoAnuidadeId <= 0)
             {
                 Utils.UError.AddMessage("BeneficiariosCartaoAnuidadeId inválido");
+                return;
             }
             try
             {
@@ -115,7 +117,8 @@ namespace Business
         {
             if (anuidadeGeradaId <= 0 || beneficiarioCartaoAnuidadeId <= 0)
             {
-                Utils.UMessage.SendMessage("Dados informados inválidos.", Utils.UMessageType.Fault);
+                Utils.UError.AddMessage("Dados informados inválidos.");
+                return Utils.UMessage.SendErrors();
             }
 
             try
@@ -124,7 +127,6 @@ namespace Business
                 if (!beneficiarioCartaoAnuidadeGeradaStatus.Any())
                 {
                     AddBeneficiarioCartaoAnuidadeGeradaStatus(anuidadeGeradaId, beneficiarioCartaoAnuidadeId);
-                    Utils.UError.AddMessage("Alterações efetuadas com Sucesso");
                 }
                 else
                 {
@@ -133,7 +135,6 @@ namespace Business
                     {
                         UpdateStatusAtualParaFalse(anuidadeGeradaId);
                         AddBeneficiarioCartaoAnuidadeGeradaStatus(anuidadeGeradaId, beneficiarioCartaoAnuidadeId);
-                        Utils.UError.AddMessage("Alterações efetuadas com Sucesso");
                     }
                     else
                     {
@@ -149,14 +150,13 @@ namespace Business
                             }
                             Update(model);
                             SaveChanges();
-                            Utils.UError.AddMessage("Alterações efetuadas com Sucesso");
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                Utils.UMessage.SendMessage(ex.Message, Utils.UMessageType.Error);
+                Utils.UError.AddMessage(ex.Message);
             }
 
             if (Utils.UError.HasErrors())
