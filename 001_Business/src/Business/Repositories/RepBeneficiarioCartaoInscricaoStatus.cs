@@ -9,7 +9,7 @@ namespace Business
 {
     public class RepBeneficiarioCartaoInscricaoStatus : Repositories.GenericRepository<BeneficiarioCartaoInscricaoStatus>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepBeneficiarioCartaoInscricaoStatus(SgunEntities context)
             : base(context)
@@ -118,7 +118,8 @@ namespace Business
         {
             if (inscricaoId <= 0 || beneficiarioCartaoEventoId <= 0)
             {
-                Utils.UMessage.SendMessage("Dados informados inválidos.", Utils.UMessageType.Fault);
+                Utils.UError.AddMessage("Dados informados inválidos.");
+                return Utils.UMessage.SendErrors();
             }
 
             try
@@ -161,7 +162,8 @@ namespace Business
             }
             catch (Exception ex)
             {
-                Utils.UMessage.SendMessage(ex.Message, Utils.UMessageType.Error);
+                Utils.UError.AddMessage(ex.Message);
+                return Utils.UMessage.SendErrors();
             }
 
             return Utils.UMessage.SendSuccess("Alterações efetuadas com Sucesso.");
