@@ -10,7 +10,7 @@ namespace Business
 {
     public class RepDetalhePedido : GenericRepository<DetalhePedido>
     {
-        static TNValidate.Validator Validator;
+        TNValidate.Validator Validator;
 
         public RepDetalhePedido(SgunEntities context)
             : base(context)
