@@ -12,7 +12,7 @@ namespace Business
 {
     public class RepPagamento : GenericRepository<Pagamento>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepPagamento(SgunEntities context) : base(context)
         {
