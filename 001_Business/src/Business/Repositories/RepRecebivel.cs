@@ -13,7 +13,7 @@ namespace Business
     /// </summary>
     public class RepRecebivel : GenericRepository<Recebivel>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepRecebivel(SgunEntities context) : base(context)
         {
