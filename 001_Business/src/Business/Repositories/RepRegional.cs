@@ -107,6 +107,7 @@ namespace Business
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
