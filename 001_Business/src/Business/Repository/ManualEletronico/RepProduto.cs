@@ -14,7 +14,7 @@ namespace Business
     {
         #region Properties
 
-        static Validator Validator;
+        Validator Validator;
 
         #endregion
 
