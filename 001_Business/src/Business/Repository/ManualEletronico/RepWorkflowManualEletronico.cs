@@ -13,7 +13,7 @@ namespace Business
     {
         #region Properties
 
-        static Validator Validator;
+        Validator Validator;
 
         #endregion
 
