@@ -143,18 +143,19 @@ namespace Business.Utils
             os.Write(bytes, 0, bytes.Length);
             os.Close();
 
-            WebResponse resposta = requisicao.GetResponse();
-
             var buffer = new Byte[256];
-            Stream stream = resposta.GetResponseStream();
-            int rlength = stream.Read(buffer, 0, 256);
-            StringBuilder result = new StringBuilder("");
-            while (rlength != 0)
+            using (WebResponse resposta = requisicao.GetResponse())
+            using (Stream stream = resposta.GetResponseStream())
             {
-                result.Append(Encoding.Default.GetString(buffer, 0, rlength));
-                rlength = stream.Read(buffer, 0, 256);
+                int rlength = stream.Read(buffer, 0, 256);
+                StringBuilder result = new StringBuilder("");
+                while (rlength != 0)
+                {
+                    result.Append(Encoding.Default.GetString(buffer, 0, rlength));
+                    rlength = stream.Read(buffer, 0, 256);
+                }
+                return result.ToString();
             }
-            return result.ToString();
         }
     }
 }
