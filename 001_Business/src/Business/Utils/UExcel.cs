@@ -137,7 +137,7 @@ namespace Business.Utils
                 {
                     var row = sheet.CreateRow(i++);
 
-                    int patrocinadasAnoAnterior = p.Cupoms.Count(x => x.EventoId != congressoId);
+                    int patrocinadasAnoAnterior = p.Cupoms.Count(x => x.EventoId == congressoAnteriorId);
                     int patrocinadasAnoAtual = p.Cupoms.Count(x => x.EventoId == congressoId);
 
                     var cell0Data = row.CreateCell(0);
@@ -162,7 +162,7 @@ namespace Business.Utils
                 {
                     for (int l = 0; l < 15 - patrocinadoresAtuais.Count(); l++)
                     {
-                        sheet.CreateRow(l);
+                        sheet.CreateRow(i + l);
                     }
                 }
 
@@ -271,12 +271,12 @@ namespace Business.Utils
                 row10Data.CreateCell(5).SetCellValue(visitantes.Count());
                 row10Data.CreateCell(6).SetCellValue(visitantesAnoAnterior.Count());
 
-                var row17Data = sheet.GetRow(17);
+                var row17Data = sheet.GetRow(17) ?? sheet.CreateRow(17);
 
                 var cell4TotalCriadoTexto = row17Data.CreateCell(4);
                 cell4TotalCriadoTexto.SetCellValue("TOTAL GERAL");
-                int totalAtual = visitantes.Count() + novosInscritosEspontaneos.Count() + espontaneasAnoAtualCount + palestrantesAnoAtual.Count() + cortesiaAnoAtualCount + totalAnoAtual;
-                int totalAnterior = visitantesAnoAnterior.Count() + novosInscritosAnoAnteriorEspontaneos.Count() + espontaneasAnoAnteriorCount + palestrantesAnoAnterior.Count() + cortesiaAnoAnteriorCount + totalAnoAnterior;
+                int totalAtual = espontaneasAnoAtualCount + palestrantesAnoAtual.Count() + cortesiaAnoAtualCount + totalAnoAtual;
+                int totalAnterior = espontaneasAnoAnteriorCount + palestrantesAnoAnterior.Count() + cortesiaAnoAnteriorCount + totalAnoAnterior;
 
                 var cell5TotalCriado = row17Data.CreateCell(5);
                 cell5TotalCriado.SetCellValue(totalAtual);
@@ -342,7 +342,7 @@ namespace Business.Utils
                 row3DataEfetivas.CreateCell(9).SetCellValue(totalPatrocinadasPagasAnoDatePast);
                 row3DataEfetivas.CreateCell(10).SetCellValue(totalPatrocinadasPagasAnoAnterior);
 
-                var totalCortesiasPagasAnoAtual = cobrancasPagas.Count(c => cortesias.Any(x => x.CodigoIdentificador == c.CodigoIdentificadorCupomDesconto && x.EventoId == congressoId) && c.StatusCobranca == StatusCobranca.Pago);
+                var totalCortesiasPagasAnoAtual = cobrancasPagas.Count(c => cortesias.Any(x => x.CodigoIdentificador == c.CodigoIdentificadorCupomDesconto && x.EventoId == congressoId) && c.StatusCobranca == StatusCobranca.Pago && c.Pagamento.Recebivel.DataPagamento <= date);
                 var totalCortesiasPagasAnoDatePast = cobrancasPagas.Count(c => cortesias.Any(x => x.CodigoIdentificador == c.CodigoIdentificadorCupomDesconto && x.EventoId == congressoAnteriorId) && c.StatusCobranca == StatusCobranca.Pago && c.Pagamento.Recebivel.DataPagamento <= datePast);
                 var totalCortesiasPagasAnoAnterior = cobrancasPagas.Count(c => cortesias.Any(x => x.CodigoIdentificador == c.CodigoIdentificadorCupomDesconto && x.EventoId == congressoAnteriorId) && c.StatusCobranca == StatusCobranca.Pago);
 
