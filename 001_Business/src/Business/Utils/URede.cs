@@ -27,7 +27,7 @@ namespace Business.Utils
 
             GetAuthorized transacao = new GetAuthorized()
             {
-                Total = valor.ToString(),
+                Total = valor.ToString(CultureInfo.InvariantCulture),
                 Transacao = Convert.ToInt32(TipoTransacao.AVista).ToString("00"),
                 Parcelas = cedenteCartao.Parcela.ToString(),
                 Filiacao = beneficiarioCartao.NumeroAfiliacao.ToString(),
@@ -180,21 +180,24 @@ namespace Business.Utils
             curReq.Method = "POST";
             var stuff = Encoding.UTF8.GetBytes(parameters);
             curReq.ContentLength = stuff.Length;
-            var stream = curReq.GetRequestStream();
-            stream.Write(stuff, 0, stuff.Length);
-            stream.Close();
-            var curResp = curReq.GetResponse();
-            var resp = new byte[256];
-            var responseStream = curResp.GetResponseStream();
-            var read = responseStream.Read(resp, 0, 256);
-            var stringBuilder = new StringBuilder("");
-
-            while (read != 0)
+            using (var stream = curReq.GetRequestStream())
             {
-                stringBuilder.Append(Encoding.Default.GetString(resp, 0, read));
-                read = responseStream.Read(resp, 0, 256);
+                stream.Write(stuff, 0, stuff.Length);
             }
-            return stringBuilder.ToString();
+            using (var curResp = curReq.GetResponse())
+            using (var responseStream = curResp.GetResponseStream())
+            {
+                var resp = new byte[256];
+                var read = responseStream.Read(resp, 0, 256);
+                var stringBuilder = new StringBuilder("");
+
+                while (read != 0)
+                {
+                    stringBuilder.Append(Encoding.Default.GetString(resp, 0, read));
+                    read = responseStream.Read(resp, 0, 256);
+                }
+                return stringBuilder.ToString();
+            }
         }
     }
 }
