@@ -202,7 +202,7 @@ namespace Business.Utils
 										LEFT JOIN Associado a on a.Id = ra.AssociadoId
 										LEFT JOIN NaoAssociado n on n.Id = rn.NaoAssociadoId
 
-										WHERE (u.IsDeleted = 'False' AND u.IsInativo = 'False' OR u.IsInativo = '{(inativa ? 1 : 0)}') and ec.DeCobranca = 1 and er.Tipo = 'Residencial' {dataPagamentoNotNull} AND ua.Ano = @anuidadeAno ) as result {where}{order}", cn);
+										WHERE (u.IsDeleted = 'False' AND (u.IsInativo = 'False' OR u.IsInativo = '{(inativa ? 1 : 0)}')) and ec.DeCobranca = 1 and er.Tipo = 'Residencial' {dataPagamentoNotNull} AND ua.Ano = @anuidadeAno ) as result {where}{order}", cn);
                             consulta.Parameters.AddWithValue("@anuidadeAno", (object)anuidadeAno ?? DBNull.Value);
                             consulta.Parameters.AddWithValue("@dataInicial", (object)dataInicial ?? DBNull.Value);
                             consulta.Parameters.AddWithValue("@dataFinal", (object)dataFinal ?? DBNull.Value);
@@ -1255,6 +1255,8 @@ namespace Business.Utils
                     fileName = $"Etiqueta-{DateTime.Now.Year}-{randomic}.pdf";
 
                     pdfObj.Save(UAppSettings.GetSetting("PathCredenciais") + fileName);
+
+                    return UMessage.SendSuccess(fileName);
                 }
             }
             catch (Exception ex)
@@ -1395,7 +1397,7 @@ namespace Business.Utils
                     dataFim = Convert.ToDateTime(dataFinal).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 }
 
-                var repasseFebrasgo = context.Database.SqlQuery<SgunModels.Reports.Procedures.GetRepasse>("EXEC [dbo].[relatorio_repasse_febrasgo] @regional = {0}, @categoriaAssociado = {1}, @dataInicial = {2}, @dataFinal = {3}, @inativa = {4}, @ano = {5}", regional, categoriaAssociado, dataInicial, dataFinal, inativa, int.Parse(anuidadeAno)).ToList();
+                var repasseFebrasgo = context.Database.SqlQuery<SgunModels.Reports.Procedures.GetRepasse>("EXEC [dbo].[relatorio_repasse_febrasgo] @regional = {0}, @categoriaAssociado = {1}, @dataInicial = {2}, @dataFinal = {3}, @inativa = {4}, @ano = {5}", regional, categoriaAssociado, dataIni, dataFim, inativa, int.Parse(anuidadeAno)).ToList();
 
                 var prop = new SgunModels.Reports.Procedures.GetRepasse();
 
