@@ -18,7 +18,7 @@ namespace Business
     {
         #region Constantes
 
-        private static Validator Validator;
+        private Validator Validator;
 
         #endregion
 
@@ -132,7 +132,7 @@ namespace Business
             }
 
             if (filtro.DataInicioEvento >= new DateTime(2000, 1, 1) &&
-                filtro.DataFinalEvento <= DateTime.Now)
+                filtro.DataFinalEvento >= filtro.DataInicioEvento)
             {
                 resultado = resultado.Where(c => c.DataInicial >= filtro.DataInicioEvento && c.DataInicial <= filtro.DataFinalEvento);
             }
