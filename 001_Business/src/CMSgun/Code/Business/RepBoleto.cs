@@ -10,7 +10,7 @@ namespace Business
 {
     public class RepBoleto : GenericRepository<Boleto>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepBoleto(SgunEntities context)
             : base(context)
