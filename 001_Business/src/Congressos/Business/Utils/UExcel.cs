@@ -113,11 +113,12 @@ namespace Business.Utils
                             {
                                 try
                                 {
+                                    if (temp[count2] == null) continue;
                                     int diferenca = (DiferenceStrings(tempList[i].Nome.ToLower().RemoverAcentos(), temp.ElementAt(count2).ToLower().RemoverAcentos()));
                                     if (diferenca > 0 && diferenca <= 3)
                                     {
                                         var name = tempList.FirstOrDefault(x => x.Nome == temp[count2]);
-                                        if (diferenca == 1 || (diferenca > 1 && name.Nome.Substring(0, 4) == tempList[i].Nome.Substring(0, 4)))
+                                        if (diferenca == 1 || (diferenca > 1 && string.Compare(name.Nome, 0, tempList[i].Nome, 0, 4, StringComparison.Ordinal) == 0))
                                         {
                                             tempList[i].Problem = "Nome semelhante a " + temp[count2] + ". Pode haver duplicidade.";
                                             finalList.Add(tempList[i]);
@@ -240,7 +241,7 @@ namespace Business.Utils
                                     if (diferenca > 0 && diferenca <= 3)
                                     {
                                         var name = tempList.FirstOrDefault(x => x.Login == temp[count2]);
-                                        if (diferenca == 1 || (diferenca > 1 && name.Nome.Substring(0, 3) == tempList[i].Nome.Substring(0, 3)))
+                                        if (diferenca == 1 || (diferenca > 1 && name.Nome != null && string.Compare(name.Nome, 0, tempList[i].Nome, 0, 3, StringComparison.Ordinal) == 0))
                                         {
                                             tempList[i].Problem = "CPF/CNPJ/Passaporte semelhante a " + temp[count2] + ". Pode haver duplicidade.";
                                             finalList.Add(tempList[i]);
@@ -446,23 +447,19 @@ namespace Business.Utils
                                     {
                                         problem = problem.Substring(1);
                                     }
-                                    tempList[i].Problem = problem + " não está cadastrado";
-                                    finalList.Add(tempList[i]);
+                                    AdicionarProblema(finalList, tempList[i], problem + " não está cadastrado");
                                 }
                                 else if (endereco.Cep == null)
                                 {
-                                    tempList[i].Problem = "CEP não está cadastrado";
-                                    finalList.Add(tempList[i]);
+                                    AdicionarProblema(finalList, tempList[i], "CEP não está cadastrado");
                                 }
                                 else if (endereco.Cep.Length < 8)
                                 {
-                                    tempList[i].Problem = "CEP com poucos dígitos";
-                                    finalList.Add(tempList[i]);
+                                    AdicionarProblema(finalList, tempList[i], "CEP com poucos dígitos");
                                 }
                                 else if (!rgx.IsMatch(endereco.Cep))
                                 {
-                                    tempList[i].Problem = "Deve ter somente números no campo 'CEP'";
-                                    finalList.Add(tempList[i]);
+                                    AdicionarProblema(finalList, tempList[i], "Deve ter somente números no campo 'CEP'");
                                 }
                             }
                             catch (Exception)
@@ -529,32 +526,27 @@ namespace Business.Utils
                                 {
                                     if (!rgx.IsMatch(telefone.TelefoneDDD))
                                     {
-                                        tempList[i].Problem = "Deve ter somente números no campo 'DDD''";
-                                        finalList.Add(tempList[i]);
+                                        AdicionarProblema(finalList, tempList[i], "Deve ter somente números no campo 'DDD''");
                                     }
                                 }
-                                else if (!string.IsNullOrEmpty(telefone.Numero))
+                                if (!string.IsNullOrEmpty(telefone.Numero))
                                 {
                                     if (telefone.Tipo == 1 && telefone.Numero.Length < 9)
                                     {
-                                        tempList[i].Problem = "Número do celular com poucos caracteres";
-                                        finalList.Add(tempList[i]);
+                                        AdicionarProblema(finalList, tempList[i], "Número do celular com poucos caracteres");
                                     }
                                     else if (telefone.Tipo == 0 && telefone.Numero.Length < 8)
                                     {
-                                        tempList[i].Problem = "Número do telefone com poucos caracteres";
-                                        finalList.Add(tempList[i]);
+                                        AdicionarProblema(finalList, tempList[i], "Número do telefone com poucos caracteres");
                                     }
                                     else if ((!rgx.IsMatch(telefone.Numero)))
                                     {
-                                        tempList[i].Problem = "Deve ter somente números no campo 'Número'";
-                                        finalList.Add(tempList[i]);
+                                        AdicionarProblema(finalList, tempList[i], "Deve ter somente números no campo 'Número'");
                                     }
                                 }
                                 else if (string.IsNullOrEmpty(telefone.Numero))
                                 {
-                                    tempList[i].Problem = "Número do telefone não pode ser vazio";
-                                    finalList.Add(tempList[i]);
+                                    AdicionarProblema(finalList, tempList[i], "Número do telefone não pode ser vazio");
                                 }
                             }
                             catch (Exception)
@@ -618,13 +610,11 @@ namespace Business.Utils
                             {
                                 if (string.IsNullOrEmpty(email.Descricao))
                                 {
-                                    tempList[i].Problem = "Email não está cadastrado";
-                                    finalList.Add(tempList[i]);
+                                    AdicionarProblema(finalList, tempList[i], "Email não está cadastrado");
                                 }
                                 else if (!rgx.IsMatch(email.Descricao))
                                 {
-                                    tempList[i].Problem = "Email não está cadastrado corretamente";
-                                    finalList.Add(tempList[i]);
+                                    AdicionarProblema(finalList, tempList[i], "Email não está cadastrado corretamente");
                                 }
                             }
                             catch (Exception)
@@ -647,6 +637,11 @@ namespace Business.Utils
             var stream = new MemoryStream();
             workbook.Write(stream);
             return stream.ToArray();
+        }
+
+        private static void AdicionarProblema(List<UserProblemModel> finalList, UserProblemModel usuario, string problema)
+        {
+            finalList.Add(new UserProblemModel { Id = usuario.Id, Nome = usuario.Nome, Login = usuario.Login, Problem = problema });
         }
 
         public static int DiferenceStrings(string s1, string s2)
