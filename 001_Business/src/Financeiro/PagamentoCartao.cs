@@ -56,6 +56,8 @@ namespace Business.Financeiro
             _beneficiarioCartao = pagamento.BeneficiarioCartao;
             _cedenteCartao = cedenteCartao;
             _codSeguranca = codSeguranca;
+            _pagamento = pagamento;
+            _valorAReceber = _cobranca.ValorLiquido;
         }
 
         public PagamentoCartao(UnitOfWork unit, Cartao pagamento, CedenteCartao cedenteCartao, string codSeguranca, IPagSeguroCartao service, bool isSandbox, string hash)
@@ -206,7 +208,7 @@ namespace Business.Financeiro
                             _pagamento.StatusTransacao = StatusTransacao.NaoAutorizada;
                             _unit.GetRepCartao().Update(_pagamento);
                             _cobranca.ValorDesconto = 0;
-                            _cobranca.ValorLiquido = _cobranca.ValorBruto;
+                            _cobranca.ValorLiquido = _cobranca.ValorBruto - _cobranca.ValorCredito;
                             _cobranca.StatusCobranca = StatusCobranca.FormaPagotoSelecionada;
 
                             _unit.GetRepCobranca().Update(_cobranca);
