@@ -9,7 +9,7 @@ namespace Business
 {
     public class RepBeneficiarioBoletoInscricaoStatus : Repositories.GenericRepository<Data.Entities.Evento.BeneficiarioBoletoInscricaoStatus>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepBeneficiarioBoletoInscricaoStatus(SgunEntities context) : base(context)
         {
