@@ -9,7 +9,7 @@ namespace Business
 {
     public class RepUsuarioEvento : Repositories.GenericRepository<UsuarioEvento>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepUsuarioEvento(SgunEntities context)
             : base(context)
