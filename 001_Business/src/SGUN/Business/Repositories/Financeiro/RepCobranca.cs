@@ -14,7 +14,7 @@ namespace Business
 {
     public class RepCobranca : GenericRepository<Cobranca>
     {
-        static Validator validador;
+        Validator validador;
 
         public RepCobranca(SgunEntities context)
             : base(context)
@@ -43,6 +43,7 @@ namespace Business
 
         public bool HasCobrancaPagaByTokenCobranca(string token)
         {
+            token = token != null ? token.ToLower() : token;
             return Any(x => (int)x.StatusCobranca == (int)StatusCobranca.Paga && x.TokenCobranca.ToLower() == token);
         }
 
@@ -202,6 +203,7 @@ namespace Business
 
         public override bool IsInvalid(Cobranca cobranca)
         {
+            validador = new Validator(ValidationLanguageEnum.PORTUGUESE);
             validador.That(cobranca.DataCadastro, "DataCadastro").IsNotMinMaxValue();
 
             validador.That(cobranca.AplicacaoId, "AplicacaoId").Not().IsZero();
@@ -348,6 +350,13 @@ namespace Business
                 filtroCobranca.CategoriaAssociado = string.IsNullOrWhiteSpace(filtro.TipoAssociacao) ? 0 : Convert.ToInt32(filtro.TipoAssociacao);
             }
             filtroCobranca.Regional = filtro.Regional;
+            if (filtroCobranca.Regional > 0)
+            {
+                var repCidadeRegional = new RepCidadeRegional(_context);
+                var cidades = repCidadeRegional.Where(x => x.RegionalId == filtroCobranca.Regional).Select(x => x.Cidade).ToArray();
+                queryCobranca = queryCobranca.Where(c => (cidades.Contains(c.UsuarioCobranca.EnderecoCobranca.Cidade) || !c.UsuarioCobranca.EnderecoCobranca.Estado.Equals("SP"))
+                    && c.UsuarioCobranca.TipoAssociacao == Data.Entities.Financeiro.TipoAssociacao.Associado);
+            }
             Enum.TryParse(filtro.TipoBuscaCobranca, out statusCobranca);
             Int32.TryParse(filtro.Busca, out buscaInt);
             Guid buscaGuid;
