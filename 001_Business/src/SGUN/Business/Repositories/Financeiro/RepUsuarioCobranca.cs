@@ -11,7 +11,7 @@ namespace Business
 {
     public class RepUsuarioCobranca : Repositories.GenericRepository<UsuarioCobranca>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepUsuarioCobranca(SgunEntities context)
             : base(context)
@@ -52,7 +52,7 @@ namespace Business
                 Email = (user.Emails != null && user.Emails.Any()) ? user.Emails.First().Descricao : "",
                 EnderecoCobranca = Utils.ServiceUtils.ConvertChilds<EnderecoCobranca>((user.Enderecos == null || !user.Enderecos.Any()) ? new Endereco() : (user.Enderecos.FirstOrDefault(x => x.DeCobranca) ?? new Endereco())),
                 TipoAssociacao = user.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue) != null ? TipoAssociacao.Associado : TipoAssociacao.NaoAssociado,
-                CategoriaAssociado = user.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue) != null ? user.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue).AssociadoId : user.RelUsuarioNaoAssociado.FirstOrDefault(p => !p.DataFim.HasValue).NaoAssociadoId
+                CategoriaAssociado = user.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue) != null ? user.RelUsuarioAssociado.FirstOrDefault(p => !p.DataFim.HasValue).AssociadoId : (user.RelUsuarioNaoAssociado.FirstOrDefault(p => !p.DataFim.HasValue) != null ? user.RelUsuarioNaoAssociado.FirstOrDefault(p => !p.DataFim.HasValue).NaoAssociadoId : 0)
             };
 
             return userCobranca;
