@@ -42,7 +42,7 @@ namespace Business.Utils
                     .Select(x => MakeWhereString(x, ref qrParams, ref tps))
                     .Where(x => x != ""));
 
-                _source = _source.Where(query, qrParams.ToArray());
+                _source = _source.Where(query.Length > 0 ? query : "false", qrParams.ToArray());
             }
 
             _resultModel.TotalRows = _source.Count();
