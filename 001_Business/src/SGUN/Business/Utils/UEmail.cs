@@ -13,19 +13,24 @@ namespace Business.Utils
 
         public static bool Send(string toMail, string toName, string msg, string sub, bool isHtml = false)
         {
-            toDisplay = toName;
-            return Send(toMail, msg, sub, isHtml);
+            return SendMail(toMail, toName, msg, String.IsNullOrWhiteSpace(sub) ? subject : sub, isHtml);
         }
 
         public static bool Send(string toMail, string msg, string sub, bool isHtml = false)
         {
+            string mailSubject = subject;
             if (!String.IsNullOrWhiteSpace(sub))
-                subject = sub;
+                mailSubject = sub;
 
-            return Send(toMail, msg, isHtml);
+            return SendMail(toMail, toDisplay, msg, mailSubject, isHtml);
         }
 
         public static bool Send(string toMail, string msg, bool isHtml = false)
+        {
+            return SendMail(toMail, toDisplay, msg, subject, isHtml);
+        }
+
+        private static bool SendMail(string toMail, string displayName, string msg, string mailSubject, bool isHtml)
         {
             try
             {
@@ -35,13 +40,13 @@ namespace Business.Utils
                 SmtpClient smtpClient = new SmtpClient();
                 smtpClient.EnableSsl = true;
 
-                MailAddress mailAddr = String.IsNullOrWhiteSpace(toDisplay) ? new MailAddress(toMail) : new MailAddress(toMail, toDisplay);
+                MailAddress mailAddr = String.IsNullOrWhiteSpace(displayName) ? new MailAddress(toMail) : new MailAddress(toMail, displayName);
 
                 MailMessage mail = new MailMessage()
                 {
                     Body = msg,
                     BodyEncoding = Encoding.UTF8,
-                    Subject = subject,
+                    Subject = mailSubject,
                     SubjectEncoding = Encoding.UTF8,
                     IsBodyHtml = isHtml
                 };
