@@ -17,7 +17,7 @@ namespace Business
 {
     public class RepAnuidadeGerada : GenericRepository<AnuidadeGerada>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepAnuidadeGerada(SgunEntities context)
             : base(context)
