@@ -461,11 +461,11 @@ namespace Business.Financeiro
                     {
                         LoginUsuario = usuario.Login,
                         Nome = usuario.Nome,
-                        TelefoneNumero = usuario.Telefones.FirstOrDefault().Numero,
-                        TelefoneDDI = usuario.Telefones.First().TelefoneDDI,
-                        TelefoneDDD = usuario.Telefones.First().TelefoneDDD,
-                        Email = usuario.Emails.FirstOrDefault().Descricao,
-                        EnderecoCobranca = usuario.Enderecos.FirstOrDefault(x => x.DeCobranca).ConvertChilds<EnderecoCobranca>(),
+                        TelefoneNumero = usuario.Telefones.Any() ? usuario.Telefones.First().Numero : "",
+                        TelefoneDDI = usuario.Telefones.Any() ? usuario.Telefones.First().TelefoneDDI : "",
+                        TelefoneDDD = usuario.Telefones.Any() ? usuario.Telefones.First().TelefoneDDD : "",
+                        Email = usuario.Emails.Any() ? usuario.Emails.First().Descricao : "",
+                        EnderecoCobranca = (usuario.Enderecos.FirstOrDefault(x => x.DeCobranca) ?? new Endereco()).ConvertChilds<EnderecoCobranca>(),
                         TipoAssociacao = (usuario.RelUsuarioAssociado.FirstOrDefault(p => p.DataFim == null)) != null ? TipoAssociacao.Associado : TipoAssociacao.NaoAssociado,
                         CategoriaAssociado = (usuario.RelUsuarioAssociado.FirstOrDefault(p => p.DataFim == null)) != null ? (usuario.RelUsuarioAssociado.FirstOrDefault(p => p.DataFim == null).Associado.Id) : (usuario.RelUsuarioNaoAssociado.FirstOrDefault(p => p.DataFim == null).NaoAssociado.Id)
                     };
