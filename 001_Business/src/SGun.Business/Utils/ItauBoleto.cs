@@ -128,8 +128,8 @@ namespace Business.Utils
                                 cobranca.UsuarioCobranca.LoginUsuario);
 
             var endSacado = (cobranca.UsuarioResponsavel != null ?
-                                cobranca.UsuarioResponsavel.EnderecoCobranca.Cep : 
-                                cobranca.UsuarioCobranca.EnderecoCobranca.Cep);
+                                cobranca.UsuarioResponsavel.EnderecoCobranca.Logradouro : 
+                                cobranca.UsuarioCobranca.EnderecoCobranca.Logradouro);
 
             var bairoSacado = (cobranca.UsuarioResponsavel != null ?
                                 cobranca.UsuarioResponsavel.EnderecoCobranca.Bairro : 
