@@ -22,8 +22,11 @@ namespace Business
             try
             {
                 RelUsuarioNaoAssociado atual = usuario.RelUsuarioNaoAssociado.FirstOrDefault(x=>x.DataFim.HasValue==false);
-                atual.DataFim = DateTime.Now;
-                this.Update(atual);
+                if (atual != null)
+                {
+                    atual.DataFim = DateTime.Now;
+                    this.Update(atual);
+                }
                 this.Add(new RelUsuarioNaoAssociado(usuario.Id, categoria));
             }
             catch (Exception)
