@@ -96,6 +96,12 @@ namespace WebServiceBusiness
                             "Usuário inválido! Atualize a página e tente novamente.", -1
                         });
 
+                    if (!new string[] { ".pdf", ".jpg", ".jpeg", ".png", ".doc", ".docx" }.Contains((model.Extension ?? string.Empty).ToLower()))
+                        return UMessage.SendMessage(new
+                        {
+                            text = "Arquivo com formato inválido."
+                        }, UMessageType.error);
+
                     var fileName = string.Format("Login{0}-{1}", userOnDb.Login, DateTime.Now.ToString("ddMMyyyy-hhmmss"));
                     var pathName = string.Format(@"{0}/{1}{2}", path + pathDownload, fileName, model.Extension);
 
@@ -117,7 +123,7 @@ namespace WebServiceBusiness
                 var lastAnnuity =     anuidadeRepository.GetLastAnuidadeByCurrentYear();
                 
                 
-                if (usuario.Anuidades.Any())  
+                if (usuario.Anuidades.Any(x => x.Anuidade.AnoAnuidade == lastAnnuity.AnoAnuidade))  
                 {
                     var cobrancaId = usuario.Anuidades.SingleOrDefault(x => x.Anuidade.AnoAnuidade == lastAnnuity.AnoAnuidade).CobrancaId;
                     urlBoleto = ConfigurationManager.AppSettings["UrlSGun"] + "/financeiro/shared/acaoGerarBoleto.ashx?cobrancaId=" + cobrancaId;
@@ -391,11 +397,12 @@ namespace WebServiceBusiness
                             return UMessage.SendMessage("Arquivo com fomato invalido, envie um  arquivo .jpg ou .png", UMessageType.error);
 
                         var pathFiles = "/Arquivos/certificado/modelos/";
-                        var fullpath = string.Format(@"{0}/{1}{2}", path + pathFiles, imagem.NameFile, imagem.Extension);
+                        var nameFile = Path.GetFileName(imagem.NameFile);
+                        var fullpath = string.Format(@"{0}/{1}{2}", path + pathFiles, nameFile, imagem.Extension);
 
                         using (var ms = new MemoryStream(imagem.Buffer))
                         {
-                            using (var fs = new FileStream(fullpath, FileMode.Append))
+                            using (var fs = new FileStream(fullpath, FileMode.Create))
                             {
                                 ms.WriteTo(fs);
                                 ms.Close();
@@ -405,12 +412,12 @@ namespace WebServiceBusiness
 
                         if (imagem.IsCna)
                         {
-                            model.ModeloCertificado.PathImagemCertificadoCna = string.Format(@"{0}{1}{2}", pathFiles, imagem.NameFile, imagem.Extension);
+                            model.ModeloCertificado.PathImagemCertificadoCna = string.Format(@"{0}{1}{2}", pathFiles, nameFile, imagem.Extension);
 
                         }
                         else
                         {
-                            model.ModeloCertificado.PathImagemCertificado = string.Format(@"{0}{1}{2}", pathFiles, imagem.NameFile, imagem.Extension);
+                            model.ModeloCertificado.PathImagemCertificado = string.Format(@"{0}{1}{2}", pathFiles, nameFile, imagem.Extension);
 
                         }
                     }
