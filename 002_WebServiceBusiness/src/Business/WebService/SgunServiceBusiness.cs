@@ -395,7 +395,12 @@ namespace WebServiceBusiness
 						Anuidade lastAnnuity = anuidades.GetLastAnuidadeByCurrentYear();
 						if (usuario.Anuidades.Any())
 						{
-							AnuidadeGerada anuidadeGerada = usuario.Anuidades.Single((AnuidadeGerada x) => x.Anuidade.AnoAnuidade == lastAnnuity.AnoAnuidade);
+							AnuidadeGerada anuidadeGerada = usuario.Anuidades.SingleOrDefault((AnuidadeGerada x) => x.Anuidade.AnoAnuidade == lastAnnuity.AnoAnuidade);
+							if (anuidadeGerada == null)
+							{
+								UError.AddMessage("Usuario não possui anuidade Gerada para o ano atual.");
+								return UMessage.SendErrors();
+							}
 							GerenciadorFinanceiro.FinalizarCobranca(unit, anuidadeGerada.Cobranca, "Anuidade paga com cupom via PEC GARNEZO");
 							inscricao = evtDomain.AddInscricaoPEC(usuario, eventoId, cupom.CodigoIdentificador);
 							if (inscricao != null)
@@ -423,7 +428,14 @@ namespace WebServiceBusiness
 							Anuidade lastAnnuity2 = anuidades.GetLastAnuidadeByCurrentYear();
 							if (usuario.Anuidades.Any())
 							{
-								AnuidadeGerada anuidadeGerada2 = usuario.Anuidades.Single((AnuidadeGerada x) => x.Anuidade.AnoAnuidade == lastAnnuity2.AnoAnuidade);
+								AnuidadeGerada anuidadeGerada2 = usuario.Anuidades.SingleOrDefault((AnuidadeGerada x) => x.Anuidade.AnoAnuidade == lastAnnuity2.AnoAnuidade);
+								if (anuidadeGerada2 == null)
+								{
+									return UMessage.SendMessage(new
+									{
+										Message = "Usuario não possui anuidade Gerada para o ano atual."
+									});
+								}
 								GerenciadorFinanceiro.FinalizarCobranca(unit, anuidadeGerada2.Cobranca, "Anuidade paga com cupom via PEC GARNEZO");
 								inscricao = evtDomain.AddInscricaoPEC(usuario, eventoId, cupom.CodigoIdentificador);
 								GerenciadorPagamento gerenciadorPagamento2 = new GerenciadorFinanceiro(unit).Para(inscricao, usuario, 5).ComBoleto<Itau>();
