@@ -480,7 +480,8 @@ namespace WebServiceBusiness
                 {
                     VerifyDoc(anuidade);
 
-                    anuidade.BeneficiariosBoletoAnuidade.BeneficiarioBoleto = boleto.BeneficiarioBoleto;
+                    if (boleto != null)
+                        anuidade.BeneficiariosBoletoAnuidade.BeneficiarioBoleto = boleto.BeneficiarioBoleto;
 
                     pagamento = new GerenciadorFinanceiro(unit)
                     .Para(anuidade)
@@ -540,7 +541,7 @@ namespace WebServiceBusiness
                 PagamentoBoleto pagamento;
 
                 var boleto = repBoleto.GetBoletoByCobrancaId(model.Key);           
-                if (!boleto.BeneficiarioBoleto.IsPagSeguro)
+                if (boleto != null && !boleto.BeneficiarioBoleto.IsPagSeguro)
                 {
                     return GenerateSegundaViaBoletoById(model.Key);
                 }
@@ -692,7 +693,7 @@ namespace WebServiceBusiness
                 {
                     var boleto = repBoleto.GetBoletoByCobrancaId(cobrancaId);
 
-                    var inscricao = unit.GetRepInscricao().GetInscricaoByTokenCobranca(boleto.Cobranca.TokenCobranca);
+                    var inscricao = unit.GetRepInscricao().GetInscricaoByTokenCobranca(unit.GetRepCobranca().GetCobrancaById(cobrancaId).TokenCobranca);
                     if (inscricao != null)
                     {
                         pagamento = new GerenciadorFinanceiro(unit)
