@@ -152,7 +152,7 @@ namespace WebServiceBusiness
                 bool isResidenteAgregado = false;
                 var relUsuarioAssociado = usuario.RelUsuarioAssociado.Where(x => !x.DataFim.HasValue).FirstOrDefault();
                 if (relUsuarioAssociado != null) { isResidenteAgregado = unit.GetRepUsuario().IsAgregadoOrResidenteOrCorrespondente(relUsuarioAssociado.AssociadoId, true); }
-                if (isResidenteAgregado && string.IsNullOrEmpty(motivoReprovacao))
+                if (isResidenteAgregado && string.IsNullOrEmpty(motivoReprovacao) && usuario.Enderecos != null && usuario.Enderecos.Any(x => x.DeCobranca))
                 {
                     new SgunServiceBusiness().GeraCobrancaAgregadoOrResidenteOrCorrespondente(unit, usuario, atendente);
                 }
