@@ -498,9 +498,9 @@ namespace WebServiceBusiness
                         case when (SELECT TOP 1 c.Id
                                 from 
 	                            RelUsuarioAssociado as rel with (NOLOCK), 
-	                            Anexos as a with (NOLOCK), 
 	                            Anuidades as ann with (NOLOCK),
-		                        Cobranca as c with (NOLOCK)
+		                        Cobranca as c with (NOLOCK),
+	                            Anexos as a with (NOLOCK)
                                 INNER JOIN Download AS d WITH (NOLOCK)
                                 ON d.AttachId = a.Id
 		                        WHERE a.UsuarioId = Usuario.Id
@@ -698,9 +698,9 @@ namespace WebServiceBusiness
                         case when (SELECT TOP 1 c.Id
                                 from 
 	                            RelUsuarioAssociado as rel with (NOLOCK), 
-	                            Anexos as a with (NOLOCK), 
 	                            Anuidades as ann with (NOLOCK),
-		                        Cobranca as c with (NOLOCK)
+		                        Cobranca as c with (NOLOCK),
+	                            Anexos as a with (NOLOCK)
                                 INNER JOIN Download AS d WITH (NOLOCK)
                                 ON d.AttachId = a.Id
 		                        WHERE a.UsuarioId = Usuario.Id
@@ -793,9 +793,9 @@ namespace WebServiceBusiness
                         SELECT TOP 1 1
 	                    from 
 	                    RelUsuarioAssociado as rel WITH (NOLOCK), 
-	                    Anexos as a with (NOLOCK), 
 	                    Anuidades as ann with (NOLOCK),
-		                Cobranca as c with (NOLOCK) 
+		                Cobranca as c with (NOLOCK),
+	                    Anexos as a with (NOLOCK)
                         INNER JOIN Download AS d WITH (NOLOCK)
                           ON d.AttachId = a.Id
 		                WHERE a.UsuarioId = Usuario.Id
@@ -887,9 +887,9 @@ namespace WebServiceBusiness
                         case when (SELECT TOP 1 c.Id
                                 from 
 	                            RelUsuarioAssociado as rel with (NOLOCK), 
-	                            Anexos as a with (NOLOCK), 
 	                            Anuidades as ann with (NOLOCK),
-		                        Cobranca as c with (NOLOCK)
+		                        Cobranca as c with (NOLOCK),
+	                            Anexos as a with (NOLOCK)
                                 INNER JOIN Download AS d WITH (NOLOCK)
                                 ON d.AttachId = a.Id
 		                        WHERE a.UsuarioId = Usuario.Id
@@ -996,9 +996,9 @@ namespace WebServiceBusiness
 	                    SELECT TOP 1 1
 	                    from 
 	                    RelUsuarioAssociado as rel WITH (NOLOCK), 
-	                    Anexos as a with (NOLOCK), 
 	                    Anuidades as ann with (NOLOCK),
-		                Cobranca as c with (NOLOCK) 
+		                Cobranca as c with (NOLOCK),
+	                    Anexos as a with (NOLOCK)
                         INNER JOIN Download AS d WITH (NOLOCK)
                           ON d.AttachId = a.Id
 		                WHERE a.UsuarioId = Usuario.Id
@@ -1086,9 +1086,9 @@ namespace WebServiceBusiness
                         case when (SELECT TOP 1 c.Id
                                 from 
 	                            RelUsuarioAssociado as rel with (NOLOCK), 
-	                            Anexos as a with (NOLOCK), 
 	                            Anuidades as ann with (NOLOCK),
-		                        Cobranca as c with (NOLOCK)
+		                        Cobranca as c with (NOLOCK),
+	                            Anexos as a with (NOLOCK)
                                 INNER JOIN Download AS d WITH (NOLOCK)
                                 ON d.AttachId = a.Id
 		                        WHERE a.UsuarioId = Usuario.Id
@@ -1181,9 +1181,9 @@ namespace WebServiceBusiness
                         SELECT TOP 1 1
 	                    from 
 	                    RelUsuarioAssociado as rel WITH (NOLOCK), 
-	                    Anexos as a with (NOLOCK), 
 	                    Anuidades as ann with (NOLOCK),
-		                Cobranca as c with (NOLOCK) 
+		                Cobranca as c with (NOLOCK),
+	                    Anexos as a with (NOLOCK)
                         INNER JOIN Download AS d WITH (NOLOCK)
                           ON d.AttachId = a.Id
 		                WHERE a.UsuarioId = Usuario.Id
