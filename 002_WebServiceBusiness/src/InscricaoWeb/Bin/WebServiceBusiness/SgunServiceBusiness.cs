@@ -436,15 +436,16 @@ namespace WebServiceBusiness
         /// </summary>
         public string ProcessArquivoDeImportaAnuidade(ImportaAnuidadeSendModel model, string path)
         {
-            var delegat = new AsyncExecute(Execute<string>);
-            _test = true;
-            //Part 1
-            string short_path = path + "/Arquivos/TempAnuidade/" + DateTime.Now.ToString().Replace("/", "-").Replace(" ", "_").Replace(":", "-") + ".xls";
-            using (MemoryStream ms = new MemoryStream(model.Data))
+            var delegat = new AsyncExecute((methodName, m, func) =>
             {
-                using (FileStream file = new FileStream(short_path, FileMode.Create, FileAccess.ReadWrite))
-                    ms.WriteTo(file);
-            }
+                UError.ClearMessages();
+                using (var u = CreateUnitOfWork())
+                {
+                    return func(u);
+                }
+            });
+            bool processar = false;
+            string short_path = path + "/Arquivos/TempAnuidade/" + DateTime.Now.ToString().Replace("/", "-").Replace(" ", "_").Replace(":", "-") + ".xls";
 
             //Part 2
             string response = Execute<string>("ProcessArquivoDeImportaAnuidade", model.Arquivo, unit =>
@@ -453,10 +454,18 @@ namespace WebServiceBusiness
                 {
                     return UMessage.SendMessage("Arquivo ja foi importado anteriormente.", UMessageType.Information);
                 }
+                //Part 1
+                using (MemoryStream ms = new MemoryStream(model.Data))
+                {
+                    using (FileStream file = new FileStream(short_path, FileMode.Create, FileAccess.ReadWrite))
+                        ms.WriteTo(file);
+                }
+                processar = true;
                 return UMessage.SendSuccess("O arquivo esta sendo processado e pode demorar algumas horas, ao fim do processo será enviado uma notificação no topo da página com o resultado do processo.");
             });
 
             //Part 3
+            if (processar)
             delegat.BeginInvoke("ProcessArquivoDeImportaAnuidade", model.Arquivo, unit =>
             {
                 AnuidadeDomain d = unit.GetAnuidadeDomain();
@@ -465,7 +474,17 @@ namespace WebServiceBusiness
                     d.LerArquivoImportaAnuidade(model.Arquivo, file, unit);
                 }
                 return "";
-            }, null, null);
+            }, ar =>
+            {
+                try
+                {
+                    delegat.EndInvoke(ar);
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Trace.TraceError(ex.ToString());
+                }
+            }, null);
             
             return response;
         }
