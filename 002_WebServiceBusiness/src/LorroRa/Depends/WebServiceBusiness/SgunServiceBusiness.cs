@@ -403,12 +403,12 @@ namespace WebServiceBusiness
             model.Categoria = "Sócio doutor";
             model.Tipo = "PRESENCIAL";
             var enderecoResidencial = usuario.Enderecos.FirstOrDefault(x => x.Tipo == "Residencial");
-            model.Endereco = enderecoResidencial.Logradouro;
-            model.Bairro = enderecoResidencial.Bairro;
-            model.Cidade = enderecoResidencial.Cidade;
-            model.Cep = enderecoResidencial.Cep;
-            model.Estado = enderecoResidencial.Estado;
-            model.Telefone = !usuario.Telefones.Any() ? "" : usuario.Telefones.FirstOrDefault(x => x.Tipo == (int)EnumTipoTelefone.Celular).TelefoneDDI + " " + usuario.Telefones.FirstOrDefault(x => x.Tipo == (int)EnumTipoTelefone.Celular).Numero;
+            model.Endereco = enderecoResidencial?.Logradouro;
+            model.Bairro = enderecoResidencial?.Bairro;
+            model.Cidade = enderecoResidencial?.Cidade;
+            model.Cep = enderecoResidencial?.Cep;
+            model.Estado = enderecoResidencial?.Estado;
+            model.Telefone = !usuario.Telefones.Any() ? "" : usuario.Telefones.FirstOrDefault(x => x.Tipo == (int)EnumTipoTelefone.Celular)?.TelefoneDDI + " " + usuario.Telefones.FirstOrDefault(x => x.Tipo == (int)EnumTipoTelefone.Celular)?.Numero;
             model.Email = !usuario.Emails.Any() ? "" : usuario.Emails.First().Descricao;
             model.Id = evento.Id;
             model.Data = evento.DataInicial.ToString("dd/MM/yyyy");
@@ -493,6 +493,11 @@ namespace WebServiceBusiness
             resultado.QtdTotal = 0;
             resultado.Token = chave;
 
+            if (testesAco.FirstOrDefault() == null)
+            {
+                return resultado;
+            }
+
             if (!Business.Utils.ValidateUtils.ValidCPF(testesAco.FirstOrDefault().CPF))
             {
                 #region CPFInvalido
@@ -522,22 +527,22 @@ namespace WebServiceBusiness
                 switch(respostaResultado?.Substring(0, 1))
                 {
                     case "1":
-                        respostaResultado = "Pouca dificuldade";
+                        respostaResultado = "Pouca dificuldade" + respostaResultado.Substring(1);
                         break;
                     case "2":
-                        respostaResultado = "Muita dificuldade";
+                        respostaResultado = "Muita dificuldade" + respostaResultado.Substring(1);
                         break;
                     case "3":
-                        respostaResultado = "Impossibilitado";
+                        respostaResultado = "Impossibilitado" + respostaResultado.Substring(1);
                         break;
                     case "4":
-                        respostaResultado = "NÃO FAZ";
+                        respostaResultado = "NÃO FAZ" + respostaResultado.Substring(1);
                         break;
                     default:
                         respostaResultado = acoResultado.Resposta;
                         break;
                 }
-                switch (respostaResultado[respostaResultado.Length-1].ToString())
+                switch (respostaResultado?[respostaResultado.Length-1].ToString())
                 {
                     case "A":
                         respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Sem ajuda");
@@ -549,7 +554,6 @@ namespace WebServiceBusiness
                         respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Com outro tipo de ajuda");
                         break;
                     default:
-                        respostaResultado = acoResultado.Resposta;
                         break;
                 }
 
@@ -681,6 +685,11 @@ namespace WebServiceBusiness
             resultado.QtdTotal = 0;
             resultado.Token = chave;
 
+            if (testesAco.FirstOrDefault() == null)
+            {
+                return resultado;
+            }
+
             if (!Business.Utils.ValidateUtils.ValidCPF(testesAco.FirstOrDefault().CPF))
             {
                 #region CPFInvalido
@@ -710,22 +719,22 @@ namespace WebServiceBusiness
                 switch (respostaResultado?.Substring(0, 1))
                 {
                     case "1":
-                        respostaResultado = "Pouca dificuldade";
+                        respostaResultado = "Pouca dificuldade" + respostaResultado.Substring(1);
                         break;
                     case "2":
-                        respostaResultado = "Muita dificuldade";
+                        respostaResultado = "Muita dificuldade" + respostaResultado.Substring(1);
                         break;
                     case "3":
-                        respostaResultado = "Impossibilitado";
+                        respostaResultado = "Impossibilitado" + respostaResultado.Substring(1);
                         break;
                     case "4":
-                        respostaResultado = "NÃO FAZ";
+                        respostaResultado = "NÃO FAZ" + respostaResultado.Substring(1);
                         break;
                     default:
                         respostaResultado = acoResultado.Resposta;
                         break;
                 }
-                switch (respostaResultado[respostaResultado.Length - 1].ToString())
+                switch (respostaResultado?[respostaResultado.Length - 1].ToString())
                 {
                     case "A":
                         respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Sem ajuda");
@@ -737,7 +746,6 @@ namespace WebServiceBusiness
                         respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Com outro tipo de ajuda");
                         break;
                     default:
-                        respostaResultado = acoResultado.Resposta;
                         break;
                 }
 
