@@ -154,13 +154,14 @@ namespace WebServiceBusiness
                 }).OrderBy(x => x.Label).ToList();
                 estatisticasAnuidadeModel.RecebidoByRegional = recebidoByRegional;
 
-                var associadosEnderecos = associadosAnuidades.Select(x => new { x, e = x.a.Usuario.Enderecos.FirstOrDefault(z => z.Tipo == "Residencial") });
+                var associadosEnderecos = associadosAnuidades.Select(x => new { x, e = usuariosAssociados.Where(us => us.RelUsuarioAssociado.Any(r => r.UsuarioId == x.u.UsuarioId)).SelectMany(us => us.Enderecos).FirstOrDefault(z => z.Tipo == "Residencial") });
                 var associadosRegionais = associadosEnderecos.GroupJoin(cidades, u => u.e == null ? "São Paulo" : u.e.Cidade, c => c.Cidade, (e, c) => new { e = e.x, c = c.Any() ? c.FirstOrDefault().Regional.Descricao : "Grande São Paulo" });
 
                 EstatisticaInAdimplenteModel associadosByRegional = new EstatisticaInAdimplenteModel();
                 associadosByRegional.Total = estatisticasAnuidadeModel.Associados.Total;
                 associadosByRegional.TotalAdimplentes = estatisticasAnuidadeModel.Associados.TotalAdimplentes;
-                associadosByRegional.TotalPendentes = estatisticasAnuidadeModel.Associados.TotalInadimplentes;
+                associadosByRegional.TotalPendentes = estatisticasAnuidadeModel.Associados.TotalPendentes;
+                associadosByRegional.TotalInadimplentes = estatisticasAnuidadeModel.Associados.TotalInadimplentes;
                 associadosByRegional.Dados = associadosRegionais.GroupBy(x => x.c).Select(x => new EstatisticaCategoriaModel
                 {
                     Label = x.Key,
