@@ -105,7 +105,7 @@ namespace WebServiceBusiness
                         };
 
                         bza.UpdateAssociado(associadoUpdateModel);
-                        usuario = repUsuario.GetUsuarioById(model.UsuarioId);
+                        usuario = repUsuario.GetUsuarioById(usuario.Id);
 
                         if (isAssociado)
                         {
