@@ -528,13 +528,6 @@ namespace WebServiceBusiness
                     }
                 }
 
-                repInscricao.Update(inscricao);
-
-                if (inscricao.UsuarioEvento.EnderecoEvento != null && inscricao.UsuarioEvento.EnderecoEvento.Id > 0)
-                {
-                    unit.GetRepEnderecoEvento().Update(inscricao.UsuarioEvento.EnderecoEvento);
-                }
-
                 var evento = repEvento.GetEventoById(model.EventoId);
 
                 var dataLimit = evento.DataLimiteAcompanhantes;
@@ -542,6 +535,13 @@ namespace WebServiceBusiness
                 if (DateTime.Now > dataLimit)
                 {
                     return UMessage.SendMessage("O prazo para edição expirou.", UMessageType.BadRequest);
+                }
+
+                repInscricao.Update(inscricao);
+
+                if (inscricao.UsuarioEvento.EnderecoEvento != null && inscricao.UsuarioEvento.EnderecoEvento.Id > 0)
+                {
+                    unit.GetRepEnderecoEvento().Update(inscricao.UsuarioEvento.EnderecoEvento);
                 }
 
                 if (errors.Count > 0)
@@ -608,7 +608,7 @@ namespace WebServiceBusiness
                                 {
                                     cobranca = repCobranca.GetCobrancaByTokenCobranca(inscricao.TokenCobranca);
 
-                                    string tipoCategoria = !string.IsNullOrEmpty(repAssociados.First(x => x.Id == inscricao.CategoriaAssociado).Tipo)
+                                    string tipoCategoria = !string.IsNullOrEmpty(repAssociados.First(x => x.Id == inscricao.CategoriaAssociado)?.Tipo)
                                         ? repAssociados.First(x => x.Id == inscricao.CategoriaAssociado).Tipo
                                         : repNaoAssociados.First(x => x.Id == inscricao.CategoriaAssociado).Tipo;
 
