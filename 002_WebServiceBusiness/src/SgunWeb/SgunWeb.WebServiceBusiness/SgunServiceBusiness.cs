@@ -67,11 +67,19 @@ namespace WebServiceBusiness
                                             usuarioEvento.Crm = user.Crm;
                                             usuarioEvento.CrmUf = user.CrmUf;
                                             var telefone = user.Telefones.FirstOrDefault(x => x.Tipo == 0); //id tipo telefone: 0 = celular
-                                            if (telefone != null)
+                                            try
                                             {
-                                                usuarioEvento.TelefoneDDI = Convert.ToInt32(telefone.TelefoneDDI);
-                                                usuarioEvento.TelefoneDDD = Convert.ToInt32(telefone.TelefoneDDD);
-                                                usuarioEvento.TelefoneNumero = telefone.Numero;
+                                                if (telefone != null)
+                                                {
+                                                    usuarioEvento.TelefoneDDI = Convert.ToInt32(telefone.TelefoneDDI);
+                                                    usuarioEvento.TelefoneDDD = Convert.ToInt32(telefone.TelefoneDDD);
+                                                    usuarioEvento.TelefoneNumero = telefone.Numero;
+                                                }
+                                            }
+                                            catch
+                                            {
+                                                UError.AddMessage("O cadastro do Usuário possui um telefone inválido. Por favor corrija.");
+                                                return UMessage.SendErrors();
                                             }
 
                                             usuarioEvento.TipoAssociacao = categoria.TipoAssociacao;
