@@ -22,6 +22,7 @@ namespace WebServiceBusiness
                 var cobrancaDomain = unit.GetCobrancaDomain();
                 var anuidadeDomain = unit.GetRepAnuidadeGerada();
                 PagamentoBoleto servico;
+                bool retornoPagSeguro = true;
                 Boleto boleto = unit.GetRepBoleto().GetBoletoByCobrancaId(model.Key);
                 if (boleto == null)
                 {
@@ -42,6 +43,7 @@ namespace WebServiceBusiness
                                 .Para(anualGerada).ComBoleto<Pagseguro>(model.Value)
                             : new GerenciadorFinanceiro(unit)
                                 .Para(anualGerada).ComBoleto<Itau>();
+                        retornoPagSeguro = isPagSeguro;
                     }
                     else
                     {
@@ -76,6 +78,10 @@ namespace WebServiceBusiness
                     if (!servico.GerarNovo().Processar() || UError.HasErrors())
                     {
                         return UMessage.SendErrors();
+                    }
+                    if (retornoPagSeguro)
+                    {
+                        return UMessage.SendSuccess(servico.RetornoPagamentoPagSeguro);
                     }
                     return UMessage.SendSuccess(servico.RetornoPagamento);
                 }
@@ -193,6 +199,11 @@ namespace WebServiceBusiness
             del.BeginInvoke("ProcessArquivoDeRetorno", model.Arquivo, delegate(UnitOfWork unit)
             {
                 var cobrancaDomain = unit.GetCobrancaDomain();
+
+                if (unit.GetRepCnab().Where(x => x.Arquivo == model.Arquivo).Any())
+                {
+                    return "";
+                }
 
                 #region Processamento dos arquivos
 
