@@ -137,12 +137,17 @@ namespace WebServiceBusiness
 
         private void GeraAnuidadeUsuario(UnitOfWork unit, Data.Entities.Usuario user, string atendente = null, string hash = "")
         {
+            GeraAnuidadeUsuario(unit, user, DateTime.Today.Year, atendente, hash);
+        }
+
+        private void GeraAnuidadeUsuario(UnitOfWork unit, Data.Entities.Usuario user, int ano, string atendente = null, string hash = "")
+        {
             GeraAnuidadeModel geraAnuidade = new GeraAnuidadeModel();
 
             var repAnuidade = unit.GetRepAnuidade();
 
-            geraAnuidade.AnuidadeId = repAnuidade.Where(x => x.AnoAnuidade == DateTime.Today.Year).Any() ?
-                repAnuidade.First(x => x.AnoAnuidade == DateTime.Today.Year).Id :
+            geraAnuidade.AnuidadeId = repAnuidade.Where(x => x.AnoAnuidade == ano).Any() ?
+                repAnuidade.First(x => x.AnoAnuidade == ano).Id :
                 repAnuidade.GetAll().OrderByDescending(x => x.AnoAnuidade).First().Id;
             if (geraAnuidade.AnuidadeId > 0)
             {
@@ -263,7 +268,7 @@ namespace WebServiceBusiness
                     GeraAnuidadeUsuario(unit, usuario, model.CodigoAtendente, model.HashPagseguro);
 
                     if (DateTime.Now.Month >= 9)
-                        GeraAnuidadeUsuario(unit, usuario, model.CodigoAtendente, model.HashPagseguro);
+                        GeraAnuidadeUsuario(unit, usuario, DateTime.Now.Year + 1, model.CodigoAtendente, model.HashPagseguro);
                 }
 
                 return UMessage.SendSuccess(new List<string> { mensSuccess, usuario.Id.ToString() });
@@ -569,7 +574,7 @@ namespace WebServiceBusiness
                     GeraAnuidadeUsuario(unit, usuario, model.CodigoAtendente, model.HashPagseguro);
 
                     if (DateTime.Now.Month >= 9)
-                        GeraAnuidadeUsuario(unit, usuario, model.CodigoAtendente, model.HashPagseguro);
+                        GeraAnuidadeUsuario(unit, usuario, DateTime.Now.Year + 1, model.CodigoAtendente, model.HashPagseguro);
                 }
 
                 return UMessage.SendSuccess(new List<string> { mensSuccess, usuario.Id.ToString() });
