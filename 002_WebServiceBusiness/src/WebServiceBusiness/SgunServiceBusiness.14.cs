@@ -311,8 +311,8 @@ namespace WebServiceBusiness
 
                 if (cupModel.ParticipanteLoteCupom.LoteCupom.DataFinal >= Convert.ToDateTime(DateTime.Now.ToString("d")))
                 {
-                    filtro.Cupom_Id = cupModel.Evento.LotesCupons.FirstOrDefault(f => f.Id == cupModel.ParticipanteLoteCupom.LoteCupomId).ParticipantesLotesCupons.FirstOrDefault(f => f.LoteCupomId == cupModel.ParticipanteLoteCupom.LoteCupomId).Id;
-                    filtro.NomeLote = cupModel.Evento.LotesCupons.FirstOrDefault(f => f.Id == cupModel.ParticipanteLoteCupom.LoteCupomId).ParticipantesLotesCupons.FirstOrDefault(f => f.LoteCupomId == cupModel.ParticipanteLoteCupom.LoteCupomId).NomeLote;
+                    filtro.Cupom_Id = cupModel.Evento.LotesCupons.FirstOrDefault(f => f.Id == cupModel.ParticipanteLoteCupom.LoteCupomId).ParticipantesLotesCupons.FirstOrDefault(f => f.Id == cupModel.ParticipanteLoteCupomId).Id;
+                    filtro.NomeLote = cupModel.Evento.LotesCupons.FirstOrDefault(f => f.Id == cupModel.ParticipanteLoteCupom.LoteCupomId).ParticipantesLotesCupons.FirstOrDefault(f => f.Id == cupModel.ParticipanteLoteCupomId).NomeLote;
                     filtro.DiasRestantes = diasRestantes;
 
                     filtro.LoteCupom_Id = cupModel.Evento.LotesCupons.FirstOrDefault(f => f.Id == cupModel.ParticipanteLoteCupom.LoteCupomId).Id;
