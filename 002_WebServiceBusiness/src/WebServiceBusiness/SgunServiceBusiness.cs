@@ -375,7 +375,7 @@ namespace WebServiceBusiness
                 {
                     usuario.LastModifiedByUsuarioId = model.UsuarioLogadoId;
                     usuario.DataAlteracao = DateTime.Now;
-                    usuario.EnderecoInvalido = false;
+                    usuario.EnderecoInvalido = model.EnderecoInvalido ?? false;
 
                     repo.Update(usuario);
                     repo.SaveChanges();
