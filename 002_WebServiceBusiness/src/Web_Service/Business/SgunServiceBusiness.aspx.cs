@@ -30,6 +30,7 @@ namespace WebServiceBusiness
                                             where af.AssociadoInscricao.Cancelada == model.Cancelada
                                             select new
                                             {
+                                                Id = af.AssociadoInscricao.Id,
                                                 TipoAssociacao = TipoAssociacaoE.Associado,
                                                 CategoriaAssociado = af.AssociadoInscricao.Associado.CategoriaAssociadoId,
                                                 Nome = af.AssociadoInscricao.Associado.Nome,
@@ -41,6 +42,7 @@ namespace WebServiceBusiness
              where af.Cancelada == model.Cancelada
              select new
              {
+                 Id = af.Id,
                  TipoAssociacao = TipoAssociacaoE.Associado,
                  CategoriaAssociado = af.Associado.CategoriaAssociadoId,
                  Nome = af.Associado.Nome,
@@ -91,8 +93,10 @@ namespace WebServiceBusiness
                 foreach (var tipo in queryRetornoNaoAssociados)
                 {
                     objRetorno = new EstatisticaCategoriaModel();
-                    int tipoId = int.Parse(tipo.Label.Replace("ERRO EM QUEM RESERVOU", ""));
-                    objRetorno.Label = nassociados.FirstOrDefault(y => y.Id == tipoId).Tipo + " - NÃO SÓCIO";
+                    int tipoId;
+                    objRetorno.Label = int.TryParse(tipo.Label.Replace("ERRO EM QUEM RESERVOU", ""), out tipoId)
+                        ? nassociados.FirstOrDefault(y => y.Id == tipoId).Tipo + " - NÃO SÓCIO"
+                        : tipo.Label;
                     objRetorno.Valor1 = tipo.Valor1;
                     objRetorno.Valor2 = tipo.Valor2;
 
@@ -115,7 +119,7 @@ namespace WebServiceBusiness
                     ValorLiquido = f.ValorLiquido,
                     DataCadastro = f.AssociadoInscricao.DataCadastro,
                     Pago = f.Pago,
-                    DataPagamento = f.DataPagamento.Value,
+                    DataPagamento = f.DataPagamento,
                     TipoInscricao = (from c in f.ListaFaturaItem select c.Categoria.Tipo).FirstOrDefault(),
                     TipoAssociacao = f.Pessoa.TipoAssociacao,
                     CategoriaAssociado = f.Pessoa.TipoAssociacao == TipoAssociacaoE.Associado ? f.Pessoa.AssociadoSgunId : f.Pessoa.CategoriaNaoAssociadoId.Value
@@ -176,7 +180,7 @@ namespace WebServiceBusiness
                     ValorLiquido = f.ValorLiquido,
                     DataCadastro = f.AssociadoInscricao.DataCadastro,
                     Pago = f.Pago,
-                    DataPagamento = f.DataPagamento.Value,
+                    DataPagamento = f.DataPagamento,
                     TipoInscricao = (from c in f.ListaFaturaItem select c.Categoria.Tipo).FirstOrDefault(),
                     TipoAssociacao = f.Pessoa.TipoAssociacao,
                     CategoriaAssociado = f.Pessoa.TipoAssociacao == TipoAssociacaoE.Associado ? f.Pessoa.AssociadoSgunId : f.Pessoa.CategoriaNaoAssociadoId.Value
