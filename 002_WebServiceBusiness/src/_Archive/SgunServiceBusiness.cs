@@ -54,7 +54,7 @@ namespace WebServiceBusiness
                 var query2 = from i in inscritos
                              join c in query on i.TokenCobranca.ToLower() equals c.TokenCobranca.ToLower() into cjoin
                              from d in cjoin.DefaultIfEmpty()
-                             select new { Pago = d != null && d.StatusCobranca == StatusCobranca.Confirmada || d.StatusCobranca == StatusCobranca.Finalizada, OpcaoPagamento = d != null ? d.OpcaoPagamento : OpcaoPagamento.BoletoDeposito, ValorLiquido = d != null ? (d.StatusFinalizado ? (d.Recebivel != null ? d.Recebivel.ValorPago : 0) : d.ValorLiquido) : 0, DataPagamento = d != null ? d.DataAtualizacao : DateTime.MinValue, CodigoIdentificadorCupom = i.CodigoIdentificadorCupom, DataCadastro = i.DataCadastro, TipoAssociacao = i.TipoAssociacao, CategoriaAssociado = i.CategoriaAssociado, cobrancaFinalizada = d != null && d.StatusCobranca == StatusCobranca.Finalizada } ;
+                             select new { Pago = d != null && d.StatusCobranca == StatusCobranca.Confirmada || d.StatusCobranca == StatusCobranca.Finalizada, OpcaoPagamento = d != null ? d.OpcaoPagamento : OpcaoPagamento.BoletoDeposito, ValorLiquido = d != null ? (d.StatusFinalizado ? (d.Recebivel != null ? d.Recebivel.ValorPago : 0) : d.ValorLiquido) : 0, DataPagamento = d != null ? d.DataAtualizacao : DateTime.MinValue, CodigoIdentificadorCupom = i.CodigoIdentificadorCupom, DataCadastro = i.DataCadastro, TipoAssociacao = i.TipoAssociacao, CategoriaAssociado = i.CategoriaAssociado, cobrancaFinalizada = d != null && d.StatusFinalizado } ;
                             
                 if (model.PeriodoDe != DateTime.MinValue)
                 {
