@@ -24,8 +24,8 @@ namespace WebServiceBusiness
 
                 //Criando uma query para buscar todos os cupons possíveis, inscrições e assossições.
                 //E análizando abaixo aquele que corresponda ao filtro recebido.
-                var cupons = repCupom.GetAll().Select(x => new { CodigoLote = x.CodigoIdentificador.Substring(0, 4), x.EventoId }).Distinct();
-                var inscricoesCodigos = repInscricao.GetAll().Select(x => new { CodigoLote = x.CodigoIdentificadorCupom.Substring(0, 4), x.EventoId }).Distinct();
+                var cupons = repCupom.GetAll().Select(x => new { CodigoLote = x.CodigoIdentificador.Substring(0, 4), x.EventoId });
+                var inscricoesCodigos = repInscricao.GetAll().Select(x => new { CodigoLote = x.CodigoIdentificadorCupom.Substring(0, 4), x.EventoId });
                 var inscricoes = repInscricao.GetAll().Select(x => new { x.EventoId, x.UsuarioEvento.Nome, x.CodigoIdentificadorCupom });
                 var assossiacoes = repEventoCategoriaPrazo.GetAll().Select(x => new { x.Id, x.Categoria, x.TipoAssociacao });
 
