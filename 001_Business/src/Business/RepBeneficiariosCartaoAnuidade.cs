@@ -9,7 +9,7 @@ namespace Business
 {
     public class RepBeneficiariosCartaoAnuidade : Repositories.GenericRepository<BeneficiariosCartaoAnuidade>
     {
-        private static Validator Validator;
+        private Validator Validator;
 
         public RepBeneficiariosCartaoAnuidade(SgunEntities context)
             : base(context)
@@ -72,6 +72,8 @@ namespace Business
                 UError.AddMessage("AnuidadeId inválido");
             if (beneficiariosCartao.BeneficiarioCartaoId <= 0)
                 UError.AddMessage("BeneficiarioCartaoId inválido");
+            if (beneficiariosCartao.AnuidadeId <= 0 || beneficiariosCartao.BeneficiarioCartaoId <= 0)
+                return;
 
             try
             {

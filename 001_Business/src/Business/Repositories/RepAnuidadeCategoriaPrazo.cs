@@ -12,7 +12,7 @@ namespace Business
 {
     public class RepAnuidadeCategoriaPrazo : GenericRepository<AnuidadeCategoriaPrazo>
     {
-        static TNValidate.Validator Validator;
+        TNValidate.Validator Validator;
 
         public RepAnuidadeCategoriaPrazo(SgunEntities context)
             : base(context)
