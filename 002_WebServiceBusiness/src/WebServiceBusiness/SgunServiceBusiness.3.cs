@@ -446,6 +446,10 @@ namespace WebServiceBusiness
             {
                 throw new ArgumentException("Nome de arquivo inválido.", nameof(extension));
             }
+            if (!new[] { ".pdf", ".jpg", ".jpeg", ".png", ".doc", ".docx" }.Contains((extension ?? string.Empty).ToLower()))
+            {
+                throw new ArgumentException("Arquivo com formato inválido.", nameof(extension));
+            }
             MemoryStream memoryStream = new MemoryStream(buffer);
             FileStream outStream = new FileStream(pathDocumento, FileMode.Create);
             memoryStream.WriteTo(outStream);
