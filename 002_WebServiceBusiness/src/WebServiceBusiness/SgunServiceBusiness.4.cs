@@ -261,6 +261,7 @@ namespace WebServiceBusiness
                     Total = model2.Associados.Total,
                     TotalAdimplentes = model2.Associados.TotalAdimplentes,
                     TotalPendentes = model2.Associados.TotalInadimplentes,
+                    TotalInadimplentes = model2.Associados.TotalInadimplentes,
                     Dados =
                       Associados.GroupBy(x => x.r).Select(x => new EstatisticaCategoriaModel()
                       {
