@@ -92,6 +92,9 @@ namespace Tests
             var prazo = Assert.Single(prazos);
             Assert.Equal("Titular", (string)prazo["CategoriaAssociadoNome"]);
             Assert.Equal(500m, (decimal)prazo["ValorGarnezo"]);
+
+            var semCartao = host.Msg("sgun/AddAnuidade", new { AnoAnuidade = Interlocked.Increment(ref lastYear), Descricao = "Sem cartão", BeneficiariosBoletoAnuidade = new[] { new { BeneficiarioBoletoId = NewBeneficiario() } }, BeneficiariosCartaoAnuidade = new object[0] });
+            Assert.Equal(0, (int)semCartao["type"]);
         }
 
         [Fact]
@@ -201,6 +204,29 @@ namespace Tests
         }
 
         [Fact]
+        public void DuesDeletedWithTheirPaymentLeaveOtherSlipsAlone()
+        {
+            var anuidade = NewAnuidade("Exclusão com pagamento");
+            var ano = (int)anuidade["AnoAnuidade"];
+            Prazo((int)anuidade["Id"], Pago, ano + "-12-31", 300);
+            var usuario = NewUser("7400" + ano + "001", "Boleto Alves", Pago);
+            int alheio;
+            using (var unit = new UnitOfWork())
+            {
+                var db = unit.GetContext().Database;
+                alheio = db.SqlQuery<int>("SELECT IFNULL((SELECT seq FROM sqlite_sequence WHERE name = 'Pagamento'), 0) + 1").Single();
+                db.ExecuteSqlCommand("INSERT OR IGNORE INTO CedenteBoleto (Id, DataVencimento) VALUES ({0}, {1})", alheio, DateTime.Today);
+            }
+            host.Post("sgun/GenerateAnuidadeUnica", new { UsuarioId = usuario, AnuidadeId = (int)anuidade["Id"], AplicacaoId = 1, BeneficiarioBoletoId = (int)anuidade["BeneficiariosBoletoAnuidade"][0]["Id"] });
+            var gerada = (int)JArray.Parse(host.Post("sgun/GetListAnuidadeGeradaByUsuarioId", usuario).Item2).Single()["Id"];
+
+            Assert.Equal(0, (int)host.Msg("sgun/DeleteListAnuidadeGeradaWithPagamento", new[] { gerada })["type"]);
+            Assert.Empty(JArray.Parse(host.Post("sgun/GetListAnuidadeGeradaByUsuarioId", usuario).Item2));
+            using (var unit = new UnitOfWork())
+                Assert.True(unit.GetContext().Set<CedenteBoleto>().Any(c => c.Id == alheio));
+        }
+
+        [Fact]
         public void ImportedSheetIsRecordedOnceAndStopsAtTheSpreadsheetLicence()
         {
             var arquivo = "importa-" + Guid.NewGuid().ToString("N") + ".xlsx";
@@ -223,6 +249,11 @@ namespace Tests
             // A pending import has no details yet; ListarRelatorioImportacao (J3) can't total it, so the row goes.
             using (var unit = new UnitOfWork())
                 unit.GetContext().Database.ExecuteSqlCommand("DELETE FROM ImportaAnuidade WHERE Id = {0}", (int)importado["Id"]);
+
+            arquivo = "sem-credencial-" + Guid.NewGuid().ToString("N") + ".xlsx";
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, host.Post("sgun/ProcessArquivoDeImportaAnuidade", Envio(), credentials: false).Item1);
+            Thread.Sleep(1000);
+            Assert.Empty(JObject.Parse(host.Post("sgun/GetAllImportaAnuidade", new { Filtro = new { Busca = arquivo, TipoBuscaCnab = "" }, RowStart = 0 }).Item2)["List"]);
         }
 
         [Fact]

@@ -193,6 +193,15 @@ namespace Tests
                 Assert.False(mobile.PermitirCalendario);
                 Assert.Equal(30, mobile.NotificacaoAula);
             }
+
+            var semMobile = NovoUsuario("Sem Mobile");
+            Assert.Equal(0, (int)host.Msg("sgun/UpdatePermissaoCalendario", new { UsuarioId = semMobile.Id, PermitirCalendario = false, NotificacaoAula = 30 })["type"]);
+            using (var unit = new UnitOfWork())
+            {
+                var criado = unit.GetContext().Set<Usuario>().Include("UsuarioMobile").Single(u => u.Id == semMobile.Id).UsuarioMobile;
+                Assert.False(criado.PermitirCalendario);
+                Assert.Equal(30, criado.NotificacaoAula);
+            }
         }
 
         [Fact]
@@ -240,14 +249,16 @@ namespace Tests
         [Fact]
         public void AcoTestAnswersOnlyWithTheServiceKeyAndFlagsAnInvalidCpf()
         {
-            Data.Entities.Global.Aco valido, invalido;
+            Data.Entities.Global.Aco valido, invalido, semAjuda;
             using (var unit = new UnitOfWork())
             {
                 var testes = unit.GetContext().Set<Data.Entities.Global.Aco>();
                 valido = testes.Add(new Data.Entities.Global.Aco { CPF = "52998224725", Nome = Unique("Aco"), DataHoraInicioTeste = DateTime.Today, DataHoraTerminoTeste = DateTime.Today, SessionDateCreated = DateTime.Today });
                 invalido = testes.Add(new Data.Entities.Global.Aco { CPF = "12345678900", Nome = Unique("Aco"), DataHoraInicioTeste = DateTime.Today, DataHoraTerminoTeste = DateTime.Today, SessionDateCreated = DateTime.Today });
+                semAjuda = testes.Add(new Data.Entities.Global.Aco { CPF = "52998224725", Nome = Unique("Aco"), DataHoraInicioTeste = DateTime.Today, DataHoraTerminoTeste = DateTime.Today, SessionDateCreated = DateTime.Today });
                 unit.GetContext().SaveChanges();
                 unit.GetContext().Set<Data.Entities.Global.AcoResultado>().Add(new Data.Entities.Global.AcoResultado { AcoId = valido.Id, Resposta = "5B", Quesito = "Vestir-se" });
+                unit.GetContext().Set<Data.Entities.Global.AcoResultado>().Add(new Data.Entities.Global.AcoResultado { AcoId = semAjuda.Id, Resposta = "1A", Quesito = "Comer" });
                 unit.GetContext().SaveChanges();
             }
             var chave = UAppSettings.GetSetting("SIGUH_WSaude_ACO_KEY");
@@ -263,6 +274,12 @@ namespace Tests
 
             var cpfInvalido = JObject.Parse(host.Post("sgun/WSGestaoRespondeAco", new { chave, idtest = invalido.Id, linhas = 1 }).Item2);
             Assert.Equal("CPF Invalido ", (string)cpfInvalido["RegisterArrayResults"]["MensagemErro"]);
+
+            var poucaDificuldade = JObject.Parse(host.Post("sgun/WSGestaoRespondeAco", new { chave, idtest = semAjuda.Id, linhas = 1 }).Item2);
+            Assert.Equal("Pouca dificuldade-Sem ajuda", (string)poucaDificuldade["RegisterArrayResults"]["Resposta"]);
+            var inexistente = host.Post("sgun/WSGestaoRespondeAco", new { chave, idtest = semAjuda.Id + 1000, linhas = 1 });
+            Assert.Equal(System.Net.HttpStatusCode.OK, inexistente.Item1);
+            Assert.Equal(0, (int)JObject.Parse(inexistente.Item2)["QtdTotal"]);
         }
     }
 }

@@ -133,6 +133,10 @@ namespace Tests
             host.Msg("caltevo/CidadeRegionalRemove", (int)regional["Cidades"].First(x => (string)x["Cidade"] == b)["Id"]);
             regional = JObject.Parse(host.Post("caltevo/GetRegionalById", id).Item2);
             Assert.Equal(new[] { a, c }, regional["Cidades"].Select(x => (string)x["Cidade"]));
+
+            var semColuna = host.Post("caltevo/GetAllRegional", new { Search = "abc", SearchCols = new[] { "Id" }, RowStart = 0 });
+            Assert.Equal(HttpStatusCode.OK, semColuna.Item1);
+            Assert.Empty(JObject.Parse(semColuna.Item2)["List"]);
         }
 
         [Fact]

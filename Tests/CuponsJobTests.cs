@@ -164,6 +164,11 @@ namespace Tests
             var doLivre = lista.Single(c => (string)c["CodigoIdentificador"] == livre);
             Assert.Equal(" --- ", (string)doLivre["InscritoPara"]);
             Assert.True((bool)doLivre["CanEdit"]);
+
+            host.Msg("sgun/GenerateLoteCupom", new { EventoId = eventoId, CodigoIdentificador = "LQD4", Descricao = "Lote D", DataEmissao = DateTime.Today, DataValidade = DateTime.Today.AddMonths(2), QuantidadeInscricoes = 2, TipoControle = 2 });
+            Executa(c => c.Set<Inscricao>().Add(new Inscricao { EventoId = eventoId, CodigoIdentificadorCupom = "LQD4" + eventoId.ToString("D4") + "0000", DataCadastro = DateTime.Now, UsuarioEvento = new UsuarioEvento { LoginUsuario = "lote-d", Nome = "Lote D" } }));
+            var lote = Json("sgun/GetAllCupom", new { Filtro = new { EventoId = eventoId }, RowStart = 0 })["List"].Where(c => (string)c["Lote"] == "LQD4");
+            Assert.Equal(new[] { true, true }, lote.Select(c => (bool)c["CanEditLote"]));
         }
 
         [Fact]

@@ -89,6 +89,9 @@ namespace Tests
             Assert.Equal("Recife", (string)evento["LocalEvento"]["EnderecoEvento"]["Cidade"]);
             Assert.Equal(beneficiario, (int)evento["BeneficiariosBoletoEvento"].Single()["BeneficiarioBoletoId"]);
             Assert.Equal(5, (int)evento["BeneficiariosBoletoEvento"].Single()["Desconto"]);
+
+            var unico = host.Msg("sgun/AddEvento", new { Descricao = Unique("Palestra"), DataInicial = "2027-05-01T00:00:00", DataFinal = "2027-05-03T00:00:00", DataInicialInscricoesInternet = "2026-01-01T00:00:00", DataFinalInscricoesInternet = "2027-04-30T00:00:00", NumeroVagas = 100, MultiplosEnderecos = false, EnderecosMultiplos = new object[0], BeneficiariosBoletoEvento = new[] { new { BeneficiarioBoletoId = beneficiario } } });
+            Assert.Equal(100, (int)Evento(int.Parse((string)unico["body"][1]))["NumeroVagas"]);
         }
 
         [Fact]
@@ -102,6 +105,7 @@ namespace Tests
             NewEvento(Unique("Outra jornada"));
             var found = JArray.Parse(host.Post("sgun/GetEventoByFilter", new { Descricao = descricao }).Item2);
             Assert.Equal(id, (int)found.Single()["Id"]);
+            Assert.Empty(JArray.Parse(host.Post("sgun/GetEventoByFilter", new { Descricao = descricao, DataInicioEvento = "2028-01-01T00:00:00", DataFinalEvento = "2028-12-31T00:00:00" }).Item2));
         }
 
         [Fact]
@@ -211,6 +215,27 @@ namespace Tests
             Assert.Equal(0, (int)host.Msg("sgun/UpdateStatusImpressaoCertificado", inscricaoId)["type"]);
             Assert.Empty(JArray.Parse(host.Post("sgun/GetListCertificadosByEventoId", new { eventoId = id, loginUsuario = "61000000001", statusImpressaoCertificado = false }).Item2));
             Assert.Single(JArray.Parse(host.Post("sgun/GetListCertificadosByListEvento", new { listaEventoId = new[] { id }, loginUsuario = "61000000001", statusImpressaoCertificado = true }).Item2));
+        }
+
+        [Fact]
+        public void AttendanceListOfAnEventoWithoutRegistrationsIsStillGenerated()
+        {
+            var id = NewEvento(Unique("Congresso vazio"));
+
+            var answer = host.Post("sgun/GenerateListaPresenca", new { path = System.IO.Path.GetTempPath(), eventoId = id });
+            Assert.True(answer.Item1 == System.Net.HttpStatusCode.OK, answer.Item1 + ": " + answer.Item2);
+            Assert.EndsWith("-ListaPresenca-.xls", answer.Item2);
+        }
+
+        [Fact]
+        public void PayeeOfAnEventoIsSavedAgainAndSwitched()
+        {
+            var id = NewEvento(Unique("Seminário"));
+            var outro = HostFixture.NewBeneficiarioBoleto();
+
+            Assert.Equal(0, (int)host.Msg("sgun/SaveBeneficiariosBoletoEvento", new { eventoId = id, beneficiarioBoletoId = beneficiario })["type"]);
+            Assert.Equal(0, (int)host.Msg("sgun/SaveBeneficiariosBoletoEvento", new { eventoId = id, beneficiarioBoletoId = outro })["type"]);
+            Assert.Equal(outro, (int)Evento(id)["BeneficiariosBoletoEvento"].Single()["BeneficiarioBoletoId"]);
         }
 
         [Fact]

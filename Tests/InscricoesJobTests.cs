@@ -141,6 +141,12 @@ namespace Tests
             Assert.Equal(300m, (decimal)lida["ValorLiquido"]);
             Assert.Equal(2, (int)lida["TipoAssociacao"]);
 
+            using (var unit = new UnitOfWork())
+                unit.GetContext().Database.ExecuteSqlCommand("UPDATE Evento SET DataLimiteAcompanhantes = {0} WHERE Id = {1}", DateTime.Today.AddDays(-1), eventoId);
+            model["NecessidadeEspecial"] = "Cadeira de rodas";
+            Assert.Equal("O prazo para edição expirou.", (string)host.Msg("sgun/UpdateInscricao", model)["body"]);
+            Assert.Equal("Intérprete de Libras", (string)JObject.Parse(host.Post("sgun/GetInscricaoById", id).Item2)["NecessidadeEspecial"]);
+
             Assert.Equal(0, (int)host.Msg("sgun/RemoveInscricao", id)["type"]);
             Assert.Equal(JTokenType.Null, Inscricao(login, eventoId).Type);
         }

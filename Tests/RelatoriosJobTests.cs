@@ -97,31 +97,36 @@ namespace Tests
                 var i3 = new AssociadoInscricao { Associado = p3, DataCadastro = new DateTime(2026, 2, 3) };
                 var i4 = new AssociadoInscricao { Associado = p3, Cancelada = true, DataCadastro = new DateTime(2026, 2, 4) };
                 var i5 = new AssociadoInscricao { Associado = p4, DataCadastro = new DateTime(2026, 2, 5) };
-                context.AssociadoInscricoes.AddRange(new[] { i1, i2, i3, i4, i5 });
+                var i6 = new AssociadoInscricao { Associado = p2, DataCadastro = new DateTime(2026, 2, 6) };
+                context.AssociadoInscricoes.AddRange(new[] { i1, i2, i3, i4, i5, i6 });
                 context.AssociadoGrupoFaturas.Add(new AssociadoGrupoFatura { AssociadoInscricao = i3 });
                 Func<AssociadoInscricao, Pessoa, OpcaoPagamento, decimal, bool, int, Fatura> fatura = (i, p, opcao, valor, pago, categoria) => new Fatura
                 {
                     AssociadoInscricao = i, Pessoa = p, OpcaoPagamento = opcao, ValorLiquido = valor, Pago = pago, DataPagamento = new DateTime(2026, 2, 10),
                     ListaFaturaItem = new[] { new FaturaItem { CategoriaId = categoria } }.ToList()
                 };
+                var semPagamento = fatura(i6, p2, OpcaoPagamento.Dinheiro, 80, false, 1);
+                semPagamento.DataPagamento = null;
                 context.Faturas.AddRange(new[]
                 {
                     fatura(i1, p1, OpcaoPagamento.Dinheiro, 100, true, 1), fatura(i2, p2, OpcaoPagamento.Cielo, 200, false, 1),
-                    fatura(i5, p4, OpcaoPagamento.Dinheiro, 50, true, 2), fatura(i4, p3, OpcaoPagamento.Dinheiro, 70, true, 1)
+                    fatura(i5, p4, OpcaoPagamento.Dinheiro, 50, true, 2), fatura(i4, p3, OpcaoPagamento.Dinheiro, 70, true, 1), semPagamento
                 });
                 context.SaveChanges();
             }
 
             var filtro = new { Cancelada = false };
             var porCategoria = JArray.Parse(host.Post("sgun/EstatisticasPorCategoria", filtro).Item2);
-            Assert.Equal(new[] { 1m, 1m }, new[] { (decimal)Label(porCategoria, "Efetivo " + tag + " - Sócio")["Valor1"], (decimal)Label(porCategoria, "Efetivo " + tag + " - Sócio")["Valor2"] });
+            Assert.Equal(new[] { 1m, 2m }, new[] { (decimal)Label(porCategoria, "Efetivo " + tag + " - Sócio")["Valor1"], (decimal)Label(porCategoria, "Efetivo " + tag + " - Sócio")["Valor2"] });
             Assert.Equal(new[] { 0m, 2m }, new[] { (decimal)Label(porCategoria, "Aspirante " + tag + " - Sócio")["Valor1"], (decimal)Label(porCategoria, "Aspirante " + tag + " - Sócio")["Valor2"] });
             Assert.Equal(1m, (decimal)Label(porCategoria, "Medico " + tag + " - NÃO SÓCIO")["Valor1"]);
             var canceladas = JArray.Parse(host.Post("sgun/EstatisticasPorCategoria", new { Cancelada = true }).Item2);
             Assert.Equal(1m, (decimal)Label(canceladas, "Aspirante " + tag + " - Sócio")["Valor2"]);
 
-            var porTipo = JArray.Parse(host.Post("sgun/EstatisticasPorCategoriaETipoInscricao", filtro).Item2);
-            Assert.Equal(new[] { 1m, 1m }, new[] { (decimal)Label(porTipo, "Efetivo " + tag + " - Sócio")["Valor1"], (decimal)Label(porTipo, "Efetivo " + tag + " - Sócio")["Valor2"] });
+            var respostaTipo = host.Post("sgun/EstatisticasPorCategoriaETipoInscricao", filtro);
+            Assert.Equal(HttpStatusCode.OK, respostaTipo.Item1);
+            var porTipo = JArray.Parse(respostaTipo.Item2);
+            Assert.Equal(new[] { 1m, 2m }, new[] { (decimal)Label(porTipo, "Efetivo " + tag + " - Sócio")["Valor1"], (decimal)Label(porTipo, "Efetivo " + tag + " - Sócio")["Valor2"] });
             Assert.Equal(1m, (decimal)Label(porTipo, "Medico " + tag + " - Não Sócio")["Valor1"]);
             Assert.DoesNotContain(porTipo, x => (string)x["Label"] == "Aspirante " + tag + " - Sócio");
 

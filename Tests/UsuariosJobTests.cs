@@ -178,6 +178,15 @@ namespace Tests
                 var unico = host.Msg("sgun/EnderecoRemove", new[] { usuario.Enderecos.Single().Id });
                 Assert.Equal("Não é possível excluir o único registro de endereço relacionado a este usuário.", (string)unico["body"]);
             }
+            Assert.Equal(0, (int)host.Msg("sgun/EnderecoAdd", new { UserID = id, Enderecos = new[] { new { Logradouro = "Rua D", Numero = "4", Bairro = "Vila", Cidade = "Santos", Estado = "SP", Cep = "11000000", Tipo = "Residencial" } } })["type"]);
+            using (var unit = new UnitOfWork())
+            {
+                var ambos = unit.GetRepUsuario().GetUsuarioWithIncludes(id, "Enderecos").Enderecos.Select(e => e.Id).ToArray();
+                Assert.Equal(2, ambos.Length);
+                Assert.Equal(-1, (int)host.Msg("sgun/EnderecoRemove", ambos)["type"]);
+            }
+            using (var unit = new UnitOfWork())
+                Assert.Equal(2, unit.GetRepUsuario().GetUsuarioWithIncludes(id, "Enderecos").Enderecos.Count);
         }
 
         [Fact]
