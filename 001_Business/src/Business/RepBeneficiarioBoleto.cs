@@ -15,7 +15,7 @@ namespace Business
         public RepBeneficiarioBoleto(SgunEntities context)
             : base(context)
         {
-            this.validator = new TNValidate.Validator(ValidationLanguageEnum.PT_BR);
+            this.validator = new TNValidate.Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public BeneficiarioBoleto GetBeneficiarioBoleto(string agencia, string contaCorrente)

@@ -14,7 +14,7 @@ namespace Business
         public RepBeneficiariosBoletoAnuidade(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.PT_BR);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public BeneficiariosBoletoAnuidade GetById(int id)

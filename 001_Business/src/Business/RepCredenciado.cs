@@ -18,7 +18,7 @@ namespace Business
         public RepCredenciado(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.PtBr);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public Credenciado GetCredenciadoById(int id)

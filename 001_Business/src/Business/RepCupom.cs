@@ -21,7 +21,7 @@ namespace Business
         public RepCupom(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.PT_br);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
 

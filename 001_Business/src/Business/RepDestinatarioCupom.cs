@@ -20,7 +20,7 @@ namespace Business
         public RepDestinatarioCupom(SgunEntities context)
             : base(context)
         {
-            Validator = new TNValidate.Validator(ValidationLanguageEnum.PT_br);
+            Validator = new TNValidate.Validator(ValidationLanguageEnum.Portuguese);
         }
 
         /// <summary>

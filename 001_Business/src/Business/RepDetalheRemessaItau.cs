@@ -16,7 +16,7 @@ namespace Business
         public RepDetalheRemessaItau(SgunEntities context)
            : base(context)
         {
-            Validator = new TNValidate.Validator(ValidationLanguageEnum.PT_br);
+            Validator = new TNValidate.Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public IQueryable<DetalheRemessaItau> GetListByDataCobranca(DateTime dataCobranca)

@@ -18,7 +18,7 @@ namespace Business
         public RepEmail(SgunEntities context)
             : base(context)
         {
-            validator = new TNValidate.Validator(ValidationLanguageEnum.PT_br);
+            validator = new TNValidate.Validator(ValidationLanguageEnum.Portuguese);
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace Business
 
         public RepEndereco(SgunEntities context) : base(context)
         {
-            validator = new TNValidate.Validator(ValidationLanguageEnum.PT_br);          
+            validator = new TNValidate.Validator(ValidationLanguageEnum.Portuguese);          
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace Business
         public RepEnderecoCobranca(SgunEntities context)
             : base(context)
         {
-            this.validator = new Validator(ValidationLanguageEnum.PT_BR);
+            this.validator = new Validator(ValidationLanguageEnum.Portuguese);
             repUsuario = new RepUsuario(context);
             repEndereco = new RepEndereco(context);
         }

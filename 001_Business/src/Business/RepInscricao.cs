@@ -24,7 +24,7 @@ namespace Business
         #region constructor
         public RepInscricao(SgunEntities context) :base(context){
 
-            Validator = new Validator(ValidationLanguageEnum.pt_Br);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
         #endregion
 

@@ -19,7 +19,7 @@ namespace Business
 
         public RepLocalEvento(SgunEntities context) :base(context){
 
-            validator = new Validator(ValidationLanguageEnum.pt_Br);
+            validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         #endregion

@@ -18,7 +18,7 @@ namespace Business
         #region construtor
         public RepLogTransacao(SgunEntities context) :base(context){
 
-            Validator = new Validator(ValidationLanguageEnum.pt_Br);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
         #endregion
 

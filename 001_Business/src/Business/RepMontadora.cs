@@ -18,7 +18,7 @@ namespace Business
         public RepMontadora(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.PtBr);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public Montadora GetMontadoraById(int id)

@@ -18,7 +18,7 @@ namespace Business
         public RepTipoCredencial(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.PtBr);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public TipoCredencial GetTipoCredencialById(int id)

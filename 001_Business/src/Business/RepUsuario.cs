@@ -30,7 +30,7 @@ namespace Business
         private Validator Validator;
         public RepUsuario(SgunEntities context) : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.pt);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public void updateCategoryFebrasgo(Associated userFebrasgo, Usuario user)

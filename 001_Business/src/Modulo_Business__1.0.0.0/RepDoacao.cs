@@ -14,7 +14,7 @@ namespace Business
 
         public override bool IsInvalid(Doacao pEntity)
         {
-            Validator Validator = new Validator(ValidationLanguageEnum.ptBR);
+            Validator Validator = new Validator(ValidationLanguageEnum.Portuguese);
 
             Validator.That(pEntity.Nome, "Nome").Not().IsEmpty("O CNPJ da Empresa é obrigatório.");
             Validator.That(pEntity.Cpf, "Cpf").Not().IsEmpty("O Cpf é obrigatória.");

@@ -14,7 +14,7 @@ namespace Business
 
         public override bool IsInvalid(DoacaoLaboratorio pEntity)
         {
-            Validator Validator = new Validator(ValidationLanguageEnum.ptBR);
+            Validator Validator = new Validator(ValidationLanguageEnum.Portuguese);
 
             Validator.That(pEntity.Cnpj, "CNPJ").Not().IsEmpty("O CNPJ da Empresa é obrigatório.");
             Validator.That(pEntity.Contato, "Conatto").Not().IsEmpty("O Cpf é obrigatória.");

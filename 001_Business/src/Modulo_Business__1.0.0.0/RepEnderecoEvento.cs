@@ -11,7 +11,7 @@ namespace Business
         private Validator validator;
         public RepEnderecoEvento(SgunEntities context) : base(context)
         {
-            validator = new Validator(ValidationLanguageEnum.ptBR);
+            validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public EnderecoEvento GetById(int id)

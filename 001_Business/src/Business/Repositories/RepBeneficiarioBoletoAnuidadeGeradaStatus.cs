@@ -14,7 +14,7 @@ namespace Business
         public RepBeneficiarioBoletoAnuidadeGeradaStatus(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.pt);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public BeneficiarioBoletoAnuidadeGeradaStatus GetById(int id)

@@ -14,7 +14,7 @@ namespace Business
         public RepBeneficiarioCartaoAnuidadeGeradaStatus(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.pt);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public BeneficiarioCartaoAnuidadeGeradaStatus GetById(int id)

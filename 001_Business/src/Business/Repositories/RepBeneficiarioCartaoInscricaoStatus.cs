@@ -14,7 +14,7 @@ namespace Business
         public RepBeneficiarioCartaoInscricaoStatus(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.pt);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public BeneficiarioCartaoInscricaoStatus GetById(int id)

@@ -13,7 +13,7 @@ namespace Business
         public RepCedenteCartao(SgunEntities context)
             : base(context)
         {
-            validator = new Validator(ValidationLanguageEnum.pt);
+            validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public override bool IsInvalid(CedenteCartao pEntity)

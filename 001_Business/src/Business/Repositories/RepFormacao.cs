@@ -18,7 +18,7 @@ namespace Business
         public RepFormacao(SgunEntities context)
             : base(context)
         {
-            validator = new Validator(ValidationLanguageEnum.ptBR);
+            validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public string FormacaoRemove(IEnumerable<int> listIds)

@@ -16,7 +16,7 @@ namespace Business
 
         public RepPagamento(SgunEntities context) : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.pt);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public Pagamento GetPagamentoAtivoByTokenCobranca(string tokenCobranca)

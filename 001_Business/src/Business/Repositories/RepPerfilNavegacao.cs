@@ -17,7 +17,7 @@ namespace Business
 
         public override bool IsInvalid(PerfilNavegacao perfilNavegacao)
         {
-            var validator = new Validator(ValidationLanguageEnum.pt);
+            var validator = new Validator(ValidationLanguageEnum.Portuguese);
             validator.That(perfilNavegacao.IdUsuario, "IdUsuario").Not().IsZero();
             validator.That(perfilNavegacao.Identificador, "Identificador").Not().IsEmpty();
             validator.That(perfilNavegacao.Grupo, "Grupo").Not().IsEmpty();

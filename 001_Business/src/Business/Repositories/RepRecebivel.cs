@@ -17,7 +17,7 @@ namespace Business
 
         public RepRecebivel(SgunEntities context) : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.pt);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public IQueryable<Recebivel> GetRecebivelByFiltro(RecebivelFiltro filtro)

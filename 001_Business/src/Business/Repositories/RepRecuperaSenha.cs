@@ -19,7 +19,7 @@ namespace Business
 
         public override bool IsInvalid(RecuperaSenha pEntity)
         {
-            var validator = new Validator(ValidationLanguageEnum.pt);
+            var validator = new Validator(ValidationLanguageEnum.Portuguese);
 
             validator.That(pEntity.UsuarioId, "UsuarioId").Not().IsZero("O Id do usuário é inválido.");
 

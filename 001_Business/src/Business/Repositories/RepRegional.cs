@@ -21,7 +21,7 @@ namespace Business
         /// </summary>
         public override bool IsInvalid(Regional regional)
         {
-            var validator = new Validator(ValidationLanguageEnum.pt);
+            var validator = new Validator(ValidationLanguageEnum.Portuguese);
             validator.That(regional.Descricao, "Descricao").Not().IsEmpty("A Descrição é obrigatório.");
 
             if (validator.HasErrors())

@@ -13,7 +13,7 @@ namespace Business
 
         public RepBeneficiarioBoletoInscricaoStatus(SgunEntities context) : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.ptBR);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public Data.Entities.Evento.BeneficiarioBoletoInscricaoStatus GetById(int id)

@@ -38,7 +38,7 @@ namespace Business
             
         public override bool IsInvalid(RelUsuarioNaoAssociado associado)
         {
-            Validator validator = new Validator(ValidationLanguageEnum.PtBr);
+            Validator validator = new Validator(ValidationLanguageEnum.Portuguese);
             validator.That(associado.UsuarioId, "UsuarioId").Not().IsZero("O Id do usuário é inválido");
             validator.That(associado.NaoAssociadoId, "NaoAssociadoId").Not().IsZero("O tipo de associado é inválido");
             validator.That(associado.DataIni, "DataIni").IsNotMinMaxValue("A data inicial é obrigatória.");

@@ -19,7 +19,7 @@ namespace Business
         public RepTelefone(SgunEntities context)
             : base(context)
         {
-            this.validator = new Validator(ValidationLanguageEnum.PtBr);
+            this.validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
 

@@ -18,7 +18,7 @@ namespace Business
         public RepEventoCategoriaPrazo(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(TNValidate.ValidationLanguageEnum.ptBR);
+            Validator = new Validator(TNValidate.ValidationLanguageEnum.Portuguese);
         }
 
         public IQueryable<EventoCategoriaPrazo> GetListEventoCategoriaPrazoByEventoId(int eventoId)

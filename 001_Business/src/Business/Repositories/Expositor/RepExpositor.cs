@@ -15,7 +15,7 @@ namespace Business
         public RepExpositor(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(TNValidate.ValidationLanguageEnum.ptBR);
+            Validator = new Validator(TNValidate.ValidationLanguageEnum.Portuguese);
         }
 
         public Expositor GetExpositorById(int id)

@@ -22,7 +22,7 @@ namespace Business
         public RepArquivoManualEletronico(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.Portugues);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         #endregion

@@ -23,7 +23,7 @@ namespace Business
         public RepProduto(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.Portugues);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         #endregion

@@ -22,7 +22,7 @@ namespace Business
         public RepWorkflowManualEletronico(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.Portugues);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         #endregion

@@ -18,7 +18,7 @@ namespace Business
         public RepUsuarioMobile(SgunEntities context)
             : base(context)
         {
-            this.validator = new TNValidate.Validator(ValidationLanguageEnum.Portugues);
+            this.validator = new TNValidate.Validator(ValidationLanguageEnum.Portuguese);
         }
 
     }

@@ -255,7 +255,7 @@ namespace Business
 
         public bool Validate(Aplicacao app, bool val)
         {
-            Validator v = new Validator(ValidationLanguageEnum.PtBr);
+            Validator v = new Validator(ValidationLanguageEnum.Portuguese);
 
             if (val)
             {
@@ -280,7 +280,7 @@ namespace Business
 
         public bool Validate(AplicacaoServico app)
         {
-            Validator v = new Validator(ValidationLanguageEnum.PtBr);
+            Validator v = new Validator(ValidationLanguageEnum.Portuguese);
 
             v.That(app.AplicacaoId, "AplicacaoId").Not().IsZero("O id da aplicação é obrigatório.");
             v.That(app.Metodo, "Metodo").Not().IsEmpty("O método da aplicação é obrigatório.");
@@ -301,7 +301,7 @@ namespace Business
 
         public override bool IsInvalid(Aplicacao app)
         {
-            Validator v = new Validator(ValidationLanguageEnum.PtBr);
+            Validator v = new Validator(ValidationLanguageEnum.Portuguese);
 
             v.That(app.Nome, "Nome").Not().IsEmpty("O nome da aplicação é obrigatório.");
                

@@ -15,7 +15,7 @@ namespace Business
         public RepBeneficiarioCartao(SgunEntities context)
             : base(context)
         {
-            validator = new Validator(ValidationLanguageEnum.PtBr);
+            validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public BeneficiarioCartao GetBeneficiarioCartaoByNumeroAfiliacao(int numeroAfiliacao)

@@ -15,7 +15,7 @@ namespace Business
         public RepBoleto(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.PtBr);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public void Delete(int id)

@@ -17,7 +17,7 @@ namespace Business
         public override bool IsInvalid(CidadeRegional cidRegional)
         {
             // cria validator padrão
-            var validator = new Validator(ValidationLanguageEnum.PtBr);
+            var validator = new Validator(ValidationLanguageEnum.Portuguese);
 
             // propriedades obrigatórias
             validator.That(cidRegional.Id, "Id").Not().IsZero("O Id da Cidade é inválido");

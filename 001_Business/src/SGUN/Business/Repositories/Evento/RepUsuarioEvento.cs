@@ -14,7 +14,7 @@ namespace Business
         public RepUsuarioEvento(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.PtBr);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public UsuarioEvento GetUsuarioEventoById(int usuarioEventoId)

@@ -19,7 +19,7 @@ namespace Business
         public RepCobranca(SgunEntities context)
             : base(context)
         {
-            validador = new Validator(ValidationLanguageEnum.PORTUGUESE);
+            validador = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public Cobranca GetCobrancaByTokenCobranca(string token)
@@ -203,7 +203,7 @@ namespace Business
 
         public override bool IsInvalid(Cobranca cobranca)
         {
-            validador = new Validator(ValidationLanguageEnum.PORTUGUESE);
+            validador = new Validator(ValidationLanguageEnum.Portuguese);
             validador.That(cobranca.DataCadastro, "DataCadastro").IsNotMinMaxValue();
 
             validador.That(cobranca.AplicacaoId, "AplicacaoId").Not().IsZero();

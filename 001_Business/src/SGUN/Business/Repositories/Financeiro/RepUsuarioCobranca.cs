@@ -16,7 +16,7 @@ namespace Business
         public RepUsuarioCobranca(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.PtBr);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public UsuarioCobranca GetUsuarioCobrancaById(int usuarioCobrancaId)

@@ -22,7 +22,7 @@ namespace Business
         public RepAnuidadeGerada(SgunEntities context)
             : base(context)
         {
-            Validator = new Validator(ValidationLanguageEnum.BR);
+            Validator = new Validator(ValidationLanguageEnum.Portuguese);
         }
 
         public AnuidadeGerada GetAnuidadeGeradaById(int id)
