@@ -396,11 +396,11 @@ namespace WebServiceBusiness
         /// <param name="anuidade">AnuidadeGerada</param>
         public void VerifyDoc(AnuidadeGerada anuidade)
         {
-            var usuarioEnaoid = anuidade.Usuario.RelUsuarioAssociado.FirstOrDefault(x => !x.DataFim.HasValue);
+            var relUsuarioAssociado = anuidade.Usuario.RelUsuarioAssociado.FirstOrDefault(x => !x.DataFim.HasValue);
 
-            if (usuarioEnaoid != null && usuarioEnaoid.ValidacaoGarnezo != ValidacaoGarnezo.Aprovado)
+            if (relUsuarioAssociado != null && relUsuarioAssociado.ValidacaoGarnezo != ValidacaoGarnezo.Aprovado)
             {
-                if (usuarioEnaoid.Associado.RequerDocumento)
+                if (relUsuarioAssociado.Associado.RequerDocumento)
                 {
                     UError.AddMessage("Documentação pendente. É necessário enviar a documentação e aguardar a aprovação para gerar o boleto.");
                 }
@@ -551,9 +551,9 @@ namespace WebServiceBusiness
                 if (anuidade != null)
                 {
                     VerifyDoc(anuidade);
-                    var usuarioEnaoid = anuidade.Usuario.RelUsuarioAssociado.FirstOrDefault(x => !x.DataFim.HasValue);
+                    var relUsuarioAssociado = anuidade.Usuario.RelUsuarioAssociado.FirstOrDefault(x => !x.DataFim.HasValue);
 
-                    if(usuarioEnaoid.AssociadoId >= 17 && usuarioEnaoid.AssociadoId <= 20)
+                    if(relUsuarioAssociado.AssociadoId >= 17 && relUsuarioAssociado.AssociadoId <= 20)
                     {
                         pagamento = new GerenciadorFinanceiro(unit)
                         .Para(anuidade)

@@ -46,8 +46,8 @@ namespace WebServiceBusiness
         {
             return Execute("Febrasgo", model, unit =>
             {
-                var _Solletro = unit.GetUsuarioDomain();
-                return _Solletro.SyncFebrago(model, unit);
+                var usuarioDomain = unit.GetUsuarioDomain();
+                return usuarioDomain.SyncFebrago(model, unit);
             });
         }
 
@@ -59,14 +59,14 @@ namespace WebServiceBusiness
             return Execute("Login", model, unit =>
             {
                 var _Usuarios = unit.GetRepUsuario();
-                var _Solletro = unit.GetUsuarioDomain();
+                var usuarioDomain = unit.GetUsuarioDomain();
 
                 if (_Usuarios.GetUsuario(model.UserName, model.Password, "") == null)
                 {
                     UError.AddMessage("Login e/ou senha inválidos.");
                     return UMessage.SendErrors();
                 }
-                return _Solletro.Login(model.UserName, model.Password);
+                return usuarioDomain.Login(model.UserName, model.Password);
             });
         }
 
@@ -77,8 +77,8 @@ namespace WebServiceBusiness
         {
             return Execute("LoginByInscricaoIdOrCpf", model, unit =>
             {
-                var _Solletro = unit.GetUsuarioDomain();
-                return _Solletro.LoginByInscricaoIdOrCpf(model);
+                var usuarioDomain = unit.GetUsuarioDomain();
+                return usuarioDomain.LoginByInscricaoIdOrCpf(model);
             });
         }
 
