@@ -63,7 +63,7 @@ namespace WebServiceBusiness {
                 List<string> usuariosSemTitulo = usuarios.Select(x => x.Login).Except(inscricoesPorCongressoEUsuario.Select(x => x.UsuarioEvento.LoginUsuario)).ToList();
                 List<string> usuariosComTokenNulo = inscricoesPorCongressoEUsuario.Where(x => x.TokenCobranca == null).Select(x => x.UsuarioEvento.LoginUsuario).ToList();
                 IQueryable<Inscricao> inscricoesEmProcesso = inscricoesPorCongressoEUsuario.Where(x => x.TokenCobranca != null);
-                List<string> usuariosComTokenCobrancaOk = unit.GetRepCobranca().Where(x => (int)x.StatusCobranca != 3 && inscricoesEmProcesso.Any(y => y.TokenCobranca.ToLower() == x.TokenCobranca.ToLower())).Select(x => x.UsuarioCobranca.LoginUsuario).ToList();
+                List<string> usuariosComTokenCobrancaOk = unit.GetRepCobranca().Where(x => x.StatusCobranca != StatusCobranca.Paga && inscricoesEmProcesso.Any(y => y.TokenCobranca.ToLower() == x.TokenCobranca.ToLower())).Select(x => x.UsuarioCobranca.LoginUsuario).ToList();
                 IEnumerable<string> usuariosLogin = (usuariosComTokenNulo).Concat(usuariosComTokenCobrancaOk);
                 usuariosLogin = usuariosLogin.Concat(usuariosSemTitulo);
                 return usuarios.Where(x => usuariosLogin.Contains(x.Login)).Select(x => x.Guid).ToList();

@@ -82,7 +82,7 @@ namespace WebServiceBusiness
         {
             return Execute<string>("GetIdsCobrancaByFilter", model, (unit) => {
                 var repository = unit.GetRepCobranca();
-                var list = repository.GetCobrancaByFilter(model.Filtro).Where(p => p.AplicacaoId == (int)AplicacaoEnum.SistemaGarnezo && p.OrigemCobranca == "Sistema Garnezo" && (int)p.StatusCobranca != (int)StatusCobranca.Cancelada).Select(x => x.Id);
+                var list = repository.GetCobrancaByFilter(model.Filtro).Where(p => p.AplicacaoId == (int)AplicacaoEnum.SistemaGarnezo && p.OrigemCobranca == "Sistema Garnezo" && p.StatusCobranca != StatusCobranca.Cancelada).Select(x => x.Id);
                 var helper = new UDataTable<int, int>(list, 25);
                 model.RowsDisplay = 0;
                 model.RowStart = 0;
@@ -177,7 +177,7 @@ namespace WebServiceBusiness
                 
                 cobranca.DataCobranca = DateTime.Now;
                 cobranca.TipoRecebimentoCobranca = 3;                
-                cobranca.StatusCobranca = (StatusCobranca)3;
+                cobranca.StatusCobranca = StatusCobranca.Paga;
                 cobranca.DataPagamento = DateTime.Now;
                 
                 repCobrancaErroSchedule.Add(new CobrancaErroSchedule()
