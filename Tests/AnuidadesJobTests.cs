@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J5: annual dues (create, categories and deadlines, generation, import, lists) through HTTP.
+    // Annual dues (create, categories and deadlines, generation, import, lists) through HTTP.
     [Collection("Host")]
     public class AnuidadesJobTests
     {
@@ -246,7 +246,7 @@ namespace Tests
             var repetido = host.Msg("sgun/ProcessArquivoDeImportaAnuidade", Envio());
             Assert.Equal("Arquivo ja foi importado anteriormente.", (string)repetido["body"]);
 
-            // A pending import has no details yet; ListarRelatorioImportacao (J3) can't total it, so the row goes.
+            // A pending import has no details yet; ListarRelatorioImportacao can't total it, so the row goes.
             using (var unit = new UnitOfWork())
                 unit.GetContext().Database.ExecuteSqlCommand("DELETE FROM ImportaAnuidade WHERE Id = {0}", (int)importado["Id"]);
 

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Rules of the Business layer that the jobs rest on.
+    // Rules of the Business layer that the operations rest on.
     public class BusinessRulesTests
     {
         [Fact]

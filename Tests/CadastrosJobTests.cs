@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J8 (supporting records): colleges, notifications, donations, notebook protocols, mobile devices, imports, terms.
+    // Supporting records: colleges, notifications, donations, notebook protocols, mobile devices, imports, terms.
     [Collection("Host")]
     public class CadastrosJobTests
     {

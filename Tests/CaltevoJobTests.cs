@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J9-J15 on CaltevoServiceBusiness through HTTP: client applications, regions, users and access, billing, gifts.
+    // CaltevoServiceBusiness through HTTP: client applications, regions, users and access, billing, gifts.
     [Collection("Host")]
     public class CaltevoJobTests
     {

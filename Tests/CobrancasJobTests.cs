@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J4: billing, bank slips, card payments, CNAB returns and beneficiaries through HTTP.
+    // Billing, bank slips, card payments, CNAB returns and beneficiaries through HTTP.
     [Collection("Host")]
     public class CobrancasJobTests
     {

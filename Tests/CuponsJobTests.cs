@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J1 (coupons, gifts, credits): coupons of an event, lots, validation for a user, recipients, credits and their use.
+    // Coupons, gifts, credits: coupons of an event, lots, validation for a user, recipients, credits and their use.
     [Collection("Host")]
     public class CuponsJobTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J6 (events): events, deadlines per category, places, papers and certificates through HTTP.
+    // Events: events, deadlines per category, places, papers and certificates through HTTP.
     [Collection("Host")]
     public class EventosJobTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J6 (registrations): registrations, badges, credentials, attendance and APC activities through HTTP.
+    // Registrations: registrations, badges, credentials, attendance and APC activities through HTTP.
     [Collection("Host")]
     public class InscricoesJobTests
     {

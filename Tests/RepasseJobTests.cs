@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J2: transfer of settled dues to Febrasgo (XML file) and its XML/HTML views, through HTTP.
+    // Transfer of settled dues to Febrasgo (XML file) and its XML/HTML views, through HTTP.
     [Collection("Host")]
     public class RepasseJobTests
     {

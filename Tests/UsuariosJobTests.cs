@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J7 (users, associates and access): sign-up, login, password change and recovery, profile data, associate status.
+    // Users, associates and access: sign-up, login, password change and recovery, profile data, associate status.
     [Collection("Host")]
     public class UsuariosJobTests
     {
