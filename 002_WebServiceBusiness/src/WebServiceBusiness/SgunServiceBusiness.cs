@@ -1,498 +1,625 @@
+using Newtonsoft.Json;
+using Business;
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Linq;
-using System.Web;
-using SgunModels.Models;
-using Business;
-using Business.Domain;
-using Business.Repositories;
-using Business.Utils;
-using Data.Entities;
-using Data.Entities.Anuidade;
+using System.Net;
+using System.Runtime.Serialization.Json;
+using System.ServiceModel;
+using System.ServiceModel.Activation;
+using System.ServiceModel.Web;
 using Data.Entities.Financeiro;
-using BoletoViaEmail = SgunModels.Models.Anuidade.BoletoViaEmail;
-using PerfilNavegacaoModel = SgunModels.Models.PerfilNavegacaoModel;
-using Data.Entities.Global;
+using Business.Utils;
+using SgunModels.Models;
+using System.IO;
+using Data.Entities.Anuidade;
+using Business.Domain;
+using Uol.PagSeguro.Domain;
+using Uol.PagSeguro.Resources;
+using Uol.PagSeguro.Service;
+using Uol.PagSeguro.Constants;
+using Uol.PagSeguro;
+using Business.Repositories;
 
 namespace WebServiceBusiness
 {
     public partial class SgunServiceBusiness
     {
-        public string UpdateLattes(UpdateSocialModel model)
+        #region liberado
+
+        public string ConfirmaSocio(string model)
         {
-            return Execute("UpdateLattes", model, (unit) =>
+            return Execute<string>("ConfirmaSocio", null, unit =>
             {
-                var repo = unit.GetRepUsuario();
-                var usuario = repo.GetUsuarioById(model.UsuarioId);
-                if (usuario == null)
-                {
-                    return UMessage.SendSuccess(new object[] { "Usuário inválido! Atualize a página e tente novamente.", -1 });
-                }
-
-                usuario.Lattes = model.Lattes;
-                usuario.IsPublicLattes = model.IsPublicLattes;
-
-                usuario.DataAlteracao = DateTime.Now;
-                repo.Update(usuario);
-                repo.SaveChanges();
-                return UMessage.SendSuccess(new List<string> { "Lattes salvo com sucesso.", usuario.Id.ToString() });
-            });
-        }        
-        public string UpdateAssociado(AssociadoUpdateModel model)
-        {
-            return Execute("UpdateAssociado", model, unit =>
-            {
-                var msg = unit.GetUsuarioDomain().UpdateUsuarioAssociacao(unit, model.IdUsuario, model.IsAssociado, model.IdTipo, model.Especialidade, model.KeepDocumentation, model.Atendente);
-                return UMessage.SendSuccess(new List<string> { msg, model.IdUsuario.ToString() });
-            });
-        }
-        public string UpdateAsoociacaoAgregados()
-        {
-            return Execute("UpdateAsoociacaoAgregados", null, unit =>
-            {
-                var result = unit.GetUsuarioDomain().UpdateAssociacaoAgregados(unit);
-                return result;
-            });
-        }
-        public string UpdatePerfilNavegacao(PerfilNavegacaoModel model)
-        {
-            return Execute("UpdatePerfilNavegacao", model, unit =>
-            {
-                var perfilNavegacaoModel = ServiceUtils.ConvertChilds<Data.Entities.PerfilNavegacaoModel>(model);
-
-                var repo = unit.GetRepPerfilNavegacao();
-                var obj = new PerfilNavegacao(perfilNavegacaoModel);
-                if (repo.IsInvalid(obj))
-                    return UMessage.SendErrors();
-
-                repo.SavePerfilNavegacao(obj);
-                repo.SaveChanges();
-
-                return UMessage.SendSuccess(new List<string> { "Dados salvos com sucesso.", model.IdUsuario.ToString() });
-            });
-        }
-        
-        public string UpdateDadosCobranca(CobrancaUpdateModel model)
-        {
-            return Execute("UpdateDadosCobranca", model, unit =>
-            {
-                var domain = unit.GetCobrancaDomain();
-                var rep = unit.GetRepCobranca();
-                var cobranca = rep.GetCobrancaById(model.Cobranca.Id);
-
-                cobranca.DescricaoCobranca = model.Cobranca.DescricaoCobranca;
-                cobranca.ValorBruto = model.Cobranca.ValorBruto;
-                cobranca.ValorDesconto = model.Cobranca.ValorDesconto;
-                cobranca.ValorLiquido = model.Cobranca.ValorLiquido;
-                cobranca.ManuallyEdited = true;
-
-                if (rep.ValidateUpdateDadosCobranca(cobranca))
-                    return UMessage.SendSuccess(UError.ListErrors());
-
-                domain.UpdateDadosCobranca(cobranca, model.BeneficiarioBoletoId,
-                    ServiceUtils.ConvertChilds<CedenteBoleto>(model.CedenteBoleto));
-
-                if (UError.HasErrors())
-                    return UMessage.SendSuccess(UError.ListErrors());
-
-                return UMessage.SendSuccess("Cobrança atualizada com sucesso.");
-            });
-        }
-
-        public string UpdateUsuarioCobranca(UsuarioCobrancaModel model)
-        {
-            return Execute("UpdateUsuarioCobranca", model, unit =>
-            {
-                var entity = ServiceUtils.ConvertChilds<UsuarioCobranca>(model);
-                var rep = unit.GetRepUsuarioCobranca();
-                if (rep.ValidateUpdateUsuarioCobranca(entity))
-                    return UMessage.SendErrors();
-                return rep.UpdateUsuarioCobranca(entity) ? UMessage.SendSuccess("Usuário atualizado com sucesso.") : UMessage.SendSuccess(UError.ListErrors());
-            });
-        }
-
-        public string UpdateEnderecoCobranca(EnderecoCobrancaModel model)
-        {
-            return Execute("UpdateEnderecoCobranca", model, unit =>
-            {
-                var entity = ServiceUtils.ConvertChilds<EnderecoCobranca>(model);
-                var rep = unit.GetRepEnderecoCobranca();
-                if (string.IsNullOrWhiteSpace(model.LoginUsuario))
-                    UError.AddMessage("O Login do usuário de cobrança é inválido.");
-                if (rep.ValidateUpdateEnderecoCobranca(entity))
-                    return UMessage.SendErrors();
-
-                rep.UpdateEnderecoCobranca(entity, model.LoginUsuario, model.AlteraEnderecoCobrancaEmUsuario);
-
-                return UError.HasErrors() ? UMessage.SendErrors() : UMessage.SendSuccess("Endereço atualizado com sucesso.");
-            });
-        }
-
-        public List<PerfilNavegacaoModel> GetPerfilNavegacao(PerfilNavegacaoModel model)
-        {
-            return Execute("GetPerfilNavegacao", model, unit =>
-            {
-                var perfilNavegacaoModel = ServiceUtils.ConvertChilds<Data.Entities.PerfilNavegacaoModel>(model);
-
-                var repo = unit.GetRepPerfilNavegacao();
-                var obj = new PerfilNavegacao(perfilNavegacaoModel);
-                if (repo.IsInvalid(obj))
-                    return new List<PerfilNavegacaoModel>();
-
-                var result = repo.ObterLista(obj).Select(p => new PerfilNavegacaoModel { IdUsuario = p.IdUsuario, Grupo = p.Grupo, Identificador = p.Identificador, Dados = p.Dados }).ToList();
-                return result;
-            });
-        }
-        public string ChangePassword(ChangePasswordModel model)
-        {
-            return Execute("ChangePassword", model, unit =>
-            {
-                var rep = unit.GetRepUsuario();
-                var usuario = rep.GetUsuarioById(model.UserId);
-                if (usuario == null || usuario.Login != model.UserName)
-                {
-                    return UMessage.SendSuccess(new object[] { "Usuário inválido! Atualize a página e tente novamente.", -1 });
-                }
-                var result = rep.ChangePassword(usuario, model.OldPassword, model.NewPassword, model.IsAdmin);
-                if (result.ToLower().Contains("sucesso"))
-                {
-                    // em caso de troca de senha por administrador, atualiza data de alteração
-                    if (model.UsuarioLogadoId > 0)
-                    {
-                        usuario.LastModifiedByUsuarioId = model.UsuarioLogadoId;
-                        usuario.DataAlteracao = DateTime.Now;
-
-                        rep.SaveChanges();
-                    }
-                }
-                return result;
-            });
-        }
-
-        public string ChangePasswordWithCode(ChangePasswordWithCodeModel model)
-        {
-            return Execute("ChangePasswordWithCode", model, unit =>
-            {
-                if (string.IsNullOrWhiteSpace(model.Password) || string.IsNullOrWhiteSpace(model.Code))
-                    return UMessage.SendMessage("Code e Password são obrigatórios.", UMessageType.Error);
-
-                var domain = unit.GetUsuarioDomain();
-
                 try
                 {
-                    return domain.ChangePasswordWithCode(model.Code, model.Password);
-                }
-                catch (Exception)
-                {
-                    return UMessage.SendMessage("Ocorreu um erro interno no servidor.", UMessageType.ErroCritico);
-                }
-            });
-        }
-        public string SendEmailChangePassword(RecuperaSenhaModel model)
-        {
-            return Execute("SendEmailChangePassword", model, unit =>
-            {
-                var usuario = unit.GetRepUsuario().GetUsuarioByLoginWithIncludes(model.Login);
-                if (usuario == null)
-                {
-                    UError.AddMessage("Não foi possível localizar seu registro.");
-                    return UMessage.SendErrors();
-                }
-
-                try
-                {
-                    //Monta o array com os e-mails
-                    var strEmails = string.Empty;
-                    foreach (var email in usuario.Emails)
+                    UsuarioDomain usuarioDomain = unit.GetUsuarioDomain();
+                    if (model.Substring(0, 1) != "8")
                     {
-                        strEmails += email.Descricao + ";";
-                    }
+                        int codigo = 0;
+                        int.TryParse(model, out codigo);
 
-                    //Cria um registro na RecuperaSenha
-                    var recupSenhaRepo = unit.GetRepRecuperaSenha();
-                    var rs = new RecuperaSenha { UsuarioId = usuario.Id };
-                    recupSenhaRepo.Add(rs);
-                    recupSenhaRepo.SaveChanges();
-                    var conj = rs.Id.ToString() + "|" + rs.UsuarioId;
-
-                    new EmailUsuario(strEmails, usuario.Nome).EnviarNotificaoTrocaDeSenha(string.Format("{0}?code={1}", model.UrlRecuperaSenha, Cripto.XoftEncode(conj, ConfigurationManager.AppSettings["Keyword"])));
-                    return UMessage.SendMessage(strEmails);
-                }
-                catch (Exception e)
-                {
-                    UError.AddMessage(e.Message);
-                    return UMessage.SendErrors();
-                }
-            });
-        }
-        public string FormacaoAdd(FormacaoAddModel model)
-        {
-            return Execute("FormacaoAdd", model, unit =>
-            {
-                var domain = unit.GetUsuarioDomain();
-                var usuario = unit.GetRepUsuario().GetUsuarioById(model.UserID);
-                usuario.Atualizado = true;
-
-                var formacoes = model.Formacoes.Select(ServiceUtils.ConvertChilds<Formacao>);
-                var result = domain.FormacaoAdd(usuario, formacoes);
-                return result;
-            });
-        }
-        public string FormacaoRemove(IEnumerable<int> model)
-        {
-            return Execute("FormacaoRemove", model, unit =>
-            {
-                var repo = unit.GetRepFormacao();
-                var result = repo.FormacaoRemove(model);
-                return result;
-            });
-        }
-        public string FormacaoUpdate(FormacaoUpdateModel model)
-        {
-            return Execute("FormacaoUpdate", model, unit =>
-            {
-                var domain = unit.GetUsuarioDomain();
-                var repo = unit.GetRepUsuario();
-                var usuario = repo.GetUsuarioById(model.UsuarioId);
-                if (usuario == null || usuario.Login != model.UsuarioLogin)
-                {
-                    return UMessage.SendSuccess(new object[] { "Usuário inválido! Atualize a página e tente novamente.", -1 });
-                }
-                usuario.Atualizado = true;
-
-                var formacoes = model.NovasFormacoes.Select(ServiceUtils.ConvertChilds<Formacao>);
-                //Add
-                if (!model.FormacoesRemovidas.Any() || unit.GetRepFormacao().DeleteRange(model.FormacoesRemovidas))
-                {
-                    domain.AddFormacoes(usuario, formacoes);
-                }
-
-                if (!UError.HasErrors())
-                {
-                    usuario.LastModifiedByUsuarioId = model.UsuarioLogadoId;
-                    usuario.DataAlteracao = DateTime.Now;
-
-                    repo.Update(usuario);
-                    repo.SaveChanges();
-                }
-                
-                return UError.HasErrors() ? UMessage.SendErrors() : UMessage.SendSuccess("Formações salvas com sucesso!");
-            });
-        }
-        public string EnderecoAdd(EnderecoAddModel model)
-        {
-            return Execute("EnderecoAdd", model, unit =>
-            {
-                var domain = unit.GetUsuarioDomain();
-                var anuidadeDomain = unit.GetAnuidadeDomain();
-                var usuario = unit.GetRepUsuario().GetUsuarioById(model.UserID);
-                usuario.Atualizado = true;
-
-                var enderecos = model.Enderecos.Select(ServiceUtils.ConvertChilds<Endereco>);
-
-                var lastAnuidade = anuidadeDomain.GetLastAnuidade();
-
-                var result = domain.EnderecoAdd(usuario, enderecos);
-
-                var beneficiarioAnuidade = lastAnuidade.BeneficiariosBoletoAnuidade.FirstOrDefault(x => x.Anuidade.AnoAnuidade == DateTime.Now.Year);
-
-                if (beneficiarioAnuidade != null)
-                {
-                    if (usuario.RelUsuarioAssociado.Any(x => !x.DataFim.HasValue))
-                    {
-                        if (usuario.Anuidades.All(x => x.Anuidade.AnoAnuidade != DateTime.Now.Year))
+                        if (usuarioDomain.ConfirmaSocio(codigo) == "liberado")
                         {
-                            var rel = usuario.RelUsuarioAssociado.First(x => !x.DataFim.HasValue);
-
-                            if ((new[] {2, 3, 4}.Contains(rel.AssociadoId) && rel.ValidacaoGarnezo == ValidacaoGarnezo.Validada) || 
-                                (rel.IsAgregado && rel.ValidacaoGarnezo == ValidacaoGarnezo.Validada))                                
-                            {
-                                anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, lastAnuidade.Id, usuario.Id, 1, beneficiarioAnuidade.BeneficiarioBoletoId, true);
-                            }
+                            return UMessage.SendSuccess("Acesso liberado");
+                        }
+                        else
+                        {
+                            return UMessage.SendMessage("Acesso negado! O usuário deve entrar em contato com a secretaria", UMessageType.Error);
                         }
                     }
-                }
-
-                return result;
-            });
-        }
-        public string EnderecoRemove(IEnumerable<int> model)
-        {
-            return Execute("EnderecoRemove", model, unit =>
-            {
-                var repo = unit.GetRepEndereco();
-                var result = repo.EnderecoRemove(model);
-                return result;
-            });
-        }
-        public string EnderecoUpdate(EnderecoUpdateModel model)
-        {
-            return Execute("EnderecoUpdate", model, unit =>
-            {
-                var domain = unit.GetUsuarioDomain();
-                var anuidadeDomain = unit.GetAnuidadeDomain();
-                var repo = unit.GetRepUsuario();
-                var usuario = repo.GetUsuarioById(model.UsuarioId);
-                if (usuario == null || usuario.Login != model.UsuarioLogin)
-                {
-                    return UMessage.SendSuccess(new object[] { "Usuário inválido! Atualize a página e tente novamente.", -1 });
-                }
-                usuario.Atualizado = true;
-                if (model.EnderecoInvalido != null)
-                    usuario.EnderecoInvalido = model.EnderecoInvalido.Value;
-
-                var enderecos = model.NovosEnderecos.Select(ServiceUtils.ConvertChilds<Endereco>);
-                domain.AddEnderecos(usuario, enderecos);
-                
-                var enderecosAtuais = usuario.Enderecos.Count() - model.EnderecosRemovidas.Count();
-                if (!UError.HasErrors() &&
-                    (!model.EnderecosRemovidas.Any() || enderecosAtuais > 0 && unit.GetRepEndereco().DeleteRange(model.EnderecosRemovidas)))
-                {
-                    var lastAnuidade = anuidadeDomain.GetLastAnuidade();
-
-                    var beneficiarioAnuidade = lastAnuidade.BeneficiariosBoletoAnuidade.FirstOrDefault(x => x.Anuidade.AnoAnuidade == DateTime.Now.Year);
-
-                    if (beneficiarioAnuidade != null)
+                    else
                     {
-                        if (usuario.RelUsuarioAssociado.Any(x => !x.DataFim.HasValue))
-                        {
-                            if (usuario.Anuidades.All(x => x.Anuidade.AnoAnuidade != DateTime.Now.Year))
-                            {
-                                var rel = usuario.RelUsuarioAssociado.First(x => !x.DataFim.HasValue);
+                        return UMessage.SendMessage("Seu código não é válido.", UMessageType.Error);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    return UMessage.SendMessage("Ocorreu um erro ao verificar o usuário. Atualize a página e tente novamente.", UMessageType.Error);
+                }
+            });
+        }
 
-                                if ((new[] { 2, 3, 4 }.Contains(rel.AssociadoId) && rel.ValidacaoGarnezo == ValidacaoGarnezo.Validada) ||
-                                    (rel.IsAgregado && rel.ValidacaoGarnezo == ValidacaoGarnezo.Validada))
+        public List<string> GetPaises()
+        {
+            return Execute<List<string>>("GetPaises", null, unit =>
+            {
+                return new List<string>(){"Andorra"
+                                            ,"Emirados Árabes Unidos"
+                                            ,"Afeganistão"
+                                            ,"Antígua e Barbuda"
+                                            ,"Anguilla"
+                                            ,"Albânia"
+                                            ,"Armênia"
+                                            ,"Angola"
+                                            ,"Antártica"
+                                            ,"Argentina"
+                                            ,"Samoa Americana"
+                                            ,"Áustria"
+                                            ,"Austrália"
+                                            ,"Aruba"
+                                            ,"Azerbaijão"
+                                            ,"Bósnia e Herzegovina"
+                                            ,"Barbados"
+                                            ,"Bangladesh"
+                                            ,"Bélgica"
+                                            ,"Burkina Faso"
+                                            ,"Bulgária"
+                                            ,"Barém"
+                                            ,"Burundi"
+                                            ,"Benin"
+                                            ,"São Bartolomeu"
+                                            ,"Bermuda"
+                                            ,"Brunei"
+                                            ,"Bolívia"
+                                            ,"Brasil"
+                                            ,"Bahamas"
+                                            ,"Butão"
+                                            ,"Ilha Bouvet"
+                                            ,"Botswana"
+                                            ,"Belarus"
+                                            ,"Belize"
+                                            ,"Canadá"
+                                            ,"Ilhas Cocos (Keeling)"
+                                            ,"Congo, República Democrática do"
+                                            ,"República Centro-Africana"
+                                            ,"Congo, República do"
+                                            ,"Suíça"
+                                            ,"Costa do Marfim"
+                                            ,"Ilhas Cook"
+                                            ,"Chile"
+                                            ,"Camarões"
+                                            ,"China"
+                                            ,"Colômbia"
+                                            ,"Costa Rica"
+                                            ,"Cuba"
+                                            ,"Cabo Verde"
+                                            ,"Curaçao"
+                                            ,"Ilha Christmas"
+                                            ,"Chipre"
+                                            ,"República Tcheca"
+                                            ,"Alemanha"
+                                            ,"Djibuti"
+                                            ,"Dinamarca"
+                                            ,"Dominica"
+                                            ,"República Dominicana"
+                                            ,"Argélia"
+                                            ,"Equador"
+                                            ,"Estônia"
+                                            ,"Egito"
+                                            ,"Saara Ocidental"
+                                            ,"Eritréia"
+                                            ,"Espanha"
+                                            ,"Etiópia"
+                                            ,"Finlândia"
+                                            ,"Fiji"
+                                            ,"Ilhas Falkland (Malvinas)"
+                                            ,"Micronésia, Estados Federados da"
+                                            ,"Ilhas Feroe"
+                                            ,"França"
+                                            ,"França Metropolitana"
+                                            ,"Gabão"
+                                            ,"Reino Unido"
+                                            ,"Grenada"
+                                            ,"Geórgia"
+                                            ,"Guiana Francesa"
+                                            ,"Guernsey"
+                                            ,"Gana"
+                                            ,"Gibraltar"
+                                            ,"Greenland"
+                                            ,"Gâmbia"
+                                            ,"Guiné"
+                                            ,"Guadelupe"
+                                            ,"Guiné Equatorial"
+                                            ,"Grécia"
+                                            ,"Geórgia do Sul e Ilhas"
+                                            ,"Guatemala"
+                                            ,"Guam"
+                                            ,"Guiné-Bissau"
+                                            ,"Guiana"
+                                            ,"Hong Kong"
+                                            ,"Ilhas Heard and McDonald"
+                                            ,"Honduras"
+                                            ,"Croácia"
+                                            ,"Haiti"
+                                            ,"Hungria"
+                                            ,"Indonésia"
+                                            ,"Irlanda"
+                                            ,"Israel"
+                                            ,"Ilha de Man"
+                                            ,"Índia"
+                                            ,"Território Britânico do Oceano Índico"
+                                            ,"Iraque"
+                                            ,"Irã"
+                                            ,"Islândia"
+                                            ,"Itália"
+                                            ,"Jersey"
+                                            ,"Jamaica"
+                                            ,"Jordânia"
+                                            ,"Japão"
+                                            ,"Quênia"
+                                            ,"Quirguistão"
+                                            ,"Camboja"
+                                            ,"Kiribati"
+                                            ,"Cômoros"
+                                            ,"São Cristóvão e Nevis"
+                                            ,"Coreia do Norte"
+                                            ,"Coreia do Sul"
+                                            ,"Kuwait"
+                                            ,"Ilhas Caiman"
+                                            ,"Cazaquistão"
+                                            ,"Laos"
+                                            ,"Líbano"
+                                            ,"Santa Lúcia"
+                                            ,"Liechtenstein"
+                                            ,"Sri Lanka"
+                                            ,"Libéria"
+                                            ,"Lesoto"
+                                            ,"Lituânia"
+                                            ,"Luxemburgo"
+                                            ,"Letônia"
+                                            ,"Líbia"
+                                            ,"Marrocos"
+                                            ,"Mônaco"
+                                            ,"Moldova"
+                                            ,"Montenegro"
+                                            ,"Saint Martin"
+                                            ,"Madagascar"
+                                            ,"Ilhas Marshall"
+                                            ,"Macedônia"
+                                            ,"Mali"
+                                            ,"Birmânia"
+                                            ,"Mongólia"
+                                            ,"Macao"
+                                            ,"Ilhas Marianas do Norte"
+                                            ,"Martinica"
+                                            ,"Mauritânia"
+                                            ,"Montserrat"
+                                            ,"Malta"
+                                            ,"Ilhas Maurício"
+                                            ,"Maldivas"
+                                            ,"Malawi"
+                                            ,"México"
+                                            ,"Malásia"
+                                            ,"Moçambique"
+                                            ,"Namíbia"
+                                            ,"Nova Caledônia"
+                                            ,"Níger"
+                                            ,"Ilha Norfolk"
+                                            ,"Nigéria"
+                                            ,"Nicarágua"
+                                            ,"Holanda"
+                                            ,"Noruega"
+                                            ,"Nepal"
+                                            ,"Nauru"
+                                            ,"Niue"
+                                            ,"Nova Zelândia"
+                                            ,"Omã"
+                                            ,"Panamá"
+                                            ,"Peru"
+                                            ,"Polinésia Francesa"
+                                            ,"Papua Nova Guiné"
+                                            ,"Filipinas"
+                                            ,"Paquistão"
+                                            ,"Polônia"
+                                            ,"Saint Pierre e Miquelon"
+                                            ,"Ilhas Pitcairn"
+                                            ,"Porto Rico"
+                                            ,"Faixa de Gaza"
+                                            ,"Cisjordânia"
+                                            ,"Portugal"
+                                            ,"Palau"
+                                            ,"Paraguai"
+                                            ,"Qatar"
+                                            ,"Reunião"
+                                            ,"Romênia"
+                                            ,"Sérvia"
+                                            ,"Rússia"
+                                            ,"Ruanda"
+                                            ,"Arábia Saudita"
+                                            ,"Ilhas Salomão"
+                                            ,"Seicheles"
+                                            ,"Sudão"
+                                            ,"Suécia"
+                                            ,"Cingapura"
+                                            ,"Santa Helena, Ascensão e Tristão da Cunha"
+                                            ,"Eslovênia"
+                                            ,"Svalbard"
+                                            ,"Eslováquia"
+                                            ,"Serra Leoa"
+                                            ,"San Marino"
+                                            ,"Senegal"
+                                            ,"Somália"
+                                            ,"Suriname"
+                                            ,"Sudão do Sul"
+                                            ,"São Tomé e Príncipe"
+                                            ,"El Salvador"
+                                            ,"São Martinho"
+                                            ,"Síria"
+                                            ,"Suazilândia"
+                                            ,"Ilhas Turks e Caicos"
+                                            ,"Chad"
+                                            ,"Sul da França e Antártica"
+                                            ,"Togo"
+                                            ,"Tailândia"
+                                            ,"Tadjiquistão"
+                                            ,"Toquelau"
+                                            ,"Timor-Leste"
+                                            ,"Turcomenistão"
+                                            ,"Tunísia"
+                                            ,"Tonga"
+                                            ,"Turquia"
+                                            ,"Trinidad e Tobago"
+                                            ,"Tuvalu"
+                                            ,"Taiwan"
+                                            ,"Tanzânia"
+                                            ,"Ucrânia"
+                                            ,"Uganda"
+                                            ,"Ilhas Menores Distantes dos Estados Unidos"
+                                            ,"Estados Unidos"
+                                            ,"Uruguai"
+                                            ,"Uzbequistão"
+                                            ,"Santa Sé (Cidade do Vaticano)"
+                                            ,"São Vicente e Granadinas"
+                                            ,"Venezuela"
+                                            ,"Ilhas Virgens Britânicas"
+                                            ,"Ilhas Virgens Americanas"
+                                            ,"Vietnã"
+                                            ,"Vanuatu"
+                                            ,"Ilhas Wallis e Futuna"
+                                            ,"Samoa"
+                                            ,"Kosovo"
+                                            ,"Iêmen"
+                                            ,"Maiote"
+                                            ,"África do Sul"
+                                            ,"Zâmbia"
+                                            ,"Zimbábue"};
+            });
+        }
+
+        public string GetUsuarioForProntMed(string usuarioLogin)
+        {
+            return Execute<string>("GetUsuarioForProntMed", usuarioLogin, unit =>
+            {
+                try
+                {
+                    ProntMedUsuarioModel user = unit.GetUsuarioDomain().GetUsuarioForProntMed(usuarioLogin);
+                    if (user != null)
+                    {
+                        return UMessage.SendMessage(user, Business.Utils.UMessageType.Success);
+                    }
+                    return UMessage.SendMessage("Usuário não encontrado no sistema SGUn.", Business.Utils.UMessageType.Information);
+                }
+                catch (Exception ex)
+                {
+                    return UMessage.SendMessage(ex.Message, UMessageType.Error);
+                }
+            });
+        }
+
+        public string GetPagSeguroNotification(PagSeguroNotificationModel data)
+        {
+            return Execute<string>("GetPagSeguroNotification", data, unit =>
+            {
+                try
+                {
+                    var isSandbox = Convert.ToBoolean(UAppSettings.GetSetting("PagSeguroSandBox"));
+                    PagSeguroNotificationModel notification = data;
+                    CobrancaDomain d = unit.GetCobrancaDomain();
+                    RepCobranca repCobranca = unit.GetRepCobranca();
+
+                    AccountCredentials credentials = PagSeguroConfiguration.Credentials(isSandbox);
+                    if (notification.NotificationType == "transaction")
+                    {
+                        //Retorna dados da transação
+                        Transaction Transaction = NotificationService.CheckTransaction(credentials, notification.NotificationCode);
+                        string reference = Transaction.Reference;
+                        //...buscar a cobrança pela referencia
+                        Cobranca cobranca = repCobranca.GetCobrancaByRefPagSeguro(reference);
+                        //Boleto, Cartão de Crédito, Cartão de Débito
+                        int opcaoPagamento = (int)cobranca.Pagamento.OpcaoPagamento;
+                        //Salvar Notificação
+                        d.SaveNotificationPagSeguro(new NotificacaoPagSeguroModel
+                        {
+                            CobrancaId = cobranca.Id,
+                            NotificationCode = notification.NotificationCode,
+                            TransactionStatus = Transaction.TransactionStatus,
+                            DataRecebimento = Transaction.LastEventDate,
+                            ValorRecebido = Transaction.NetAmount,
+                            ValorDesconto = Transaction.DiscountAmount
+                        });
+
+                        //Baixa em cobrança
+                        switch (Transaction.TransactionStatus)
+                        {
+                            case 3:
+                                //processa pagamento da cobrança
+                                ProcessarRecebimentoBoletoModel processarRecebimentoBoletoPagSeguro = new SgunModels.Models.ProcessarRecebimentoBoletoModel()
                                 {
-                                    anuidadeDomain.GeraAnuidadeUnicaNoBoleto(unit, lastAnuidade.Id, usuario.Id, 1, beneficiarioAnuidade.BeneficiarioBoletoId, true);
-                                }
-                            }
+                                    CobrancaId = cobranca.Id,
+                                    DataRecebimento = Transaction.LastEventDate,
+                                    ValorRecebido = Transaction.NetAmount,
+                                    ValorDesconto = Transaction.DiscountAmount,
+                                    TipoBaixa = SgunModels.Models.EnumGlobalModel.TipoBaixa.AgenciaBancaria,
+                                    OpcaoPagamento = (SgunModels.Models.EnumGlobalModel.OpcaoPagamento)opcaoPagamento,
+                                    Observacao = "Baixa automática PagSeguro"
+                                };
+                                new CaltevoServiceBusiness(_test).ProcessRecebimentoBoletoOuCartao(processarRecebimentoBoletoPagSeguro);
+                                break;
+                            case 7:
+                                //Cancela cobrança
+                                CancelaCobrancaModel cobrancaModel = new CancelaCobrancaModel()
+                                {
+                                    Observation = "Cancelado PagSeguro",
+                                    Token = cobranca.TokenCobranca,
+                                    IsNotificationPagSeguro = true
+                                };
+                                CancelaCobranca(cobrancaModel);
+                                break;
                         }
+
+                    }
+
+                    return string.Empty;
+                }
+                catch (Exception ex)
+                {
+                    UError.AddMessage(ex.Message);
+                    return UMessage.SendErrors();
+                }
+            });
+        }
+
+        public string CreatePagSeguroSession()
+        {
+            return Execute<string>("CreatePagSeguroSession", null, unit =>
+            {
+                try
+                {
+                    return unit.GetEventoDomain().CreateSessionPagSeguro();
+                }
+                catch (Exception ex)
+                {
+                    return ex.Message;
+                }
+            });
+        }
+
+        #endregion
+
+        #region Anuidade
+
+        #region use
+
+        /// <summary>
+        /// Este método recebe o modelo filho ImportaAnuidadeSendModel, converte os dados BINARY de Model.Data para arquivo em disco, por fim passa o endereço do dados e carrega ele em um stream _File
+        /// </summary>
+        public string ProcessArquivoDeImportaAnuidade(ImportaAnuidadeSendModel model, string path)
+        {
+            var delegat = new AsyncExecute((methodName, m, func) =>
+            {
+                UError.ClearMessages();
+                using (var u = CreateUnitOfWork())
+                {
+                    return func(u);
+                }
+            });
+            bool processar = false;
+            string short_path = path + "/Arquivos/TempAnuidade/" + DateTime.Now.ToString().Replace("/", "-").Replace(" ", "_").Replace(":", "-") + ".xls";
+
+            //Part 2
+            string response = Execute<string>("ProcessArquivoDeImportaAnuidade", model.Arquivo, unit =>
+            {
+                if (unit.GetRepImportaAnuidade().Where(x => x.Arquivo == model.Arquivo).Any())
+                {
+                    return UMessage.SendMessage("Arquivo ja foi importado anteriormente.", UMessageType.Information);
+                }
+                //Part 1
+                using (MemoryStream ms = new MemoryStream(model.Data))
+                {
+                    using (FileStream file = new FileStream(short_path, FileMode.Create, FileAccess.ReadWrite))
+                        ms.WriteTo(file);
+                }
+                processar = true;
+                return UMessage.SendSuccess("O arquivo esta sendo processado e pode demorar algumas horas, ao fim do processo será enviado uma notificação no topo da página com o resultado do processo.");
+            });
+
+            //Part 3
+            if (processar)
+            delegat.BeginInvoke("ProcessArquivoDeImportaAnuidade", model.Arquivo, unit =>
+            {
+                AnuidadeDomain d = unit.GetAnuidadeDomain();
+                using (FileStream file = new FileStream(short_path, FileMode.Open, FileAccess.ReadWrite))
+                {
+                    d.LerArquivoImportaAnuidade(model.Arquivo, file, unit);
+                }
+                return "";
+            }, ar =>
+            {
+                try
+                {
+                    delegat.EndInvoke(ar);
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Trace.TraceError(ex.ToString());
+                }
+            }, null);
+            
+            return response;
+        }
+
+        public ListModel<ImportaAnuidadeModel> GetAllImportaAnuidade(ListModelWithFilter<BuscaImportaAnuidadeModel> model)
+        {
+            return Execute<ListModel<ImportaAnuidadeModel>>("GetAllImportaAnuidade", model, unit =>
+            {
+                var repImport = unit.GetRepImportaAnuidade();
+                BuscaImportaAnuidade f = model.Filtro.ConvertChilds<BuscaImportaAnuidade>();
+
+                return new UDataTable<ImportaAnuidadeModel, ImportaAnuidadeModel>(
+                       repImport.GetImportaAnuidadeByFilter(f)
+                       .ToList().Select(m => m.ConvertChilds<ImportaAnuidadeModel>())
+                       .AsQueryable(), 25)
+                       .GetResultModel(model, unit, true);
+            });
+        }
+        public ImportaAnuidadeModel GetImportaAnuidadeById(int model)
+        {
+            return Execute<ImportaAnuidadeModel>("GetImportaAnuidadeById", model, unit =>
+            {
+                return unit.GetRepImportaAnuidade().First(x => x.Id == model).ConvertChilds<ImportaAnuidadeModel>();
+            });
+        }
+        #endregion
+        #endregion
+
+        #region Metodos Base
+
+        private const string _serviceName = "SgunService";
+
+        private bool _test;
+
+        private UnitOfWork CreateUnitOfWork()
+        {
+            return new UnitOfWork();
+        }
+
+        private T Execute<T>(Func<UnitOfWork, T> func, [System.Runtime.CompilerServices.CallerMemberName] string methodName = "")
+        {
+            return Execute(methodName, null, func);
+        }
+
+        private T UDataTable<T>(Func<UnitOfWork, T> func, [System.Runtime.CompilerServices.CallerMemberName] string methodName = "")
+        {
+            return Execute(methodName, null, func);
+        }
+
+        private T Session<T>(Func<UnitOfWork, T> func, [System.Runtime.CompilerServices.CallerMemberName] string methodName = "")
+        {
+            return Execute(methodName, null, func);
+        }
+
+        public T Execute<T>(string methodName, object model, Func<UnitOfWork, T> func)
+        {
+            UError.ClearMessages();
+
+            T retorno = default(T);
+            try
+            {
+                using (var unit = new UnitOfWork())
+                {
+                    RepAplicacao repAplicacao = unit.GetRepAplicacao();
+
+                    var originDomain = "";
+                    string[] credentials = new string[2];
+
+                    if (!_test)
+                    {
+                        originDomain = ServiceUtils.GetUrlReferer();
+                        credentials = ServiceUtils.GetDecodedCredentialsForHeader("Basic") ?? new string[2];
+                    }
+
+                    if (repAplicacao.AllowAccess(originDomain, credentials[0], credentials[1], _serviceName, methodName, new object[] { JsonConvert.SerializeObject(model) }) || _test)
+                    {
+                        retorno = func.Invoke(unit);
+                    }
+                    else
+                    {
+                        OutgoingWebResponseContext response = WebOperationContext.Current.OutgoingResponse;
+                        response.StatusCode = System.Net.HttpStatusCode.Unauthorized;
+                        response.StatusDescription = "Esta aplicação não tem acesso a este serviço!";
                     }
                 }
-
-                if (!UError.HasErrors())
-                {
-                    usuario.LastModifiedByUsuarioId = model.UsuarioLogadoId;
-                    usuario.DataAlteracao = DateTime.Now;
-                    usuario.EnderecoInvalido = model.EnderecoInvalido ?? false;
-
-                    repo.Update(usuario);
-                    repo.SaveChanges();
-                }                
-
-                return UError.HasErrors() ? UMessage.SendErrors() : UMessage.SendSuccess("Endereços salvos com sucesso!");
-            });
-        }
-        public string TelefoneAdd(TelefoneAddModel model)
-        {
-            return Execute("TelefoneAdd", model, unit =>
+            }
+            catch (Exception ex)
             {
-                var domain = unit.GetUsuarioDomain();
-                var usuario = unit.GetRepUsuario().GetUsuarioById(model.UserID);
-                usuario.Atualizado = true;
+                OutgoingWebResponseContext response = WebOperationContext.Current.OutgoingResponse;
+                response.StatusCode = System.Net.HttpStatusCode.InternalServerError;
+                response.StatusDescription = ex.Message;
+            }
 
-                var telefones = model.Telefones.Select(ServiceUtils.ConvertChilds<Telefone>);
-                var result = domain.TelefoneAdd(usuario, telefones);
-                return result;
-            });
+            return retorno;
         }
-        public string TelefoneRemove(IEnumerable<int> model)
-        {
-            return Execute("TelefoneRemove", model, unit =>
-            {
-                var repo = unit.GetRepTelefone();
-                var result = repo.TelefoneRemove(model);
-                return result;
-            });
-        }
-        public string TelefoneUpdate(TelefoneUpdateModel model)
-        {
-            return Execute("TelefoneUpdate", model, unit =>
-            {
-                var domain = unit.GetUsuarioDomain();
-                var repo = unit.GetRepUsuario();
-                var usuario = repo.GetUsuarioById(model.UsuarioId);
-                if (usuario == null || usuario.Login != model.UsuarioLogin)
-                {
-                    return UMessage.SendSuccess(new object[] { "Usuário inválido! Atualize a página e tente novamente.", -1 });
-                }
-                usuario.Atualizado = true;
 
-                var telefones = model.NovosTelefones.Select(ServiceUtils.ConvertChilds<Telefone>);
-                //Add
-                if (!model.TelefonesRemovidos.Any() || unit.GetRepTelefone().DeleteRange(model.TelefonesRemovidos))
-                {
-                    domain.AddTelefones(usuario, telefones);
-                }
-                
-                if (!UError.HasErrors())
-                {
-                    usuario.LastModifiedByUsuarioId = model.UsuarioLogadoId;
-                    usuario.DataAlteracao = DateTime.Now;
-
-                    repo.Update(usuario);
-                    repo.SaveChanges();
-                }
-                
-                return UError.HasErrors() ? UMessage.SendErrors() : UMessage.SendSuccess("Telefones salvos com sucesso!");
-            });
-        }
-        public string EmailAdd(EmailAddModel model)
+        private ReturnModel ExecutaServico<T>(Func<UnitOfWork, T> act, bool salvar = false, [System.Runtime.CompilerServices.CallerMemberName] string methodName = "")
         {
-            return Execute("EmailAdd", model, unit =>
+            return Execute(methodName, null, unit =>
             {
-                var domain = unit.GetUsuarioDomain();
-                var usuario = unit.GetRepUsuario().GetUsuarioById(model.UserID);
-                usuario.Atualizado = true;
-
-                var emails = model.Emails.Select(ServiceUtils.ConvertChilds<Email>);
-                var result = domain.EmailAdd(usuario, emails);
-                
-                return result;
-            });
-        }
-        public string EmailRemove(IEnumerable<int> model)
-        {
-            return Execute("EmailRemove", model, unit =>
-            {
-                var repo = unit.GetRepEmail();
-                var result = repo.EmailRemove(model);
-                return result;
-            });
-        }
-        public string EmailUpdate(EmailUpdateModel model)
-        {
-            return Execute("EmailUpdate", model, unit =>
-            {
-                var domain = unit.GetUsuarioDomain();
-                var repo = unit.GetRepUsuario();
-                var usuario = repo.GetUsuarioById(model.UsuarioId);
-                if (usuario == null || usuario.Login != model.UsuarioLogin)
+                T dados = act(unit);
+                if (salvar && !UError.HasErrors())
                 {
-                    return UMessage.SendSuccess(new object[] { "Usuário inválido! Atualize a página e tente novamente.", -1 });
-                }
-                usuario.Atualizado = true;
-
-                var emails = model.NovosEmails.Select(ServiceUtils.ConvertChilds<Email>);
-                //Add
-                if (!model.EmailsRemovidos.Any() || unit.GetRepEmail().DeleteRange(model.EmailsRemovidos))
-                {
-                    domain.AddEmails(usuario, emails);
+                    unit.SaveChanges();
                 }
 
-                if (!UError.HasErrors())
-                {
-                    usuario.LastModifiedByUsuarioId = model.UsuarioLogadoId;
-                    usuario.DataAlteracao = DateTime.Now;
-
-                    repo.Update(usuario);
-                    repo.SaveChanges();
-                }
-                
-                return UError.HasErrors() ? UMessage.SendErrors() : UMessage.SendSuccess("Emails salvos com sucesso!");
+                return new ReturnModel { Sucesso = !UError.HasErrors(), Mensagem = UError.GetErrors(" "), Retorno = dados };
             });
         }
 
+        private void AssertUsuarioLogado()
+        {
+            if (_test)
+            {
+                return;
+            }
+
+            WebHeaderCollection headers = WebOperationContext.Current.IncomingRequest.Headers;
+            string guid = headers["guid"];
+            string usCookie = headers["us_cookie"];
+            if (string.IsNullOrEmpty(guid) || string.IsNullOrEmpty(usCookie))
+            {
+                throw new UnauthorizedAccessException("Usuário não está logado.");
+            }
+
+            using (var unit = new UnitOfWork())
+            {
+                RepUsuario repUsuario = unit.GetRepUsuario();
+                int usuarioId = repUsuario.GetCookie(guid, usCookie).Id;
+                if (!repUsuario.Any(x => x.Id == usuarioId))
+                {
+                    throw new UnauthorizedAccessException("Usuário não está logado.");
+                }
+            }
+        }
+        #endregion
     }
 }
