@@ -522,40 +522,7 @@ namespace WebServiceBusiness
 
             foreach (var acoResultado in quesitoResultado)
             {
-                var respostaResultado =  acoResultado.Resposta;
-
-                switch(respostaResultado?.Substring(0, 1))
-                {
-                    case "1":
-                        respostaResultado = "Pouca dificuldade" + respostaResultado.Substring(1);
-                        break;
-                    case "2":
-                        respostaResultado = "Muita dificuldade" + respostaResultado.Substring(1);
-                        break;
-                    case "3":
-                        respostaResultado = "Impossibilitado" + respostaResultado.Substring(1);
-                        break;
-                    case "4":
-                        respostaResultado = "NÃO FAZ" + respostaResultado.Substring(1);
-                        break;
-                    default:
-                        respostaResultado = acoResultado.Resposta;
-                        break;
-                }
-                switch (respostaResultado?[respostaResultado.Length-1].ToString())
-                {
-                    case "A":
-                        respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Sem ajuda");
-                        break;
-                    case "B":
-                        respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Com ajuda técnica (especifica)");
-                        break;
-                    case "C":
-                        respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Com outro tipo de ajuda");
-                        break;
-                    default:
-                        break;
-                }
+                var respostaResultado = DescricaoResposta(acoResultado.Resposta);
 
                 var testsModel = new TestesAcoModel
                 {
@@ -714,40 +681,7 @@ namespace WebServiceBusiness
 
             foreach (var acoResultado in quesitoResultado)
             {
-                var respostaResultado = acoResultado.Resposta;
-
-                switch (respostaResultado?.Substring(0, 1))
-                {
-                    case "1":
-                        respostaResultado = "Pouca dificuldade" + respostaResultado.Substring(1);
-                        break;
-                    case "2":
-                        respostaResultado = "Muita dificuldade" + respostaResultado.Substring(1);
-                        break;
-                    case "3":
-                        respostaResultado = "Impossibilitado" + respostaResultado.Substring(1);
-                        break;
-                    case "4":
-                        respostaResultado = "NÃO FAZ" + respostaResultado.Substring(1);
-                        break;
-                    default:
-                        respostaResultado = acoResultado.Resposta;
-                        break;
-                }
-                switch (respostaResultado?[respostaResultado.Length - 1].ToString())
-                {
-                    case "A":
-                        respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Sem ajuda");
-                        break;
-                    case "B":
-                        respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Com ajuda técnica (especifica)");
-                        break;
-                    case "C":
-                        respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Com outro tipo de ajuda");
-                        break;
-                    default:
-                        break;
-                }
+                var respostaResultado = DescricaoResposta(acoResultado.Resposta);
 
                 var testsModel = new TestesAcoModel
                 {
@@ -781,6 +715,46 @@ namespace WebServiceBusiness
             }
 
             return resultado;
+        }
+
+        private static string DescricaoResposta(string resposta)
+        {
+            var respostaResultado = resposta;
+
+            switch(respostaResultado?.Substring(0, 1))
+            {
+                case "1":
+                    respostaResultado = "Pouca dificuldade" + respostaResultado.Substring(1);
+                    break;
+                case "2":
+                    respostaResultado = "Muita dificuldade" + respostaResultado.Substring(1);
+                    break;
+                case "3":
+                    respostaResultado = "Impossibilitado" + respostaResultado.Substring(1);
+                    break;
+                case "4":
+                    respostaResultado = "NÃO FAZ" + respostaResultado.Substring(1);
+                    break;
+                default:
+                    respostaResultado = resposta;
+                    break;
+            }
+            switch (respostaResultado?[respostaResultado.Length-1].ToString())
+            {
+                case "A":
+                    respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Sem ajuda");
+                    break;
+                case "B":
+                    respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Com ajuda técnica (especifica)");
+                    break;
+                case "C":
+                    respostaResultado = String.Concat(respostaResultado.Substring(0, respostaResultado.Length - 1), "-Com outro tipo de ajuda");
+                    break;
+                default:
+                    break;
+            }
+
+            return respostaResultado;
         }
 
         #region EDIS
