@@ -446,7 +446,7 @@ namespace WebServiceBusiness
             {
                 throw new ArgumentException("Nome de arquivo inválido.", nameof(extension));
             }
-            if (!new[] { ".pdf", ".jpg", ".jpeg", ".png", ".doc", ".docx" }.Contains((extension ?? string.Empty).ToLower()))
+            if (!ExtensoesDocumento.Contains((extension ?? string.Empty).ToLower()))
             {
                 throw new ArgumentException("Arquivo com formato inválido.", nameof(extension));
             }

@@ -21,6 +21,8 @@ namespace WebServiceBusiness
 {
     public partial class SgunServiceBusiness
     {
+        private static readonly string[] ExtensoesDocumento = { ".pdf", ".jpg", ".jpeg", ".png", ".doc", ".docx" };
+
         public string UploadCategoriaPEC(UploadCategoriaModel model, string path)
         {
             return Execute<string>("UploadCategoriaPEC", model, (unit) =>
@@ -96,7 +98,7 @@ namespace WebServiceBusiness
                             "Usuário inválido! Atualize a página e tente novamente.", -1
                         });
 
-                    if (!new string[] { ".pdf", ".jpg", ".jpeg", ".png", ".doc", ".docx" }.Contains((model.Extension ?? string.Empty).ToLower()))
+                    if (!ExtensoesDocumento.Contains((model.Extension ?? string.Empty).ToLower()))
                         return UMessage.SendMessage(new
                         {
                             text = "Arquivo com formato inválido."

@@ -70,6 +70,14 @@ namespace Business
             return Include("Pagamento.Recebivel").FirstOrDefault(x => x.Id == id);
         }
 
+        private IQueryable<Cobranca> FiltraPorRegional(IQueryable<Cobranca> queryCobrancas, int regional)
+        {
+            var repCidadeRegional = new RepCidadeRegional(_context);
+            var cidades = repCidadeRegional.Where(x => x.RegionalId == regional).Select(x => x.Cidade).ToArray();
+            return queryCobrancas.Where(c => (cidades.Contains(c.UsuarioCobranca.EnderecoCobranca.Cidade) || !c.UsuarioCobranca.EnderecoCobranca.Estado.Equals("SP"))
+                && c.UsuarioCobranca.TipoAssociacao == Data.Entities.Financeiro.TipoAssociacao.Associado);
+        }
+
         public IQueryable<Cobranca> GetCobrancaByFilter(CobrancaFiltro filtro)
         {
 
@@ -87,10 +95,7 @@ namespace Business
 
             if (filtro.Regional > 0)
             {
-                var repCidadeRegional = new RepCidadeRegional(_context);
-                var cidades = repCidadeRegional.Where(x => x.RegionalId == filtro.Regional).Select(x => x.Cidade).ToArray();
-                queryCobrancas = queryCobrancas.Where(c => (cidades.Contains(c.UsuarioCobranca.EnderecoCobranca.Cidade) || !c.UsuarioCobranca.EnderecoCobranca.Estado.Equals("SP"))
-                    && c.UsuarioCobranca.TipoAssociacao == Data.Entities.Financeiro.TipoAssociacao.Associado);
+                queryCobrancas = FiltraPorRegional(queryCobrancas, filtro.Regional);
             }
 
             if (!string.IsNullOrEmpty(filtro.LoginUsuario))
@@ -352,10 +357,7 @@ namespace Business
             filtroCobranca.Regional = filtro.Regional;
             if (filtroCobranca.Regional > 0)
             {
-                var repCidadeRegional = new RepCidadeRegional(_context);
-                var cidades = repCidadeRegional.Where(x => x.RegionalId == filtroCobranca.Regional).Select(x => x.Cidade).ToArray();
-                queryCobranca = queryCobranca.Where(c => (cidades.Contains(c.UsuarioCobranca.EnderecoCobranca.Cidade) || !c.UsuarioCobranca.EnderecoCobranca.Estado.Equals("SP"))
-                    && c.UsuarioCobranca.TipoAssociacao == Data.Entities.Financeiro.TipoAssociacao.Associado);
+                queryCobranca = FiltraPorRegional(queryCobranca, filtroCobranca.Regional);
             }
             Enum.TryParse(filtro.TipoBuscaCobranca, out statusCobranca);
             Int32.TryParse(filtro.Busca, out buscaInt);
