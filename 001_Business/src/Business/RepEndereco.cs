@@ -63,7 +63,7 @@ namespace Business
         {
             int usuarioId = ObterUsuarioId(listIds.First());
 
-            if (Where(x => x.Usuario.Id == usuarioId && !listIds.Contains(x.Id)).Count() < 1)
+            if (!Any(x => x.Usuario.Id == usuarioId && !listIds.Contains(x.Id)))
                 return UMessage.SendMessage("Não é possível excluir o único registro de endereço relacionado a este usuário.", UMessageType.Fault);
             try
             {

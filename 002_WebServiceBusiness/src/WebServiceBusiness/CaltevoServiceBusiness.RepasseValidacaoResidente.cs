@@ -139,8 +139,9 @@ namespace WebServiceBusiness
                 var domain = unit.GetUsuarioDomain();
                 var usuario = domain.repUsuario.GetUsuarioById(usuarioId);
                 string message = "";
+                var semEnderecoCobranca = usuario.Enderecos == null || usuario.Enderecos.All(x => !x.DeCobranca);
 
-                if (usuario.Enderecos == null || usuario.Enderecos.All(x => !x.DeCobranca))
+                if (semEnderecoCobranca)
                 {
                     message = UMessage.SendSuccess("Não é possivel aprovar o documento de um usuário sem endereço de cobrança.");
                 }
@@ -152,7 +153,7 @@ namespace WebServiceBusiness
                 bool isResidenteAgregado = false;
                 var relUsuarioAssociado = usuario.RelUsuarioAssociado.Where(x => !x.DataFim.HasValue).FirstOrDefault();
                 if (relUsuarioAssociado != null) { isResidenteAgregado = unit.GetRepUsuario().IsAgregadoOrResidenteOrCorrespondente(relUsuarioAssociado.AssociadoId, true); }
-                if (isResidenteAgregado && string.IsNullOrEmpty(motivoReprovacao) && usuario.Enderecos != null && usuario.Enderecos.Any(x => x.DeCobranca))
+                if (isResidenteAgregado && string.IsNullOrEmpty(motivoReprovacao) && !semEnderecoCobranca)
                 {
                     new SgunServiceBusiness().GeraCobrancaAgregadoOrResidenteOrCorrespondente(unit, usuario, atendente);
                 }

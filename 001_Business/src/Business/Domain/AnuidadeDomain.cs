@@ -817,7 +817,7 @@ namespace Business.Domain
                 var pagamentos = cobrancas.Select(x => x.Pagamento).Where(x => x != null).ToList();
                 List<DetalheRemessaItau> remessasItau = null;
 
-                if (pagamentos.Any(x => x != null))
+                if (pagamentos.Any())
                 {
                     remessasItau = pagamentos.SelectMany(x => x.DetalheRemessaItau).ToList();
                 }
@@ -842,7 +842,7 @@ namespace Business.Domain
                     remessasItau.ForEach(repRemessaItau.Delete);
                 }
 
-                if (pagamentos.Any(x => x != null) && pagamentos.Any())
+                if (pagamentos.Any())
                 {
                     var pagIds = pagamentos.Select(x => x.Id).ToArray();
 
