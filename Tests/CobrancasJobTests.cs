@@ -269,6 +269,10 @@ namespace Tests
             var porLogin = JObject.Parse(host.Post("sgun/GetAllCobrancaByFilter", new { Filter = new { Busca = user.Login }, RowStart = 0 }).Item2);
             Assert.Equal("Avulsa revista", (string)porNome.Single()["DescricaoCobranca"]);
             Assert.Equal(id, (int)porLogin["List"].Single()["Id"]);
+            // The list of all charges gives the page asked for, each with its payer.
+            var pagina = JObject.Parse(host.Post("sgun/GetAllCobranca", new { RowStart = 0, RowsDisplay = 1, SortCol = "Id", SortDir = "desc", Search = "Avulsa revista" }).Item2);
+            Assert.Equal(id, (int)pagina["List"].Single()["Id"]);
+            Assert.Equal(user.Nome, (string)pagina["List"].Single()["UsuarioCobranca"]["Nome"]);
         }
 
         [Fact]

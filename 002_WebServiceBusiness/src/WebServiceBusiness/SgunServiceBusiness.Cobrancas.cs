@@ -397,9 +397,10 @@ namespace WebServiceBusiness
                 var repCob = unit.GetRepCobranca();
                 var query = new UDataTable<Cobranca, CobrancaModel>(repCob.GetAll(), 25);
 
-                var cobrancas = repCob.GetAll().ToList().Select(x => x.ConvertChilds<CobrancaModel>()).ToList();
-
                 var result = query.GetResultModel(model, unit, false);
+
+                var ids = result.List.Select(x => x.Id).ToList();
+                var cobrancas = repCob.Where(x => ids.Contains(x.Id)).ToList().OrderBy(x => ids.IndexOf(x.Id)).Select(x => x.ConvertChilds<CobrancaModel>()).ToList();
 
                 result.List.Clear();
                 result.List.AddRange(cobrancas);
