@@ -110,7 +110,7 @@ namespace Tests
                 context.Faturas.AddRange(new[]
                 {
                     fatura(i1, p1, OpcaoPagamento.Dinheiro, 100, true, 1), fatura(i2, p2, OpcaoPagamento.Cielo, 200, false, 1),
-                    fatura(i5, p4, OpcaoPagamento.Dinheiro, 50, true, 2), fatura(i4, p3, OpcaoPagamento.Dinheiro, 70, true, 1), semPagamento
+                    fatura(i5, p4, OpcaoPagamento.Cheque, 50, true, 2), fatura(i4, p3, OpcaoPagamento.Dinheiro, 70, true, 1), semPagamento
                 });
                 context.SaveChanges();
             }
@@ -130,8 +130,11 @@ namespace Tests
             Assert.Equal(1m, (decimal)Label(porTipo, "Medico " + tag + " - Não Sócio")["Valor1"]);
             Assert.DoesNotContain(porTipo, x => (string)x["Label"] == "Aspirante " + tag + " - Sócio");
 
-            // Unpaid rows come first, then paid ones: Efetivo has 200 unpaid by card and 100 paid in cash.
-            var porMeio = JArray.Parse(host.Post("sgun/EstatisticasPorCategoriaEMeioPgto", filtro).Item2).Where(x => (string)x["Label"] == "Efetivo " + tag + " - Sócio").ToList();
+            // Unpaid rows come first, then paid ones: Efetivo has 200 unpaid by card and 100 paid in cash, Medico 50 paid by cheque.
+            var meios = JArray.Parse(host.Post("sgun/EstatisticasPorCategoriaEMeioPgto", filtro).Item2);
+            var porMeio = meios.Where(x => (string)x["Label"] == "Efetivo " + tag + " - Sócio").ToList();
+            var chequeMedico = meios.Last(x => (string)x["Label"] == "Medico " + tag + " - Não Sócio");
+            Assert.Equal(new[] { 0m, 0m, 50m }, new[] { (decimal)chequeMedico["Valor1"], (decimal)chequeMedico["Valor2"], (decimal)chequeMedico["Valor5"] });
             Assert.Equal(2, porMeio.Count);
             Assert.Equal(200m, (decimal)porMeio[0]["Valor2"]);
             Assert.Equal(100m, (decimal)porMeio[1]["Valor1"]);

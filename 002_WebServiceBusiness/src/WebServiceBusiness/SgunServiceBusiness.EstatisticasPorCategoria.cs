@@ -279,7 +279,7 @@ namespace WebServiceBusiness
                                                   .DefaultIfEmpty(0m)
                                                   .Sum(),
                                               Valor5 = grp.Where(
-                                                      y => y.OpcaoPagamento == OpcaoPagamento.Cielo && y.Pago == true)
+                                                      y => y.OpcaoPagamento == OpcaoPagamento.Cheque && y.Pago == true)
                                                   .Select(y => y.ValorLiquido)
                                                   .DefaultIfEmpty(0m)
                                                   .Sum()
