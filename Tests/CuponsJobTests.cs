@@ -197,6 +197,34 @@ namespace Tests
         }
 
         [Fact]
+        public void PecLoginWithACouponRegistersAPaidAssociateOnce()
+        {
+            // The PEC is the event that the setting EventoPEC names (Id 1); a paid associate with no registration gets one with the coupon.
+            var socia = NovoUsuario("Sócia PEC");
+            var codigo = Codigo();
+            Executa(c =>
+            {
+                c.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO Associado (Id, Tipo, RequerDocumento, IsHidden, AcessoApc) VALUES (1, 'Titular', 0, 0, 1)");
+                c.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO Aplicacao (Id, Nome, Url, TestUrl, Token, SecretToken, TestToken, TestSecretToken) VALUES (5, 'PEC', 'http://pec.local', 'http://pec.local', '" + Guid.NewGuid() + "', '" + Guid.NewGuid() + "', '" + Guid.Empty + "', '" + Guid.Empty + "')");
+                var pec = c.Set<Evento>().Find(1) ?? c.Set<Evento>().Add(new Evento { Descricao = "PEC", DataCadastro = DateTime.Now, DataAtualizacao = DateTime.Now, DataInicial = DateTime.Today, DataFinal = DateTime.Today });
+                pec.CategoriaPrazoEvento.Add(new EventoCategoriaPrazo { Categoria = 1, TipoAssociacao = TipoAssociacaoE.Associado, Prazo = DateTime.Today.AddMonths(1), Valor = 100 });
+                if (!pec.BeneficiariosBoletoEvento.Any())
+                    pec.BeneficiariosBoletoEvento.Add(new BeneficiariosBoletoEvento { StatusAtivo = true, DataCadastro = DateTime.Now, BeneficiarioBoleto = new Data.Entities.Global.BeneficiarioBoleto { CodigoBanco = "341", Agencia = "1234", ContaCorrente = "54321", DigitoContaCorrente = "1", Carteira = 109, Especie = "DM", CpfCnpj = "11222333000181", NomeTitular = "Associação" } });
+                var ano = DateTime.Today <= new DateTime(DateTime.Today.Year, 3, 31) ? DateTime.Today.Year - 1 : DateTime.Today.Year;
+                var anuidade = c.Set<Data.Entities.Anuidade.Anuidade>().FirstOrDefault(a => a.AnoAnuidade == ano) ?? new Data.Entities.Anuidade.Anuidade { AnoAnuidade = ano, Descricao = "Anuidade " + ano };
+                var usuario = c.Set<Usuario>().Find(socia.Id);
+                usuario.Senha = Cripto.XoftEncode("abc123", UAppSettings.GetSetting("Keyword"));
+                usuario.RelUsuarioAssociado.Add(new RelUsuarioAssociado { AssociadoId = 1, DataIni = DateTime.Now });
+                usuario.Anuidades.Add(new Data.Entities.Anuidade.AnuidadeGerada { Anuidade = anuidade, DataCadastro = DateTime.Now, Cobranca = new Cobranca { OrigemCobranca = "Anuidade", DataCadastro = DateTime.Now, StatusCobranca = StatusCobranca.Paga,
+                    UsuarioCobranca = new UsuarioCobranca { LoginUsuario = usuario.Login, Nome = usuario.Nome, EnderecoCobranca = new EnderecoCobranca { Cidade = "Recife" } } } });
+            });
+            host.Msg("sgun/AddCupom", new { EventoId = 1, Cupons = new[] { new { EventoId = 1, CodigoIdentificador = codigo, Descricao = "PEC " + codigo, DataEmissao = DateTime.Today, DataValidade = DateTime.Today.AddMonths(3), QuantidadeInscricoes = 1, TipoControle = 2, DescontoPorPorcentagem = 100 } } });
+
+            Assert.Equal(0, (int)host.Msg("sgun/LoginPECWithCupom", new { UserName = socia.Login, Password = "abc123", CupomCode = codigo })["type"]);
+            Executa(c => Assert.Single(c.Set<Inscricao>().Where(i => i.EventoId == 1 && i.UsuarioEvento.LoginUsuario == socia.Login)));
+        }
+
+        [Fact]
         public void NegotiatedCouponsAreCountedByLotAndOnlyOpenLotsAreListed()
         {
             var negociadora = NovoUsuario("Negociadora");

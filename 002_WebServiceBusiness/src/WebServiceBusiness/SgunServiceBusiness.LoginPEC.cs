@@ -373,7 +373,7 @@ namespace WebServiceBusiness
 					{
 						usuario.PathFoto = ConfigurationManager.AppSettings["UrlPath"] + usuario.PathFoto;
 					}
-					bool flag = status.TipoCadastro == EnumGlobalModel.TipoAssociacao.Associado && !status.PagouAnuidade;
+					bool flag = status.TipoCadastro == EnumGlobalModel.TipoAssociacao.Associado && status.PagouAnuidade;
 					bool num = status.TipoCadastro == EnumGlobalModel.TipoAssociacao.Associado && !status.PagouAnuidade;
 					bool flag2 = status.TipoCadastro == EnumGlobalModel.TipoAssociacao.NaoAssociado;
 					if (flag && inscricao == null)
