@@ -1648,7 +1648,7 @@ namespace Business.Domain
             }
             catch (Exception ex)
             {
-                UMessage.SendMessage(ex.Message, UMessageType.Error);
+                UError.AddMessage(ex.Message);
             }
 
             return processado;

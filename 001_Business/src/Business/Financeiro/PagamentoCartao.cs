@@ -267,7 +267,7 @@ namespace Business.Financeiro
             }
             catch (Exception ex)
             {
-                UMessage.SendMessage(ex.Message, UMessageType.Error);
+                UError.AddMessage(ex.Message);
             }
             return false;
         }
