@@ -91,8 +91,11 @@ namespace Business
             query = query.FromYear(ano)
                     .ByRegional(regionalId)
                     .ByCategoriaAssociado(categoriaAssociado)
-                    .WithRepasse(repasse)
+                    .WithRepasse(repasseFebrasgo)
                     .Search(cpfCnpj);
+
+            if (comRecebiveis != null)
+                query = query.Where(x => (x.Cobranca.Pagamento.Recebivel != null) == comRecebiveis.Value);
 
             return query;
         }
