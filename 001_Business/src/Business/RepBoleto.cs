@@ -20,7 +20,7 @@ namespace Business
 
         public void Delete(int id)
         {
-            var boleto = Single(x => x.CedenteBoletoId == id);
+            var boleto = Single(x => x.Id == id);
             base.Delete(boleto);
         }
 
