@@ -400,7 +400,8 @@ namespace WebServiceBusiness
                 var result = query.GetResultModel(model, unit, false);
 
                 var ids = result.List.Select(x => x.Id).ToList();
-                var cobrancas = repCob.Where(x => ids.Contains(x.Id)).ToList().OrderBy(x => ids.IndexOf(x.Id)).Select(x => x.ConvertChilds<CobrancaModel>()).ToList();
+                var porId = repCob.Where(x => ids.Contains(x.Id)).ToDictionary(x => x.Id);
+                var cobrancas = ids.Select(id => porId[id].ConvertChilds<CobrancaModel>()).ToList();
 
                 result.List.Clear();
                 result.List.AddRange(cobrancas);
